@@ -4,11 +4,6 @@ using System.Linq;
 namespace CyleTix.Vapt;
 public enum Severity { Informational, Low, Medium, High, Critical }
 public enum Verification { Live, StaticAnalysis, LocalSource, ManualReviewRequired }
-/// <summary>
-/// Verification defaults to StaticAnalysis and Line to 0 when not given.
-/// </summary>
-public sealed record Finding(string Id,string Title,Severity Severity,string Evidence,string Impact,string Remediation,string Confidence,string ComponentId,Verification Verification=Verification.StaticAnalysis,string? File=null,int Line=0,string? CodeSnippet=null,string? AttackVector=null,string? ImpactDetail=null,string? FixGuidance=null,string? SeverityJustification=null);
-public sealed record Assessment(string Kind,string Name,DateTimeOffset GeneratedAtUtc,Finding[] Findings,string[] Limitations);
 public static class SourcePresets {
  /// <summary>
  /// Each finding's File is prefixed with its scan folder relative to root, e.g. "Program.cs" from

@@ -1,0 +1,16 @@
+// net48 members that 001 CyleTix.Vapt calls and .NET Framework (with Polyfill) lacks.
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
+
+internal static class VaptCompat
+{
+    // Math.Log2 (InstallerScanner section entropy).
+    extension(Math)
+    {
+        public static double Log2(double x) => Math.Log(x, 2);
+    }
+
+    // MatchCollection is only a non-generic ICollection on .NET Framework (Reports.Pdf line wrapping).
+    public static IEnumerable<TResult> Select<TResult>(this MatchCollection matches, Func<Match, TResult> selector) => matches.Cast<Match>().Select(selector);
+}
