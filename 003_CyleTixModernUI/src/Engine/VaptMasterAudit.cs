@@ -40,7 +40,7 @@ internal static class VaptMasterAudit
             catch (Exception ex) { errors.Add(name + ": " + ex.GetType().Name); }
         }
 
-        await Run("website", () => WebsiteScanner.Scan("https://product-website.example", new WebsiteOptions(AllowNetwork: true)));
+        await Run("website", () => WebsiteScanner.Scan("https://product-website.example", new WebsiteOptions(Consent: true)));
         // Staged installers and the installed GUI are scanned as payloads.
         var installers = new[]{
             ("home-installer", @"D:\CyleTix-Build\releases\current\CyleTix-Setup-1.0.3-x64.exe"),
