@@ -17,7 +17,7 @@ public static class ThreatFeedUpdater
     private static readonly SemaphoreSlim Gate = new(1, 1);
     public const string ManifestUrl = "https://updates.example/updates/definitions/manifest.json";
     private static readonly string[] Required = ["threat-feed.sha256", "threat-feed.yara", "threat-feed-urls.txt", "threat-feed-ips.txt", "installed.pavdefs", "core.pav", "malware.pav", "yara.pav", "heuristics.pav", "network.pav", "pav.set", "pavbases.sha256", "pav-manifest.json"];
-    public const string PublicKeyFingerprint = "940ad6a16ad7ee614e1e61100f2251a5616eb1803be344164c40b56e9ee740b6";
+    public const string PublicKeyFingerprint = "b60342651d05bfcbeef6dde342e156ec40235b998fb42e3dddace2d12045821a";
     private static Timer? _timer;
     private static DateTimeOffset _nextCheck;
     public static string LastStatus { get; private set; } = "idle";

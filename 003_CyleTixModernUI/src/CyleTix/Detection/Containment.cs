@@ -82,7 +82,34 @@ public sealed class PavMalwareDatabase
     static readonly uint[] CrcTable=MakeCrcTable();
     static uint Crc(ReadOnlySpan<byte> bytes){uint crc=0;foreach(byte b in bytes)crc=(crc>>8)^CrcTable[(int)(crc^b)&255];return crc;}
     static uint[] MakeCrcTable(){var t=new uint[256];for(uint n=0;n<256;n++){uint c=n;for(int k=0;k<8;k++)c=(c>>1)^((c&1)!=0?0xedb88320u:0);t[n]=c;}return t;}
-    public static bool IsTrustedPublisher(string path)=>PavAuthenticodeTrust.IsValid(path);
+    /// <summary>
+    /// The MD5 and AVI4 tables. An AVI4 record is the big-endian CRCs of the 10240-byte page at
+    /// the PE entry point and of the first 10240 bytes, then the first two entry-point bytes.
+    /// </summary>
+    public string? ScanAdditional(Stream stream,string path,bool inMemory)
+    {
+        stream.Position=0;
+        using(var md5=MD5.Create())if(Md5Count!=0&&ContainsMd5(md5.ComputeHash(stream)))return"CyleTix.PAV.MD5";
+        if(Avi4Count==0||stream.Length<64)return null;
+        var head=new byte[10240];ReadPage(stream,0,head);
+        // The entry point is found from the headers inside the first page: e_lfanew, the PE
+        // signature, the optional header's AddressOfEntryPoint and the section holding it.
+        int pe=BinaryPrimitives.ReadInt32LittleEndian(head.AsSpan(0x3C));
+        if(head[0]!='M'||head[1]!='Z'||pe<64||pe>head.Length-24||!head.AsSpan(pe,4).SequenceEqual("PE\0\0"u8))return null;
+        int sections=BinaryPrimitives.ReadUInt16LittleEndian(head.AsSpan(pe+6)),optional=pe+24,table=optional+BinaryPrimitives.ReadUInt16LittleEndian(head.AsSpan(pe+20));
+        if(optional+20>head.Length)return null;
+        uint entry=BinaryPrimitives.ReadUInt32LittleEndian(head.AsSpan(optional+16));
+        for(int i=0;i<sections&&table+i*40+40<=head.Length;i++)
+        {
+            var section=head.AsSpan(table+i*40,40);uint address=BinaryPrimitives.ReadUInt32LittleEndian(section[12..]),raw=BinaryPrimitives.ReadUInt32LittleEndian(section[16..]),pointer=BinaryPrimitives.ReadUInt32LittleEndian(section[20..]);
+            if(entry<address||entry-address>=raw)continue;
+            var page=new byte[10240];ReadPage(stream,(long)pointer+(entry-address),page);
+            Span<byte> record=stackalloc byte[10];BinaryPrimitives.WriteUInt32BigEndian(record,Crc(page));BinaryPrimitives.WriteUInt32BigEndian(record[4..],Crc(head));record[8]=page[0];record[9]=page[1];
+            return _bloom.MayContain(record,3)&&Contains(_aviOffset,Avi4Count,10,record)?"CyleTix.PAV.AVI4.RapidPE":null;
+        }
+        return null;
+    }
+    public static bool IsTrustedPublisher(string path)=>CyleTix.Updater.AuthenticodeTrust.IsValid(path);
 }
 
 public sealed class PavBloomFilter

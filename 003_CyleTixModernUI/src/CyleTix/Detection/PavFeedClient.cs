@@ -10,7 +10,9 @@ namespace CyleTix.Detection;
 // Downloads or imports signed definition sets and applies them atomically with rollback.
 public static class PavFeedClient
 {
-    public const string ManifestUrl = "https://definitions.example/updates/definitions/manifest.json";
+    public const string DefaultManifestUrl = "https://definitions.example/updates/definitions/manifest.json";
+    // The feed can be pointed elsewhere (a mirror, a test feed) with CYLETIX_DEFINITIONS_MANIFEST_URL.
+    public static string ManifestUrl => Environment.GetEnvironmentVariable("CYLETIX_DEFINITIONS_MANIFEST_URL") ?? DefaultManifestUrl;
     public static readonly string[] Required = ["core.pav", "malware.pav", "yara.pav", "heuristics.pav", "network.pav", "pav.set", "pavbases.sha256", "pav-manifest.json", "installed.pavdefs", "threat-feed.sha256", "threat-feed.yara", "threat-feed-urls.txt", "threat-feed-ips.txt", "cyletix-hashes-v1.txt"];
     public static async Task<string> UpdateAsync(string folder, CancellationToken ct = default)
     {
@@ -219,6 +221,6 @@ public static class PavFeedClient
         using var ec = ECDsa.Create(); ec.ImportFromPem(PackageVerifier.TrustedPublicKey);
         // The key is pinned by the SHA-256 of its SubjectPublicKeyInfo, so a replaced embedded key
         // is rejected before the signature is checked.
-        if (!string.Equals(Convert.ToHexString(SHA256.HashData(ec.ExportSubjectPublicKeyInfo())), "940ad6a16ad7ee614e1e61100f2251a5616eb1803be344164c40b56e9ee740b6", StringComparison.OrdinalIgnoreCase) || !ec.VerifyData(manifest, sig, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation)) throw new InvalidDataException("PAV feed signature invalid");
+        if (!string.Equals(Convert.ToHexString(SHA256.HashData(ec.ExportSubjectPublicKeyInfo())), "b60342651d05bfcbeef6dde342e156ec40235b998fb42e3dddace2d12045821a", StringComparison.OrdinalIgnoreCase) || !ec.VerifyData(manifest, sig, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation)) throw new InvalidDataException("PAV feed signature invalid");
     }
 }
