@@ -64,7 +64,7 @@ public static class OfflineCrypto
         Func<string, RSA?> resolvePublicKey,
         string expectedDeviceFingerprint,
         DateTime utcNow,
-        IReadOnlySet<string>? revokedActivationIds = null)
+        ISet<string>? revokedActivationIds = null)
     {
         if (envelope.Kind != "pavlic" && !string.IsNullOrEmpty(envelope.Kind))
             return Fail("bad_kind");

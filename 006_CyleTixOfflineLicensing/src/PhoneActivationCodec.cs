@@ -119,7 +119,7 @@ public static class PhoneActivationCodec
         Func<string, ECDsa> resolvePublicKey,
         string expectedDeviceFingerprintHex,
         DateTime utcNow,
-        IReadOnlySet<string> revokedActivationIds = null)
+        ISet<string> revokedActivationIds = null)
     {
         try
         {
