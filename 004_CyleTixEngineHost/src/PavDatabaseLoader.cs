@@ -180,7 +180,7 @@ internal sealed class PavDatabaseLoader : IDisposable
         stream.Position=0;
         if(_heuristics.Contains("script-obfuscation")&&(extension is ".ps1" or ".bat" or ".cmd" or ".vbs" or ".hta" or ".js")&&stream.Length<=2*1024*1024)
         {
-            using StreamReader reader=new(stream,leaveOpen:true);
+            using StreamReader reader=new(stream,Encoding.UTF8,true,1024,leaveOpen:true);
             if(ScriptInspectionPolicy.IsObfuscatedDownloadCradle(reader.ReadToEnd()))return"CyleTix.PAV.Heur.ScriptObfuscation";
         }
         stream.Position=0;

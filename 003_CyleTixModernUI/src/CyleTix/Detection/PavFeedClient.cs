@@ -34,7 +34,7 @@ public static class PavFeedClient
         return ApplyAsync(folder, async name =>
         {
             var file = Path.Combine(root, name); if ((File.GetAttributes(file) & FileAttributes.ReparsePoint) != 0) throw new InvalidDataException("Linked definition file");
-            await using var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read);
+            using var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read);
             // Manifest files are limited to 1 MiB and all other files to 256 MiB, matching the
             // download limits.
             return await ReadBounded(stream, name.StartsWith("manifest.", StringComparison.Ordinal) ? 1024 * 1024 : 256 * 1024 * 1024, ct);
@@ -54,14 +54,14 @@ public static class PavFeedClient
     {
         using var response = await http.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, ct);
         response.EnsureSuccessStatusCode();
-        await using var stream = await response.Content.ReadAsStreamAsync(ct);
+        using var stream = await response.Content.ReadAsStreamAsync(ct);
         // Only manifest.json and manifest.sig get the 1 MiB limit; every other path may be up to
         // 256 MiB.
         return await ReadBounded(stream, uri.AbsolutePath.EndsWith("manifest.json", StringComparison.Ordinal) || uri.AbsolutePath.EndsWith("manifest.sig", StringComparison.Ordinal) ? 1024 * 1024 : 256 * 1024 * 1024, ct);
     }
     private static async Task<byte[]> ReadBounded(Stream stream, int limit, CancellationToken ct)
     {
-        await using var output = new MemoryStream(); var buffer = new byte[65536]; int read;
+        using var output = new MemoryStream(); var buffer = new byte[65536]; int read;
         while ((read = await stream.ReadAsync(buffer, ct)) != 0)
         {
             // The limit is checked before each write, so the buffer never grows past it even by
@@ -78,7 +78,7 @@ public static class PavFeedClient
             if (parent.Attributes.HasFlag(FileAttributes.ReparsePoint)) throw new InvalidDataException("Linked definition destination");
         // The lock file is held exclusively for the whole apply, so a second concurrent update
         // fails to open it instead of interleaving.
-        await using var gate = new FileStream(Path.Combine(folder, "pav-update.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+        using var gate = new FileStream(Path.Combine(folder, "pav-update.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
         var manifest = await read("manifest.json");
         var sig = Convert.FromBase64String(Encoding.UTF8.GetString(await read("manifest.sig")).Trim());
         // The signature is checked before the JSON is parsed, so unsigned content never reaches
