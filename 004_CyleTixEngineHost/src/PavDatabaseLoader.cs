@@ -231,5 +231,21 @@ internal sealed class PavDatabaseLoader : IDisposable
         foreach(int count in counts)if(count>0){double p=count/(double)bytes.Length;result-=p*Math.Log2(p);}
         return result;
     }
+    // --selftest-pav-binary: the sorted 32-byte records of a binary malware base are found by
+    // ContainsBinaryHash at every position, and digests that are absent or cut short are not.
+    internal static int SelfTestBinaryHashes()
+    {
+        int passed=0,failed=0;
+        void Check(string name,bool ok){Console.WriteLine((ok?"PASS ":"FAIL ")+name);if(ok)passed++;else failed++;}
+        byte[][] digests=Enumerable.Range(0,7).Select(i=>System.Security.Cryptography.SHA256.HashData(BitConverter.GetBytes(i))).OrderBy(Convert.ToHexString,StringComparer.Ordinal).ToArray();
+        using PavDatabaseLoader database=new(){_sortedSha256Bytes=digests.SelectMany(d=>d).ToArray()};
+        using PavDatabaseLoader empty=new();
+        Check("every stored digest found",digests.All(d=>database.ContainsBinaryHash(d)));
+        Check("absent digest not found",!database.ContainsBinaryHash(System.Security.Cryptography.SHA256.HashData(BitConverter.GetBytes(7))));
+        Check("short digest refused",!database.ContainsBinaryHash(digests[0].AsSpan(0,31)));
+        Check("empty base finds nothing",!empty.ContainsBinaryHash(digests[0]));
+        Console.WriteLine($"PAV-BINARY: {passed} passed, {failed} failed");
+        return failed==0?0:1;
+    }
     public void Dispose(){_yara?.Dispose();}
 }

@@ -272,14 +272,15 @@ internal static class Program
     // (SYSTEM/current user full control, authenticated users read/write).
     private static void AcceptClients(string pipeName)
     {
-        var pipeSecurity = CreateHostPipeSecurity();
+        // The pipe ACL exists only on Windows; elsewhere the pipe is created without one.
+        var pipeSecurity = OperatingSystem.IsWindows() ? CreateHostPipeSecurity() : null;
         Log($"READY pipe=\\\\.\\pipe\\{pipeName} — multi-client (max={MaxPipeInstances}) acl=AuthenticatedUsers:RW");
         while (!_shuttingDown)
         {
             NamedPipeServerStream? server = null;
             try
             {
-                server = NamedPipeServerStreamAcl.Create(
+                server = pipeSecurity is null ? new NamedPipeServerStream(pipeName, PipeDirection.InOut, MaxPipeInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous) : NamedPipeServerStreamAcl.Create(
                     pipeName,
                     PipeDirection.InOut,
                     MaxPipeInstances,
@@ -368,7 +369,7 @@ internal static class Program
                         cmd = req.Cmd.ToLowerInvariant();
                         // Authorization runs per request, after parsing, so the refusal is
                         // reported with the parsed command name.
-                        if (!CyleTix.Ipc.IpcSecurityPolicy.Authorize(cmd, isLoopback: false, isElevatedClient: CyleTix.Ipc.IpcSecurityPolicy.IsElevatedClient(server), isFirstPartyClient: CyleTix.Ipc.WindowsCallerTrust.IsFirstPartyClient(server)))
+                        if (!CyleTix.Ipc.IpcSecurityPolicy.Authorize(cmd, legacy: false, elevated: CyleTix.Ipc.IpcSecurityPolicy.IsElevatedClient(server), signedFirstParty: CyleTix.Ipc.WindowsCallerTrust.IsFirstPartyClient(server)))
                             throw new UnauthorizedAccessException("Privileged IPC requires an elevated administrator");
                         resp = Dispatch(cmd, req.Arg);
                     }
