@@ -36,6 +36,7 @@ public static class SentryTelemetry
                 options.SendDefaultPii = false;
                 options.IsEnvironmentUser = false;
                 options.AutoSessionTracking = false;
+                options.AttachStacktrace = false;
                 options.IsGlobalModeEnabled = true;
                 // The SDK's own last-chance handlers would send crashes without consent; crashes
                 // go through CaptureUnhandled, which checks it.

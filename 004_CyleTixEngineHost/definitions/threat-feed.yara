@@ -1,0 +1,1 @@
+// CyleTix threat feed: no YARA rules in this set
