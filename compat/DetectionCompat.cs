@@ -1,8 +1,12 @@
 // net48 compat for the detection library (005_CyleTix): the .NET members .NET Framework lacks that its
 // first-commit lines call. Math.Log2, HMACSHA256.HashData, and the InlineArray6 buffer (net48 and Mono have
-// no inline-array layout, so it is backed by an ordinary array).
+// no inline-array layout, so it is backed by an ordinary array). Where Polyfill is embedded, so are these, so an
+// assembly that sees another's internals does not see two of each.
 namespace System
 {
+#if PolyUseEmbeddedAttribute
+    [Microsoft.CodeAnalysis.Embedded]
+#endif
     internal static class DetectionMathCompat
     {
         extension(Math)
@@ -14,6 +18,9 @@ namespace System
 
 namespace System.Security.Cryptography
 {
+#if PolyUseEmbeddedAttribute
+    [Microsoft.CodeAnalysis.Embedded]
+#endif
     internal static class DetectionHmacCompat
     {
         extension(HMACSHA256)
@@ -29,6 +36,9 @@ namespace System.Security.Cryptography
 
 namespace System.Runtime.CompilerServices
 {
+#if PolyUseEmbeddedAttribute
+    [Microsoft.CodeAnalysis.Embedded]
+#endif
     internal struct InlineArray6<T>
     {
         private T[]? _items;
