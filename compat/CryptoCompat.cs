@@ -3,6 +3,7 @@
 // makes the net48 code see CyleTix.Compat.ECDsa as `ECDsa`. The class is public because public signatures
 // (PhoneActivationCodec, PackageVerifier) carry it; each assembly compiles its own copy, so SignData and
 // VerifyData, which take the internal DSASignatureFormat, stay internal (every caller is in the key's own assembly).
+using System.Security.Cryptography;
 using System.Text;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.Pkcs;
@@ -22,29 +23,31 @@ namespace System.Security.Cryptography
         IeeeP1363FixedFieldConcatenation,
         Rfc3279DerSequence,
     }
+}
 
-    internal static class RsaPemCompat
+// In the global namespace so the extensions are found in every file, with or without
+// `using System.Security.Cryptography;`.
+internal static class RsaPemCompat
+{
+    public static void ImportFromPem(this RSA rsa, ReadOnlySpan<char> input)
     {
-        public static void ImportFromPem(this RSA rsa, ReadOnlySpan<char> input)
-        {
-            var key = CyleTix.Compat.Pem.Read(input.ToString());
-            var p = key as RsaKeyParameters ?? (key as AsymmetricCipherKeyPair)?.Private as RsaKeyParameters
-                ?? throw new ArgumentException("No supported RSA key found in the PEM input.", nameof(input));
-            rsa.ImportParameters(p is RsaPrivateCrtKeyParameters crt
-                ? DotNetUtilities.ToRSAParameters(crt)
-                : DotNetUtilities.ToRSAParameters(p));
-        }
-
-        public static string ExportRSAPrivateKeyPem(this RSA rsa)
-        {
-            var k = (RsaPrivateCrtKeyParameters)DotNetUtilities.GetRsaKeyPair(rsa.ExportParameters(true)).Private;
-            return CyleTix.Compat.Pem.Write("RSA PRIVATE KEY", PrivateKeyInfoFactory.CreatePrivateKeyInfo(k).ParsePrivateKey().GetEncoded());
-        }
-
-        public static string ExportSubjectPublicKeyInfoPem(this RSA rsa) =>
-            CyleTix.Compat.Pem.Write("PUBLIC KEY",
-                SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(DotNetUtilities.GetRsaPublicKey(rsa.ExportParameters(false))).GetEncoded());
+        var key = CyleTix.Compat.Pem.Read(input.ToString());
+        var p = key as RsaKeyParameters ?? (key as AsymmetricCipherKeyPair)?.Private as RsaKeyParameters
+            ?? throw new ArgumentException("No supported RSA key found in the PEM input.", nameof(input));
+        rsa.ImportParameters(p is RsaPrivateCrtKeyParameters crt
+            ? DotNetUtilities.ToRSAParameters(crt)
+            : DotNetUtilities.ToRSAParameters(p));
     }
+
+    public static string ExportRSAPrivateKeyPem(this RSA rsa)
+    {
+        var k = (RsaPrivateCrtKeyParameters)DotNetUtilities.GetRsaKeyPair(rsa.ExportParameters(true)).Private;
+        return CyleTix.Compat.Pem.Write("RSA PRIVATE KEY", PrivateKeyInfoFactory.CreatePrivateKeyInfo(k).ParsePrivateKey().GetEncoded());
+    }
+
+    public static string ExportSubjectPublicKeyInfoPem(this RSA rsa) =>
+        CyleTix.Compat.Pem.Write("PUBLIC KEY",
+            SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(DotNetUtilities.GetRsaPublicKey(rsa.ExportParameters(false))).GetEncoded());
 }
 
 namespace CyleTix.Compat
@@ -75,7 +78,7 @@ namespace CyleTix.Compat
 
         public static ECDsa Create() => new();
 
-        public static ECDsa Create(System.Security.Cryptography.ECCurve curve)
+        public static ECDsa Create(ECCurve curve)
         {
             var gen = new ECKeyPairGenerator();
             gen.Init(new ECKeyGenerationParameters(new DerObjectIdentifier(curve.Oid.Value), new SecureRandom()));
@@ -102,41 +105,41 @@ namespace CyleTix.Compat
             }
         }
 
-        internal byte[] SignData(byte[] data, System.Security.Cryptography.HashAlgorithmName hashAlgorithm, System.Security.Cryptography.DSASignatureFormat signatureFormat)
+        internal byte[] SignData(byte[] data, HashAlgorithmName hashAlgorithm, DSASignatureFormat signatureFormat)
         {
             var signer = Signer(hashAlgorithm, signatureFormat);
-            signer.Init(true, new ParametersWithRandom(_private ?? throw new System.Security.Cryptography.CryptographicException("No private key."), new SecureRandom()));
+            signer.Init(true, new ParametersWithRandom(_private ?? throw new CryptographicException("No private key."), new SecureRandom()));
             signer.BlockUpdate(data, 0, data.Length);
             return signer.GenerateSignature();
         }
 
-        internal bool VerifyData(byte[] data, byte[] signature, System.Security.Cryptography.HashAlgorithmName hashAlgorithm, System.Security.Cryptography.DSASignatureFormat signatureFormat)
+        internal bool VerifyData(byte[] data, byte[] signature, HashAlgorithmName hashAlgorithm, DSASignatureFormat signatureFormat)
         {
             var signer = Signer(hashAlgorithm, signatureFormat);
-            signer.Init(false, _public ?? throw new System.Security.Cryptography.CryptographicException("No key."));
+            signer.Init(false, _public ?? throw new CryptographicException("No key."));
             signer.BlockUpdate(data, 0, data.Length);
             try { return signer.VerifySignature(signature); }
             catch (ArgumentException) { return false; }
         }
 
-        public System.Security.Cryptography.ECParameters ExportParameters(bool includePrivateParameters)
+        public ECParameters ExportParameters(bool includePrivateParameters)
         {
-            var q = _public ?? throw new System.Security.Cryptography.CryptographicException("No key.");
-            return new System.Security.Cryptography.ECParameters
+            var q = _public ?? throw new CryptographicException("No key.");
+            return new ECParameters
             {
-                Curve = System.Security.Cryptography.ECCurve.CreateFromValue(q.PublicKeyParamSet?.Id),
-                Q = new System.Security.Cryptography.ECPoint { X = q.Q.AffineXCoord.GetEncoded(), Y = q.Q.AffineYCoord.GetEncoded() },
-                D = includePrivateParameters ? Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(q.Parameters.N.BitLength / 8 + (q.Parameters.N.BitLength % 8 == 0 ? 0 : 1), (_private ?? throw new System.Security.Cryptography.CryptographicException("No private key.")).D) : null,
+                Curve = ECCurve.CreateFromValue(q.PublicKeyParamSet?.Id),
+                Q = new ECPoint { X = q.Q.AffineXCoord.GetEncoded(), Y = q.Q.AffineYCoord.GetEncoded() },
+                D = includePrivateParameters ? Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(q.Parameters.N.BitLength / 8 + (q.Parameters.N.BitLength % 8 == 0 ? 0 : 1), (_private ?? throw new CryptographicException("No private key.")).D) : null,
             };
         }
 
         public byte[] ExportSubjectPublicKeyInfo() =>
-            SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(_public ?? throw new System.Security.Cryptography.CryptographicException("No key.")).GetEncoded();
+            SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(_public ?? throw new CryptographicException("No key.")).GetEncoded();
 
         public string ExportSubjectPublicKeyInfoPem() => Pem.Write("PUBLIC KEY", ExportSubjectPublicKeyInfo());
 
         public string ExportECPrivateKeyPem() =>
-            Pem.Write("EC PRIVATE KEY", PrivateKeyInfoFactory.CreatePrivateKeyInfo(_private ?? throw new System.Security.Cryptography.CryptographicException("No private key.")).ParsePrivateKey().GetEncoded());
+            Pem.Write("EC PRIVATE KEY", PrivateKeyInfoFactory.CreatePrivateKeyInfo(_private ?? throw new CryptographicException("No private key.")).ParsePrivateKey().GetEncoded());
 
         public void Dispose()
         {
@@ -144,7 +147,7 @@ namespace CyleTix.Compat
             _public = null;
         }
 
-        private static ISigner Signer(System.Security.Cryptography.HashAlgorithmName hashAlgorithm, System.Security.Cryptography.DSASignatureFormat signatureFormat) =>
-            SignerUtilities.GetSigner(hashAlgorithm.Name + (signatureFormat == System.Security.Cryptography.DSASignatureFormat.IeeeP1363FixedFieldConcatenation ? "withPLAIN-ECDSA" : "withECDSA"));
+        private static ISigner Signer(HashAlgorithmName hashAlgorithm, DSASignatureFormat signatureFormat) =>
+            SignerUtilities.GetSigner(hashAlgorithm.Name + (signatureFormat == DSASignatureFormat.IeeeP1363FixedFieldConcatenation ? "withPLAIN-ECDSA" : "withECDSA"));
     }
 }

@@ -10,7 +10,12 @@ public static class OfflineCrypto
     {
         if (bits < 3072)
             throw new ArgumentOutOfRangeException(nameof(bits), "Offline licensing requires RSA-3072+.");
+#if NETFRAMEWORK
+        // Mono's RSA.Create(int) ignores the size and yields an RSA-1024 key.
+        return new RSACryptoServiceProvider(bits);
+#else
         return RSA.Create(bits);
+#endif
     }
 
     public static void ExportPemPair(RSA rsa, string privatePemPath, string publicPemPath)
