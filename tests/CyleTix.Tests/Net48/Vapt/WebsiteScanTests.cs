@@ -83,10 +83,11 @@ public class WebsiteScanTests
     }
 
     [Fact]
-    public async Task HttpTokenOwnershipMustMatchTheServedToken()
+    public async Task TokenOwnershipNeedsTheMatchingToken()
     {
         using var site = new LocalSite(Site);
         await Assert.ThrowsAsync<UnauthorizedAccessException>(() => WebsiteScanner.Scan(site.Url, new WebsiteOptions(true, OwnershipMode.HttpToken, "", 10, 5)));
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => WebsiteScanner.Scan(site.Url, new WebsiteOptions(true, OwnershipMode.DnsTxt, "", 10, 5)));
         Assert.Empty(site.Requests);
         await Assert.ThrowsAsync<UnauthorizedAccessException>(() => WebsiteScanner.Scan(site.Url, new WebsiteOptions(true, OwnershipMode.HttpToken, "someone-else", 10, 5)));
         Assert.Equal(new[] { WebsiteScanner.TokenPath }, site.Requests.ToArray());
