@@ -1,6 +1,6 @@
 namespace CyleTix.EnterpriseAgent;
 
-public sealed record RemoteLoginFailure(long RecordId, DateTimeOffset Utc, string Address, int LogonType);
+public sealed record RemoteLoginFailure(long RecordId, DateTimeOffset Utc, string Address, int LogonType = 10);
 public sealed record RemoteBlock(string Address, int Failures, DateTimeOffset Until);
 
 /// <summary>

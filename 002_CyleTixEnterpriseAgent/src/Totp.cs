@@ -5,7 +5,7 @@ using System.Text;
 namespace CyleTix.EnterpriseAgent;
 public static partial class Totp
 {
-    public static long Verify(ReadOnlySpan<byte> secret, string code, long unixSeconds, long lastAcceptedCounter, string algorithm = "SHA1")
+    public static long Verify(ReadOnlySpan<byte> secret, string code, long unixSeconds, long lastAcceptedCounter = -1, string algorithm = "SHA1")
     {
         if (unixSeconds < 0 || code.Length != 6 || code.Any(c => c is < '0' or > '9')) return -1;
         byte[] expected = Encoding.ASCII.GetBytes(code);
