@@ -3,6 +3,8 @@
 // makes the net48 code see CyleTix.Compat.ECDsa as `ECDsa`. The class is public because public signatures
 // (PhoneActivationCodec, PackageVerifier) carry it; each assembly compiles its own copy, so SignData and
 // VerifyData, which take the internal DSASignatureFormat, stay internal (every caller is in the key's own assembly).
+using System;
+using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using Org.BouncyCastle.Asn1;
@@ -129,7 +131,9 @@ namespace CyleTix.Compat
             {
                 Curve = ECCurve.CreateFromValue(q.PublicKeyParamSet?.Id),
                 Q = new ECPoint { X = q.Q.AffineXCoord.GetEncoded(), Y = q.Q.AffineYCoord.GetEncoded() },
-                D = includePrivateParameters ? Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(q.Parameters.N.BitLength / 8 + (q.Parameters.N.BitLength % 8 == 0 ? 0 : 1), (_private ?? throw new CryptographicException("No private key.")).D) : null,
+                D = includePrivateParameters
+                    ? Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray((q.Parameters.N.BitLength + 7) / 8, (_private ?? throw new CryptographicException("No private key.")).D)
+                    : null,
             };
         }
 
