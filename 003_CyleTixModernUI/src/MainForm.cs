@@ -10,7 +10,7 @@ using CyleTix.ModernUI.Screens;
 
 namespace CyleTix.ModernUI;
 
-public sealed class MainForm : Form
+public sealed partial class MainForm : Form
 {
     private const int SidebarWidth = 232;
 

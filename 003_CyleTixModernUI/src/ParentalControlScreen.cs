@@ -3,7 +3,7 @@ using CyleTix.ModernUI.Engine; using System.Diagnostics; using System.Linq; usin
 /// Authorize throws unless no PIN is set, the screen is already unlocked, or the entered PIN
 /// verifies; success keeps it unlocked and clears the PIN box.
 /// </summary>
-sealed class ParentalControlScreen:FeatureTabsScreen{ParentalControlPolicy _policy;bool _unlocked;TextBox _pin;void Authorize(){if(_policy.HasPin&&!_unlocked&&!_policy.VerifyPin(_pin.Text))throw new UnauthorizedAccessException();_unlocked=true;_pin.Clear();}
+sealed partial class ParentalControlScreen:FeatureTabsScreen{ParentalControlPolicy _policy;bool _unlocked;TextBox _pin;void Authorize(){if(_policy.HasPin&&!_unlocked&&!_policy.VerifyPin(_pin.Text))throw new UnauthorizedAccessException();_unlocked=true;_pin.Clear();}
  /// <summary>
  /// Matches the DNS address text exactly, so an adapter counts as filtered only when one of these
  /// four resolvers is listed.

@@ -148,7 +148,7 @@ static partial class Program
                 using var fullPageArch = form.CaptureFullScreenContent();
                 fullPageArch.Save(Path.Combine(fullDir, $"{n:00}-{label}.png"), System.Drawing.Imaging.ImageFormat.Png);
                 Console.WriteLine("saved " + path);
-                Console.WriteLine($"USER objects: {GetGuiResources(Process.GetCurrentProcess().Handle, 1u)}");
+                if (OperatingSystem.IsWindows()) Console.WriteLine($"USER objects: {GetGuiResources(Process.GetCurrentProcess().Handle, 1u)}");
                 // A screen that failed to load aborts the whole run after its image is saved, so
                 // the failure is still on disk for inspection.
                 if (form.HasScreenLoadFailure)

@@ -8,6 +8,8 @@ namespace CyleTix.ModernUI;
 internal sealed class ResponsiveLayout
 {
     private static readonly MethodInfo GetState = typeof(Control).GetMethod("GetState", BindingFlags.Instance | BindingFlags.NonPublic)!;
+    // Mono's Control keeps the same own-visible flag in a field instead.
+    private static readonly FieldInfo? MonoVisible = typeof(Control).GetField("is_visible", BindingFlags.Instance | BindingFlags.NonPublic);
 
     private readonly Dictionary<Control, Rectangle> _design = new();
     private readonly Dictionary<Control, Size> _sizes = new();
@@ -15,6 +17,7 @@ internal sealed class ResponsiveLayout
     private sealed record DesignBounds(Rectangle Bounds);
     internal static bool IsSelfVisible(Control c)
     {
+        if (GetState is null && MonoVisible is not null) return (bool)MonoVisible.GetValue(c)!;
         if (GetState is null) throw new InvalidOperationException("WinForms visibility state is unavailable.");
         var type = GetState.GetParameters()[0].ParameterType;
         // GetState takes a flags value whose parameter type may be an enum or an integer, so 2 is

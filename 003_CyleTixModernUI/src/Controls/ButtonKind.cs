@@ -17,4 +17,4 @@ namespace CyleTix.ModernUI.Controls;
 /// <summary>
 /// These name the visual styles a button can take.
 /// </summary>
-internal enum ButtonKind { Primary, Soft, Outline, Danger }
+internal enum ButtonKind { Primary, Soft, Outline, Danger, Secondary }

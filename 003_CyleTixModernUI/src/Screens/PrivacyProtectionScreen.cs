@@ -6,13 +6,13 @@ using CyleTix.ModernUI.Engine;
 namespace CyleTix.ModernUI.Screens;
 
 /// <summary>Privacy Protection and Secure Bank workspaces, compatibility test and verified actions.</summary>
-internal sealed class PrivacyProtectionScreen : FeatureTabsScreen
+internal sealed partial class PrivacyProtectionScreen : FeatureTabsScreen
 {
     /// <summary>
     /// The three finding lists and the small label arrays are shared by the local functions below,
     /// which rewrite their text in place when a check is rerun.
     /// </summary>
-    public PrivacyProtectionScreen()
+    public PrivacyProtectionScreen(IScanEngine engine) : base(engine, "nav.protection", "lux.privacy.subtitle")
     {
         var report = new LuxuryFindingList(); var state = new LuxuryFindingList(); var protectedList = new LuxuryFindingList();
         // Each entry pairs the name shown in the drop-down with the address opened for it, so the

@@ -7,7 +7,7 @@ using LocalAudit = CyleTix.ModernUI.Engine.LocalSecurityAudit;
 
 namespace CyleTix.ModernUI.Screens;
 
-internal sealed class VaptScreen : FeatureTabsScreen
+internal sealed partial class VaptScreen : FeatureTabsScreen
 {
     private readonly Dictionary<string, Assessment> reports = [];
     private readonly CancellationTokenSource lifetime = new();
