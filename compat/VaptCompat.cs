@@ -4,6 +4,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 
+#if PolyUseEmbeddedAttribute
+[Microsoft.CodeAnalysis.Embedded]
+#endif
 internal static class VaptCompat
 {
     // MatchCollection is only a non-generic ICollection on .NET Framework (Reports.Pdf line wrapping).

@@ -564,7 +564,7 @@ internal static partial class Program
         var vault = new QuarantineVaultProvider();
         // Quarantine and removal happen in one call; the next check confirms the file left the
         // disk.
-        var outcome = vault.QuarantineAndRemove(r.Path, r.ThreatName, r.Verdict, reason: "e2e");
+        var outcome = vault.QuarantineAndRemove(r.Path, r.ThreatName, r.Verdict, source: "e2e");
         Console.WriteLine($"quarantine: outcome={outcome.Outcome} reason=\"{outcome.Reason}\"");
         Check("quarantine outcome is Quarantined", outcome.Outcome == QuarantineOutcome.Quarantined);
         Check("original EICAR file REMOVED from disk", !File.Exists(copy));

@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using CyleTix.ModernUI.Engine;
 using CyleTix.ModernUI.Services;
-using CyleTix.ModernUI.Views;
 using CyleTix.OfflineLicensing;
 using CyleTix.Telemetry;
 using CyleTix.Vapt;

@@ -1,6 +1,4 @@
-using CyleTix.Client;
 
-using CyleTix.ModernUI.Assets;
 
 using CyleTix.ModernUI.Engine;
 

@@ -262,9 +262,9 @@ public sealed class AccountSignInActivationClient
                 : LicenseActivationClient.MaskKey(fullKey!);
 
             var entitlement = LicenseActivationClient.ParseResponse(json, keyMasked);
-            // The licence is stored locally only when it is Active or OfflineActive and the server
+            // The licence is stored locally only when it is Active or Trial and the server
             // returned the full key. A masked-only reply is never saved.
-            if (entitlement.Status is LicenseStatus.Active or LicenseStatus.OfflineActive && !string.IsNullOrEmpty(fullKey))
+            if (entitlement.Status is LicenseStatus.Active or LicenseStatus.Trial && !string.IsNullOrEmpty(fullKey))
                 LicenseStore.Save(entitlement, fullKey!, DateTime.UtcNow);
 
             return entitlement;

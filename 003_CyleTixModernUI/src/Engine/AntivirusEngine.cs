@@ -35,9 +35,7 @@ using CyleTix.ModernUI.Engine.AiAgentGuard;
 
 using CyleTix.Telemetry;
 
-using ZipDataVerification = CyleTix.Vapt.ZipDataVerification;
 
-using ZipTestPolicy = CyleTix.Vapt.ZipTestPolicy;
 
 namespace CyleTix.ModernUI.Engine;
 

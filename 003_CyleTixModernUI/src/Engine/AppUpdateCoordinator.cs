@@ -4,6 +4,7 @@ using System.Net.Http;
 using System.Text;
 using System.Text.Json;
 using System.Threading;
+using Timer = System.Threading.Timer;
 using System.Threading.Tasks;
 
 namespace CyleTix.ModernUI.Engine;
@@ -108,7 +109,7 @@ public sealed class AppUpdateCoordinator : IDisposable
         try
         {
             // Any failure here, cancellation included, is reported as "network".
-            info = await client.CheckAsync(cancellationToken: ct).ConfigureAwait(false);
+            info = await client.CheckAsync(ct: ct).ConfigureAwait(false);
         }
         catch
         {

@@ -111,8 +111,8 @@ public sealed class AppUpdateInstaller
             {
                 using var resp = await http.GetAsync(info.SetupUrl, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
                 resp.EnsureSuccessStatusCode();
-                await using var src = await resp.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
-                await using var dst = File.Create(dest);
+                using var src = await resp.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
+                using var dst = File.Create(dest);
                 var expectedLength = resp.Content.Headers.ContentLength;
                 // A declared length that differs from the offer aborts before any body is read.
                 if (expectedLength.HasValue && expectedLength.Value != info.SetupSizeBytes) throw new InvalidDataException("setup_content_length_mismatch");

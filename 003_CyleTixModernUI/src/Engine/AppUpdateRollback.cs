@@ -81,8 +81,8 @@ public static class AppUpdateRollback
             if (final is null || final.Scheme != "https" || final.Host != "cyletix.example" ||
                 (response.Content.Headers.ContentLength is { } cdnLength && cdnLength != PreviousBaselineSizeBytes))
                 throw new InvalidDataException("rollback_transport_metadata");
-            await using (var source = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false))
-            await using (var output = new FileStream(partial, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+            using (var source = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false))
+            using (var output = new FileStream(partial, FileMode.CreateNew, FileAccess.Write, FileShare.None))
             {
                 var buffer = new byte[128 * 1024]; long total = 0; int n;
                 while ((n = await source.ReadAsync(buffer, cancellationToken).ConfigureAwait(false)) > 0)

@@ -55,15 +55,15 @@ public sealed class AppVersionClient
                 Channel: Str(r, "channel"),
                 SetupUrl: Str(r, "setup_url"),
                 SetupSha256: string.IsNullOrWhiteSpace(Str(r, "setup_sha256")) ? Str(r, "sha256") : Str(r, "setup_sha256"),
-                SizeBytes: LongOf(r, "setup_size_bytes"),
+                SetupSizeBytes: LongOf(r, "setup_size_bytes"),
                 ChangelogUrl: Str(r, "changelog_url"),
                 ReleaseDate: Str(r, "release_date"),
-                MinSupportedVersion: Str(r, "min_supported_version"),
-                MandatoryUpdate: BoolOf(r, "mandatory_update"),
+                MinSupported: Str(r, "min_supported_version"),
+                Mandatory: BoolOf(r, "mandatory_update"),
                 UpdateAvailable: NullableBool(r, "update_available"),
                 Signed: BoolOf(r, "signed"),
                 Notes: Str(r, "notes"),
-                HighlightsAvailable: FirstHighlight(r),
+                ChangelogSummary: FirstHighlight(r),
                 UpdateVersion: updateVersion,
                 DisplayVersion: displayVersion
             );
@@ -217,8 +217,8 @@ public sealed class AppVersionClient
             // length passes here and is caught by the running total below.
             if (resp.Content.Headers.ContentLength is > 1073741824)
                 throw new InvalidDataException("download_size_limit");
-            await using (var src = await resp.Content.ReadAsStreamAsync(ct).ConfigureAwait(false))
-            await using (var dst = File.Create(path))
+            using (var src = await resp.Content.ReadAsStreamAsync(ct).ConfigureAwait(false))
+            using (var dst = File.Create(path))
             {
                 var buffer = new byte[128 * 1024];
                 long total = 0;

@@ -1,4 +1,4 @@
-using CyleTix.Detection;using CyleTix.SandboxPhase2;using System.Globalization;
+using CyleTix.Detection;using System.Globalization;
 
 
 

@@ -1,4 +1,3 @@
-using CyleTix.ModernUI.Engine.Protection;
 using CyleTix.ModernUI.Services;
 using CyleTix.Telemetry;
 using System;

@@ -14,7 +14,6 @@ using System.Text;
 using System.Text.Json;
 using System.Windows.Forms;
 using CyleTix.Detection;
-using CyleTix.FileShieldLite;
 using CyleTix.Ipc;
 
 namespace CyleTix.ModernUI.Engine;
@@ -47,9 +46,9 @@ internal static class EngineeringReadinessSelfTests
             check("Engineering IPC rejects empty truncated invalid UTF8 or oversized wire frame",
                 Reject(() => IpcSecurityPolicy.ReadFrame(new MemoryStream(bad))));
 
-        check("Engineering IPC unprivileged reads allowed mutations denied", IpcSecurityPolicy.Authorize("GUST", true) && IpcSecurityPolicy.Authorize("status", false) && !IpcSecurityPolicy.Authorize("SUAE", true) && !IpcSecurityPolicy.Authorize("shutdown", false) && !IpcSecurityPolicy.Authorize("newcommand", false));
+        check("Engineering IPC unprivileged reads allowed mutations denied", IpcSecurityPolicy.Authorize("GUST", true, false) && IpcSecurityPolicy.Authorize("status", false, false) && !IpcSecurityPolicy.Authorize("SUAE", true, false) && !IpcSecurityPolicy.Authorize("shutdown", false, false) && !IpcSecurityPolicy.Authorize("newcommand", false, false));
         check("Engineering IPC admin mutation allowed malformed header denied", IpcSecurityPolicy.Authorize("SUAE", true, true) && !IpcSecurityPolicy.Authorize("bad!", true, true) && !IpcSecurityPolicy.Authorize("STATUS\0", false, true));
-        check("Engineering IPC signed first-party mutation policy", IpcSecurityPolicy.Authorize("SUAE", true, false, true) && !IpcSecurityPolicy.Authorize("SUAE", true));
+        check("Engineering IPC signed first-party mutation policy", IpcSecurityPolicy.Authorize("SUAE", true, false, true) && !IpcSecurityPolicy.Authorize("SUAE", true, false));
 
         // First-party updater credential is bound to one exact ProgramFiles\CyleTix executable identity.
         var protectedRoot = Environment.GetEnvironmentVariable("ProgramW6432") ?? Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
@@ -205,10 +204,10 @@ internal static class EngineeringReadinessSelfTests
         var digest = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(installerCopy)));
         var canonical = JsonSerializer.Serialize(new { schema = 1, kind = "app", version = "9.0.0", package_url = "https://example.invalid/setup.exe", package_size = new FileInfo(installerCopy).Length, package_sha256 = digest, authenticode_subject = "CyleTix Private Limited" });
         var signature = Convert.ToBase64String(rsa.SignData(AppUpdateManifestVerifier.CanonicalBytesForSign(canonical), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
-        check("Engineering RSA app manifest signature validates isolated trust", AppUpdateManifestVerifier.Validate(canonical, signature, rsa.ToXmlString(false), "1.0.0").Ok);
+        check("Engineering RSA app manifest signature validates isolated trust", AppUpdateManifestVerifier.Validate(canonical, signature, rsa.ToXmlString(false), "1.0.0").ok);
         // Changing the version after signing must break the signature. A current version of
         // 10.0.0, which is above 9.0.0, must reject the otherwise valid manifest.
-        check("Engineering app manifest tamper and downgrade rejected", !AppUpdateManifestVerifier.Validate(canonical.Replace("9.0.0", "9.0.1"), signature, rsa.ToXmlString(false), "1.0.0").Ok && !AppUpdateManifestVerifier.Validate(canonical, signature, rsa.ToXmlString(false), "10.0.0").Ok);
+        check("Engineering app manifest tamper and downgrade rejected", !AppUpdateManifestVerifier.Validate(canonical.Replace("9.0.0", "9.0.1"), signature, rsa.ToXmlString(false), "1.0.0").ok && !AppUpdateManifestVerifier.Validate(canonical, signature, rsa.ToXmlString(false), "10.0.0").ok);
         check("Engineering staged signed setup SHA256 and publisher gate", AppUpdateRollback.VerifyStagedSetup(installerCopy, digest) && !AppUpdateRollback.VerifyStagedSetup(installerCopy, new string('0', 64)));
         File.WriteAllText(Path.Combine(scratch, "unsigned-setup.exe"), "synthetic unsigned fixture");
         var unsignedCopy = Path.Combine(scratch, "unsigned-setup.exe");

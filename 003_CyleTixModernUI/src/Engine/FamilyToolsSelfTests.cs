@@ -73,10 +73,11 @@ internal static class FamilyToolsSelfTests
 
             // Port 0 lets the OS pick a free port, which the audit must then report as loopback
             // and not exposed.
-            using var listener = new TcpListener(IPAddress.Loopback, 0);
+            var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
             check("VAPT reads a real loopback TCP listener", LocalSecurityAudit.Listeners().Any(p => p.Protocol == "TCP" && p.Port == port && !p.Exposed));
+            listener.Stop();
             check("VAPT treats all-interface and IPv6 any listeners as exposed",
                 LocalSecurityAudit.IsExposed(IPAddress.Any) && LocalSecurityAudit.IsExposed(IPAddress.IPv6Any) && !LocalSecurityAudit.IsExposed(IPAddress.IPv6Loopback));
             var hardening = LocalSecurityAudit.Hardening();

@@ -22,6 +22,7 @@ internal sealed class FileThreatInspector : IDisposable
     private Detection.PavMalwareDatabase? _multiHashes;
     private HashSet<string>? _legacyHashes;
     private DateTimeOffset _hashesExpire;
+    private readonly object _feedGate = new();
 
     /// <summary>PAV-CLD-1: the container verdict and per-member identity of the most recent inspection.</summary>
     internal Detection.PavContainerInspection? LastContainerInspection { get; private set; }
@@ -273,6 +274,40 @@ internal sealed class FileThreatInspector : IDisposable
         }
 
         return null;
+    }
+
+    /// <summary>
+    /// The local threat feeds: the signed definitions set in the definitions directory (hash lists,
+    /// YARA, network and heuristic rules) through the engine host's loader, loaded on first use and
+    /// again when a file of the set changes. Null when clean or when no readable set is installed.
+    /// </summary>
+    internal string? InspectThreatFeeds(string path)
+    {
+        lock (_feedGate)
+        {
+            DateTime stamp;
+            try
+            {
+                stamp = Directory.Exists(_definitions)
+                    ? Directory.EnumerateFiles(_definitions).Select(File.GetLastWriteTimeUtc).DefaultIfEmpty().Max()
+                    : DateTime.MinValue;
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return null; }
+            if (_fullDatabase is null || stamp != _rulesTime)
+            {
+                _fullDatabase?.Dispose();
+                _fullDatabase = null;
+                try { _fullDatabase = CyleTixEngineHost.PavDatabaseLoader.Load(_definitions); }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException or CryptographicException or System.Text.Json.JsonException or FormatException or ArgumentException)
+                {
+                    return null;
+                }
+                _rulesTime = stamp;
+            }
+            var verdict = _fullDatabase.Scan(path);
+            LastContainerInspection = _fullDatabase.LastContainerInspection;
+            return verdict;
+        }
     }
 
     public void Dispose()

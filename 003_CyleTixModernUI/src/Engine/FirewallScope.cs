@@ -134,7 +134,7 @@ internal static class FirewallScope
         isV6 = ip.AddressFamily == AddressFamily.InterNetworkV6;
         // The address is read as an unsigned big-endian number, so it orders and merges the same
         // way it counts.
-        value = new System.Numerics.BigInteger(ip.GetAddressBytes(), true, true);
+        value = BigIntegerCompat.FromUnsignedBigEndian(ip.GetAddressBytes());
         return true;
     }
 

@@ -193,7 +193,7 @@ public sealed class GuiRealtimeShield : IDisposable
         // <CommonApplicationData>\CyleTix\engine.
         var directory = engineDirectory ?? Path.Combine(Environment.GetFolderPath(
             Environment.SpecialFolder.CommonApplicationData), "CyleTix", "engine");
-        return BrinoZo.CyleTixHashRules.MatchFile(path, directory);
+        return BrinoZo.CyleTixHashRules.MatchFile(path, directory, message => System.Diagnostics.Trace.WriteLine(message));
     }
 
     /// <summary>Pause watchers (while a manual scan runs) without locking anything.</summary>
@@ -439,7 +439,7 @@ public sealed class GuiRealtimeShield : IDisposable
                     // local threat-feed lookup is skipped and left to the engine.
                     bool serviceFirstRoute = _inspector.UsesBundledDatabase && (EngineStillLoading || _engine.IsEngineAvailable);
                     if (verdict is null && netP.DownloadIntelEnabled)
-                        verdict = FileThreatInspector.InspectDownloadOrigin(path, mightContact: true) ??
+                        verdict = FileThreatInspector.InspectDownloadOrigin(path) ??
                             (serviceFirstRoute ? null : _inspector.InspectThreatFeeds(path));
                     if (verdict is null && netP.AiGuardEnabled)
                         verdict = FileThreatInspector.InspectWithAiBehaviourGuard(path);
@@ -499,7 +499,7 @@ public sealed class GuiRealtimeShield : IDisposable
                     }
                     catch { }
                     var quarantine = new QuarantineVaultProvider().QuarantineAndRemove(
-                        r.Path, r.ThreatName, r.Verdict, requestedBy: "realtime");
+                        r.Path, r.ThreatName, r.Verdict, source: "realtime");
                     bool removed = quarantine.Outcome == QuarantineOutcome.Quarantined;
                     ActivityLogProvider.Log(removed ? "Blocked" : "Detection", "Shield",
                         removed ? "Threat quarantined and removed" : "Threat requires attention",
@@ -507,7 +507,7 @@ public sealed class GuiRealtimeShield : IDisposable
                     try
                     {
                         _onDetection?.Invoke(new ThreatHit(r.ThreatName, r.Path,
-                            removed ? ThreatAction.Quarantined : ThreatAction.Blocked,
+                            removed ? ThreatAction.Quarantined : ThreatAction.Review,
                             verdict is null ? DetectionSource.Signature : DetectionSource.Heuristic, 0));
                     }
                     catch { }

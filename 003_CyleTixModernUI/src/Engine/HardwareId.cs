@@ -17,6 +17,6 @@ public static class HardwareId
         string raw = Environment.MachineName + "|" + Environment.OSVersion.Platform + "|" + pid;
         byte[] hash = SHA256.HashData(Encoding.UTF8.GetBytes(raw));
         // Keeps the first 16 of 32 hash bytes, which hex-encode to 32 characters.
-        return Convert.ToHexString(hash[..16]);
+        return Convert.ToHexString(hash.AsSpan(0, 16));
     }
 }

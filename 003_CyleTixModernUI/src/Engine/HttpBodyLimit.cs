@@ -14,7 +14,7 @@ internal static class HttpBodyLimit
         if (maximum < 1 || content.Headers.ContentLength is { } declared && declared > maximum)
             throw new InvalidDataException("http_body_size_limit");
 
-        await using var source = await content.ReadAsStreamAsync(cancellation).ConfigureAwait(false);
+        using var source = await content.ReadAsStreamAsync(cancellation).ConfigureAwait(false);
         using var destination = new MemoryStream();
         var buffer = new byte[16 * 1024];
         int read;

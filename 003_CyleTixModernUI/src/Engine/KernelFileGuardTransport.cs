@@ -2,8 +2,6 @@ using Microsoft.Win32;
 using CyleTix.ModernUI.Localization;
 
 namespace CyleTix.ModernUI.Engine;
-public enum FileGuardDecision { Allow, Observe, Block }
-public enum FileGuardQuarantineAction { None, Quarantine, Delete }
 /// <summary>
 /// The states run from Off up to EnforcementActive. The middle states describe a shield that is
 /// working only partly.

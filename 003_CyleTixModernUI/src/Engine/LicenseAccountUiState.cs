@@ -14,8 +14,8 @@ public static class LicenseAccountUiStateMapper
             return Project(LicenseAccountUiState.SeatLimit,hasAccountSession);
         if(activationFailed)return Project(LicenseAccountUiState.ActivationFailed,hasAccountSession);
         if(effective.State==LicenseState.Expired)return Project(LicenseAccountUiState.Expired,hasAccountSession);
-        if(effective.Verification is LicenseVerification.OnlineVerified or LicenseVerification.OfflineGrace||
-           (effective.Activated&&effective.State==LicenseState.Active))
+        if(effective.Verification is LicenseVerification.ServerVerified or LicenseVerification.OfflineGrace||
+           (effective.Activated&&effective.State==LicenseState.Licensed))
             return Project(effective.Verification==LicenseVerification.OfflineGrace?LicenseAccountUiState.OfflineCached:LicenseAccountUiState.DeviceActivated,hasAccountSession);
         if(effective.Verification==LicenseVerification.EntitledPendingProtect||hasDiscoveredSubscription)
         {

@@ -27,7 +27,7 @@ public static class LicenseManager
         // An unreadable or unsupported cache is removed so that later loads do not keep failing on
         // it. This is reported as Ran with status Invalid.
         if (
-            secure.State is CacheLoadState.TamperedOrCorrupt or CacheLoadState.UnsupportedSchema
+            secure.State is CacheLoadState.Tampered or CacheLoadState.Legacy
         )
         {
             SecureLicenseStore.Clear();
@@ -59,7 +59,7 @@ public static class LicenseManager
         var status = secure.Entitlement.Status;
         // Only activated or grace licences are rechecked. Other cached statuses are returned
         // unchanged without contacting the server.
-        if (status is not (LicenseStatus.Activated or LicenseStatus.Grace))
+        if (status is not (LicenseStatus.Active or LicenseStatus.Trial))
             return new RecheckResult(
                 false,
                 false,
@@ -110,7 +110,7 @@ public static class LicenseManager
             );
 
             status = entitlement.Status;
-            if (status is LicenseStatus.Activated or LicenseStatus.Grace)
+            if (status is LicenseStatus.Active or LicenseStatus.Trial)
             {
                 SecureLicenseStore.SaveSecure(entitlement, secure.FullKey, DateTime.UtcNow);
                 try

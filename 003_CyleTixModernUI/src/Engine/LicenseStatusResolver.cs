@@ -25,13 +25,13 @@ public static class LicenseStatusResolver
         var secure = SecureLicenseStore.LoadSecure();
         try
         {
-            if (secure.State == CacheLoadState.Invalid || secure.State == CacheLoadState.Tampered)
-                CyleTix.ModernUI.Services.ActivityLogProvider.Log("Warning", "License", "Activation cache rejected", secure.State.ToString());
+            if (secure.State == CacheLoadState.WrongDevice || secure.State == CacheLoadState.Tampered)
+                ActivityLogProvider.Log("Warning", "License", "Activation cache rejected", secure.State.ToString());
         }
         catch { }
         // A rejected cache means Expired with no days left. It does not fall back to the engine's
         // state.
-        if (secure.State == CacheLoadState.Invalid || secure.State == CacheLoadState.Tampered)
+        if (secure.State == CacheLoadState.WrongDevice || secure.State == CacheLoadState.Tampered)
             return new Effective(LicenseState.Expired, engineLic.Edition, 0, DateTime.MinValue, 0, 0, "",
                 false, LicenseVerification.CacheInvalid, DateTime.MinValue);
 
@@ -46,7 +46,7 @@ public static class LicenseStatusResolver
             return new Effective(LicenseState.Trial, engineLic.Edition, days, ent.ExpiryUtc?.ToLocalTime() ?? DateTime.MinValue,
                 ent.SeatsUsed, ent.SeatsTotal, ent.KeyMasked, true, LicenseVerification.SeatLimit, secure.LastServerCheckUtc);
         }
-        if (ent != null && (ent.Status == LicenseStatus.Active || ent.Status == LicenseStatus.GraceOffline))
+        if (ent != null && (ent.Status == LicenseStatus.Active || ent.Status == LicenseStatus.Trial))
         {
             var expLocal = ent.ExpiryUtc?.ToLocalTime() ?? DateTime.MinValue;
             // This is the effective "now" anchored to the highest UTC time seen, so it is used for
@@ -65,9 +65,9 @@ public static class LicenseStatusResolver
                     : sinceCheck <= 7 ? LicenseVerification.OfflineGrace
                     : LicenseVerification.RecheckRequired;
             // Only an Active entitlement with a check no older than 7 days yields
-            // LicenseState.Active. GraceOffline always maps to Trial.
+            // LicenseState.Licensed. A Trial entitlement always maps to Trial.
             var lic = ver == LicenseVerification.RecheckRequired ? LicenseState.Trial
-                    : ent.Status == LicenseStatus.GraceOffline ? LicenseState.Trial : LicenseState.Active;
+                    : ent.Status == LicenseStatus.Trial ? LicenseState.Trial : LicenseState.Licensed;
             // With no cached expiry, the engine's own day count is used.
             var days2 = expLocal > DateTime.MinValue ? Math.Max(0, (int)Math.Ceiling((expLocal - DateTime.Now).TotalDays)) : engineLic.DaysRemaining;
             return new Effective(lic, engineLic.Edition, days2, expLocal, ent.SeatsUsed, ent.SeatsTotal,

@@ -19,7 +19,7 @@ public static class LicenseUiStateMapper
         if (eff.State == LicenseState.Expired) return LicenseUiState.Expired;
 
         if (eff.Verification == LicenseVerification.ServerVerified || eff.Verification == LicenseVerification.OfflineGrace
-            || (eff.Activated && eff.State == LicenseState.Active))
+            || (eff.Activated && eff.State == LicenseState.Licensed))
         {
             // The "OFFLINE" mode comparison ignores case. OfflineGrace shows as offline regardless
             // of the mode.

@@ -44,8 +44,8 @@ public static class LocalScamHeuristics
         if (SuspiciousTlds.Any(text.Contains)) reasons.Add("ai.reason.tld");
         if (Shorteners.Any(text.Contains)) reasons.Add("ai.reason.shortener");
 
-        // Three or more distinct reason categories mean Danger, one or two Warning.
-        var level = reasons.Count switch { >= 3 => ScamLevel.Danger, >= 1 => ScamLevel.Warning, _ => ScamLevel.Safe };
+        // Three or more distinct reason categories mean Scam, one or two Suspicious.
+        var level = reasons.Count switch { >= 3 => ScamLevel.Scam, >= 1 => ScamLevel.Suspicious, _ => ScamLevel.Safe };
         return new Result(level, reasons);
     }
 }

@@ -446,7 +446,7 @@ public sealed class NetworkProtectionStatusProvider
         {
             // Each trusted address becomes a big-endian unsigned integer, so the range test below
             // compares it against whole CIDR blocks of the same family.
-            var excluded = trusted.Where(a => a.GetAddressBytes().Length * 8 == bits).Select(a => new System.Numerics.BigInteger(a.GetAddressBytes(), true, true)).ToHashSet();
+            var excluded = trusted.Where(a => a.GetAddressBytes().Length * 8 == bits).Select(a => BigIntegerCompat.FromUnsignedBigEndian(a.GetAddressBytes())).ToHashSet();
             Stack<(System.Numerics.BigInteger Start, int Prefix)> stack = [];
             stack.Push((System.Numerics.BigInteger.Zero, 0));
             while (stack.Count > 0)

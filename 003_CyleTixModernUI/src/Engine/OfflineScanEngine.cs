@@ -31,10 +31,10 @@ public sealed class OfflineScanEngine : IScanEngine
         new("ips","Intrusion Prevention","Blocks network intrusions, brute-force and malicious IPs.",false,false),
     };
 
-    private EngineSettings _engineSettings = new(AutoDetect:true, DeepScan:true, CloudQuery:true, UnpackArchives:false, ScanMemory:true, BehaviorAnalysis:true, DefaultActionMode:DefaultAction.Ask);
-    private UpdateSettings _updateSettings = new(AutoUpdate:true, UpdateInterval:"Every 2 hours", ProxyType:ProxyKind.None, ProxyAddress:"", ProxyPort:8080);
-    private NotificationSettings _notifications = new(SoftwareNotifications:false, NotifyOnUpdate:true, NotifyOnThreat:true);
-    private PrivacySettings _privacy = new(ShareAnonymousData:false, SendSamples:false);
+    private EngineSettings _engineSettings = new(Heuristics:true, GenericUnpacker:true, ScanAds:true, TerminateOnRemoval:false, RestorePointBeforeRemoval:true, ScanArchives:true, DefaultAction:DefaultAction.Ask);
+    private UpdateSettings _updateSettings = new(AutoUpdate:true, Interval:"Every 2 hours", Proxy:ProxyKind.None, ProxyHost:"", ProxyPort:8080);
+    private NotificationSettings _notifications = new(DoNotDisturb:false, SilentWhenFullscreen:true, UpdateNotifications:true);
+    private PrivacySettings _privacy = new(ShareThreatSamples:false, ShareUsageData:false);
 
     public SecurityStatus GetStatus()
     {

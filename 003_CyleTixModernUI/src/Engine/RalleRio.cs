@@ -31,12 +31,12 @@ public sealed class DefinitionUpdater
                 Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                 "CyleTix", "Definitions");
             string version = await CyleTix.Detection.PavFeedClient.UpdateAsync(defsDir, ct);
-            return new DefUpdateResult(Ok: true, UpToDate: true, EngineChanged: false,
+            return new DefUpdateResult(Applied: true, RestartRequired: false, UpToDate: true,
                 $"PAV definitions applied: {version}");
         }
         catch (Exception ex)
         {
-            return new DefUpdateResult(Ok: false, UpToDate: false, EngineChanged: false,
+            return new DefUpdateResult(Applied: false, RestartRequired: false, UpToDate: false,
                 $"PAV update rejected: {ex.GetType().Name}");
         }
     }

@@ -1,5 +1,4 @@
 using CyleTix.ModernUI.Engine;
-using CyleTix.ModernUI.Pages;
 
 namespace CyleTix.ModernUI.Engine;
 

@@ -4,6 +4,7 @@ using System.Net.Http;
 using System.Runtime.Versioning;
 using System.Text.Json;
 using System.Threading;
+using Timer = System.Threading.Timer;
 using System.Threading.Tasks;
 using CyleTix.Detection;
 

@@ -5,8 +5,6 @@ using System.Text;
 
 namespace CyleTix.ModernUI.Engine;
 
-/// <summary>Network egress honoured by update/definition pulls (machine-global).</summary>
-public enum ProxyKind { None, Http }
 
 /// <summary>
 /// Network-egress policy for the ModernUI update checks. Pass-through is the default: when no

@@ -1,3 +1,4 @@
+using CyleTix.ModernUI.Engine;
 namespace CyleTix.ModernUI.Services;
 
 public sealed class DemoPerformanceService : IPerformanceService

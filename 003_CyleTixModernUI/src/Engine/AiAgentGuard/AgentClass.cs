@@ -16,9 +16,7 @@ using System.Text.Json;
 
 using Microsoft.Win32;
 
-using CyleTix.Client;
 
-using CyleTix.ModernUI.Api;
 
 using CyleTix.ModernUI.Localization;
 
@@ -28,7 +26,6 @@ using CyleTix.Telemetry;
 
 using CyleTix.Vapt;
 
-using ZipDataVerification=CyleTix.Vapt.ZipDataVerification;
 
 namespace CyleTix.ModernUI.Engine.AiAgentGuard;
 /// <summary>
