@@ -1,6 +1,4 @@
-using CyleTix.Client;
 
-using CyleTix.ModernUI.Assets;
 
 using CyleTix.ModernUI.Engine;
 
@@ -17,4 +15,4 @@ namespace CyleTix.ModernUI.Controls;
 /// <summary>
 /// These name the visual styles a button can take.
 /// </summary>
-internal enum ButtonKind { Primary, Soft, Outline, Danger }
+internal enum ButtonKind { Primary, Soft, Outline, Danger, Secondary }
