@@ -19,14 +19,14 @@ internal static class ManualUpdate
     /// </summary>
     internal static async Task<int> StageAsync(string installer,string target,string manifestUrl)
     {
-        string roots=Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles); string installed=Path.Combine(roots,"CyleTix"); string updater=Path.Combine(installed,"BraviVia.exe"); string app=Path.Combine(installed,"CyleTixModernUI.exe"); string key=Path.Combine(installed,"resources","update-public-key","cyletix-update-public.xml");
+        string roots=Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles); string installed=Path.Combine(roots,"CyleTix"); string updater=Path.Combine(installed,"CyleTixUpdater.exe"); string app=Path.Combine(installed,"RalleRio.exe"); string key=Path.Combine(installed,"resources","update-public-key","cyletix-update-public.xml");
         if(!UpdatePolicy.IsExactNumericVersion(target)||!BackgroundUpdate.IsHttps(manifestUrl)||!File.Exists(app)||!File.Exists(key)||!File.Exists(installer)) return 26;
         // Staging is refused unless this process is the updater inside the install folder,
         // compared case-insensitively.
         string? proc=Process.GetCurrentProcess().MainModule?.FileName; if(proc==null||!Path.GetFullPath(proc).Equals(Path.GetFullPath(updater),StringComparison.OrdinalIgnoreCase)) return 27;
         string current=(FileVersionInfo.GetVersionInfo(app).FileVersion??"").Trim(); if(!UpdatePolicy.IsExactNumericVersion(current)||Version.Parse(target)<=Version.Parse(current)) return 28;
         foreach(string f in BackgroundUpdate.BundleFiles) if(!File.Exists(Path.Combine(installed,f))) return 29;
-        string updaterDll=Path.Combine(installed,"BraviVia.dll"); if(!Program.VerifyPublisher(updater).Ok || !Program.VerifyPublisher(updaterDll).Ok || FileVersionInfo.GetVersionInfo(updater).FileVersion!=FileVersionInfo.GetVersionInfo(updaterDll).FileVersion) return 30;
+        string updaterDll=Path.Combine(installed,"CyleTixUpdater.dll"); if(!Program.VerifyPublisher(updater).Ok || !Program.VerifyPublisher(updaterDll).Ok || FileVersionInfo.GetVersionInfo(updater).FileVersion!=FileVersionInfo.GetVersionInfo(updaterDll).FileVersion) return 30;
         using var http=new HttpClient(new HttpClientHandler{AllowAutoRedirect=false}){Timeout=TimeSpan.FromMinutes(10)};
         // The signature URL swaps a trailing ".json" for ".sig" ("a/m.json" becomes "a/m.sig") or
         // else appends ".sig". A failed signature fetch leaves sig null, so the validator decides
@@ -43,7 +43,7 @@ internal static class ManualUpdate
         string rollback=Path.Combine(installed,"rollback-setup.exe"); if(r.RollbackVersion!=current || !File.Exists(rollback) || (FileVersionInfo.GetVersionInfo(rollback).FileVersion??"").Trim()!=current || !Program.VerifyPublisher(rollback).Ok) return 34;
         string savedRollback=Path.Combine(root,"CyleTix-TotalSecurity-Setup-rollback.exe"); File.Copy(rollback,savedRollback); if(!Program.VerifyPublisher(savedRollback).Ok || BackgroundUpdate.Hash(savedRollback)!=BackgroundUpdate.Hash(rollback)) return 35;
         foreach(string f in BackgroundUpdate.BundleFiles){string source=Path.Combine(installed,f); string saved=Path.Combine(root,f); File.Copy(source,saved); if(BackgroundUpdate.Hash(source)!=BackgroundUpdate.Hash(saved)) return 36;}
-        string savedUpdater=Path.Combine(root,"BraviVia.exe"); string savedUpdaterDll=Path.Combine(root,"BraviVia.dll"); if(!Program.VerifyPublisher(savedUpdater).Ok||!Program.VerifyPublisher(savedUpdaterDll).Ok||FileVersionInfo.GetVersionInfo(savedUpdater).FileVersion!=FileVersionInfo.GetVersionInfo(savedUpdaterDll).FileVersion) return 37;
+        string savedUpdater=Path.Combine(root,"CyleTixUpdater.exe"); string savedUpdaterDll=Path.Combine(root,"CyleTixUpdater.dll"); if(!Program.VerifyPublisher(savedUpdater).Ok||!Program.VerifyPublisher(savedUpdaterDll).Ok||FileVersionInfo.GetVersionInfo(savedUpdater).FileVersion!=FileVersionInfo.GetVersionInfo(savedUpdaterDll).FileVersion) return 37;
         // The rollback hash is taken from the saved copy, which is what the job will run.
         string jobPath=Path.Combine(root,"update-job.json"); File.WriteAllText(jobPath,JsonSerializer.Serialize(new{version=current,target,installer=pending,sha256=r.Sha256,publisher="CyleTix Private Limited",rollbackPath=savedRollback,rollbackSha256=BackgroundUpdate.Hash(savedRollback),currentVersion=current,automatic=false}));
         // The process is not awaited, so installation continues after this method returns.
