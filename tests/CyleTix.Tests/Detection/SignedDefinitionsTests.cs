@@ -1,3 +1,6 @@
+#if NETFRAMEWORK
+extern alias cyletix;
+#endif
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
@@ -5,6 +8,10 @@ using CyleTix.Detection;
 using CyleTixEngineHost;
 
 namespace CyleTix.Tests.Detection;
+#if NETFRAMEWORK
+// On net48 every assembly compiles its own compat ECDsa; the library's methods take the library's.
+using ECDsa = cyletix::CyleTix.Compat.ECDsa;
+#endif
 
 /// <summary>
 /// The signed forms: .pav files, definition sets as the engine host loads them, and the
@@ -122,7 +129,7 @@ public sealed class SignedDefinitionsTests : IDisposable
         Assert.Equal(new DetectionHit("Test_Store_3", 3), hit.Hits[0]);
         Assert.Equal("Test_Store_3", hit.Display);
         string zip = Path.Combine(_root, "sample.zip");
-        using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
+        using (var archive = new ZipArchive(File.Create(zip), ZipArchiveMode.Create))
         using (var entry = archive.CreateEntry("inner/sample.bin").Open()) entry.Write(sample);
         Assert.True(session.Scan(zip, Now).Detected);
         Assert.False(session.Scan(WriteFile("clean.bin", Encoding.ASCII.GetBytes("clean")), Now).Detected);
