@@ -59,14 +59,15 @@ public sealed class DefinitionStore
     /// </summary>
     public DetectionSession Open(DateTimeOffset now, string? scratchRoot = null)
     {
-        string scratch = scratchRoot ?? Path.Combine(_root, "scratch");
+        // Scratch space for YARA and archive members defaults to the loader's own cache root.
+        string scratch = scratchRoot ?? Environment.GetEnvironmentVariable("CYLETIX_PAV_CACHE") ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CyleTix", "PavCache");
         try { return new DetectionSession(Load(Installed, now), _yaraTools, scratch, ReadRecovery()); }
         catch (Exception e) when (e is InvalidDataException or FormatException or CryptographicException or IOException)
         {
             if (!File.Exists(Previous)) throw;
             DefinitionPackage package;
             try { package = Load(Previous, now); }
-            catch (Exception) { throw e; }
+            catch (Exception) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e).Throw(); throw; }
             File.Copy(Previous, Installed, true);
             var recovery = new FreshnessSnapshot { RecoveryState = "RolledBack", RollbackReason = Reason(e), RollbackTime = now.ToUniversalTime().ToString("O", CultureInfo.InvariantCulture) };
             File.WriteAllText(Recovery, DefinitionFreshness.ToWire(recovery));

@@ -123,7 +123,7 @@ public sealed class SignedDefinitionsTests : IDisposable
         byte[] sample = Encoding.ASCII.GetBytes("CYLETIX STORE FIXTURE");
         var store = new DefinitionStore(Path.Combine(_root, "store"), key.ExportSubjectPublicKeyInfoPem(), Path.Combine(_root, "yara-tools"));
         store.Install(PackageVerifier.Sign(Package(3, Sha(sample), Now.AddDays(30)), key), Now);
-        using var session = store.Open(Now);
+        using var session = store.Open(Now, Path.Combine(_root, "scratch"));
         var hit = session.Scan(WriteFile("sample.bin", sample), Now);
         Assert.True(hit.Detected);
         Assert.Equal(new DetectionHit("Test_Store_3", 3), hit.Hits[0]);
@@ -159,7 +159,7 @@ public sealed class SignedDefinitionsTests : IDisposable
         var signature = Convert.FromBase64String(envelope.Signature);
         signature[0] ^= 1;
         File.WriteAllBytes(installed, DefinitionJson.Write(envelope with { Signature = Convert.ToBase64String(signature) }));
-        using (var session = store.Open(Now))
+        using (var session = store.Open(Now, Path.Combine(_root, "scratch")))
         {
             var freshness = session.Freshness(Now);
             Assert.Equal(("RolledBack", "bad_signature"), (freshness.RecoveryState, freshness.RollbackReason));
