@@ -64,4 +64,20 @@ public sealed class ManualStageTests : IDisposable
         File.Delete(Path.Combine(Installed, "CyleTixUpdater.deps.json"));
         Assert.Equal(29, Stage(Setup, "1.0.0.1", manifest));
     }
+
+    [Fact]
+    public void Job_RunsNoSetupItCannotVerify()
+    {
+        // The setup would leave a marker if it ran; its hash matches the job, its publisher cannot be verified here.
+        string marker = Path.Combine(_root, "ran");
+        File.WriteAllText(Setup, "#!/bin/sh\ntouch '" + marker + "'\n");
+        File.SetUnixFileMode(Setup, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        string job = Path.Combine(_root, "update-job.json");
+        File.WriteAllText(job, JsonSerializer.Serialize(new { version = "1.0.0.0", target = "1.0.0.1", installer = Setup, sha256 = BackgroundUpdate.Hash(Setup), publisher = "CyleTix Private Limited", rollbackPath = Setup, rollbackSha256 = BackgroundUpdate.Hash(Setup), currentVersion = "1.0.0.0", automatic = false }));
+        var info = new ProcessStartInfo(Path.Combine(Installed, "CyleTixUpdater.exe")) { WorkingDirectory = _root, UseShellExecute = false, ArgumentList = { job } };
+        using (var p = Process.Start(info)!) { Assert.True(p.WaitForExit(30000)); Assert.Equal(40, p.ExitCode); }
+        Assert.False(File.Exists(marker));
+        using var result = JsonDocument.Parse(File.ReadAllText(Path.Combine(Installed, ".update-stage", "last-result.json")));
+        Assert.False(result.RootElement.GetProperty("ok").GetBoolean());
+    }
 }
