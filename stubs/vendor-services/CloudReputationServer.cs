@@ -1,6 +1,6 @@
 // STAND-IN for the vendor's cloud hash reputation service (https://reputation.example/api/cloud-hash-check.php),
 // pointed at by CYLETIX_CLOUD_LOOKUP_URL. It answers from a hash list it is given ("sha256 [verdict]" lines,
-// verdict clean|suspicious|malware, default malware; '#' comments), in both request shapes the GUI sends:
+// verdict clean|suspicious|malicious, default malicious; '#' comments), in both request shapes the GUI sends:
 //   CloudHashClient        {sha256, filename, source, entropy, valueless} -> {verdict, cache_ttl_seconds}
 //   CloudReputationClient  {digest}                                      -> {verdict: clean|file-infected|heur-detect}
 // A hash not on the list is "unknown".
@@ -24,7 +24,7 @@ public sealed class CloudReputationServer : IRoute
             if (line.Length == 0 || line.StartsWith('#')) continue;
             var parts = line.Split((char[]?)null, 3, StringSplitOptions.RemoveEmptyEntries);
             if (!Regex.IsMatch(parts[0], @"\A[0-9A-Fa-f]{64}\z")) continue;
-            var verdict = parts.Length > 1 && parts[1] is "clean" or "suspicious" or "malware" ? parts[1] : "malware";
+            var verdict = parts.Length > 1 && parts[1] is "clean" or "suspicious" or "malicious" ? parts[1] : "malicious";
             _verdicts[parts[0]] = verdict;
         }
     }
@@ -42,7 +42,7 @@ public sealed class CloudReputationServer : IRoute
             return Reply.Json(new JsonObject { ["error"] = "sha256_invalid" }, 400);
         var verdict = _verdicts.TryGetValue(sha256, out var v) ? v : "unknown";
         if (digest.Length > 0)
-            return Reply.Json(new JsonObject { ["verdict"] = verdict switch { "malware" => "file-infected", "suspicious" => "heur-detect", _ => verdict } });
+            return Reply.Json(new JsonObject { ["verdict"] = verdict switch { "malicious" => "file-infected", "suspicious" => "heur-detect", _ => verdict } });
         return Reply.Json(new JsonObject { ["verdict"] = verdict, ["cache_ttl_seconds"] = verdict == "unknown" ? 60 : 3600 });
     }
 }
