@@ -27,6 +27,9 @@ namespace System.Security.Cryptography
 
 // In the global namespace so the extensions are found in every file, with or without
 // `using System.Security.Cryptography;`.
+#if PolyUseEmbeddedAttribute
+[Microsoft.CodeAnalysis.Embedded]
+#endif
 internal static class RsaPemCompat
 {
     public static void ImportFromPem(this RSA rsa, ReadOnlySpan<char> input)

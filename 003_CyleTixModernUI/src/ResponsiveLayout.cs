@@ -13,7 +13,7 @@ internal sealed class ResponsiveLayout
 
     private readonly Dictionary<Control, Rectangle> _design = new();
     private readonly Dictionary<Control, Size> _sizes = new();
-    private static readonly ConditionalWeakTable<Control, DesignBounds> Designs = [];
+    private static readonly ConditionalWeakTable<Control, DesignBounds> Designs = new();
     private sealed record DesignBounds(Rectangle Bounds);
     internal static bool IsSelfVisible(Control c)
     {

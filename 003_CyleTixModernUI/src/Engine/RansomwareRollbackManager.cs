@@ -83,6 +83,8 @@ public sealed class RansomwareRollbackManager
         _vault = Path.GetFullPath(vault ?? Path.Combine(AppPaths.DataDir, "RollbackVault"));
         Directory.CreateDirectory(_vault);
         if (!SafePath(_vault)) throw new IOException("Rollback vault contains a reparse point");
+        // Windows ACLs only: elsewhere the vault keeps the data folder's own permissions.
+        if (!OperatingSystem.IsWindows()) return;
         DirectorySecurity security = new();
         security.SetAccessRuleProtection(true, false);
         foreach (SecurityIdentifier sid in new[] { WindowsIdentity.GetCurrent().User!, new(WellKnownSidType.LocalSystemSid, null) })

@@ -12,7 +12,7 @@ internal sealed partial class BoosterToolsScreen : FeatureTabsScreen
         metrics[0].Text = $"{used:0.0} GB · {percent}%"; metrics[1].Text = $"{total:0.0} GB";
         // Working set in bytes divided by 1,048,576 gives MB. For example, 157,286,400 bytes shows
         // as 150.0 MB.
-        result.SetItems(SystemBooster.TopProcesses().Select(p => new LuxuryFindingList.Item(p.Name, $"PID {p.Id} · {p.WorkingSet / 1_048_576.0:0.0} MB", T("lux.observed"), null, null, null, null, null, false)));
+        result.SetItems(SystemBooster.TopProcesses().Select(p => new LuxuryFindingList.Item(p.Name, $"PID {p.Id} · {p.Working / 1_048_576.0:0.0} MB", T("lux.observed"), null, null, null, null, null, false)));
         return Task.CompletedTask;
     }
 

@@ -206,9 +206,9 @@ internal class FeatureTabsScreen : ScreenBase
             foreach(var row in System.Linq.Enumerable.ToArray(System.Linq.Enumerable.GroupBy(
                 System.Linq.Enumerable.ToArray(System.Linq.Enumerable.ThenBy(System.Linq.Enumerable.OrderBy(
                     System.Linq.Enumerable.Where(System.Linq.Enumerable.Cast<System.Windows.Forms.Control>(page.Controls),c=>c!=page.Controls[0]&&
-                        System.MemoryExtensions.Contains<System.Windows.Forms.Control>(metrics,c)==false&&
-                        System.MemoryExtensions.Contains<System.Windows.Forms.Control>(buttons,c)==false&&
-                        System.MemoryExtensions.Contains<System.Windows.Forms.Control>(lists,c)==false&&
+                        System.Array.IndexOf<System.Windows.Forms.Control>(metrics,c)<0&&
+                        System.Array.IndexOf<System.Windows.Forms.Control>(buttons,c)<0&&
+                        System.Array.IndexOf<System.Windows.Forms.Control>(lists,c)<0&&
                         !(c is System.Windows.Forms.FlowLayoutPanel)),c=>c.Top),c=>c.Left)),c=>c.Top)))
             {
                 int rowBottom=y;

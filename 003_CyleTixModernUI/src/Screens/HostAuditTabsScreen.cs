@@ -198,6 +198,6 @@ internal sealed class HostAuditTabsScreen : FeatureTabsScreen
     /// </summary>
     LuxuryFindingList.Item Row(CyleTix.ModernUI.Engine.LocalSecurityAudit.Listener p) => new(p.Protocol + " " + p.Port + " · " + p.Service,
         $"{p.ProcessName} (PID {(p.Pid?.ToString() ?? "unknown")}) · {p.Address} — {p.Scope} · Public/Private guard only; Domain profile/reachability not tested", T(p.Protected ? "vapt.port.protected" : p.Exposed ? "vapt.port.lan" : "vapt.port.local"),
-        p.Protected || !p.Exposed, T(p.Protected ? "vapt.port.restore" : "vapt.port.block"), async () => await Fix($"port-{p.Protocol}-{p.Port}", p.Protected).ConfigureAwait(true), p.Protected);
+        p.Protected || !p.Exposed, T(p.Protected ? "vapt.port.restore" : "vapt.port.block"), async () => await Fix($"port-{p.Protocol}-{p.Port}", p.Protected).ConfigureAwait(true), SecondaryAction: p.Protected);
     internal static string Enc(string s) => System.Net.WebUtility.HtmlEncode(s);
 }

@@ -365,7 +365,7 @@ internal sealed class PerformanceScreen : ScreenBase
         var lines = selected.Select(n => $"{n}  —  {FormatSize(_cleanupSizes[n])}").ToList();
         using var dlg = new ConfirmDialog(L.T("perf.cleanup.dlg.title"),
             L.T("perf.cleanup.dlg.body", FormatSize(total), selected.Count),
-            lines, L.T("perf.clean_btn"), Theme.Primary, cancelAsPrimary: false);
+            lines, L.T("perf.clean_btn"), Theme.Primary);
         if (dlg.ShowDialog(FindForm()) != DialogResult.OK) return;
 
         // Files are cleaned only through the Windows service. With any other service, the
