@@ -24,6 +24,9 @@ namespace CyleTix.ModernUI
             }
 
             Console.WriteLine("CyleTix --selftest-offline-licence");
+            // Isolate persistence to a temp dir: the licence imported below is signed by a key made
+            // here and must never reach the real licence store.
+            Environment.SetEnvironmentVariable("CYLETIX_DATA_DIR", Path.Combine(Path.GetTempPath(), "cyletix-offline-selftest-data-" + Guid.NewGuid().ToString("N")));
 
             using var rsa = CyleTix.OfflineLicensing.OfflineCrypto.CreateKeyPair(3072);
             string pem = rsa.ExportSubjectPublicKeyInfoPem();

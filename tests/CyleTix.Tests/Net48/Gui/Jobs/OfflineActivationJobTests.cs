@@ -1,6 +1,7 @@
 using System.IO;
 using CyleTix.ModernUI.Engine;
 using CyleTix.OfflineLicensing;
+using MainFormType = CyleTix.ModernUI.MainForm;
 
 namespace CyleTix.Tests.Gui.Jobs;
 
@@ -34,6 +35,20 @@ public sealed class OfflineActivationJobTests : JobEnvironment
         Assert.Equal("bad_signature", result.Reason);
         Assert.Null(LicenseStore.Load());
         Assert.Equal("missing_file", OfflineActivation.ImportLicence(Path.Combine(DataDir, "none.pavlic")).Reason);
+    }
+
+    [Fact]
+    public void OfflineLicenceSelfTestLeavesTheLicenceStoreAlone()
+    {
+        // --selftest-offline-licence imports a licence signed by a key it makes; that licence stays in its own folder.
+        var selfTest = typeof(MainFormType).Assembly.GetType("CyleTix.ModernUI.Program")!
+            .GetMethod("SelfTestOfflineLicence", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!;
+        var output = Console.Out;
+        try { Console.SetOut(TextWriter.Null); selfTest.Invoke(null, null); }
+        finally { Console.SetOut(output); Environment.SetEnvironmentVariable("CYLETIX_DATA_DIR", DataDir); }
+
+        Assert.Null(LicenseStore.Load());
+        Assert.Equal(LicenseState.Trial, LicenseStatusResolver.Resolve(new OfflineScanEngine().GetLicense()).State);
     }
 
     [Fact]
