@@ -123,7 +123,7 @@ static partial class Program
                 form.RefreshResponsiveLayout();
                 Application.DoEvents();
                 using var bmp = new System.Drawing.Bitmap(form.Width, form.Height);
-                form.DrawToBitmap(bmp, new System.Drawing.Rectangle(0, 0, bmp.Width, bmp.Height));
+                ControlCapture.DrawToBitmap(form, bmp, new System.Drawing.Rectangle(0, 0, bmp.Width, bmp.Height));
                 // The counter increases only for shots that pass the --view filter. File prefixes
                 // therefore stay consecutive, and n ends up as the number of screens actually
                 // captured.
@@ -173,7 +173,7 @@ static partial class Program
                     layoutChecks.Add(new { screen = label, issue = "hidden-dashboard" });
             }
             foreach (string label in form.ScreenNames)
-                Shot(label.Replace(" & ", "-").Replace(" ", ""), () => { });
+                Shot(label.Replace(" & ", "-").Replace(" ", ""), () => form.NavigateTo(form.ScreenNames.ToList().IndexOf(label)));
             // Direct navigation labels are intentionally ambiguous with dashboard
             // status cards. Name these archives by the exact secondary screen so
             // state-specific proof, such as quarantine actions, cannot be mistaken
@@ -253,7 +253,7 @@ static partial class Program
                 while (!form.CaptureDataReady && DateTime.UtcNow < wait) { Application.DoEvents(); Thread.Sleep(50); }
                 Application.DoEvents();
                 using var tb = new System.Drawing.Bitmap(toast.Width, toast.Height);
-                toast.DrawToBitmap(tb, new System.Drawing.Rectangle(0, 0, tb.Width, tb.Height));
+                ControlCapture.DrawToBitmap(toast, tb, new System.Drawing.Rectangle(0, 0, tb.Width, tb.Height));
                 tb.Save(Path.Combine(dir, "90-ThreatAlertToast.png"), System.Drawing.Imaging.ImageFormat.Png);
                 Console.WriteLine("saved ThreatAlertToast"); toast.Close();
             }

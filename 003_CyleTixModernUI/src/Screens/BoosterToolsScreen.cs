@@ -6,14 +6,15 @@ namespace CyleTix.ModernUI.Screens;
 
 internal sealed partial class BoosterToolsScreen : FeatureTabsScreen
 {
-    private Task LoadAsync()
+    // async, so a failed read (no kernel32 memory API off Windows) faults the task instead of
+    // throwing out of the visibility and timer handlers that discard it.
+    private async Task LoadAsync()
     {
         var (used, total, percent) = SystemBooster.Memory();
         metrics[0].Text = $"{used:0.0} GB · {percent}%"; metrics[1].Text = $"{total:0.0} GB";
         // Working set in bytes divided by 1,048,576 gives MB. For example, 157,286,400 bytes shows
         // as 150.0 MB.
         result.SetItems(SystemBooster.TopProcesses().Select(p => new LuxuryFindingList.Item(p.Name, $"PID {p.Id} · {p.Working / 1_048_576.0:0.0} MB", T("lux.observed"), null, null, null, null, null, false)));
-        return Task.CompletedTask;
     }
 
     private async Task RepairAsync()

@@ -93,8 +93,8 @@ internal sealed partial class PrivacyProtectionScreen
 
     /// <summary>
     /// One workspace page: a heading and optional line, then a row per section: its caption, the
-    /// content on the left and, when given, a metric card on the right. Rows restack whenever a
-    /// content (a finding list filled later, a wrapping toolbar) changes height.
+    /// content on the left and, when given, a metric card on the right. Later changes of height (a
+    /// finding list filled by a check) are restacked by the screen's responsive reflow.
     /// </summary>
     private Control Render(string title, string sub, params (string key, Control content, LuxuryMetric? metric)[] rows)
     {
@@ -113,11 +113,8 @@ internal sealed partial class PrivacyProtectionScreen
             panel.Controls.Add(content);
             if (metric is not null) { metric.Width = metricWidth; panel.Controls.Add(metric); }
         }
-        bool arranging = false;
         void Arrange()
         {
-            if (arranging) return;
-            arranging = true;
             int y = heading.Bottom + 4;
             if (line is not null) { line.Top = y; y = line.Bottom + 4; }
             for (int i = 0; i < rows.Length; i++)
@@ -131,9 +128,7 @@ internal sealed partial class PrivacyProtectionScreen
                 y += h + gap;
             }
             panel.Height = y + 8;
-            arranging = false;
         }
-        foreach (var (_, content, _) in rows) content.SizeChanged += (_, _) => { Arrange(); if (panel.Parent is not null) UpdatePage(); };
         Arrange();
         return panel;
     }

@@ -69,7 +69,7 @@ internal class ScreenBase : UserControl
         // Both sides are at least 1, so a Body that has not been sized yet still yields a valid
         // bitmap.
         var bmp = new Bitmap(Math.Max(1, Body.Width), Math.Max(1, Body.Height));
-        Body.DrawToBitmap(bmp, new Rectangle(0, 0, bmp.Width, bmp.Height));
+        ControlCapture.DrawToBitmap(Body, bmp, new Rectangle(0, 0, bmp.Width, bmp.Height));
         return bmp;
     }
 
