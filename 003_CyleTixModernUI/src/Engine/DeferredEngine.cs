@@ -47,11 +47,12 @@ public sealed class DeferredEngine : IScanEngine
     public string? LastError => RealEngineReady ? null : EngineHostLauncher.LastStartError;
 
     /// <summary>
-    /// True only after an attempt has begun, while the real engine is not ready and less than the
-    /// grace window has passed since the last start.
+    /// True only after an attempt has begun, while the real engine is not ready, no attempt has
+    /// failed with a start error, and less than the grace window has passed since the last start.
     /// </summary>
     public bool IsStarting =>
-        _initStarted && !RealEngineReady && Environment.TickCount64 - _startTick < StartupGraceSeconds * 1000L;
+        _initStarted && !RealEngineReady && EngineHostLauncher.LastStartError is null
+        && Environment.TickCount64 - _startTick < StartupGraceSeconds * 1000L;
 
     /// <summary>
     /// The factory is kept so that Retry and the automatic retry in the worker can call it again.
@@ -114,14 +115,15 @@ public sealed class DeferredEngine : IScanEngine
             catch
             {
             }
-            // On failure the worker sleeps 15 seconds and retries, which repeats without a limit
-            // until the factory succeeds.
+            // On failure the worker sleeps 15 seconds and tries again, which repeats without a limit
+            // until the factory succeeds; unlike the user's Retry it keeps the start error and the
+            // grace window, so a failed start is shown as failed.
             if (!RealEngineReady)
             {
                 Thread.Sleep(15000);
                 if (!RealEngineReady)
                 {
-                    Retry();
+                    RunInit();
                 }
             }
         })
