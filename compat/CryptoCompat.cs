@@ -23,6 +23,9 @@ namespace System.Security.Cryptography
         Rfc3279DerSequence,
     }
 
+#if PolyUseEmbeddedAttribute
+    [Microsoft.CodeAnalysis.Embedded]
+#endif
     internal static class RsaPemCompat
     {
         public static void ImportFromPem(this RSA rsa, ReadOnlySpan<char> input)

@@ -143,4 +143,32 @@ namespace System
         }
     }
 }
+
+namespace System.Windows.Forms
+{
+    /// <summary>The DPI modes of .NET's Application.SetHighDpiMode.</summary>
+    internal enum HighDpiMode { DpiUnaware, SystemAware, PerMonitor, PerMonitorV2, DpiUnawareGdiScaled }
+
+    internal static class UiFormsCompat
+    {
+        extension(Application)
+        {
+            /// <summary>
+            /// .NET Framework reads the DPI mode from app.config/app.manifest before any window exists and
+            /// offers no call to change it, so this reports false (mode not set) as .NET does when too late.
+            /// </summary>
+            public static bool SetHighDpiMode(HighDpiMode highDpiMode) => false;
+        }
+    }
+
+    /// <summary>What .NET's generated ApplicationConfiguration.Initialize does on .NET Framework.</summary>
+    internal static class ApplicationConfiguration
+    {
+        public static void Initialize()
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+        }
+    }
+}
 #endif

@@ -205,7 +205,7 @@ public sealed class MainForm : Form
             var headerLine = status;
             // The activated layout adds a third "manage" line and uses the lighter, non-bold
             // subline style.
-            var activatedLine = eff.Verification == LicenseVerification.Verified
+            var activatedLine = eff.Verification == LicenseVerification.ServerVerified
                 || eff.Verification == LicenseVerification.OfflineGrace
                 || eff.State == LicenseState.Licensed;
             var subLine = sub ?? "";
@@ -870,7 +870,7 @@ public sealed class MainForm : Form
         if (eff.Verification == LicenseVerification.EntitledPendingProtect)
             return (Theme.Amber, Localization.L.T("license.subscription_ready"), Localization.L.T("license.subscription_ready.sub"));
 
-        if (eff.Verification == LicenseVerification.Verified
+        if (eff.Verification == LicenseVerification.ServerVerified
             || eff.Verification == LicenseVerification.OfflineGrace
             || eff.State == LicenseState.Licensed)
         {
@@ -883,7 +883,7 @@ public sealed class MainForm : Form
         }
         // An expired trial is shown in amber as a trial ending, not in red as a paid licence
         // expiry.
-        if (eff.Verification == LicenseVerification.Trial && eff.DaysRemaining <= 0)
+        if (eff.Verification == LicenseVerification.NotActivated && eff.DaysRemaining <= 0)
             return (Theme.Amber, Localization.L.T("license.trial.expired"), Localization.L.T("license.trial.expired.sub"));
         if (eff.State == LicenseState.Expired
             || (eff.Activated && eff.DaysRemaining <= 0 && eff.State != LicenseState.Trial))
@@ -910,7 +910,7 @@ public sealed class MainForm : Form
                 if (_activeIndex == aboutIdx) RebuildActiveScreen();
                 else NavigateTo(aboutIdx);
             }
-            else if (eff.Verification == LicenseVerification.Verified
+            else if (eff.Verification == LicenseVerification.ServerVerified
                 || eff.Verification == LicenseVerification.OfflineGrace
                 || eff.State == LicenseState.Licensed)
             {

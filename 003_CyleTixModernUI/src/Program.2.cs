@@ -466,8 +466,8 @@ internal static partial class Program
         Check("activity log appended an entry", countAfter == countBefore + 1);
         var agg = ActivityLogProvider.Aggregate();
         // ">=" because entries already in the log also count toward the total.
-        Check("activity log aggregates scanned count", agg.totalScanned >= 10);
-        Check("activity log lastScan is set", agg.lastScan > DateTime.MinValue);
+        Check("activity log aggregates scanned count", agg.ItemsScanned >= 10);
+        Check("activity log lastScan is set", agg.LastScanLocal > DateTime.MinValue);
 
         // Quarantine vault: a harmless file (never EICAR here).
         var vault = new QuarantineVaultProvider();

@@ -37,7 +37,7 @@ internal static partial class Program
         Console.WriteLine($"created {created.Count} EICAR files");
 
         // 2) real engine scan to collect detections (like a quick scan finds them)
-        var engine = CreateEngine(enableRepair: false);
+        var engine = CreateEngine(demo: false);
         Console.WriteLine($"engine={engine.EngineBackendName} available={engine.IsEngineAvailable}");
         var detections = new List<ScanFileResult>();
         foreach (var p in created)
@@ -278,16 +278,16 @@ internal static partial class Program
         Check("IsNewer equal version = false", !DefinitionUpdater.IsNewer("2026.10.24.2", "2026.10.24.2"));
 
         // 3) staged verify against the parsed manifest file entries (hashes still match)
-        Check("staged files verify (good)", DefinitionUpdater.VerifyStaged(staging, parsed).Ok);
+        Check("staged files verify (good)", DefinitionUpdater.VerifyStaged(staging, parsed).ok);
         // a modified staged file must fail verification
         File.AppendAllText(Path.Combine(staging, "backdoor.pav"), "X");
-        Check("tampered staged base REJECTED", !DefinitionUpdater.VerifyStaged(staging, parsed).Ok);
+        Check("tampered staged base REJECTED", !DefinitionUpdater.VerifyStaged(staging, parsed).ok);
         // Each tamper case restores the good bytes, so the next check starts from a staging dir
         // that verifies.
         File.WriteAllBytes(Path.Combine(staging, "backdoor.pav"), payloads[1].Item2); // restore
         // A partial/truncated download must be rejected.
         File.WriteAllBytes(Path.Combine(staging, "advware.pav"), payloads[0].Item2.Take(10).ToArray());
-        Check("partial/short staged base REJECTED", !DefinitionUpdater.VerifyStaged(staging, parsed).Ok);
+        Check("partial/short staged base REJECTED", !DefinitionUpdater.VerifyStaged(staging, parsed).ok);
         File.WriteAllBytes(Path.Combine(staging, "advware.pav"), payloads[0].Item2); // restore
         // A zero-filled file must be rejected as zero-filled.
         var advwarePath = Path.Combine(staging, "advware.pav");
@@ -295,14 +295,14 @@ internal static partial class Program
         // reject it. The error text is checked for that reason.
         File.WriteAllBytes(advwarePath, new byte[payloads[0].Item2.Length]);
         var zeroReject = DefinitionUpdater.VerifyStaged(staging, parsed);
-        Check("zero-filled staged base REJECTED", !zeroReject.Ok && zeroReject.Error!.Contains("zero-filled", StringComparison.OrdinalIgnoreCase));
+        Check("zero-filled staged base REJECTED", !zeroReject.ok && zeroReject.reason.Contains("zero-filled", StringComparison.OrdinalIgnoreCase));
         File.WriteAllBytes(advwarePath, payloads[0].Item2); // restore
         Check("pav.set zero-head REJECTED by integrity helper", DefinitionFileIntegrity.IsObviouslyInvalid("pav.set", new byte[32], 32));
         Check("nCore5.ini without '[' REJECTED", DefinitionFileIntegrity.IsObviouslyInvalid("nCore5.ini", System.Text.Encoding.ASCII.GetBytes("broken"), 6));
         Check("nCore5.ini with '[' accepted by format gate", !DefinitionFileIntegrity.IsObviouslyInvalid("nCore5.ini", System.Text.Encoding.ASCII.GetBytes("[Engine]\r\n"), 10));
 
         // 4) atomic apply succeeds (all-or-nothing, with backup)
-        var ok = DefinitionUpdater.ApplyAtomic(staging, engine, backup1, parsed).Ok;
+        var ok = DefinitionUpdater.ApplyAtomic(staging, engine, backup1, parsed).ok;
         Check("atomic apply succeeds", ok);
         Check("engine base updated to new content", File.ReadAllText(Path.Combine(engine, "advware.pav")).StartsWith("NEW base advware"));
 
@@ -315,7 +315,7 @@ internal static partial class Program
         // rollback source.
         var backup2 = Path.Combine(dir, "backup2");
         var fail2 = DefinitionUpdater.ApplyAtomic(staging, engine, backup2, parsed!);
-        Check("mid-apply failure returns not-applied", !fail2.Ok && fail2.Error!.Contains("rolled back"));
+        Check("mid-apply failure returns not-applied", !fail2.ok && fail2.message.Contains("rolled back"));
         Check("rollback restored the first base to OLD content", File.ReadAllText(Path.Combine(engine, "advware.pav")).StartsWith("OLD"));
 
         // 6) live production manifest verifies against the shipped production PUBLIC key.

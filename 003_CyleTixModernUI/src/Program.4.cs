@@ -30,7 +30,7 @@ internal static partial class Program
             CloudReputation.TestNetworkOverride = true;
             // The engine flag is checked ahead of connectivity: with serviceCloudEnabled false,
             // even verified reach must give NotInBuild.
-            var falseOn = CloudReputation.CurrentDisplay(serviceCloudEnabled: false);
+            var falseOn = CloudReputation.CurrentDisplay(engineCloudLookupEnabled: false);
             Console.WriteLine($"engineCloud=false reach=1 → {falseOn}");
             Check("engine cloud false → NotInBuild (never ActiveVerified)",
                   falseOn == CloudReputation.ProtectionDisplay.NotInBuild);
@@ -42,7 +42,7 @@ internal static partial class Program
             // The user preference comes next. With it off, the result is Disabled even though the
             // engine supports cloud.
             Check("user preference off → Disabled even if engine cloud true",
-                  CloudReputation.CurrentDisplay(serviceCloudEnabled: true)
+                  CloudReputation.CurrentDisplay(engineCloudLookupEnabled: true)
                       == CloudReputation.ProtectionDisplay.Disabled);
             Check("user off → dash.cloud.off (not 'not enabled in this build')",
                   CloudReputation.LocalizationKeys(CloudReputation.ProtectionDisplay.Disabled).Item1
@@ -62,28 +62,28 @@ internal static partial class Program
             // ---------- offline / unreachable / pending ----------
             CloudReputation.TestNetworkOverride = false;
             Check("engine cloud true + offline → Offline",
-                  CloudReputation.CurrentDisplay(serviceCloudEnabled: true)
+                  CloudReputation.CurrentDisplay(engineCloudLookupEnabled: true)
                       == CloudReputation.ProtectionDisplay.Offline);
             CloudReputation.TestNetworkOverride = true;
             // Reach codes used here and in ResolveDisplay: -1 means unreachable (Unavailable), 0
             // means probe pending (Degraded), 1 means verified (ActiveVerified).
             CloudReputation.TestReachOverride = -1;
             Check("engine cloud true + unreachable → Unavailable",
-                  CloudReputation.CurrentDisplay(serviceCloudEnabled: true)
+                  CloudReputation.CurrentDisplay(engineCloudLookupEnabled: true)
                       == CloudReputation.ProtectionDisplay.Unavailable);
             CloudReputation.TestReachOverride = 0;
             Check("engine cloud true + probe pending → Degraded (not ActiveVerified)",
-                  CloudReputation.CurrentDisplay(serviceCloudEnabled: true)
+                  CloudReputation.CurrentDisplay(engineCloudLookupEnabled: true)
                       == CloudReputation.ProtectionDisplay.Degraded);
             CloudReputation.TestReachOverride = 1;
             Check("engine cloud true + verified reach → ActiveVerified",
-                  CloudReputation.CurrentDisplay(serviceCloudEnabled: true)
+                  CloudReputation.CurrentDisplay(engineCloudLookupEnabled: true)
                       == CloudReputation.ProtectionDisplay.ActiveVerified);
 
             // Current() is called without engine input, so it must never claim On, whatever the
             // overrides above report.
             Check("legacy Current() without engine never reports On",
-                  CloudReputation.Current() != CloudReputation.ProtectionState.On);
+                  CloudReputation.Current() != CloudReputation.State.On);
 
             // ---------- live lookup against the backend (if reachable) ----------
             // An unreachable endpoint skips these checks instead of failing them.
@@ -196,8 +196,8 @@ internal static partial class Program
         void Check(string name, bool ok) { Console.WriteLine((ok ? "PASS " : "FAIL ") + name); if (ok) pass++; else fail++; }
 
         var unavail = new CommercialFeatureRuntime(
-            edition: false, server: false, engineRunning: true,
-            fileShield: false, firewall: false);
+            EngineAvailable: false, FileShieldRunning: false, UsbScanEnabled: true,
+            NetworkEnforcementActive: false);
         // The runtimes are built with `with` copies so that each one differs from the previous by
         // a single flag, isolating which input decides the state.
         var available = unavail with { EngineAvailable = true };
@@ -205,13 +205,13 @@ internal static partial class Program
         foreach (string key in new[] { "rtshield", "aiguard", "web", "firewall", "usb", "email", "ips" })
         {
             Check($"{key}: enabled layer with engine available is Active",
-                  CommercialFeatureStatus.Resolve(new TileEligibility(key, true), available) == CommercialFeatureState.Active);
+                  CommercialFeatureStatus.Resolve(new ProtectionModule(key, key, "", true, false), available) == CommercialFeatureState.Active);
             // fileOn has the engine and the file shield running, so an Off result here can come
             // only from the tile being disabled.
             Check($"{key}: disabled layer is Off",
-                  CommercialFeatureStatus.Resolve(new TileEligibility(key, false), fileOn) == CommercialFeatureState.Off);
+                  CommercialFeatureStatus.Resolve(new ProtectionModule(key, key, "", false, false), fileOn) == CommercialFeatureState.Off);
             Check($"{key}: engine unavailable is Off",
-                  CommercialFeatureStatus.Resolve(new TileEligibility(key, true), unavail) == CommercialFeatureState.Off);
+                  CommercialFeatureStatus.Resolve(new ProtectionModule(key, key, "", true, false), unavail) == CommercialFeatureState.Off);
         }
 
         Console.WriteLine($"SELFTEST-COMMERCIAL-STATUS: pass={pass} fail={fail} -> {(fail == 0 ? "PASS" : "FAIL")}");

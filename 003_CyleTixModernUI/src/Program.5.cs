@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Security.Cryptography;
 
 namespace CyleTix.ModernUI
 {
@@ -304,11 +305,11 @@ namespace CyleTix.ModernUI
             Check("Parse malformed: ServerError (no crash)", bad.Status == Engine.LicenseStatus.ServerError);
 
             // Unconfigured endpoint.
-            var unconfigured = new Engine.LicenseActivationClient(null, resolverEnabled: false);
+            var unconfigured = new Engine.LicenseActivationClient(null, useResolver: false);
             Check("Unconfigured client: not configured", !unconfigured.IsConfigured);
 
             // RC1: NO endpoint + resolver enabled = LIVE mode (never silent offline grace).
-            var resolverOnly = new Engine.LicenseActivationClient(null, resolverEnabled: true);
+            var resolverOnly = new Engine.LicenseActivationClient(null, useResolver: true);
             Check("Resolver client: configured (live/baked endpoint)",
                 resolverOnly.IsConfigured);
             Check("ServiceEndpoints default activation is the main-domain /api mirror (RC6)",

@@ -12,9 +12,6 @@ internal static partial class Program
     [DllImport("user32.dll")]
     private static extern uint GetGuiResources(nint process, uint flags);
 
-    [DllImport("user32.dll", SetLastError = true)]
-    private static extern bool SetWindowPos(nint window, nint after, int x, int y, int width, int height, uint flags);
-
     [DllImport("shell32.dll", SetLastError = true)]
     private static extern int SetCurrentProcessExplicitAppUserModelID([MarshalAs(UnmanagedType.LPWStr)] string appId);
 

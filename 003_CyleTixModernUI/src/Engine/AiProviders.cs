@@ -65,7 +65,7 @@ public static class AiProviders
 
     private static string Nz(string v, string d) => string.IsNullOrWhiteSpace(v) ? d : v;
 
-    public static void Save(string mode, string cloudProvider, string apiKey, string ollamaUrl, string ollamaModel,
+    public static void Save(string mode, string cloudProvider, string apiKey, string ollamaUrl, string ollamaModel = "",
                             string geminiModel = "", string groqModel = "")
     {
         // Anything other than exactly "local" is stored as "cloud"; the provider below is

@@ -59,7 +59,7 @@ internal sealed class AboutScreen : ScreenBase
         // The trial counts as ended only when no licensed, verified or pending-protect state
         // applies, the install is not activated, and no days remain.
         bool trialEnded = !licensedOrVerified && !entitledPendingProtect && !eff.Activated &&
-            (eff.State == LicenseState.Trial || eff.Verification == LicenseVerification.LocalTrial) &&
+            (eff.State == LicenseState.Trial || eff.Verification == LicenseVerification.NotActivated) &&
             eff.DaysRemaining <= 0;
         // Seat limit is checked first and wins over every other verification state.
         var stateKey = seatLimit ? "about.state.seat_limit"

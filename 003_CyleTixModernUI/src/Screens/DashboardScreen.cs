@@ -11,7 +11,7 @@ internal sealed class DashboardScreen : ScreenBase
     public DashboardScreen(IScanEngine engine) : base(engine)
     {
         var st = engine.GetStatus();
-        var def = Engine.DefinitionVersion.Normalize(engine.GetDefinitions());
+        var def = CyleTix.ModernUI.Engine.DefinitionVersion.Normalize(engine.GetDefinitions());
         bool engineOk = engine.IsEngineAvailable;
         bool defsOk = !string.IsNullOrEmpty(def.Version) && def.SignatureCount > 0;
         bool starting = engine is DeferredEngine d && d.IsStarting;
@@ -36,7 +36,7 @@ internal sealed class DashboardScreen : ScreenBase
 
         // One typed health snapshot drives every customer-facing surface. DB freshness remains visible as a
         // definitions fact below; it must not advertise a protected endpoint that Scan cannot claim.
-        ProductHealthSnapshot health = ProductHealthSnapshot.From(engine);
+        ProductHealthSnapshot health = ProductHealthSnapshot.From(engine, LicenseStatusResolver.HasActiveEntitlement());
         bool mayClaimProtected = health.MayClaimProtected;
 
         bool fileShield = health.CanOnDemandScan
@@ -82,7 +82,7 @@ internal sealed class DashboardScreen : ScreenBase
                 try
                 {
                     s = ServiceProtectionState.Read();
-                    cur = $"{ProductHealthSnapshot.From(engine).MayClaimProtected}/{s.State}";
+                    cur = $"{ProductHealthSnapshot.From(engine, LicenseStatusResolver.HasActiveEntitlement()).MayClaimProtected}/{s.State}";
                 }
                 catch { cur = shownState; }
                 // The busy flag is cleared before the disposed check. A disposed or handle-less

@@ -14,7 +14,7 @@ internal sealed class ProtectionScreen : ScreenBase
 
     public ProtectionScreen(IScanEngine engine) : base(engine)
     {
-        var health = ProductHealthSnapshot.From(engine);
+        var health = ProductHealthSnapshot.From(engine, LicenseStatusResolver.HasActiveEntitlement());
         _runtime = new CommercialFeatureRuntime(
             health.CanOnDemandScan,
             GuiRealtimeShield.Current?.Running == true && GuiRealtimeShield.FileShieldEnabled,
