@@ -141,10 +141,10 @@ internal static class ContainerSelfTests
         // executable is checked.
         string signed = Environment.GetEnvironmentVariable("CYLETIX_SIGNED_GUI_TEST_FIXTURE")
             ?? Path.Combine(AppContext.BaseDirectory, "RalleRio.exe");
-        check("Windows trust accepts signed GUI fixture", PavAuthenticodeTrust.IsValid(signed));
+        check("Windows trust accepts signed GUI fixture", CyleTix.Updater.AuthenticodeTrust.IsValid(signed));
         string unsigned = Path.Combine(root, "unsigned-image.bin");
         File.WriteAllBytes(unsigned, benign);
-        check("Windows trust rejects unsigned bytes", !PavAuthenticodeTrust.IsValid(unsigned));
+        check("Windows trust rejects unsigned bytes", !CyleTix.Updater.AuthenticodeTrust.IsValid(unsigned));
     }
 
     internal static byte[] BuildZip(string name, byte[] bytes, int entries = 1)
