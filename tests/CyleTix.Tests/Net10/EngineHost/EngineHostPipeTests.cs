@@ -101,4 +101,24 @@ public sealed class EngineHostPipeTests : TempDirectoryTest
         }
         finally { if (!host.HasExited) host.Kill(true); }
     }
+
+    [Fact]
+    public void A_host_started_for_a_window_exits_when_that_window_process_ends()
+    {
+        using var window = Process.Start(new ProcessStartInfo("sleep", "60") { UseShellExecute = false })!;
+        using var host = Process.Start(HostProcess.StartInfo(Cache, null, "--pipe", "CyleTix.EngineHost.GUI." + window.Id))!;
+        try
+        {
+            using (var client = new PavServiceClient("CyleTix.EngineHost.GUI." + window.Id)) Assert.True(client.Connect(15000));
+            Assert.False(host.HasExited);
+            window.Kill();
+            Assert.True(host.WaitForExit(15000));
+            Assert.Equal(0, host.ExitCode);
+        }
+        finally
+        {
+            if (!host.HasExited) host.Kill(true);
+            if (!window.HasExited) window.Kill();
+        }
+    }
 }
