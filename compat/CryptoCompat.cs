@@ -20,6 +20,9 @@ using Org.BouncyCastle.X509;
 
 namespace System.Security.Cryptography
 {
+#if PolyUseEmbeddedAttribute
+    [Microsoft.CodeAnalysis.Embedded]
+#endif
     internal enum DSASignatureFormat
     {
         IeeeP1363FixedFieldConcatenation,
@@ -29,6 +32,9 @@ namespace System.Security.Cryptography
 
 // In the global namespace so the extensions are found in every file, with or without
 // `using System.Security.Cryptography;`.
+#if PolyUseEmbeddedAttribute
+[Microsoft.CodeAnalysis.Embedded]
+#endif
 internal static class RsaPemCompat
 {
     public static void ImportFromPem(this RSA rsa, ReadOnlySpan<char> input)
@@ -54,6 +60,9 @@ internal static class RsaPemCompat
 
 namespace CyleTix.Compat
 {
+#if PolyUseEmbeddedAttribute
+    [Microsoft.CodeAnalysis.Embedded]
+#endif
     internal static class Pem
     {
         public static object Read(string pem)

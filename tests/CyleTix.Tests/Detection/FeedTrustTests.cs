@@ -1,16 +1,8 @@
-#if NETFRAMEWORK
-extern alias cyletix;
-#endif
 using System.Security.Cryptography;
 using System.Text;
 using CyleTix.Detection;
 
 namespace CyleTix.Tests.Detection;
-#if NETFRAMEWORK
-// The library's compat ECDsa and its signature format, as in SignedDefinitionsTests.
-using ECDsa = cyletix::CyleTix.Compat.ECDsa;
-using DSASignatureFormat = cyletix::System.Security.Cryptography.DSASignatureFormat;
-#endif
 
 public class FeedTrustTests
 {
