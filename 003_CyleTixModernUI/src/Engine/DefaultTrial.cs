@@ -24,6 +24,13 @@ public static class DefaultTrial
         }
         var (d, next) = TrialGuard.Evaluate(prior, now, hw);
         TrialStore.Save(next);
+        // The server handshake runs once per process, in the background; an unreachable or
+        // refusing server leaves the local state as it is.
+        if (!serverCheckStarted)
+        {
+            serverCheckStarted = true;
+            _ = Task.Run(() => CheckServer(hw));
+        }
         return d;
         }
     }

@@ -83,6 +83,8 @@ public sealed class RansomwareRollbackManager
         _vault = Path.GetFullPath(vault ?? Path.Combine(AppPaths.DataDir, "RollbackVault"));
         Directory.CreateDirectory(_vault);
         if (!SafePath(_vault)) throw new IOException("Rollback vault contains a reparse point");
+        // Access rules exist only on Windows; elsewhere (Mono) the vault keeps its folder's permissions.
+        if (!OperatingSystem.IsWindows()) return;
         DirectorySecurity security = new();
         security.SetAccessRuleProtection(true, false);
         foreach (SecurityIdentifier sid in new[] { WindowsIdentity.GetCurrent().User!, new(WellKnownSidType.LocalSystemSid, null) })

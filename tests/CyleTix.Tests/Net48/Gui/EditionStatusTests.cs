@@ -13,6 +13,9 @@ public sealed class EditionStatusTests : IDisposable
     readonly string _dataDir = Path.Combine(Path.GetTempPath(), "gui-data-" + Guid.NewGuid().ToString("N"));
     readonly string? _previous = Environment.GetEnvironmentVariable("CYLETIX_DATA_DIR");
 
+    // The trial's server handshake (started once per process) goes to a closed loopback port, never off this machine.
+    static EditionStatusTests() => Environment.SetEnvironmentVariable("CYLETIX_TRIAL_URL", "http://127.0.0.1:9/api/trial.php");
+
     public EditionStatusTests() => Environment.SetEnvironmentVariable("CYLETIX_DATA_DIR", _dataDir);
 
     public void Dispose()

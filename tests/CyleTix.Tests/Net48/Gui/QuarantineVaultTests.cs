@@ -50,6 +50,25 @@ public class QuarantineVaultTests
     }
 
     [Fact]
+    public void RansomwareRollbackQuarantinesTheAttackerIntoTheUserVault()
+    {
+        var (dir, _, attacker) = Fixture("synthetic encryptor stand-in (harmless)");
+        var previous = Environment.GetEnvironmentVariable("CYLETIX_DATA_DIR");
+        Environment.SetEnvironmentVariable("CYLETIX_DATA_DIR", Path.Combine(dir, "data"));
+        try
+        {
+            var rollback = new RansomwareRollbackManager(Path.Combine(dir, "snapshots"));
+            Assert.Equal(0, rollback.QuarantineAndRestore(attacker, Array.Empty<string>()));
+            Assert.False(File.Exists(attacker));
+            var record = Assert.Single(new QuarantineVaultProvider().List());
+            Assert.Equal(attacker, record.OriginalPath);
+            Assert.Equal("CyleTix.PAV.Ransomware", record.DetectionName);
+            Assert.True(File.Exists(Path.Combine(dir, "data", "vault", "blobs", record.Id + ".bin")));
+        }
+        finally { Environment.SetEnvironmentVariable("CYLETIX_DATA_DIR", previous); }
+    }
+
+    [Fact]
     public void QuarantineRefusesBlankLockedAndInVaultPaths()
     {
         var (dir, root, file) = Fixture();
