@@ -120,7 +120,7 @@ public enum ThreatAction { Quarantined, Review, Removed }
 
 public enum LogSeverity { Info, Detection, Blocked, Update }
 
-public enum ScanScopeKind { Quick, FullComputer, SelectedDrives, Folder, Files, Usb, Custom }
+public enum ScanScopeKind { Quick, FullComputer, SelectedDrives, Folder, Files, Usb, Custom, Processes }
 
 public enum DetectionSource { Signature, Heuristic, Ai }
 

@@ -570,7 +570,7 @@ internal sealed class ScanScreen : ScreenBase
                         _detections.Add(result);
                         AddDetectionRow(result);
                         ActivityLogProvider.Log("Detection", "Scan", "Detected " + result.ThreatName, result.Path);
-                        var hit = new ThreatHit(result.ThreatName, result.Path, ThreatAction.Review, DetectionSource.Signature);
+                        var hit = new ThreatHit(result.ThreatName, result.Path, ThreatAction.Review, DetectionSource.Signature, 0);
                         UI(() => (FindForm() as MainForm)?.NotifyDetection(hit));
                     }
                     UpdateStats(_filesScanned, _threatsFound);

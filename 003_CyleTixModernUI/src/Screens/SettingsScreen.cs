@@ -191,7 +191,7 @@ internal sealed class SettingsScreen : ScreenBase
         {
             langCombo.Items.Add(label);
         }
-        var idx = Array.FindIndex(L.Supported, s => s.Tag == L.Lang);
+        var idx = Array.FindIndex(L.Supported, s => s.Code == L.Lang);
         // An unknown current language falls back to the first supported entry.
         langCombo.SelectedIndex = idx < 0 ? 0 : idx;
         var langHint = MakeLabel("", Theme.Small(9f), Theme.Amber, 22, 282, ContentWidth - 44);
@@ -200,7 +200,7 @@ internal sealed class SettingsScreen : ScreenBase
             // Selecting a language saves it immediately; the hint appears only when the saved
             // choice differs from the language currently running, meaning it takes effect after a
             // restart.
-            var tag = L.Supported[langCombo.SelectedIndex].Tag;
+            var tag = L.Supported[langCombo.SelectedIndex].Code;
             L.SaveLanguage(tag);
             langHint.Text = tag == L.Lang ? "" : L.T("settings.language.restart");
         };
