@@ -228,6 +228,11 @@ public sealed class QuarantineVaultProvider
             try
             {
                 string full = Path.GetFullPath(path);
+                if (IsInsideVault(full))
+                {
+                    error = "Item is already in the vault";
+                    return null;
+                }
                 var index = LoadIndex(out bool trusted);
                 if (!trusted || index is null)
                 {
@@ -284,11 +289,22 @@ public sealed class QuarantineVaultProvider
     // ---- index and queue --------------------------------------------------------------------
 
     /// <summary>
-    /// Null with <paramref name="trusted"/> false when the index exists but fails authentication.
+    /// Null with <paramref name="trusted"/> false when the index exists but fails authentication or cannot be read.
     /// A plaintext index of the earlier layout is migrated: records whose plaintext blob still
     /// matches their hash are kept and every file is sealed.
     /// </summary>
     private List<VaultRecord>? LoadIndex(out bool trusted)
+    {
+        try { return ReadIndex(out trusted); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or CryptographicException or JsonException)
+        {
+            // An index that cannot be read is treated like one that fails authentication.
+            trusted = false;
+            return null;
+        }
+    }
+
+    private List<VaultRecord>? ReadIndex(out bool trusted)
     {
         trusted = true;
         if (!File.Exists(IndexPath)) return new List<VaultRecord>();
@@ -326,10 +342,16 @@ public sealed class QuarantineVaultProvider
     private void SaveIndex(List<VaultRecord> index) => WriteSealed(IndexPath, JsonSerializer.SerializeToUtf8Bytes(index));
 
     /// <summary>
-    /// Null when the queue fails authentication. A plaintext list of paths (the earlier layout) is
+    /// Null when the queue fails authentication or cannot be read. A plaintext list of paths (the earlier layout) is
     /// migrated to the paths that have a vault record, and sealed again.
     /// </summary>
     private List<PendingRemoval>? LoadQueue()
+    {
+        try { return ReadQueue(); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or CryptographicException or JsonException) { return null; }
+    }
+
+    private List<PendingRemoval>? ReadQueue()
     {
         if (!File.Exists(QueuePath)) return new List<PendingRemoval>();
         byte[] raw = File.ReadAllBytes(QueuePath);
