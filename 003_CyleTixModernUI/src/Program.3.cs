@@ -37,7 +37,7 @@ internal static partial class Program
         Console.WriteLine($"created {created.Count} EICAR files");
 
         // 2) real engine scan to collect detections (like a quick scan finds them)
-        var engine = CreateEngine(demo: false);
+        var engine = CreateEngine();
         Console.WriteLine($"engine={engine.EngineBackendName} available={engine.IsEngineAvailable}");
         var detections = new List<ScanFileResult>();
         foreach (var p in created)

@@ -83,7 +83,7 @@ public sealed class RansomwareRollbackManager
         _vault = Path.GetFullPath(vault ?? Path.Combine(AppPaths.DataDir, "RollbackVault"));
         Directory.CreateDirectory(_vault);
         if (!SafePath(_vault)) throw new IOException("Rollback vault contains a reparse point");
-        // Access rules exist only on Windows; elsewhere (Mono) the vault keeps its folder's permissions.
+        // Windows ACLs only: elsewhere the vault keeps the data folder's own permissions.
         if (!OperatingSystem.IsWindows()) return;
         DirectorySecurity security = new();
         security.SetAccessRuleProtection(true, false);
