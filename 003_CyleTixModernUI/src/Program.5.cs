@@ -334,7 +334,7 @@ namespace CyleTix.ModernUI
                 Directory.CreateDirectory(saveDir);
 
                 // No state at all → fresh 30-day trial.
-                string plainPath = Path.Combine(saveDir, "license.json");
+                string plainPath = Path.Combine(saveDir, "enterprise-license.json");
                 // This empty licence info is the resolver input throughout, so the result depends
                 // only on the stored cache.
                 var no = new Engine.LicenseInfo(Engine.LicenseState.Trial, "Total Security", "", DateTime.MinValue, 0, "1.0", "b", "—");

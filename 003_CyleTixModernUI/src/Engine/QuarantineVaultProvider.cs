@@ -19,6 +19,7 @@ public sealed class QuarantineVaultProvider
 {
     private static readonly byte[] Marker = Encoding.ASCII.GetBytes("PAVQ1");
     private static readonly object Gate = new();
+    private const string Held = "quarantined", Restored = "restored";
     private readonly string _root;
 
     private sealed record PendingRemoval(string Path, string Sha256);
@@ -43,12 +44,16 @@ public sealed class QuarantineVaultProvider
         get { lock (Gate) { return LoadQueue() is { } q ? q.Count : 0; } }
     }
 
-    /// <summary>Newest first; empty when the index is missing or fails authentication.</summary>
+    /// <summary>
+    /// The items the vault holds, newest first (a restored item keeps its record, marked restored,
+    /// until it is deleted, but is no longer listed); empty when the index is missing or fails
+    /// authentication.
+    /// </summary>
     public IReadOnlyList<VaultRecord> List()
     {
         lock (Gate)
         {
-            return LoadIndex(out _)?.OrderByDescending(r => r.QuarantinedUtc).ToList() ?? new List<VaultRecord>();
+            return LoadIndex(out _)?.Where(r => r.RestoreStatus != Restored).OrderByDescending(r => r.QuarantinedUtc).ToList() ?? new List<VaultRecord>();
         }
     }
 
@@ -107,7 +112,7 @@ public sealed class QuarantineVaultProvider
         string full = Path.GetFullPath(path);
         lock (Gate)
         {
-            var record = LoadIndex(out _)?.Where(r => string.Equals(r.OriginalPath, full, StringComparison.OrdinalIgnoreCase))
+            var record = LoadIndex(out _)?.Where(r => r.RestoreStatus != Restored && string.Equals(r.OriginalPath, full, StringComparison.OrdinalIgnoreCase))
                 .OrderByDescending(r => r.QuarantinedUtc).FirstOrDefault();
             if (record is not null) AddToQueue(new PendingRemoval(full, record.Sha256));
         }
@@ -145,9 +150,9 @@ public sealed class QuarantineVaultProvider
     }
 
     /// <summary>
-    /// Writes the stored bytes back to the original path and drops the record. Refuses when a file
-    /// already stands at that path, when the record is unknown or when the stored bytes fail
-    /// authentication or their hash.
+    /// Writes the stored bytes back to the original path, drops the stored copy and marks the record
+    /// restored, so an item restores once. Refuses when a file already stands at that path, when the
+    /// item is unknown or already restored, or when the stored bytes fail authentication or their hash.
     /// </summary>
     public bool Restore(string id)
     {
@@ -155,7 +160,7 @@ public sealed class QuarantineVaultProvider
         {
             var index = LoadIndex(out bool trusted);
             var record = index?.FirstOrDefault(r => r.Id == id);
-            if (!trusted || index is null || record is null || File.Exists(record.OriginalPath)) return false;
+            if (!trusted || index is null || record is null || record.RestoreStatus == Restored || File.Exists(record.OriginalPath)) return false;
             string partial = record.OriginalPath + ".cyletix-restore-" + Guid.NewGuid().ToString("N");
             try
             {
@@ -173,14 +178,16 @@ public sealed class QuarantineVaultProvider
             {
                 try { if (File.Exists(partial)) File.Delete(partial); } catch (IOException) { } catch (UnauthorizedAccessException) { }
             }
-            index.Remove(record);
+            var restored = record with { RestoreStatus = Restored };
+            index[index.IndexOf(record)] = restored;
             SaveIndex(index);
             DeleteItemFiles(id);
+            WriteSealed(SidecarPath(id), JsonSerializer.SerializeToUtf8Bytes(restored));
             return true;
         }
     }
 
-    /// <summary>Deletes the stored copy and its record; false when the record is unknown or the index fails authentication.</summary>
+    /// <summary>Deletes an item's stored copy (if any) and its record; false when the record is unknown or the index fails authentication.</summary>
     public bool Delete(string id)
     {
         lock (Gate)
@@ -213,7 +220,7 @@ public sealed class QuarantineVaultProvider
         lock (Gate)
         {
             var index = LoadIndex(out bool trusted);
-            if (!trusted || index is null || !index.Any(r => r.Id == id)) throw new FileNotFoundException("Vault item not found", id);
+            if (!trusted || index is null || !index.Any(r => r.Id == id && r.RestoreStatus != Restored)) throw new FileNotFoundException("Vault item not found", id);
             try { return ComputeBlobSha256(id); }
             catch (CryptographicException ex) { throw new IOException(ex.Message, ex); }
         }
@@ -252,7 +259,7 @@ public sealed class QuarantineVaultProvider
                 if (!string.Equals(ComputeBlobSha256(id), sha, StringComparison.Ordinal))
                     throw new IOException("Vault readback mismatch");
                 var record = new VaultRecord(id, full, Path.GetFileName(full), size, sha, threatName, verdict,
-                    DateTime.UtcNow, sourceScanId, "quarantined");
+                    DateTime.UtcNow, sourceScanId, Held);
                 WriteSealed(SidecarPath(id), JsonSerializer.SerializeToUtf8Bytes(record));
                 index.Add(record);
                 SaveIndex(index);
@@ -367,7 +374,7 @@ public sealed class QuarantineVaultProvider
         var migrated = new List<PendingRemoval>();
         foreach (var p in paths.Where(p => !string.IsNullOrWhiteSpace(p)).Distinct(StringComparer.OrdinalIgnoreCase))
         {
-            var record = records.Where(r => string.Equals(r.OriginalPath, p, StringComparison.OrdinalIgnoreCase))
+            var record = records.Where(r => r.RestoreStatus != Restored && string.Equals(r.OriginalPath, p, StringComparison.OrdinalIgnoreCase))
                 .OrderByDescending(r => r.QuarantinedUtc).FirstOrDefault();
             if (record is not null) migrated.Add(new PendingRemoval(record.OriginalPath, record.Sha256));
         }

@@ -46,7 +46,12 @@ public class QuarantineVaultTests
         Assert.True(vault.Restore(record.Id));
         Assert.Equal(original, File.ReadAllBytes(file));
         Assert.Equal(0, vault.Count);
+        Assert.False(File.Exists(Path.Combine(root, "blobs", record.Id + ".bin")));
+        // The restored file is gone again: the item still restores only once, and its record is deleted on request.
+        File.Delete(file);
         Assert.False(vault.Restore(record.Id));
+        Assert.True(vault.Delete(record.Id));
+        Assert.False(vault.Delete(record.Id));
     }
 
     [Fact]
