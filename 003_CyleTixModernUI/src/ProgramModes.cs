@@ -71,12 +71,12 @@ internal static class ReleaseEnforcementSelfTests
                 try { run(); }
                 catch (Exception ex) { Check($"{name} suite completed ({ex.GetType().Name})", false); }
             }
-            Suite("engineering readiness", () => EngineeringReadinessSelfTests.Run(Check, Path.Combine(scratch, "readiness")));
+            Suite("engineering readiness", () => EngineeringReadinessSelfTests.Run(Check, Directory.CreateDirectory(Path.Combine(scratch, "readiness")).FullName));
             Suite("family tools", () => FamilyToolsSelfTests.Run(Check));
             Suite("GUI polish", () => GuiPolishSelfTests.Run(Check));
             Suite("responsive layout", () => ResponsiveLayoutSelfTests.Run(Check));
             Suite("ownership", () => OwnershipSelfTests.Run(Check));
-            Suite("containment", () => ContainerSelfTests.Run(Check, Path.Combine(scratch, "container")));
+            Suite("containment", () => ContainerSelfTests.Run(Check, Directory.CreateDirectory(Path.Combine(scratch, "container")).FullName));
         }
         finally { try { Directory.Delete(scratch, true); } catch { } }
         Console.WriteLine($"RELEASE-SELF-TEST: pass={pass} fail={fail} -> {(fail == 0 ? "PASS" : "FAIL")}");
