@@ -106,11 +106,23 @@ internal sealed partial class PrivacyProtectionScreen
         Label? line = null;
         if (sub.Length > 0) { line = NoCueLabel(sub, 10F, cSubtle, false); line.Width = ContentWidth; panel.Controls.Add(line); }
         var captions = rows.Select(r => { var c = NoCueLabel(T(r.key), 10F, cSubtle, true); c.Width = ContentWidth; panel.Controls.Add(c); return c; }).ToArray();
-        foreach (var (_, content, metric) in rows)
+        var placed = new Control[rows.Length];
+        for (int i = 0; i < rows.Length; i++)
         {
+            var (_, content, metric) = rows[i];
             content.Dock = DockStyle.None;
             content.Width = metric is null ? ContentWidth : ContentWidth - metricWidth - gap;
-            panel.Controls.Add(content);
+            placed[i] = content;
+            // A finding list takes its parent's width when shown, so beside a metric it sits in a
+            // holder of the narrower width that follows the list's height.
+            if (content is LuxuryFindingList && metric is not null)
+            {
+                var holder = new System.Windows.Forms.Panel { Width = content.Width, Height = content.Height, BackColor = Theme.AppBackground };
+                holder.Controls.Add(content);
+                content.SizeChanged += (_, _) => holder.Height = content.Height;
+                placed[i] = holder;
+            }
+            panel.Controls.Add(placed[i]);
             if (metric is not null) { metric.Width = metricWidth; panel.Controls.Add(metric); }
         }
         void Arrange()
@@ -119,7 +131,8 @@ internal sealed partial class PrivacyProtectionScreen
             if (line is not null) { line.Top = y; y = line.Bottom + 4; }
             for (int i = 0; i < rows.Length; i++)
             {
-                var (_, content, metric) = rows[i];
+                var (_, _, metric) = rows[i];
+                var content = placed[i];
                 captions[i].Top = y + 8;
                 y = captions[i].Bottom + 2;
                 content.Location = new Point(0, y);
