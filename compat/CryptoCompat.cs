@@ -20,6 +20,9 @@ using Org.BouncyCastle.X509;
 
 namespace System.Security.Cryptography
 {
+#if PolyUseEmbeddedAttribute
+    [Microsoft.CodeAnalysis.Embedded]
+#endif
     internal enum DSASignatureFormat
     {
         IeeeP1363FixedFieldConcatenation,
@@ -57,6 +60,9 @@ internal static class RsaPemCompat
 
 namespace CyleTix.Compat
 {
+#if PolyUseEmbeddedAttribute
+    [Microsoft.CodeAnalysis.Embedded]
+#endif
     internal static class Pem
     {
         public static object Read(string pem)

@@ -6,6 +6,8 @@ namespace CyleTix.ModernUI.Screens;
 
 internal sealed partial class BoosterToolsScreen : FeatureTabsScreen
 {
+    // async, so a failed read (no kernel32 memory API off Windows) faults the task instead of
+    // throwing out of the visibility and timer handlers that discard it.
     private async Task LoadAsync()
     {
         var (used, total, percent) = SystemBooster.Memory();

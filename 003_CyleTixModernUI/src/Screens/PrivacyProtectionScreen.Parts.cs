@@ -93,8 +93,8 @@ internal sealed partial class PrivacyProtectionScreen
 
     /// <summary>
     /// One workspace page: a heading and optional line, then a row per section: its caption, the
-    /// content on the left and, when given, a metric card on the right. Rows restack whenever a
-    /// content (a finding list filled later, a wrapping toolbar) changes height.
+    /// content on the left and, when given, a metric card on the right. Later changes of height (a
+    /// finding list filled by a check) are restacked by the screen's responsive reflow.
     /// </summary>
     private Control Render(string title, string sub, params (string key, Control content, LuxuryMetric? metric)[] rows)
     {
@@ -106,23 +106,33 @@ internal sealed partial class PrivacyProtectionScreen
         Label? line = null;
         if (sub.Length > 0) { line = NoCueLabel(sub, 10F, cSubtle, false); line.Width = ContentWidth; panel.Controls.Add(line); }
         var captions = rows.Select(r => { var c = NoCueLabel(T(r.key), 10F, cSubtle, true); c.Width = ContentWidth; panel.Controls.Add(c); return c; }).ToArray();
-        foreach (var (_, content, metric) in rows)
+        var placed = new Control[rows.Length];
+        for (int i = 0; i < rows.Length; i++)
         {
+            var (_, content, metric) = rows[i];
             content.Dock = DockStyle.None;
             content.Width = metric is null ? ContentWidth : ContentWidth - metricWidth - gap;
-            panel.Controls.Add(content);
+            placed[i] = content;
+            // A finding list takes its parent's width when shown, so beside a metric it sits in a
+            // holder of the narrower width that follows the list's height.
+            if (content is LuxuryFindingList && metric is not null)
+            {
+                var holder = new System.Windows.Forms.Panel { Width = content.Width, Height = content.Height, BackColor = Theme.AppBackground };
+                holder.Controls.Add(content);
+                content.SizeChanged += (_, _) => holder.Height = content.Height;
+                placed[i] = holder;
+            }
+            panel.Controls.Add(placed[i]);
             if (metric is not null) { metric.Width = metricWidth; panel.Controls.Add(metric); }
         }
-        bool arranging = false;
         void Arrange()
         {
-            if (arranging) return;
-            arranging = true;
             int y = heading.Bottom + 4;
             if (line is not null) { line.Top = y; y = line.Bottom + 4; }
             for (int i = 0; i < rows.Length; i++)
             {
-                var (_, content, metric) = rows[i];
+                var (_, _, metric) = rows[i];
+                var content = placed[i];
                 captions[i].Top = y + 8;
                 y = captions[i].Bottom + 2;
                 content.Location = new Point(0, y);
@@ -131,9 +141,7 @@ internal sealed partial class PrivacyProtectionScreen
                 y += h + gap;
             }
             panel.Height = y + 8;
-            arranging = false;
         }
-        foreach (var (_, content, _) in rows) content.SizeChanged += (_, _) => { Arrange(); if (panel.Parent is not null) UpdatePage(); };
         Arrange();
         return panel;
     }

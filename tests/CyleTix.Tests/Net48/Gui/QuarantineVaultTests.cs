@@ -46,7 +46,31 @@ public class QuarantineVaultTests
         Assert.True(vault.Restore(record.Id));
         Assert.Equal(original, File.ReadAllBytes(file));
         Assert.Equal(0, vault.Count);
+        Assert.False(File.Exists(Path.Combine(root, "blobs", record.Id + ".bin")));
+        // The restored file is gone again: the item still restores only once, and its record is deleted on request.
+        File.Delete(file);
         Assert.False(vault.Restore(record.Id));
+        Assert.True(vault.Delete(record.Id));
+        Assert.False(vault.Delete(record.Id));
+    }
+
+    [Fact]
+    public void RansomwareRollbackQuarantinesTheAttackerIntoTheUserVault()
+    {
+        var (dir, _, attacker) = Fixture("synthetic encryptor stand-in (harmless)");
+        var previous = Environment.GetEnvironmentVariable("CYLETIX_DATA_DIR");
+        Environment.SetEnvironmentVariable("CYLETIX_DATA_DIR", Path.Combine(dir, "data"));
+        try
+        {
+            var rollback = new RansomwareRollbackManager(Path.Combine(dir, "snapshots"));
+            Assert.Equal(0, rollback.QuarantineAndRestore(attacker, Array.Empty<string>()));
+            Assert.False(File.Exists(attacker));
+            var record = Assert.Single(new QuarantineVaultProvider().List());
+            Assert.Equal(attacker, record.OriginalPath);
+            Assert.Equal("CyleTix.PAV.Ransomware", record.DetectionName);
+            Assert.True(File.Exists(Path.Combine(dir, "data", "vault", "blobs", record.Id + ".bin")));
+        }
+        finally { Environment.SetEnvironmentVariable("CYLETIX_DATA_DIR", previous); }
     }
 
     [Fact]
