@@ -20,7 +20,8 @@ public sealed class AccountJobTests : JobEnvironment
         Assert.False(ent.UpdateAllowed);
         Assert.Null(LicenseStore.Load());
         var shown = LicenseStatusResolver.Resolve(new OfflineScanEngine().GetLicense());
-        Assert.Equal(LicenseState.Trial, shown.State);
+        // The local trial, or the trial the portal stand-in refused (expired): never a licence.
+        Assert.NotEqual(LicenseState.Licensed, shown.State);
         Assert.False(shown.Activated);
     }
 

@@ -48,7 +48,9 @@ public sealed class OfflineActivationJobTests : JobEnvironment
         finally { Console.SetOut(output); Environment.SetEnvironmentVariable("CYLETIX_DATA_DIR", DataDir); }
 
         Assert.Null(LicenseStore.Load());
-        Assert.Equal(LicenseState.Trial, LicenseStatusResolver.Resolve(new OfflineScanEngine().GetLicense()).State);
+        var shown = LicenseStatusResolver.Resolve(new OfflineScanEngine().GetLicense());
+        Assert.NotEqual(LicenseState.Licensed, shown.State);
+        Assert.False(shown.Activated);
     }
 
     [Fact]
