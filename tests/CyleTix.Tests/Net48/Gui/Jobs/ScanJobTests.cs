@@ -1,0 +1,88 @@
+using System.IO;
+using CyleTix.ModernUI.Engine;
+
+namespace CyleTix.Tests.Gui.Jobs;
+
+/// <summary>Scan and remove threats: the engine the program builds (Program.CreateEngine starts the engine host
+/// with the shipped definitions), the scan screen's ScanItem and quarantine, and the LabCli scan modes.</summary>
+[Collection("GUI data directory")]
+public sealed class ScanJobTests : JobEnvironment
+{
+    // The harmless file the shipped definitions detect (stubs/definitions-feed/shipped-hashes.txt).
+    const string TestSample = "CyleTix definitions test sample (SHA-256)\n";
+    readonly Dictionary<string, string?> _previous = new[] { "CYLETIX_ENGINEHOST_EXE", "CYLETIX_ENGINE_DIR", "CYLETIX_ENGINE_PIPE" }
+        .ToDictionary(n => n, Environment.GetEnvironmentVariable);
+
+    public ScanJobTests()
+    {
+        var host = new[] { "Debug", "Release" }
+            .Select(c => Path.Combine(VendorServices.RepoRoot, "004_CyleTixEngineHost", "bin", c, "net10.0", "CyleTixEngineHost"))
+            .Where(File.Exists).OrderByDescending(File.GetLastWriteTimeUtc).First();
+        var definitions = Path.Combine(DataDir, "engine");
+        Directory.CreateDirectory(definitions);
+        foreach (var f in Directory.GetFiles(Path.Combine(VendorServices.RepoRoot, "004_CyleTixEngineHost", "definitions")))
+            File.Copy(f, Path.Combine(definitions, Path.GetFileName(f)));
+        Environment.SetEnvironmentVariable("CYLETIX_ENGINEHOST_EXE", host);
+        Environment.SetEnvironmentVariable("CYLETIX_ENGINE_DIR", definitions);
+        Environment.SetEnvironmentVariable("CYLETIX_ENGINE_PIPE", "CyleTix.Tests." + Guid.NewGuid().ToString("N"));
+    }
+
+    public override void Dispose()
+    {
+        foreach (var (name, value) in _previous) Environment.SetEnvironmentVariable(name, value);
+        base.Dispose();
+    }
+
+    [Fact]
+    public void EngineHostDetectsTheTestFileAndTheVaultTakesIt()
+    {
+        var sample = Path.Combine(DataDir, "sample.txt");
+        var clean = Path.Combine(DataDir, "clean.txt");
+        File.WriteAllText(sample, TestSample);
+        File.WriteAllText(clean, "nothing here\n");
+        var engine = (IScanEngine)Internal.Call("CyleTix.ModernUI.Program", "CreateEngine", false)!;
+
+        Assert.True(engine.IsEngineAvailable);
+        var hit = engine.ScanItem(sample);
+        Assert.True(hit.Detected, hit.Verdict + " " + hit.Error);
+        Assert.Equal("CyleTix_Test_Sample", hit.ThreatName);
+        Assert.False(engine.ScanItem(clean).Detected);
+
+        // As the scan screen's "Quarantine all": into the vault and off the disk.
+        var vault = new QuarantineVaultProvider();
+        var result = vault.QuarantineAndRemove(sample, hit.ThreatName, hit.Verdict, "scan");
+        Assert.Equal(QuarantineOutcome.Quarantined, result.Outcome);
+        Assert.False(File.Exists(sample));
+        Assert.Equal(1, vault.Count);
+    }
+
+    [Fact]
+    public void LabCliScanPathExitsByVerdict()
+    {
+        var sample = Path.Combine(DataDir, "sample.txt");
+        var clean = Path.Combine(DataDir, "clean.txt");
+        File.WriteAllText(sample, TestSample);
+        File.WriteAllText(clean, "nothing here\n");
+        int Run(params string[] args)
+        {
+            var output = Console.Out;
+            var call = new object?[] { args, 0 };
+            try
+            {
+                Console.SetOut(TextWriter.Null);
+                var m = typeof(OfflineScanEngine).Assembly.GetType("CyleTix.ModernUI.Engine.LabCli", true)!
+                    .GetMethod("TryRun", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!;
+                Assert.True((bool)m.Invoke(null, call)!);
+            }
+            finally { Console.SetOut(output); }
+            return (int)call[1]!;
+        }
+
+        Assert.Equal(1, Run("--scan-path", sample));
+        Assert.Equal(0, Run("--scan-path", clean));
+        Assert.Equal(2, Run("--scan-path", Path.Combine(DataDir, "missing.txt")));
+        var report = Path.Combine(DataDir, "report.json");
+        Assert.Equal(1, Run("--scan-path", DataDir, "--scan-report", report));
+        Assert.Contains("\"status\": \"DETECTED\"", File.ReadAllText(report));
+    }
+}
