@@ -64,6 +64,7 @@ internal sealed class TallyBackupScreen : FeatureTabsScreen
         Action(panel,564,"lux.tally.helper",()=>{TallyCloudBackupService.RdpHelper(folder.Text); status.Text=T("lux.tally.helper.done"); return Task.CompletedTask;});
         // The folder is created first so it can be opened before any backup exists.
         Action(panel,622,"lux.tally.open",()=>{Directory.CreateDirectory(TallyCloudBackupService.LocalFolder);OpenSettings(TallyCloudBackupService.LocalFolder);return Task.CompletedTask;});
-        CompactUtilityPages(); UpdatePage(); ShowOnlyPage(0);
+        // The embedded page is laid out at the host's column width, not the default control width.
+        Width = ContentWidth; CompactUtilityPages(); UpdatePage(); ShowOnlyPage(0);
     }
 }
