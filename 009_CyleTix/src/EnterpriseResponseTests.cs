@@ -33,7 +33,7 @@ string self=Environment.ProcessPath!; string sleeper=Path.Combine(AppContext.Bas
  long now=DateTimeOffset.UtcNow.ToUnixTimeSeconds();var id=Guid.NewGuid().ToString("N");
  // The command stays valid for 120 seconds from issue, and VerifyCommand receives the same clock
  // value, so expiry cannot fire while the test runs.
- var payload=System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(new{command_id=id,tenant=cfg.Tenant,device=cfg.Device,issued=now,expires=now+120,operation="process.kill",parameters=expected});
+ var payload=System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(new{id,tenant=cfg.Tenant,device=cfg.Device,issued=now,expires=now+120,operation="process.kill",parameters=expected});
  var signed=new JsonObject{["payload"]=Convert.ToBase64String(payload),["signature"]=Convert.ToBase64String(rsa.SignData(payload,System.Security.Cryptography.HashAlgorithmName.SHA256,System.Security.Cryptography.RSASignaturePadding.Pkcs1))};
  var command=EnterpriseAgent.VerifyCommand(signed,id,cfg,now); var r=await EnterpriseAgent.Execute(command,new JsonObject(),state,cfg); Ok(r.Status=="succeeded","signed command executed");
  var es=JsonNode.Parse(r.Detail)!; var rp=Convert.FromBase64String(es["payload"]!.GetValue<string>()); Ok(rsa.VerifyData(rp,Convert.FromBase64String(es["signature"]!.GetValue<string>()),System.Security.Cryptography.HashAlgorithmName.SHA256,System.Security.Cryptography.RSASignaturePadding.Pkcs1),"execution receipt cryptographic verification"); var k=JsonNode.Parse(rp)!;

@@ -1,5 +1,4 @@
 using System.Runtime;
-using CyleTix.Vapt;
 using System.Buffers.Binary;
 using System.IO;
 using System.IO.Compression;
@@ -382,6 +381,26 @@ internal static class EnterpriseRelay
         }
         finally { if (File.Exists(temp)) File.Delete(temp); }
     }
+
+    /// <summary>
+    /// Serves the verified cache to LAN agents at GET /&lt;sha256&gt;. Each file is hashed again
+    /// before it is sent, so bytes changed since caching get 409 instead of being served; an
+    /// unknown or malformed path gets 404.
+    /// </summary>
+    internal static Task Serve(string host, int port, string cacheDirectory, CancellationToken cancellation) =>
+        EnterpriseDefinitionRelay.Listen(host, port, async context =>
+        {
+            var hash = context.Request.Url!.AbsolutePath.TrimStart('/');
+            if (context.Request.HttpMethod != "GET" || context.Request.Url.Query.Length != 0 || hash.Length != 64 || hash.Any(c => !Uri.IsHexDigit(c)) || !File.Exists(CachePath(cacheDirectory, hash)))
+            { context.Response.StatusCode = 404; return; }
+            var path = CachePath(cacheDirectory, hash);
+            await using var file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
+            var digest = await SHA256.HashDataAsync(file, cancellation);
+            if (!Convert.ToHexString(digest).Equals(hash, StringComparison.OrdinalIgnoreCase)) { context.Response.StatusCode = 409; return; }
+            file.Position = 0;
+            context.Response.ContentLength64 = file.Length;
+            await file.CopyToAsync(context.Response.OutputStream, cancellation);
+        }, cancellation);
 
     private static async Task<bool> Matches(string path, string hash, CancellationToken cancellation)
     {

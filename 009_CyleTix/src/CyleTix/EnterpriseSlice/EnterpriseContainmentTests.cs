@@ -29,7 +29,7 @@ internal static class EnterpriseContainmentTests
             // Each command gets a fresh nonce and a 300-second validity window starting now;
             // parameters ask for a 900-second isolation TTL.
             long issued = DateTimeOffset.UtcNow.ToUnixTimeSeconds(); string id=Guid.NewGuid().ToString("N");
-            var payload = System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(new { nonce=id, tenant=cfg.Tenant, device=cfg.Device, issued, expires=issued+300, operation, parameters=new { ttl_seconds=900 } });
+            var payload = System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(new { id, tenant=cfg.Tenant, device=cfg.Device, issued, expires=issued+300, operation, parameters=new { ttl_seconds=900 } });
             // Signs with the same key whose public half is in cfg, so the agent's own verification
             // path is exercised rather than bypassed.
             JsonNode command = EnterpriseAgent.VerifyCommand(new JsonObject{["payload"]=Convert.ToBase64String(payload),["signature"]=Convert.ToBase64String(signer.SignData(payload,System.Security.Cryptography.HashAlgorithmName.SHA256,System.Security.Cryptography.RSASignaturePadding.Pkcs1))},id,cfg,issued);

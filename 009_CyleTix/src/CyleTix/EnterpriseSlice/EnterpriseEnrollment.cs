@@ -30,7 +30,11 @@ internal static class EnterpriseEnrollment
 
 {
 
-    internal const string ApiUrl = "https://enterprise-console.example/api/enterprise.php";
+    internal const string DefaultApiUrl = "https://enterprise-console.example/api/enterprise.php";
+
+    // CYLETIX_ENTERPRISE_URL, when set, points the agent at another console (as ServiceEndpoints
+    // does for the licensing URLs); the built-in URL stays the default.
+    internal static readonly string ApiUrl = Environment.GetEnvironmentVariable("CYLETIX_ENTERPRISE_URL") is { } url && !string.IsNullOrWhiteSpace(url) ? url : DefaultApiUrl;
 
 
 
@@ -89,7 +93,7 @@ internal static class EnterpriseEnrollment
 
         var commandPublicKey = response["command_public_key"]?.GetValue<string>() ?? "";
 
-        // The console must echo the exact built-in URL; any other value aborts before anything is
+        // The console must echo the exact configured URL; any other value aborts before anything is
         // written.
         if (url != ApiUrl) throw new InvalidDataException("enrolment url");
 

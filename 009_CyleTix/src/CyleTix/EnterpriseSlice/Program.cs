@@ -9,6 +9,30 @@ static class EnterpriseDlp
  private const string DenyKey="SOFTWARE\\Policies\\Microsoft\\Windows\\RemovableStorageDevices";
  private const string WriteKey="SYSTEM\\CurrentControlSet\\Control\\StorageDevicePolicies";
  private sealed record Previous(bool Present,int Value);
+ /// <summary>
+ /// Applies the signed policy's dlp.usb: "audit" changes nothing, "block" sets Deny_All for
+ /// removable storage, "read-only" sets WriteProtect, "allow" puts both values back as they were
+ /// before the first change (kept in dlp-previous.json). The receipt is the mode now in force.
+ /// </summary>
+ internal static Dictionary<string,string> Apply(JsonNode policy,string state)
+ {
+  string usb=policy["dlp"]?["usb"]?.GetValue<string>()??"audit";
+  if(usb is not("audit"or"allow"or"read-only"or"block"))throw new InvalidDataException("DLP USB mode");
+  if(usb!="audit")
+  {
+   string saved=Path.Combine(state,"dlp-previous.json");
+   using var machine=Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine,Microsoft.Win32.RegistryView.Registry64);
+   Previous Read(string key,string name)=>machine.OpenSubKey(key)?.GetValue(name) is int v?new(true,v):new(false,0);
+   void Write(string key,string name,Previous value){using var k=machine.CreateSubKey(key);if(value.Present)k.SetValue(name,value.Value,Microsoft.Win32.RegistryValueKind.DWord);else k.DeleteValue(name,false);}
+   // The values found before the first change are kept once, so repeated applies never record an
+   // enforced value as the one to go back to.
+   if(!File.Exists(saved)&&usb!="allow")EnterpriseAgent.Atomic(saved,System.Text.Json.JsonSerializer.Serialize(new[]{Read(DenyKey,"Deny_All"),Read(WriteKey,"WriteProtect")}));
+   var before=File.Exists(saved)?System.Text.Json.JsonSerializer.Deserialize<Previous[]>(File.ReadAllText(saved))!:new[]{Read(DenyKey,"Deny_All"),Read(WriteKey,"WriteProtect")};
+   Write(DenyKey,"Deny_All",usb=="block"?new(true,1):before[0]);Write(WriteKey,"WriteProtect",usb=="read-only"?new(true,1):before[1]);
+   if(usb=="allow"&&File.Exists(saved))File.Delete(saved);
+  }
+  return new Dictionary<string,string>{["dlp:usb"]=usb};
+ }
 }
 static class RecoveryQualification
 {
