@@ -66,22 +66,27 @@ internal static class AgentCycle
             EnterpriseRoamingGuard.AssertAdminProvisionedFile(configPath);
             var cfg = JsonSerializer.Deserialize<AgentConfig>(File.ReadAllText(configPath), new JsonSerializerOptions { PropertyNameCaseInsensitive = true })!;
             using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromSeconds(40) };
-            Task<JsonNode> Call(object request) => EnterpriseAgent.Post(http, cfg, request);
-            int failed = 0;
-            async Task Step(string name, Func<Task> step)
-            {
-                try { await step(); Console.WriteLine("CYCLE " + name + " done"); }
-                catch (Exception ex) { failed++; Console.Error.WriteLine("CYCLE " + name + " failed: " + ex.GetType().Name); }
-            }
-            await Step("policy", () => Policy(state, cfg, Call));
-            await Step("commands", () => Commands(state, cfg, Call));
-            await Step("audit", () => EnterpriseFleetAudit.Cycle(state, (kind, report, provenance) => Call(new { action = "audit.ingest", kind, provenance, report })));
-            await Step("telemetry", () => EnterpriseFleetTelemetry.Cycle(state, Call));
-            await Step("entb", () => EntBOperations.Tick(state));
-            await Step("status", async () => await Call(new { action = "heartbeat", update_status = await ServiceBridge.QueryUpdateStatus() }));
-            return failed == 0 ? 0 : 2;
+            return await Once(state, cfg, request => EnterpriseAgent.Post(http, cfg, request));
         }
         catch (Exception ex) { Console.Error.WriteLine("AGENT FAILED: " + ex.GetType().Name); return 2; }
+    }
+
+    /// <summary>The cycle's steps over the console transport; 0 when every step completed.</summary>
+    internal static async Task<int> Once(string state, AgentConfig cfg, Func<object, Task<JsonNode>> call)
+    {
+        int failed = 0;
+        async Task Step(string name, Func<Task> step)
+        {
+            try { await step(); Console.WriteLine("CYCLE " + name + " done"); }
+            catch (Exception ex) { failed++; Console.Error.WriteLine("CYCLE " + name + " failed: " + ex.GetType().Name); }
+        }
+        await Step("policy", () => Policy(state, cfg, call));
+        await Step("commands", () => Commands(state, cfg, call));
+        await Step("audit", () => EnterpriseFleetAudit.Cycle(state, (kind, report, provenance) => call(new { action = "audit.ingest", kind, provenance, report })));
+        await Step("telemetry", () => EnterpriseFleetTelemetry.Cycle(state, call));
+        await Step("entb", () => EntBOperations.Tick(state));
+        await Step("status", async () => await call(new { action = "heartbeat", update_status = await ServiceBridge.QueryUpdateStatus() }));
+        return failed == 0 ? 0 : 2;
     }
 
     /// <summary>
