@@ -1,0 +1,90 @@
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using CyleTix.EnterpriseSlice;
+using Agent = CyleTix.EnterpriseSlice.EnterpriseAgent;
+
+namespace CyleTix.Tests.Enterprise;
+
+[Collection("enterprise")]
+public sealed class SignedCommandTests(EnterpriseConsoleFixture console)
+{
+    static long Now => DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+
+    [Fact]
+    public async Task A_command_envelope_the_console_signed_verifies_for_this_device()
+    {
+        var cfg = await console.Enrol("guid-command");
+        var reference = await console.Command(cfg, "scan.quick", offline: true);
+        var id = reference["id"]!.GetValue<string>();
+        var command = Agent.VerifyCommand(reference["envelope"], id, cfg, Now);
+        Assert.Equal("scan.quick", command["operation"]!.GetValue<string>());
+        Assert.Equal(id, command["id"]!.GetValue<string>());
+    }
+
+    [Fact]
+    public async Task VerifyCommand_refuses_forged_expired_foreign_and_mismatched_envelopes()
+    {
+        var cfg = await console.Enrol("guid-refusals");
+        var reference = await console.Command(cfg, "scan.quick", offline: true, ttl: 60);
+        var id = reference["id"]!.GetValue<string>();
+        var envelope = reference["envelope"]!;
+
+        var forged = envelope.DeepClone();
+        var signature = Convert.FromBase64String(forged["signature"]!.GetValue<string>()); signature[10] ^= 1;
+        forged["signature"] = Convert.ToBase64String(signature);
+        Assert.Throws<CryptographicException>(() => Agent.VerifyCommand(forged, id, cfg, Now));
+        // Expiry ends the window: the same envelope a minute later is refused.
+        Assert.Throws<InvalidDataException>(() => Agent.VerifyCommand(envelope, id, cfg, Now + 61));
+        // Issued more than 30 seconds ahead of this clock.
+        Assert.Throws<InvalidDataException>(() => Agent.VerifyCommand(envelope, id, cfg, Now - 60));
+        Assert.Throws<InvalidDataException>(() => Agent.VerifyCommand(envelope, new string('0', 32), cfg, Now));
+        Assert.Throws<InvalidDataException>(() => Agent.VerifyCommand(envelope, id, cfg with { Device = new string('d', 64) }, Now));
+        Assert.Throws<InvalidDataException>(() => Agent.VerifyCommand(envelope, id, cfg with { Tenant = "other" }, Now));
+        Assert.Throws<InvalidDataException>(() => Agent.VerifyCommand(null, id, cfg, Now));
+
+        // A console key under 3072 bits is refused even when its signature is good.
+        using var weak = RSA.Create(2048);
+        var payload = JsonSerializer.SerializeToUtf8Bytes(new { id, tenant = cfg.Tenant, device = cfg.Device, issued = Now, expires = Now + 60, operation = "scan.quick", parameters = new { } });
+        var weakEnvelope = new JsonObject { ["payload"] = Convert.ToBase64String(payload), ["signature"] = Convert.ToBase64String(weak.SignData(payload, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)) };
+        Assert.Throws<CryptographicException>(() => Agent.VerifyCommand(weakEnvelope, id, cfg with { CommandPublicKey = weak.ExportSubjectPublicKeyInfoPem() }, Now));
+    }
+
+    [Fact]
+    public async Task Execute_denies_response_actions_without_local_policy_and_a_public_only_receipt_key()
+    {
+        var state = console.Dir("execute");
+        var receipt = await Agent.Execute(new JsonObject { ["operation"] = "recover.ransomware", ["parameters"] = new JsonObject() }, new JsonObject(), state);
+        Assert.Equal("denied", receipt.Status);
+        Assert.Equal("unsupported", (await Agent.Execute(new JsonObject { ["operation"] = "format.disk" }, new JsonObject(), state)).Status);
+        Assert.Equal("denied", (await Agent.Execute(new JsonObject { ["operation"] = "usb.policy", ["parameters"] = new JsonObject() }, new JsonObject(), state)).Status);
+        // process.kill needs the private receipt key before the target is even looked up.
+        using var key = RSA.Create(3072);
+        File.WriteAllText(Path.Combine(state, "execution-receipt-key.pem"), key.ExportSubjectPublicKeyInfoPem());
+        var kill = new JsonObject { ["operation"] = "process.kill", ["parameters"] = new JsonObject { ["pid"] = Environment.ProcessId, ["process_name"] = "x", ["sha256"] = new string('0', 64), ["creation_time_utc_ticks"] = 0L } };
+        await Assert.ThrowsAnyAsync<CryptographicException>(() => Agent.Execute(kill, new JsonObject(), state));
+    }
+
+    [Fact]
+    public async Task A_pending_command_runs_once_and_a_replay_is_refused_by_its_journal()
+    {
+        var cfg = await console.Enrol("guid-replay");
+        var state = console.Dir("replay");
+        var reference = await console.Command(cfg, "usb.policy", offline: true);
+        var id = reference["id"]!.GetValue<string>();
+        var receipts = new List<JsonNode>();
+        Task<JsonNode> Call(object request)
+        {
+            var node = JsonSerializer.SerializeToNode(request)!;
+            if (node["action"]!.GetValue<string>() == "commands.receipt") receipts.Add(node);
+            return Task.FromResult<JsonNode>(new JsonObject { ["commands"] = new JsonArray(reference.DeepClone()) });
+        }
+        await AgentCycle.Commands(state, cfg, Call);
+        await AgentCycle.Commands(state, cfg, Call);
+        Assert.Equal(["denied", "failed"], receipts.Select(r => r["status"]!.GetValue<string>()));
+        Assert.All(receipts, r => Assert.Equal(id, r["id"]!.GetValue<string>()));
+        // The journal keeps the one real outcome.
+        Assert.Equal("denied", JsonNode.Parse(File.ReadAllText(Path.Combine(state, "command-" + id + ".json")))!["Status"]!.GetValue<string>());
+    }
+}
