@@ -20,7 +20,11 @@ public sealed class EnrolmentAndLicenceTests(EnterpriseConsoleFixture console)
         Assert.False(EnterpriseEnrollment.ValidToken("PAVE-short"));
         var token = EnterpriseConsoleFixture.Token();
         var request = new JsonObject { ["action"] = "enroll.redeem", ["token"] = token, ["device_fingerprint"] = cfg.Device };
-        Assert.Equal(HttpStatusCode.OK, (await console.Post(request)).Status);
+        var (status, reply) = await console.Post(request);
+        Assert.Equal(HttpStatusCode.OK, status);
+        // An answer naming any other console than the one the agent is configured for is refused.
+        reply["url"] = EnterpriseEnrollment.DefaultApiUrl;
+        Assert.Throws<InvalidDataException>(() => EnterpriseEnrollment.ToConfig(reply));
         Assert.Equal(HttpStatusCode.Conflict, (await console.Post((JsonObject)request.DeepClone())).Status);
     }
 
