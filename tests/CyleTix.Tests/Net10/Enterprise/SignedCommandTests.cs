@@ -67,6 +67,34 @@ public sealed class SignedCommandTests(EnterpriseConsoleFixture console)
     }
 
     [Fact]
+    public async Task A_console_scan_runs_under_local_policy_and_its_receipt_is_signed_with_the_device_key()
+    {
+        var cfg = await console.Enrol("guid-scan");
+        var state = console.Dir("scan-state");
+        var documents = Path.Combine(state, "documents"); Directory.CreateDirectory(documents);
+        File.WriteAllText(Path.Combine(documents, "memo.txt"), "a harmless memo");
+        var definitions = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(definitions.FullName, "004_CyleTixEngineHost", "definitions"))) definitions = definitions.Parent!;
+        File.WriteAllText(Path.Combine(state, "response-policy.json"), new JsonObject
+        {
+            ["root"] = state, ["definitions"] = Path.Combine(definitions.FullName, "004_CyleTixEngineHost", "definitions"), ["quick_roots"] = new JsonArray(documents)
+        }.ToJsonString());
+        using var receiptKey = RSA.Create(3072);
+        File.WriteAllText(Path.Combine(state, "execution-receipt-key.pem"), receiptKey.ExportPkcs8PrivateKeyPem());
+        var id = (await console.Command(cfg, "scan.quick", offline: false))["id"]!.GetValue<string>();
+        using var http = new HttpClient();
+        await AgentCycle.Commands(state, cfg, request => Agent.Post(http, cfg, request));
+
+        var kept = File.ReadAllLines(Path.Combine(console.Root, "console", "commands.receipt.jsonl")).Select(l => JsonNode.Parse(l)!["request"]!).Single(r => r["id"]!.GetValue<string>() == id);
+        Assert.Equal("succeeded", kept["status"]!.GetValue<string>());
+        var detail = JsonNode.Parse(kept["detail"]!.GetValue<string>())!;
+        var payload = Convert.FromBase64String(detail["payload"]!.GetValue<string>());
+        Assert.True(receiptKey.VerifyData(payload, Convert.FromBase64String(detail["signature"]!.GetValue<string>()), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+        var result = JsonNode.Parse(payload)!;
+        Assert.Equal((id, 1, true), (result["command_id"]!.GetValue<string>(), result["files_scanned"]!.GetValue<int>(), result["definition_records"]!.GetValue<int>() > 0));
+    }
+
+    [Fact]
     public async Task A_pending_command_runs_once_and_a_replay_is_refused_by_its_journal()
     {
         var cfg = await console.Enrol("guid-replay");
