@@ -64,6 +64,9 @@ public sealed class SignedCommandTests(EnterpriseConsoleFixture console)
         File.WriteAllText(Path.Combine(state, "execution-receipt-key.pem"), key.ExportSubjectPublicKeyInfoPem());
         var kill = new JsonObject { ["operation"] = "process.kill", ["parameters"] = new JsonObject { ["pid"] = Environment.ProcessId, ["process_name"] = "x", ["sha256"] = new string('0', 64), ["creation_time_utc_ticks"] = 0L } };
         await Assert.ThrowsAnyAsync<CryptographicException>(() => Agent.Execute(kill, new JsonObject(), state));
+        // A helper script without a valid Authenticode signature is refused before PowerShell runs it.
+        var script = Path.Combine(state, "unsigned.ps1"); File.WriteAllText(script, "exit 0");
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => Agent.PowerShellFile(script));
     }
 
     [Fact]
