@@ -69,11 +69,9 @@ public sealed class SignedCommandTests(EnterpriseConsoleFixture console)
         await Assert.ThrowsAsync<UnauthorizedAccessException>(() => Agent.PowerShellFile(script));
     }
 
-    [Fact]
-    public async Task A_console_scan_runs_under_local_policy_and_its_receipt_is_signed_with_the_device_key()
+    /// <summary>A state directory with a response policy over one document and a receipt key.</summary>
+    static (string State, RSA ReceiptKey) ScanState(string state)
     {
-        var cfg = await console.Enrol("guid-scan");
-        var state = console.Dir("scan-state");
         var documents = Path.Combine(state, "documents"); Directory.CreateDirectory(documents);
         File.WriteAllText(Path.Combine(documents, "memo.txt"), "a harmless memo");
         var definitions = new DirectoryInfo(AppContext.BaseDirectory);
@@ -82,19 +80,48 @@ public sealed class SignedCommandTests(EnterpriseConsoleFixture console)
         {
             ["root"] = state, ["definitions"] = Path.Combine(definitions.FullName, "004_CyleTixEngineHost", "definitions"), ["quick_roots"] = new JsonArray(documents)
         }.ToJsonString());
-        using var receiptKey = RSA.Create(3072);
+        var receiptKey = RSA.Create(3072);
         File.WriteAllText(Path.Combine(state, "execution-receipt-key.pem"), receiptKey.ExportPkcs8PrivateKeyPem());
+        return (state, receiptKey);
+    }
+
+    static JsonNode Receipt(EnterpriseConsoleFixture console, string id) =>
+        File.ReadAllLines(Path.Combine(console.Root, "console", "commands.receipt.jsonl")).Select(l => JsonNode.Parse(l)!["request"]!).Single(r => r["id"]!.GetValue<string>() == id);
+
+    [Fact]
+    public async Task A_console_scan_runs_under_local_policy_and_its_receipt_is_signed_with_the_device_key()
+    {
+        var cfg = await console.Enrol("guid-scan");
+        var (state, receiptKey) = ScanState(console.Dir("scan-state"));
+        using var _ = receiptKey;
         var id = (await console.Command(cfg, "scan.quick", offline: false))["id"]!.GetValue<string>();
         using var http = new HttpClient();
         await AgentCycle.Commands(state, cfg, request => Agent.Post(http, cfg, request));
 
-        var kept = File.ReadAllLines(Path.Combine(console.Root, "console", "commands.receipt.jsonl")).Select(l => JsonNode.Parse(l)!["request"]!).Single(r => r["id"]!.GetValue<string>() == id);
+        var kept = Receipt(console, id);
         Assert.Equal("succeeded", kept["status"]!.GetValue<string>());
         var detail = JsonNode.Parse(kept["detail"]!.GetValue<string>())!;
         var payload = Convert.FromBase64String(detail["payload"]!.GetValue<string>());
         Assert.True(receiptKey.VerifyData(payload, Convert.FromBase64String(detail["signature"]!.GetValue<string>()), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
         var result = JsonNode.Parse(payload)!;
         Assert.Equal((id, 1, true), (result["command_id"]!.GetValue<string>(), result["files_scanned"]!.GetValue<int>(), result["definition_records"]!.GetValue<int>() > 0));
+    }
+
+    [Fact]
+    public async Task A_signed_playbook_runs_its_signed_steps_in_order_and_stops_at_the_first_failure()
+    {
+        var cfg = await console.Enrol("guid-playbook");
+        var (state, receiptKey) = ScanState(console.Dir("playbook-state"));
+        using var _ = receiptKey;
+        var steps = new JsonArray(await console.Command(cfg, "scan.quick", offline: true), await console.Command(cfg, "collect.diagnostics", offline: true), await console.Command(cfg, "scan.quick", offline: true));
+        var (_, reply) = await console.Post(new JsonObject { ["action"] = "admin.command", ["device"] = cfg.Device, ["operation"] = "playbook", ["parameters"] = new JsonObject { ["steps"] = steps } });
+        using var http = new HttpClient();
+        await AgentCycle.Commands(state, cfg, request => Agent.Post(http, cfg, request));
+
+        var kept = Receipt(console, reply["id"]!.GetValue<string>());
+        Assert.Equal("failed", kept["status"]!.GetValue<string>());
+        var report = JsonNode.Parse(kept["detail"]!.GetValue<string>())!["steps"]!.AsArray();
+        Assert.Equal(["succeeded", "unsupported"], report.Select(r => r!["status"]!.GetValue<string>()));
     }
 
     [Fact]
