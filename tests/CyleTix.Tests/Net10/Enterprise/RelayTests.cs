@@ -32,17 +32,19 @@ public sealed class RelayTests(EnterpriseConsoleFixture console)
     }
 
     [Fact]
-    public async Task The_definition_relay_serves_set_files_by_name_only()
+    public async Task An_agent_installs_the_signed_definition_set_from_a_definition_relay()
     {
-        var source = console.Dir("definitions");
-        File.WriteAllText(Path.Combine(source, "manifest.json"), "{}");
-        File.WriteAllText(Path.Combine(source, "other.txt"), "not part of a set");
+        var source = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(source.FullName, "004_CyleTixEngineHost", "definitions"))) source = source.Parent!;
+        var set = Path.Combine(source.FullName, "004_CyleTixEngineHost", "definitions");
         int port = EnterpriseConsoleFixture.FreePort();
-        using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-        var relay = EnterpriseDefinitionRelay.Serve("127.0.0.1", port, source, stop.Token);
+        using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+        var relay = EnterpriseDefinitionRelay.Serve("127.0.0.1", port, set, stop.Token);
+        var installed = console.Dir("relay-installed");
+        await CyleTix.Detection.PavFeedClient.UpdateFromRelayAsync(installed, new Uri($"http://127.0.0.1:{port}/"));
+        Assert.All(CyleTix.Detection.PavFeedClient.Required, name => Assert.Equal(File.ReadAllBytes(Path.Combine(set, name)), File.ReadAllBytes(Path.Combine(installed, name))));
         using var http = new HttpClient();
-        Assert.Equal("{}", await http.GetStringAsync($"http://127.0.0.1:{port}/manifest.json"));
-        foreach (var refused in new[] { "other.txt", "manifest.json?x=1", "malware.pav", "sub/manifest.json" })
+        foreach (var refused in new[] { "Program.cs", "manifest.json?x=1", "sub/manifest.json" })
             Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync($"http://127.0.0.1:{port}/{refused}")).StatusCode);
         stop.Cancel();
         await relay;
