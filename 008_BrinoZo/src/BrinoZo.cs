@@ -293,7 +293,7 @@ namespace BrinoZo
                         sFileToScan + " > " + verdict);
 
                 lGuardFileScanned++;
-                addAVEvent("evtGuardScanning", fileQueue.Count.ToString() + "Â¤" + lGuardFileScanned.ToString());
+                addAVEvent("evtGuardScanning", fileQueue.Count.ToString() + "¤" + lGuardFileScanned.ToString());
             }
             queueChanged();
         }
@@ -320,18 +320,18 @@ namespace BrinoZo
             if (bUpdateEnabled)
                 sNextUpdateCheck = dNextUpdateCheck.ToString();
 
-            return (Convert.ToInt32(bEngineRunning)).ToString() + "Â¤" +
-                (Convert.ToInt32(bPipeRunning)).ToString() + "Â¤" +
-                (Convert.ToInt32(bFileGuard)).ToString() + "Â¤" +
-                (Convert.ToInt32(bFirewall)).ToString() + "Â¤" +
-                lVirusCount.ToString() + "Â¤" +
-                sLastVirusName + "Â¤" +
-                sLastFileNameInfected + "Â¤" +
-                dLastVirusDate.ToString() + "Â¤" +
-                dSince.ToString() + "Â¤" +
-                EngineDBDate().ToString() + "Â¤" +
-                getLastUpdate().ToString() + "Â¤" +
-                sNextUpdateCheck + "Â¤" +
+            return (Convert.ToInt32(bEngineRunning)).ToString() + "¤" +
+                (Convert.ToInt32(bPipeRunning)).ToString() + "¤" +
+                (Convert.ToInt32(bFileGuard)).ToString() + "¤" +
+                (Convert.ToInt32(bFirewall)).ToString() + "¤" +
+                lVirusCount.ToString() + "¤" +
+                sLastVirusName + "¤" +
+                sLastFileNameInfected + "¤" +
+                dLastVirusDate.ToString() + "¤" +
+                dSince.ToString() + "¤" +
+                EngineDBDate().ToString() + "¤" +
+                getLastUpdate().ToString() + "¤" +
+                sNextUpdateCheck + "¤" +
                 lStackSpace.ToString();
         }
 
@@ -374,9 +374,9 @@ namespace BrinoZo
             string asset = File.Exists(Path.Combine(getEngineDir(), "cyletix-hashes-v1.txt"))
                 ? "cyletix-pav"
                 : "cyletix-pav";
-            addAVEvent("evtUpdateInfo", status + "Â¤" + baseVer + "Â¤" +
-                last + "Â¤" + succ + "Â¤" + enStr + "Â¤" +
-                next + "Â¤" + schedKey + "Â¤" + interval + "Â¤" +
+            addAVEvent("evtUpdateInfo", status + "¤" + baseVer + "¤" +
+                last + "¤" + succ + "¤" + enStr + "¤" +
+                next + "¤" + schedKey + "¤" + interval + "¤" +
                 asset + "¤" + CSEngineHost.GetDefinitionFreshness());
         }
 
@@ -1700,8 +1700,8 @@ namespace BrinoZo
             writeEventLog("Virus detected: " + sVirusName + " in " + sFileName,
                 EventLogEntryType.Warning);
 
-            addAVEvent("evtAVFound", sVirusName + "Â¤" + sFileName +
-                "Â¤" + Convert.ToInt32(bActionTaken).ToString());
+            addAVEvent("evtAVFound", sVirusName + "¤" + sFileName +
+                "¤" + Convert.ToInt32(bActionTaken).ToString());
 
             infoIdleParameters(true);
         }
@@ -2571,7 +2571,7 @@ namespace BrinoZo
                 if (Directory.Exists(sQuarantineDir))
                 {
                     string[] files = Directory.GetFiles(sQuarantineDir, "*.quar");
-                    sList = string.Join("Â¤", files);
+                    sList = string.Join("¤", files);
                 }
                 addAVEvent("evtQuarantineList", sList);
             }
@@ -2628,7 +2628,7 @@ namespace BrinoZo
 
                 CSLog.addInfoLog("Restored from quarantine: " + Path.GetFileName(sFileName) + " -> " + restored);
                 addAVEvent("evtQuarantineRestored",
-                    Path.GetFileName(sFileName) + "Â¤" + restored);
+                    Path.GetFileName(sFileName) + "¤" + restored);
             }
             catch (Exception exp)
             {
