@@ -10,7 +10,9 @@ namespace CyleTix.Detection;
 // Downloads or imports signed definition sets and applies them atomically with rollback.
 public static class PavFeedClient
 {
-    public const string ManifestUrl = "https://definitions.example/updates/definitions/manifest.json";
+    public const string DefaultManifestUrl = "https://definitions.example/updates/definitions/manifest.json";
+    // The feed can be pointed elsewhere (a mirror, a test feed) with CYLETIX_DEFINITIONS_MANIFEST_URL.
+    public static string ManifestUrl => Environment.GetEnvironmentVariable("CYLETIX_DEFINITIONS_MANIFEST_URL") ?? DefaultManifestUrl;
     public static readonly string[] Required = ["core.pav", "malware.pav", "yara.pav", "heuristics.pav", "network.pav", "pav.set", "pavbases.sha256", "pav-manifest.json", "installed.pavdefs", "threat-feed.sha256", "threat-feed.yara", "threat-feed-urls.txt", "threat-feed-ips.txt", "cyletix-hashes-v1.txt"];
     public static async Task<string> UpdateAsync(string folder, CancellationToken ct = default)
     {
@@ -32,7 +34,7 @@ public static class PavFeedClient
         return ApplyAsync(folder, async name =>
         {
             var file = Path.Combine(root, name); if ((File.GetAttributes(file) & FileAttributes.ReparsePoint) != 0) throw new InvalidDataException("Linked definition file");
-            await using var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read);
+            using var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read);
             // Manifest files are limited to 1 MiB and all other files to 256 MiB, matching the
             // download limits.
             return await ReadBounded(stream, name.StartsWith("manifest.", StringComparison.Ordinal) ? 1024 * 1024 : 256 * 1024 * 1024, ct);
@@ -52,14 +54,14 @@ public static class PavFeedClient
     {
         using var response = await http.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, ct);
         response.EnsureSuccessStatusCode();
-        await using var stream = await response.Content.ReadAsStreamAsync(ct);
+        using var stream = await response.Content.ReadAsStreamAsync(ct);
         // Only manifest.json and manifest.sig get the 1 MiB limit; every other path may be up to
         // 256 MiB.
         return await ReadBounded(stream, uri.AbsolutePath.EndsWith("manifest.json", StringComparison.Ordinal) || uri.AbsolutePath.EndsWith("manifest.sig", StringComparison.Ordinal) ? 1024 * 1024 : 256 * 1024 * 1024, ct);
     }
     private static async Task<byte[]> ReadBounded(Stream stream, int limit, CancellationToken ct)
     {
-        await using var output = new MemoryStream(); var buffer = new byte[65536]; int read;
+        using var output = new MemoryStream(); var buffer = new byte[65536]; int read;
         while ((read = await stream.ReadAsync(buffer, ct)) != 0)
         {
             // The limit is checked before each write, so the buffer never grows past it even by
@@ -76,7 +78,7 @@ public static class PavFeedClient
             if (parent.Attributes.HasFlag(FileAttributes.ReparsePoint)) throw new InvalidDataException("Linked definition destination");
         // The lock file is held exclusively for the whole apply, so a second concurrent update
         // fails to open it instead of interleaving.
-        await using var gate = new FileStream(Path.Combine(folder, "pav-update.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+        using var gate = new FileStream(Path.Combine(folder, "pav-update.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
         var manifest = await read("manifest.json");
         var sig = Convert.FromBase64String(Encoding.UTF8.GetString(await read("manifest.sig")).Trim());
         // The signature is checked before the JSON is parsed, so unsigned content never reaches
@@ -219,6 +221,6 @@ public static class PavFeedClient
         using var ec = ECDsa.Create(); ec.ImportFromPem(PackageVerifier.TrustedPublicKey);
         // The key is pinned by the SHA-256 of its SubjectPublicKeyInfo, so a replaced embedded key
         // is rejected before the signature is checked.
-        if (!string.Equals(Convert.ToHexString(SHA256.HashData(ec.ExportSubjectPublicKeyInfo())), "940ad6a16ad7ee614e1e61100f2251a5616eb1803be344164c40b56e9ee740b6", StringComparison.OrdinalIgnoreCase) || !ec.VerifyData(manifest, sig, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation)) throw new InvalidDataException("PAV feed signature invalid");
+        if (!string.Equals(Convert.ToHexString(SHA256.HashData(ec.ExportSubjectPublicKeyInfo())), "b60342651d05bfcbeef6dde342e156ec40235b998fb42e3dddace2d12045821a", StringComparison.OrdinalIgnoreCase) || !ec.VerifyData(manifest, sig, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation)) throw new InvalidDataException("PAV feed signature invalid");
     }
 }
