@@ -60,7 +60,10 @@ public class RealTimeShieldTests : IDisposable
             Assert.Equal(RealTimeShieldState.Observing, shield.State);
             File.WriteAllText(Path.Combine(watched, "notes.txt"), "harmless");
             Thread.Sleep(300);
-            File.WriteAllBytes(Path.Combine(watched, "dropper.exe"), bad);
+            // Written beside the folder and moved in, so the scan never sees a half-written file.
+            string staged = Path.Combine(root, "dropper.exe");
+            File.WriteAllBytes(staged, bad);
+            File.Move(staged, Path.Combine(watched, "dropper.exe"));
             File.WriteAllText(Path.Combine(watched, "image.png"), "not in the extension list");
             Assert.True(done.Wait(TimeSpan.FromSeconds(10)), "the shield did not scan the dropped files");
             Thread.Sleep(300);
