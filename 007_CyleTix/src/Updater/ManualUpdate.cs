@@ -49,12 +49,12 @@ internal static class ManualUpdate
         // The process is not awaited, so installation continues after this method returns.
         using var p=Process.Start(new ProcessStartInfo(savedUpdater){UseShellExecute=false,CreateNoWindow=true,WorkingDirectory=root,ArgumentList={jobPath}}); return p==null?38:0;
     }
-    private static bool HashMatches(string path,string expected) => expected.Length==64 && expected.All(Uri.IsHexDigit) && BackgroundUpdate.Hash(path).Equals(expected,StringComparison.OrdinalIgnoreCase);
+    internal static bool HashMatches(string path,string expected) => expected.Length==64 && expected.All(Uri.IsHexDigit) && BackgroundUpdate.Hash(path).Equals(expected,StringComparison.OrdinalIgnoreCase);
     /// <summary>
     /// Reads at most 1048576 bytes (1 MiB) and throws IOException past that. Redirects are
     /// disabled, so a 3xx fails at EnsureSuccessStatusCode.
     /// </summary>
-    private static async Task<string> ReadSmallAsync(HttpClient http,string url)
+    internal static async Task<string> ReadSmallAsync(HttpClient http,string url)
     {
         using HttpResponseMessage response=await http.GetAsync(url,HttpCompletionOption.ResponseHeadersRead); response.EnsureSuccessStatusCode();
         using Stream stream=await response.Content.ReadAsStreamAsync(); using var output=new MemoryStream(); byte[] b=new byte[8192]; int count;

@@ -6,7 +6,8 @@ namespace CyleTix.Updater;
 /// <summary>
 /// CyleTixUpdater.exe. "--manual-stage setup target manifest-url" (started elevated by the GUI's
 /// AppUpdateHandoff) stages an update and starts the staged copy of this program with the job file;
-/// a single job file path carries out that job.
+/// "--background" (started by the service) checks, stages and installs per policy.json (BackgroundUpdate);
+/// a single job file path carries out a staged job.
 /// </summary>
 internal static class Program
 {
@@ -26,8 +27,9 @@ internal static class Program
             WriteResult("manual-stage-result.json", new { ok = code == 0, code, at = DateTimeOffset.UtcNow.ToString("o"), startedAt = startedAt.ToString("o") });
             return code;
         }
+        if (args.Length == 1 && args[0] == "--background") return await BackgroundUpdate.RunAsync();
         if (args.Length == 1 && File.Exists(args[0])) return UpdateJob.Run(args[0]);
-        Console.Error.WriteLine("usage: CyleTixUpdater --manual-stage <setup> <target-version> <manifest-url> | CyleTixUpdater <update-job.json>");
+        Console.Error.WriteLine("usage: CyleTixUpdater --manual-stage <setup> <target-version> <manifest-url> | CyleTixUpdater --background | CyleTixUpdater <update-job.json>");
         return 2;
     }
 

@@ -4,7 +4,7 @@ using System.Text.Json;
 namespace CyleTix.Updater;
 
 /// <summary>
-/// Carries out the update-job.json that ManualUpdate.StageAsync writes: installs the verified
+/// Carries out the update-job.json that ManualUpdate.StageAsync (or BackgroundUpdate) writes: installs the verified
 /// setup and, when that fails, reinstalls the current version with the saved rollback setup.
 /// </summary>
 internal static class UpdateJob
@@ -27,6 +27,8 @@ internal static class UpdateJob
         }
         // The GUI compares this "at" with the manual stage result (BackgroundApplicationUpdateStatus).
         Program.WriteResult("last-result.json", new { ok = code == 0, code, detail, version = code == 0 ? target : current, at = DateTimeOffset.UtcNow.ToString("o") });
+        // A background job (BackgroundUpdate) also ends the "install_scheduled" state in status.json.
+        if (job.TryGetProperty("automatic", out JsonElement automatic) && automatic.ValueKind == JsonValueKind.True) BackgroundUpdate.JobDone(code, detail, target, job.GetProperty("sha256").GetString()!);
         return code;
     }
 
