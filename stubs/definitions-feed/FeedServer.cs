@@ -53,6 +53,7 @@ public sealed class FeedServer : IDisposable
 
     public void Dispose()
     {
-        try { _listener.Stop(); _listener.Close(); } catch (ObjectDisposedException) { }
+        // Close alone: after Stop, Close would bind the port again to drop a prefix that is already gone.
+        try { _listener.Close(); } catch (ObjectDisposedException) { }
     }
 }
