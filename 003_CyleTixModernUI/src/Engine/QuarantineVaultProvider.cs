@@ -19,6 +19,7 @@ public sealed class QuarantineVaultProvider
 {
     private static readonly byte[] Marker = Encoding.ASCII.GetBytes("PAVQ1");
     private static readonly object Gate = new();
+    private const string Held = "quarantined", Restored = "restored";
     private readonly string _root;
 
     private sealed record PendingRemoval(string Path, string Sha256);
@@ -43,12 +44,16 @@ public sealed class QuarantineVaultProvider
         get { lock (Gate) { return LoadQueue() is { } q ? q.Count : 0; } }
     }
 
-    /// <summary>Newest first; empty when the index is missing or fails authentication.</summary>
+    /// <summary>
+    /// The items the vault holds, newest first (a restored item keeps its record, marked restored,
+    /// until it is deleted, but is no longer listed); empty when the index is missing or fails
+    /// authentication.
+    /// </summary>
     public IReadOnlyList<VaultRecord> List()
     {
         lock (Gate)
         {
-            return LoadIndex(out _)?.OrderByDescending(r => r.QuarantinedUtc).ToList() ?? new List<VaultRecord>();
+            return LoadIndex(out _)?.Where(r => r.RestoreStatus != Restored).OrderByDescending(r => r.QuarantinedUtc).ToList() ?? new List<VaultRecord>();
         }
     }
 
@@ -107,7 +112,7 @@ public sealed class QuarantineVaultProvider
         string full = Path.GetFullPath(path);
         lock (Gate)
         {
-            var record = LoadIndex(out _)?.Where(r => string.Equals(r.OriginalPath, full, StringComparison.OrdinalIgnoreCase))
+            var record = LoadIndex(out _)?.Where(r => r.RestoreStatus != Restored && string.Equals(r.OriginalPath, full, StringComparison.OrdinalIgnoreCase))
                 .OrderByDescending(r => r.QuarantinedUtc).FirstOrDefault();
             if (record is not null) AddToQueue(new PendingRemoval(full, record.Sha256));
         }
@@ -145,9 +150,9 @@ public sealed class QuarantineVaultProvider
     }
 
     /// <summary>
-    /// Writes the stored bytes back to the original path and drops the record. Refuses when a file
-    /// already stands at that path, when the record is unknown or when the stored bytes fail
-    /// authentication or their hash.
+    /// Writes the stored bytes back to the original path, drops the stored copy and marks the record
+    /// restored, so an item restores once. Refuses when a file already stands at that path, when the
+    /// item is unknown or already restored, or when the stored bytes fail authentication or their hash.
     /// </summary>
     public bool Restore(string id)
     {
@@ -155,7 +160,7 @@ public sealed class QuarantineVaultProvider
         {
             var index = LoadIndex(out bool trusted);
             var record = index?.FirstOrDefault(r => r.Id == id);
-            if (!trusted || index is null || record is null || File.Exists(record.OriginalPath)) return false;
+            if (!trusted || index is null || record is null || record.RestoreStatus == Restored || File.Exists(record.OriginalPath)) return false;
             string partial = record.OriginalPath + ".cyletix-restore-" + Guid.NewGuid().ToString("N");
             try
             {
@@ -173,14 +178,16 @@ public sealed class QuarantineVaultProvider
             {
                 try { if (File.Exists(partial)) File.Delete(partial); } catch (IOException) { } catch (UnauthorizedAccessException) { }
             }
-            index.Remove(record);
+            var restored = record with { RestoreStatus = Restored };
+            index[index.IndexOf(record)] = restored;
             SaveIndex(index);
             DeleteItemFiles(id);
+            WriteSealed(SidecarPath(id), JsonSerializer.SerializeToUtf8Bytes(restored));
             return true;
         }
     }
 
-    /// <summary>Deletes the stored copy and its record; false when the record is unknown or the index fails authentication.</summary>
+    /// <summary>Deletes an item's stored copy (if any) and its record; false when the record is unknown or the index fails authentication.</summary>
     public bool Delete(string id)
     {
         lock (Gate)
@@ -213,7 +220,7 @@ public sealed class QuarantineVaultProvider
         lock (Gate)
         {
             var index = LoadIndex(out bool trusted);
-            if (!trusted || index is null || !index.Any(r => r.Id == id)) throw new FileNotFoundException("Vault item not found", id);
+            if (!trusted || index is null || !index.Any(r => r.Id == id && r.RestoreStatus != Restored)) throw new FileNotFoundException("Vault item not found", id);
             try { return ComputeBlobSha256(id); }
             catch (CryptographicException ex) { throw new IOException(ex.Message, ex); }
         }
@@ -228,6 +235,11 @@ public sealed class QuarantineVaultProvider
             try
             {
                 string full = Path.GetFullPath(path);
+                if (IsInsideVault(full))
+                {
+                    error = "Item is already in the vault";
+                    return null;
+                }
                 var index = LoadIndex(out bool trusted);
                 if (!trusted || index is null)
                 {
@@ -247,7 +259,7 @@ public sealed class QuarantineVaultProvider
                 if (!string.Equals(ComputeBlobSha256(id), sha, StringComparison.Ordinal))
                     throw new IOException("Vault readback mismatch");
                 var record = new VaultRecord(id, full, Path.GetFileName(full), size, sha, threatName, verdict,
-                    DateTime.UtcNow, sourceScanId, "quarantined");
+                    DateTime.UtcNow, sourceScanId, Held);
                 WriteSealed(SidecarPath(id), JsonSerializer.SerializeToUtf8Bytes(record));
                 index.Add(record);
                 SaveIndex(index);
@@ -284,11 +296,22 @@ public sealed class QuarantineVaultProvider
     // ---- index and queue --------------------------------------------------------------------
 
     /// <summary>
-    /// Null with <paramref name="trusted"/> false when the index exists but fails authentication.
+    /// Null with <paramref name="trusted"/> false when the index exists but fails authentication or cannot be read.
     /// A plaintext index of the earlier layout is migrated: records whose plaintext blob still
     /// matches their hash are kept and every file is sealed.
     /// </summary>
     private List<VaultRecord>? LoadIndex(out bool trusted)
+    {
+        try { return ReadIndex(out trusted); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or CryptographicException or JsonException)
+        {
+            // An index that cannot be read is treated like one that fails authentication.
+            trusted = false;
+            return null;
+        }
+    }
+
+    private List<VaultRecord>? ReadIndex(out bool trusted)
     {
         trusted = true;
         if (!File.Exists(IndexPath)) return new List<VaultRecord>();
@@ -326,10 +349,16 @@ public sealed class QuarantineVaultProvider
     private void SaveIndex(List<VaultRecord> index) => WriteSealed(IndexPath, JsonSerializer.SerializeToUtf8Bytes(index));
 
     /// <summary>
-    /// Null when the queue fails authentication. A plaintext list of paths (the earlier layout) is
+    /// Null when the queue fails authentication or cannot be read. A plaintext list of paths (the earlier layout) is
     /// migrated to the paths that have a vault record, and sealed again.
     /// </summary>
     private List<PendingRemoval>? LoadQueue()
+    {
+        try { return ReadQueue(); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or CryptographicException or JsonException) { return null; }
+    }
+
+    private List<PendingRemoval>? ReadQueue()
     {
         if (!File.Exists(QueuePath)) return new List<PendingRemoval>();
         byte[] raw = File.ReadAllBytes(QueuePath);
@@ -345,7 +374,7 @@ public sealed class QuarantineVaultProvider
         var migrated = new List<PendingRemoval>();
         foreach (var p in paths.Where(p => !string.IsNullOrWhiteSpace(p)).Distinct(StringComparer.OrdinalIgnoreCase))
         {
-            var record = records.Where(r => string.Equals(r.OriginalPath, p, StringComparison.OrdinalIgnoreCase))
+            var record = records.Where(r => r.RestoreStatus != Restored && string.Equals(r.OriginalPath, p, StringComparison.OrdinalIgnoreCase))
                 .OrderByDescending(r => r.QuarantinedUtc).FirstOrDefault();
             if (record is not null) migrated.Add(new PendingRemoval(record.OriginalPath, record.Sha256));
         }

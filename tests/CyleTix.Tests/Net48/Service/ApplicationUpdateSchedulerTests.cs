@@ -1,6 +1,7 @@
+extern alias service;
 using System;
-using BrinoZo;
-using CyleTix.Updater;
+using service::BrinoZo;
+using service::CyleTix.Updater;
 
 namespace CyleTix.Tests.Net48.Service;
 

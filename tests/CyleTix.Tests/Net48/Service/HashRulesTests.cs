@@ -1,9 +1,10 @@
+extern alias service;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
-using BrinoZo;
+using service::BrinoZo;
 
 namespace CyleTix.Tests.Net48.Service;
 

@@ -1,7 +1,8 @@
+extern alias service;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BrinoZo;
+using service::BrinoZo;
 
 namespace CyleTix.Tests.Net48.Service;
 

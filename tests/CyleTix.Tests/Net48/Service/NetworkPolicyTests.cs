@@ -1,7 +1,8 @@
+extern alias service;
 using System;
 using System.IO;
 using System.Linq;
-using BrinoZo;
+using service::BrinoZo;
 
 namespace CyleTix.Tests.Net48.Service;
 

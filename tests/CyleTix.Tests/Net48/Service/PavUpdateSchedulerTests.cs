@@ -1,4 +1,5 @@
-using BrinoZo;
+extern alias service;
+using service::BrinoZo;
 
 namespace CyleTix.Tests.Net48.Service;
 

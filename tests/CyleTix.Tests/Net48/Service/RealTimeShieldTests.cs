@@ -1,10 +1,11 @@
+extern alias service;
 using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
-using BrinoZo;
+using service::BrinoZo;
 
 namespace CyleTix.Tests.Net48.Service;
 

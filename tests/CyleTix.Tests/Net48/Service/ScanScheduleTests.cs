@@ -1,6 +1,7 @@
+extern alias service;
 using System;
 using System.IO;
-using BrinoZo;
+using service::BrinoZo;
 
 namespace CyleTix.Tests.Net48.Service;
 

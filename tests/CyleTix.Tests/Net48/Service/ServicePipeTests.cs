@@ -1,3 +1,4 @@
+extern alias service;
 using System;
 using System.Collections.Concurrent;
 using System.IO;
@@ -6,7 +7,7 @@ using System.Reflection;
 using System.Runtime.Serialization;
 using System.Text;
 using System.Threading;
-using BrinoZo;
+using service::BrinoZo;
 using CyleTix.Adapter;
 
 namespace CyleTix.Tests.Net48.Service;
@@ -44,9 +45,9 @@ public class ServicePipeTests : IDisposable
     {
         client.Dispose();
         serverPipe.Dispose();
-        typeof(BrinoZo.BrinoZo).GetField("mPipeServer", Any)!.SetValue(null, null);
-        typeof(BrinoZo.BrinoZo).GetField("mLocalPipe", Any)!.SetValue(null, null);
-        typeof(BrinoZo.BrinoZo).GetField("bPipeConnected", Any)!.SetValue(null, false);
+        typeof(service::BrinoZo.BrinoZo).GetField("mPipeServer", Any)!.SetValue(null, null);
+        typeof(service::BrinoZo.BrinoZo).GetField("mLocalPipe", Any)!.SetValue(null, null);
+        typeof(service::BrinoZo.BrinoZo).GetField("bPipeConnected", Any)!.SetValue(null, false);
     }
 
     private void StartReading()
@@ -119,10 +120,10 @@ public class ServicePipeTests : IDisposable
     public void StatusQueryIsAnsweredWithAnEventTheGuiParses()
     {
         // Wire the server to the service's own message handler, as createPipeServer does.
-        var handler = typeof(BrinoZo.BrinoZo).GetMethod("mPipeServer_Message", Any)!;
+        var handler = typeof(service::BrinoZo.BrinoZo).GetMethod("mPipeServer_Message", Any)!;
         server.Message += (CSIpcServer.IpcOnMessageEventHaldler)Delegate.CreateDelegate(typeof(CSIpcServer.IpcOnMessageEventHaldler), handler);
-        typeof(BrinoZo.BrinoZo).GetField("mPipeServer", Any)!.SetValue(null, server);
-        typeof(BrinoZo.BrinoZo).GetField("bPipeConnected", Any)!.SetValue(null, true);
+        typeof(service::BrinoZo.BrinoZo).GetField("mPipeServer", Any)!.SetValue(null, server);
+        typeof(service::BrinoZo.BrinoZo).GetField("bPipeConnected", Any)!.SetValue(null, true);
         StartReading();
 
         Send("GUST\n");
