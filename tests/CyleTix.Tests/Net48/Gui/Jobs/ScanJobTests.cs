@@ -24,7 +24,8 @@ public sealed class ScanJobTests : JobEnvironment
             File.Copy(f, Path.Combine(definitions, Path.GetFileName(f)));
         Environment.SetEnvironmentVariable("CYLETIX_ENGINEHOST_EXE", host);
         Environment.SetEnvironmentVariable("CYLETIX_ENGINE_DIR", definitions);
-        Environment.SetEnvironmentVariable("CYLETIX_ENGINE_PIPE", "CyleTix.Tests." + Guid.NewGuid().ToString("N"));
+        // The default pipe name carries this process's id, which the host watches to exit with it.
+        Environment.SetEnvironmentVariable("CYLETIX_ENGINE_PIPE", null);
     }
 
     public override void Dispose()

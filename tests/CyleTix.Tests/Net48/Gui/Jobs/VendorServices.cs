@@ -54,14 +54,15 @@ static class VendorServices
         File.WriteAllText(Path.Combine(work, "setup.exe"), "CyleTix test setup " + ReleaseVersion + "\n");
         File.WriteAllText(Path.Combine(work, "hashes.txt"), ListedHash.ToLowerInvariant() + " malicious\n");
         int port = FreePort(), modelPort = FreePort();
-        var psi = new ProcessStartInfo("dotnet")
+        var command = $"dotnet '{dll}' --port {port} --model-port {modelPort} --hashes hashes.txt --setup setup.exe --version {ReleaseVersion} "
+            + $"--definitions '{Path.Combine(root, "004_CyleTixEngineHost", "definitions")}'";
+        // A watcher stops the stand-in once this test process has ended (the test host may end without ProcessExit).
+        int self = Process.GetCurrentProcess().Id;
+        var psi = new ProcessStartInfo("/bin/sh", $"-c \"{command} & x=$!; while kill -0 {self} 2>/dev/null && kill -0 $x 2>/dev/null; do sleep 1; done; kill $x 2>/dev/null\"")
         {
             UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = work,
-            Arguments = $"\"{dll}\" --port {port} --model-port {modelPort} --hashes hashes.txt --setup setup.exe --version {ReleaseVersion} "
-                + $"--definitions \"{Path.Combine(root, "004_CyleTixEngineHost", "definitions")}\"",
         };
         var process = Process.Start(psi)!;
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { process.Kill(); } catch (InvalidOperationException) { } };
         var settings = new Dictionary<string, string> { ["OLLAMA"] = $"http://127.0.0.1:{modelPort}" };
         string? line;
         while ((line = process.StandardOutput.ReadLine()) != null && !line.StartsWith("# Ollama", StringComparison.Ordinal))
