@@ -45,7 +45,7 @@ internal static class WscSelfTests
         void Check(string name, bool ok) { Console.WriteLine((ok ? "PASS " : "FAIL ") + name); if (!ok) fail++; }
         Check("0x41000 → enabled, up to date", WscInstalledAvEntry.DecodeProductState(0x41000) is (true, true, _));
         Check("0x60010 → disabled, out of date", WscInstalledAvEntry.DecodeProductState(0x60010) is (false, false, _));
-        Check("0x61100 → enabled, out of date", WscInstalledAvEntry.DecodeProductState(0x61100) is (true, false, _));
+        Check("0x61110 → enabled, out of date", WscInstalledAvEntry.DecodeProductState(0x61110) is (true, false, _));
         var status = WscIntegration.Probe();
         Console.WriteLine(JsonSerializer.Serialize(status, JsonOptions));
         Check("probe answers (products listed only when the query succeeded)", status.QuerySucceeded || status.RegisteredProducts.Count == 0);
