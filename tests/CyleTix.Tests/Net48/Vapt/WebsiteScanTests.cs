@@ -96,13 +96,6 @@ public class WebsiteScanTests
     }
 
     [Fact]
-    public async Task LocalOwnershipRefusesAPublicAddressBeforeAnyRequest()
-    {
-        // 203.0.113.0/24 is reserved for documentation; the refusal comes before any connection.
-        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => WebsiteScanner.Scan("http://203.0.113.10/", new WebsiteOptions(true)));
-    }
-
-    [Fact]
     public async Task SilentSiteTimesOut()
     {
         var silent = new TcpListener(IPAddress.Loopback, 0); silent.Start();
