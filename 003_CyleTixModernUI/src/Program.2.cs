@@ -390,7 +390,7 @@ internal static partial class Program
         Check("not-configured chat = honest setup message", nc.Contains("Setup required"));
 
         const string fakeKey = "AIzaTESTFAKEKEY_не_secret_1234567890";
-        AiProviders.Save("cloud", "gemini", fakeKey, "http://localhost:11434", "");
+        AiProviders.Save("cloud", "gemini", fakeKey, "http://localhost:11434");
         Check("after save: configured", AiProviders.IsConfigured());
         var masked = AiKeyStore.Masked();
         Check("masked != full key and non-empty",
@@ -402,18 +402,18 @@ internal static partial class Program
         Check("key NOT in plain gui-settings.json", !json.Contains(fakeKey) && !json.Contains("FAKEKEY"));
         Check("gemini+key supports images", AiProviders.SupportsImages());
 
-        AiProviders.Save("cloud", "groq", null, "http://localhost:11434", "");
+        AiProviders.Save("cloud", "groq", null, "http://localhost:11434");
         Check("groq does NOT support images", !AiProviders.SupportsImages());
 
         // Local mode without a model name must count as not configured.
-        AiProviders.Save("local", "gemini", null, "http://localhost:11434", ""); // no model yet
+        AiProviders.Save("local", "gemini", null, "http://localhost:11434"); // no model yet
         Check("local mode, no model = not configured", !AiProviders.IsConfigured());
 
         AiProviders.Save("local", "gemini", null, "http://localhost:11434", "llama3.2");
         Check("local mode + model = configured", AiProviders.IsConfigured());
 
         // Cloud test reachability with a fake key: must return a real result (not a crash).
-        AiProviders.Save("cloud", "gemini", fakeKey, "http://localhost:11434", "");
+        AiProviders.Save("cloud", "gemini", fakeKey, "http://localhost:11434");
         var t = await AiProviders.TestAsync();
         Console.WriteLine($"  gemini-fake-key TestAsync: ok={t.Ok} msg=\"{t.Message}\"");
         // The fake key must produce a real, unsuccessful result rather than an exception or null.

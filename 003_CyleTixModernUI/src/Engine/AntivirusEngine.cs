@@ -35,7 +35,9 @@ using CyleTix.ModernUI.Engine.AiAgentGuard;
 
 using CyleTix.Telemetry;
 
+using ZipDataVerification = CyleTix.Vapt.ZipDataVerification;
 
+using ZipTestPolicy = CyleTix.Vapt.ZipTestPolicy;
 
 namespace CyleTix.ModernUI.Engine;
 

@@ -496,7 +496,7 @@ internal sealed class ScanScreen : ScreenBase
                 var opts = job.ToEnumOptions();
                 // The process list is read again at scan time. It is used only to single out
                 // executables for the per-process counters.
-                var processTargets = processScan
+                var processTargets = job.Kind == ScanScopeKind.Processes
                     ? ProcessScan.Paths(out _)
                     : Array.Empty<string>();
                 var processSet = new HashSet<string>(processTargets, StringComparer.OrdinalIgnoreCase);
@@ -613,7 +613,7 @@ internal sealed class ScanScreen : ScreenBase
                 int sec = Math.Max(0, (int)(DateTime.UtcNow - _scanStartUtc).TotalSeconds);
                 string doneLabel = ScanDisplay.Summary(_filesScanned, _skipped, _threatsFound, sec);
                 if (cancelled) doneLabel = L.T("scan.cancelled_summary", _filesScanned, _threatsFound);
-                if (processScan)
+                if (job.Kind == ScanScopeKind.Processes)
                     doneLabel += "  " + L.T("scan.processes.result", processesScanned.Count, processesBlocked, processesFailed);
                 if (processScan)
                 {

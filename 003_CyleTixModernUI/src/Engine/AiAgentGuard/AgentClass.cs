@@ -26,6 +26,7 @@ using CyleTix.Telemetry;
 
 using CyleTix.Vapt;
 
+using ZipDataVerification=CyleTix.Vapt.ZipDataVerification;
 
 namespace CyleTix.ModernUI.Engine.AiAgentGuard;
 /// <summary>

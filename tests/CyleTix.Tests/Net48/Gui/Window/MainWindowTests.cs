@@ -36,6 +36,9 @@ public class MainWindowTests
         Environment.SetEnvironmentVariable("CYLETIX_DATA_DIR", data);
         // As on screenshot runs: no parental app guard, backup service or scheduler.
         Environment.SetEnvironmentVariable("CYLETIX_HEADLESS_QA", "1");
+        // The screens' licensing-portal calls (trial, app version, licence status) stay on this machine.
+        foreach (var name in new[] { "CYLETIX_ACTIVATION_URL", "CYLETIX_APPVERSION_URL", "CYLETIX_LICENSE_STATUS_URL", "CYLETIX_TRIAL_URL" })
+            Environment.SetEnvironmentVariable(name, "http://127.0.0.1:9/api/" + name.Substring(8).ToLowerInvariant() + ".php");
         var form = new MainForm(new DemoScanEngine()) { AutoFitToWorkingArea = false };
         try
         {
