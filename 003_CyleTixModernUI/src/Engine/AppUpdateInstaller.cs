@@ -17,7 +17,7 @@ namespace CyleTix.ModernUI.Engine;
 /// </summary>
 public sealed class AppUpdateInstaller
 {
-    public const string RequiredPublisherSubstring = "Example Security Ltd";
+    public const string RequiredPublisherSubstring = AppUpdateManifestVerifier.RequiredPublisher;
 
     public sealed record VerifyResult(bool Ok, string Reason, string? Publisher);
 
