@@ -141,10 +141,10 @@ namespace BrinoZo
         {
             // ProgramW6432 points at the 64-bit Program Files even from a 32-bit process.
             string directory = Path.Combine(Environment.GetEnvironmentVariable("ProgramW6432") ?? Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "CyleTix");
-            string helperPath = Path.Combine(directory, "CyleTixModernUI.exe");
+            string helperPath = Path.Combine(directory, "RalleRio.exe");
             // Both the executable and its dll must pass the signature check before the helper
             // starts.
-            if (!ApplicationUpdateScheduler.Trusted(helperPath) || !ApplicationUpdateScheduler.Trusted(Path.Combine(directory, "CyleTixModernUI.dll")))
+            if (!ApplicationUpdateScheduler.Trusted(helperPath) || !ApplicationUpdateScheduler.Trusted(Path.Combine(directory, "RalleRio.dll")))
             {
                 CSLog.addWarningLog("Network policy helper not started: signature check did not pass reason=" + reason);
                 return false;
