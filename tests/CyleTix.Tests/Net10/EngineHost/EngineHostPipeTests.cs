@@ -64,7 +64,7 @@ public sealed class EngineHostPipeTests : TempDirectoryTest
         string set = HostProcess.BuildSet(Path.Combine(Root, "set"));
         string folder = Path.Combine(Root, "many");
         Directory.CreateDirectory(folder);
-        const int files = 1000;
+        const int files = 5000;
         for (int i = 0; i < files; i++) File.WriteAllText(Path.Combine(folder, i + ".txt"), "clean " + i);
         using var host = StartHost();
         try
@@ -76,7 +76,8 @@ public sealed class EngineHostPipeTests : TempDirectoryTest
             using var second = new PavServiceClient(_pipe);
             Assert.True(second.Connect(15000));
             // The folder scan clears the flag when it starts, so cancel is sent until the scan returns.
-            while (!scan.Wait(50)) second.Cancel();
+            while (!scan.IsCompleted) second.Cancel();
+            scan.Wait();
             var result = scan.Result.GetProperty("folder");
             Assert.True(result.GetProperty("cancelled").GetBoolean());
             Assert.InRange(result.GetProperty("filesScanned").GetInt32(), 0, files - 1);
