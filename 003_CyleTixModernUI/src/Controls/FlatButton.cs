@@ -51,8 +51,9 @@ internal class FlatButton : AccessibleActionControl
             ? Width
             : Width - 16 - (int)(Height * 0.46f) - 8 - 10;
 
+    // An empty caption (an icon-only button) needs no height, however narrow its text lane.
     internal int RequiredCaptionHeight =>
-        CaptionWidth > 0
+        string.IsNullOrEmpty(Text) ? 0 : CaptionWidth > 0
             ? TextRenderer.MeasureText(Text, FitText(Text, CaptionWidth), new Size(CaptionWidth, 0),
                 TextFormatFlags.NoPadding | TextFormatFlags.WordBreak).Height
             : int.MaxValue / 2;

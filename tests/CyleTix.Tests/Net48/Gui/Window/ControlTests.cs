@@ -70,4 +70,23 @@ public class ControlTests
         Assert.Equal(Color.Red.ToArgb(), bmp.GetPixel(40, 20).ToArgb());
         Assert.Equal(Color.White.ToArgb(), bmp.GetPixel(5, 5).ToArgb());
     }
+
+    [Fact]
+    public void ReflowKeepsAnIconOnlyButtonAtItsDesignedHeight()
+    {
+        WindowDisplay.Ensure();
+        // The AI Assistant's send button: no caption, an icon, 52 x 50 at the right of its row.
+        using var root = new Panel { Size = new Size(600, 80) };
+        var send = (Control)Activator.CreateInstance(Ui("Controls.FlatButton"))!;
+        send.GetType().GetProperty("IconName")!.SetValue(send, "send");
+        send.Text = "";
+        send.Bounds = new Rectangle(548, 10, 52, 50);
+        root.Controls.Add(send);
+        var layoutType = Ui("ResponsiveLayout");
+        var layout = Activator.CreateInstance(layoutType, true)!;
+        const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+        layoutType.GetMethod("Remember", flags)!.Invoke(layout, [root]);
+        layoutType.GetMethod("Apply", flags)!.Invoke(layout, [root, 600]);
+        Assert.Equal(50, send.Height);
+    }
 }
