@@ -11,7 +11,13 @@ public sealed class EngineHostPipeTests : TempDirectoryTest
 {
     readonly string _pipe = "CyleTix.EngineHost.Test." + Guid.NewGuid().ToString("N")[..12];
 
-    Process StartHost() => Process.Start(HostProcess.StartInfo(Cache, null, "--pipe", _pipe))!;
+    Process StartHost()
+    {
+        var host = Process.Start(HostProcess.StartInfo(Cache, null, "--pipe", _pipe))!;
+        // The host logs every request: its output is drained so a full pipe never blocks it.
+        host.BeginOutputReadLine(); host.BeginErrorReadLine();
+        return host;
+    }
 
     static JsonElement Raw(string pipe, string cmd, string? arg)
     {
@@ -76,8 +82,7 @@ public sealed class EngineHostPipeTests : TempDirectoryTest
             using var second = new PavServiceClient(_pipe);
             Assert.True(second.Connect(15000));
             // The folder scan clears the flag when it starts, so cancel is sent until the scan returns.
-            while (!scan.IsCompleted) second.Cancel();
-            scan.Wait();
+            while (!scan.Wait(5)) second.Cancel();
             var result = scan.Result.GetProperty("folder");
             Assert.True(result.GetProperty("cancelled").GetBoolean());
             Assert.InRange(result.GetProperty("filesScanned").GetInt32(), 0, files - 1);
