@@ -70,7 +70,7 @@ public sealed class EngineHostPipeTests : TempDirectoryTest
         string set = HostProcess.BuildSet(Path.Combine(Root, "set"));
         string folder = Path.Combine(Root, "many");
         Directory.CreateDirectory(folder);
-        const int files = 5000;
+        const int files = 30000;
         for (int i = 0; i < files; i++) File.WriteAllText(Path.Combine(folder, i + ".txt"), "clean " + i);
         using var host = StartHost();
         try
