@@ -19,7 +19,7 @@ public sealed class DefinitionUpdateTests : TempDirectoryTest
         string active = Path.Combine(Root, "Definitions");
         string feed = Path.Combine(Root, "feed");
         string previous = Environment.GetEnvironmentVariable("CYLETIX_DEFINITIONS_MANIFEST_URL") ?? "";
-        using var server = new FeedServer(feed, EngineHostCommandLineTests.FreePort());
+        using var server = new FeedServer(feed, LoopbackPort.Free());
         Environment.SetEnvironmentVariable("CYLETIX_DEFINITIONS_MANIFEST_URL", server.ManifestUrl);
         try
         {

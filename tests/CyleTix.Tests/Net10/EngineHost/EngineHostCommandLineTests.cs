@@ -93,7 +93,7 @@ public sealed class EngineHostCommandLineTests : TempDirectoryTest
     {
         Assert.Equal(2, HostProcess.Run(Cache, null, "--sentry-test").Exit);
 
-        int port = FreePort();
+        int port = LoopbackPort.Free();
         using var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();
@@ -108,14 +108,5 @@ public sealed class EngineHostCommandLineTests : TempDirectoryTest
         var env = new Dictionary<string, string?> { ["SENTRY_DSN"] = $"http://publickey@127.0.0.1:{port}/42" };
         Assert.Equal(0, HostProcess.Run(Cache, env, "--sentry-test").Exit);
         Assert.Equal("/api/42/envelope/", received.Result);
-    }
-
-    internal static int FreePort()
-    {
-        var socket = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        socket.Start();
-        int port = ((IPEndPoint)socket.LocalEndpoint).Port;
-        socket.Stop();
-        return port;
     }
 }

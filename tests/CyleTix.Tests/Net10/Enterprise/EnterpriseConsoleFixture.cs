@@ -20,14 +20,8 @@ public sealed class EnterpriseConsoleFixture : IDisposable
 
     public EnterpriseConsoleFixture()
     {
-        Standin = new EnterpriseConsole("http://127.0.0.1:" + FreePort() + "/", Path.Combine(Root, "console"));
+        Standin = new EnterpriseConsole("http://127.0.0.1:" + LoopbackPort.Free() + "/", Path.Combine(Root, "console"));
         Environment.SetEnvironmentVariable("CYLETIX_ENTERPRISE_URL", Standin.Url);
-    }
-
-    public static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0); listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port; listener.Stop(); return port;
     }
 
     public string Dir(string name) { var d = Path.Combine(Root, name + "-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(d); return d; }

@@ -15,7 +15,7 @@ public sealed class RelayTests(EnterpriseConsoleFixture console)
         var content = RandomNumberGenerator.GetBytes(70000);
         var hash = Convert.ToHexStringLower(SHA256.HashData(content));
         File.WriteAllBytes(EnterpriseRelay.CachePath(served, hash), content);
-        int port = EnterpriseConsoleFixture.FreePort();
+        int port = LoopbackPort.Free();
         using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(30));
         var relay = EnterpriseRelay.Serve("127.0.0.1", port, served, stop.Token);
         using var http = new HttpClient();
@@ -37,7 +37,7 @@ public sealed class RelayTests(EnterpriseConsoleFixture console)
         var source = new DirectoryInfo(AppContext.BaseDirectory);
         while (!Directory.Exists(Path.Combine(source.FullName, "004_CyleTixEngineHost", "definitions"))) source = source.Parent!;
         var set = Path.Combine(source.FullName, "004_CyleTixEngineHost", "definitions");
-        int port = EnterpriseConsoleFixture.FreePort();
+        int port = LoopbackPort.Free();
         using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(60));
         var relay = EnterpriseDefinitionRelay.Serve("127.0.0.1", port, set, stop.Token);
         var installed = console.Dir("relay-installed");

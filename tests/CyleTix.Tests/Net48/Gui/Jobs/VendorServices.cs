@@ -35,13 +35,6 @@ static class VendorServices
             if (name.StartsWith("CYLETIX_", StringComparison.Ordinal)) Environment.SetEnvironmentVariable(name, value);
     }
 
-    static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        try { return ((IPEndPoint)l.LocalEndpoint).Port; } finally { l.Stop(); }
-    }
-
     static Dictionary<string, string> Start()
     {
         var root = RepoRoot;
@@ -53,7 +46,7 @@ static class VendorServices
         Directory.CreateDirectory(work);
         File.WriteAllText(Path.Combine(work, "setup.exe"), "CyleTix test setup " + ReleaseVersion + "\n");
         File.WriteAllText(Path.Combine(work, "hashes.txt"), ListedHash.ToLowerInvariant() + " malicious\n");
-        int port = FreePort(), modelPort = FreePort();
+        int port = LoopbackPort.Free(), modelPort = LoopbackPort.Free();
         var command = $"dotnet '{dll}' --port {port} --model-port {modelPort} --hashes hashes.txt --setup setup.exe --version {ReleaseVersion} "
             + $"--definitions '{Path.Combine(root, "004_CyleTixEngineHost", "definitions")}'";
         // A watcher stops the stand-in once this test process has ended (the test host may end without ProcessExit).
