@@ -376,15 +376,9 @@ public sealed class GuiRealtimeShield : IDisposable
                 }
                 if (CyleTix.Detection.ScriptInspectionPolicy.IsDevelopmentPath(path))
                     continue;
-                // Ignore tiny files (< 64 bytes) before any engine work —
-                // no realistic threat is that small; would only add noise.
-                try
-                {
-                    // This is a cheap size pre-check before the stability wait. A file that
-                    // vanished is skipped through the catch.
-                    if (new FileInfo(path).Length < 64) continue;
-                }
-                catch { continue; }
+                // A file that vanished is skipped. Tiny files (< 64 bytes) are ignored only after
+                // the stability wait, since a file may be created empty and filled moments later.
+                if (!File.Exists(path)) continue;
 
                 // Wait for the writer to finish before any scan, so the file is complete
                 // and still there when it is read.

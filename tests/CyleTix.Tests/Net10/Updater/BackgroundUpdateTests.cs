@@ -31,7 +31,7 @@ public sealed class BackgroundUpdateTests : IDisposable
         Directory.CreateDirectory(Stage);
         foreach (string f in BackgroundUpdate.BundleFiles)
             File.Copy(Path.Combine(AppContext.BaseDirectory, f == "CyleTixUpdater.exe" ? "CyleTixUpdater" : f), Path.Combine(Installed, f));
-        File.Copy(Path.Combine(AppContext.BaseDirectory, "CyleTixUpdater.dll"), Path.Combine(Installed, "RalleRio.exe")); // version 1.0.0.0
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "CyleTixUpdater.dll"), Path.Combine(Installed, "RalleRio.exe")); // the release, 1.0.4.1
         File.WriteAllText(Path.Combine(_root, "key.xml"), _key.ToXmlString(false));
         using var certKey = RSA.Create(2048);
         var request = new CertificateRequest("CN=localhost", certKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
@@ -64,7 +64,7 @@ public sealed class BackgroundUpdateTests : IDisposable
 
     private void Serve(string version, RSA signer, byte[] setup)
     {
-        string json = JsonSerializer.Serialize(new { schema_version = 1, channel = "app", version, url = Url("/setup.exe"), size = setup.Length, sha256 = Convert.ToHexStringLower(SHA256.HashData(setup)), publisher = "CyleTix Private Limited", rollback_version = "1.0.0.0" });
+        string json = JsonSerializer.Serialize(new { schema_version = 1, channel = "app", version, url = Url("/setup.exe"), size = setup.Length, sha256 = Convert.ToHexStringLower(SHA256.HashData(setup)), publisher = "CyleTix Private Limited", rollback_version = "1.0.4.1" });
         _files["/app.json"] = Encoding.UTF8.GetBytes(json);
         _files["/app.sig"] = Encoding.ASCII.GetBytes(Convert.ToBase64String(signer.SignData(AppUpdateManifestVerifier.CanonicalBytesForSign(json), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)));
         _files["/setup.exe"] = setup;
@@ -85,7 +85,7 @@ public sealed class BackgroundUpdateTests : IDisposable
     [Fact]
     public void DisabledPolicy_DoesNothing()
     {
-        Serve("1.0.0.1", _key, new byte[] { 1 });
+        Serve("1.0.4.2", _key, new byte[] { 1 });
         Assert.Equal((0, null), Run(false));
     }
 
@@ -93,16 +93,16 @@ public sealed class BackgroundUpdateTests : IDisposable
     public void Manifest_SignatureThenVersionThenSetupDecideTheStatus()
     {
         using var other = RSA.Create(2048);
-        Serve("1.0.0.1", other, new byte[] { 1 });
+        Serve("1.0.4.2", other, new byte[] { 1 });
         var (exit, state) = Run(true);
         Assert.Equal((1, "failed", "manifest_signature_invalid"), (exit, state!.Status, state.Detail));
-        Serve("1.0.0.0", _key, new byte[] { 1 });
+        Serve("1.0.4.1", _key, new byte[] { 1 });
         (exit, state) = Run(true);
         Assert.Equal((0, "idle", ""), (exit, state!.Status, state.Candidate));
         // A newer version is downloaded and its hash checked; its publisher needs Windows.
-        Serve("1.0.0.1", _key, new byte[] { 1, 2, 3 });
+        Serve("1.0.4.2", _key, new byte[] { 1, 2, 3 });
         (exit, state) = Run(true);
-        Assert.Equal(("failed", "setup_publisher_invalid", "1.0.0.1"), (state!.Status, state.Detail, state.Candidate));
+        Assert.Equal(("failed", "setup_publisher_invalid", "1.0.4.2"), (state!.Status, state.Detail, state.Candidate));
         Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(Stage, "background", "CyleTix-TotalSecurity-Setup-pending.exe")));
         _files["/setup.exe"] = new byte[] { 1, 2, 4 };
         File.Delete(Path.Combine(Stage, "background", "CyleTix-TotalSecurity-Setup-pending.exe"));
@@ -113,12 +113,12 @@ public sealed class BackgroundUpdateTests : IDisposable
     public void AutomaticJob_EndsTheScheduledInstallInStatus()
     {
         string setup = Path.Combine(_root, "setup.exe"); File.WriteAllText(setup, "setup");
-        File.WriteAllText(Path.Combine(Stage, "status.json"), JsonSerializer.Serialize(new BackgroundState { Status = "install_scheduled", Candidate = "1.0.0.1" }));
+        File.WriteAllText(Path.Combine(Stage, "status.json"), JsonSerializer.Serialize(new BackgroundState { Status = "install_scheduled", Candidate = "1.0.4.2" }));
         string job = Path.Combine(_root, "update-job.json");
-        File.WriteAllText(job, JsonSerializer.Serialize(new { version = "1.0.0.0", target = "1.0.0.1", installer = setup, sha256 = BackgroundUpdate.Hash(setup), publisher = "CyleTix Private Limited", rollbackPath = setup, rollbackSha256 = BackgroundUpdate.Hash(setup), currentVersion = "1.0.0.0", automatic = true }));
+        File.WriteAllText(job, JsonSerializer.Serialize(new { version = "1.0.4.1", target = "1.0.4.2", installer = setup, sha256 = BackgroundUpdate.Hash(setup), publisher = "CyleTix Private Limited", rollbackPath = setup, rollbackSha256 = BackgroundUpdate.Hash(setup), currentVersion = "1.0.4.1", automatic = true }));
         using (var p = Process.Start(new ProcessStartInfo(Path.Combine(Installed, "CyleTixUpdater.exe")) { WorkingDirectory = _root, UseShellExecute = false, ArgumentList = { job } })!) { Assert.True(p.WaitForExit(30000)); Assert.Equal(40, p.ExitCode); }
         var state = JsonSerializer.Deserialize<BackgroundState>(File.ReadAllText(Path.Combine(Stage, "status.json")))!;
-        Assert.Equal(("failed", "setup_verification_failed", "1.0.0.1"), (state.Status, state.Detail, state.Candidate));
+        Assert.Equal(("failed", "setup_verification_failed", "1.0.4.2"), (state.Status, state.Detail, state.Candidate));
     }
 
     [Fact]

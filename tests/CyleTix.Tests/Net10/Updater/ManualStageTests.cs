@@ -23,7 +23,7 @@ public sealed class ManualStageTests : IDisposable
         string bin = AppContext.BaseDirectory;
         foreach (string f in BackgroundUpdate.BundleFiles)
             File.Copy(Path.Combine(bin, f == "CyleTixUpdater.exe" ? "CyleTixUpdater" : f), Path.Combine(Installed, f));
-        // Any managed file with a FileVersion stands for the installed app: this one is 1.0.0.0.
+        // Any managed file with a FileVersion stands for the installed app: this one carries the release, 1.0.4.1.
         File.Copy(Path.Combine(bin, "CyleTixUpdater.dll"), Path.Combine(Installed, "RalleRio.exe"));
         using var key = RSA.Create(2048);
         File.WriteAllText(Path.Combine(Installed, "resources", "update-public-key", "cyletix-update-public.xml"), key.ToXmlString(false));
@@ -45,7 +45,7 @@ public sealed class ManualStageTests : IDisposable
     [Fact]
     public void StagingJob_ChecksTheInstallThenStopsAtThePublisherAndReportsIt()
     {
-        Assert.Equal(30, Stage(Setup, "1.0.0.1", "https://localhost/app-version.json"));
+        Assert.Equal(30, Stage(Setup, "1.0.4.2", "https://localhost/app-version.json"));
         using var result = JsonDocument.Parse(File.ReadAllText(Path.Combine(Installed, ".update-stage", "manual-stage-result.json")));
         Assert.False(result.RootElement.GetProperty("ok").GetBoolean());
         Assert.Equal(30, result.RootElement.GetProperty("code").GetInt32());
@@ -56,13 +56,13 @@ public sealed class ManualStageTests : IDisposable
     public void Stage_RefusesEachBadRequestWithItsCode()
     {
         const string manifest = "https://localhost/app-version.json";
-        Assert.Equal(26, Stage(Setup, "1.0.0.1", "http://localhost/app-version.json"));
+        Assert.Equal(26, Stage(Setup, "1.0.4.2", "http://localhost/app-version.json"));
         Assert.Equal(26, Stage(Setup, "1.0.1", manifest));
-        Assert.Equal(26, Stage(Path.Combine(_root, "missing.exe"), "1.0.0.1", manifest));
-        Assert.Equal(27, Stage(Setup, "1.0.0.1", manifest, Path.Combine(AppContext.BaseDirectory, "CyleTixUpdater")));
-        Assert.Equal(28, Stage(Setup, "1.0.0.0", manifest));
+        Assert.Equal(26, Stage(Path.Combine(_root, "missing.exe"), "1.0.4.2", manifest));
+        Assert.Equal(27, Stage(Setup, "1.0.4.2", manifest, Path.Combine(AppContext.BaseDirectory, "CyleTixUpdater")));
+        Assert.Equal(28, Stage(Setup, "1.0.4.1", manifest));
         File.Delete(Path.Combine(Installed, "CyleTixUpdater.deps.json"));
-        Assert.Equal(29, Stage(Setup, "1.0.0.1", manifest));
+        Assert.Equal(29, Stage(Setup, "1.0.4.2", manifest));
     }
 
     [Fact]
@@ -73,7 +73,7 @@ public sealed class ManualStageTests : IDisposable
         File.WriteAllText(Setup, "#!/bin/sh\ntouch '" + marker + "'\n");
         File.SetUnixFileMode(Setup, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         string job = Path.Combine(_root, "update-job.json");
-        File.WriteAllText(job, JsonSerializer.Serialize(new { version = "1.0.0.0", target = "1.0.0.1", installer = Setup, sha256 = BackgroundUpdate.Hash(Setup), publisher = "CyleTix Private Limited", rollbackPath = Setup, rollbackSha256 = BackgroundUpdate.Hash(Setup), currentVersion = "1.0.0.0", automatic = false }));
+        File.WriteAllText(job, JsonSerializer.Serialize(new { version = "1.0.4.1", target = "1.0.4.2", installer = Setup, sha256 = BackgroundUpdate.Hash(Setup), publisher = "CyleTix Private Limited", rollbackPath = Setup, rollbackSha256 = BackgroundUpdate.Hash(Setup), currentVersion = "1.0.4.1", automatic = false }));
         var info = new ProcessStartInfo(Path.Combine(Installed, "CyleTixUpdater.exe")) { WorkingDirectory = _root, UseShellExecute = false, ArgumentList = { job } };
         using (var p = Process.Start(info)!) { Assert.True(p.WaitForExit(30000)); Assert.Equal(40, p.ExitCode); }
         Assert.False(File.Exists(marker));

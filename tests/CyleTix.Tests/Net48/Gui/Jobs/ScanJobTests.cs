@@ -4,7 +4,8 @@ using CyleTix.ModernUI.Engine;
 namespace CyleTix.Tests.Gui.Jobs;
 
 /// <summary>Scan and remove threats: the engine the program builds (Program.CreateEngine starts the engine host
-/// with the shipped definitions), the scan screen's ScanItem and quarantine, and the LabCli scan modes.</summary>
+/// with the shipped definitions), the scan screen's ScanItem and quarantine, the LabCli scan modes and the real-time
+/// shield.</summary>
 [Collection("GUI data directory")]
 public sealed class ScanJobTests : JobEnvironment
 {
@@ -85,5 +86,40 @@ public sealed class ScanJobTests : JobEnvironment
         var report = Path.Combine(DataDir, "report.json");
         Assert.Equal(1, Run("--scan-path", DataDir, "--scan-report", report));
         Assert.Contains("\"status\": \"DETECTED\"", File.ReadAllText(report));
+    }
+
+    [Fact]
+    public void ShieldScansAFileCreatedEmptyAndFilledAMomentLater()
+    {
+        // The shield watches the temp folder too: the program's own data (activity log) goes elsewhere, as it does
+        // for a user, so that the shield is idle when the file appears.
+        var data = Path.Combine(AppContext.BaseDirectory, "shield-data-" + Guid.NewGuid().ToString("N"));
+        Environment.SetEnvironmentVariable("CYLETIX_DATA_DIR", data);
+        var watched = Path.Combine(DataDir, "downloads");
+        Directory.CreateDirectory(watched);
+        Environment.SetEnvironmentVariable("CYLETIX_RT_WATCH_DIR", watched);
+        var engine = (IScanEngine)Internal.Call("CyleTix.ModernUI.Program", "CreateEngine", false)!;
+        var hits = new System.Collections.Concurrent.ConcurrentQueue<ThreatHit>();
+        var shield = new GuiRealtimeShield(engine, hits.Enqueue);
+        try
+        {
+            shield.Start();
+            Assert.Contains(watched, shield.WatchedRoots);
+            Thread.Sleep(2000);
+            // As a copy or a download writes: the file appears empty, its content follows a moment later.
+            var file = Path.Combine(watched, "setup.com");
+            File.WriteAllBytes(file, []);
+            Thread.Sleep(400);
+            File.WriteAllBytes(file, CyleTix.Canary.TestPattern.Bytes());
+            for (int i = 0; i < 100 && !hits.Any(h => h.Path == file); i++) Thread.Sleep(100);
+            Assert.Contains(hits, h => h.Path == file && h.Action == ThreatAction.Quarantined);
+            Assert.False(File.Exists(file));
+        }
+        finally
+        {
+            shield.Dispose();
+            Environment.SetEnvironmentVariable("CYLETIX_RT_WATCH_DIR", null);
+            try { Directory.Delete(data, true); } catch (IOException) { }
+        }
     }
 }

@@ -1,5 +1,8 @@
+using System.Diagnostics;
 using System.IO;
+using System.Windows.Forms;
 using CyleTix.ModernUI.Engine;
+using CyleTix.Tests.Gui.Window;
 
 namespace CyleTix.Tests.Gui.Jobs;
 
@@ -63,4 +66,37 @@ public sealed class SettingsJobTests : JobEnvironment
         Assert.Throws<UnauthorizedAccessException>(() => On(loaded, "SetPin", "1111", "0000"));
         Assert.Throws<ArgumentException>(() => On(loaded, "SetPin", "12a4", "4826"));
     }
+
+    [Fact]
+    public void AppLockedOnTheAppsPageIsStoredAsTheGuardMatchesItsProcess()
+    {
+        WindowDisplay.Ensure();
+        // A program in the user's profile, running: the guard compares each entry with MainModule.FileName.
+        var game = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "game-" + Guid.NewGuid().ToString("N") + ".exe");
+        File.Copy("/bin/sleep", game);
+        var screenType = typeof(OfflineScanEngine).Assembly.GetType("CyleTix.ModernUI.Screens.ParentalControlScreen", true)!;
+        using var screen = (Control)Activator.CreateInstance(screenType, new DemoScanEngine())!;
+        using var running = Process.Start(new ProcessStartInfo(game, "30") { UseShellExecute = false })!;
+        try
+        {
+            var add = Descendants(screen).Single(c => c.GetType().Name == "FlatButton" && c.Text == CyleTix.ModernUI.Localization.L.T("family.apps.add"));
+            var page = add.Parent!;
+            while (!page.Controls.OfType<TextBox>().Any()) page = page.Parent!;
+            page.Controls.OfType<TextBox>().Single().Text = game;
+            typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(add, [EventArgs.Empty]);
+
+            var policy = Internal.Call("CyleTix.ModernUI.Engine.ParentalControlPolicy", "Load", (string?)null)!;
+            var stored = Assert.Single((string[])policy.GetType().GetProperty("Applications")!.GetValue(policy)!);
+            Assert.True((bool)Internal.Call("CyleTix.ModernUI.Engine.ParentalAppGuard", "AllowedTarget", stored)!);
+            Assert.Equal(running.MainModule!.FileName, stored);
+        }
+        finally
+        {
+            try { running.Kill(); } catch (InvalidOperationException) { }
+            running.WaitForExit();
+            File.Delete(game);
+        }
+    }
+
+    static IEnumerable<Control> Descendants(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(Descendants(x)));
 }
