@@ -12,7 +12,8 @@ internal static class AgentProgram
     private static async Task<int> Main(string[] args)
     {
         var verb = args.Length > 0 ? args[0] : "";
-        string Dir() => args.Length > 1 ? args[1] : throw new ArgumentException(verb + " <directory>");
+        if (verb.StartsWith("--selftest-") && args.Length < 2) { Console.Error.WriteLine("usage: " + verb + " <directory>"); return 2; }
+        string Dir() => args[1];
         switch (verb)
         {
             case "--enroll": return await EnterpriseEnrollment.Run(args);
