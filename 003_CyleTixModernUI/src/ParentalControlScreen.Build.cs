@@ -36,7 +36,7 @@ sealed partial class ParentalControlScreen
   var appList=Output(apps,250,420);
   void ShowApps(){appList.SetItems(_policy.Applications.Select(a=>new LuxuryFindingList.Item(a,T("family.apps.locked"),T("family.web.listed"),null,T("lux.remove"),()=>{try{Authorize();}catch(UnauthorizedAccessException){MessageBox.Show(FindForm(),T("family.pin.required"));return;}_policy.Applications=_policy.Applications.Where(x=>x!=a).ToArray();_policy.Save();ShowApps();Refresh();})));}
   ShowApps();
-  Action(apps,190,"family.apps.add",()=>{Authorize();var name=Path.GetFullPath(app.Text.Trim());if(name.Length==0)throw new ArgumentException();_policy.Applications=_policy.Applications.Append(name).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();_policy.Save();app.Clear();ShowApps();Refresh();return Task.CompletedTask;});
+  Action(apps,190,"family.apps.add",()=>{Authorize();var name=Path.GetFullPath(app.Text.Trim());_policy.Applications=_policy.Applications.Append(name).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();_policy.Save();app.Clear();ShowApps();Refresh();return Task.CompletedTask;});
 
   var study=Page();Hero(study,"family.study.title","family.study.note");
   var on=new CheckBox{Text=T("family.study.enable"),Checked=_policy.StudyMode,Location=new Point(18,140),Size=new Size(ContentWidth-36,32),Font=Theme.Body(10)};study.Controls.Add(on);
