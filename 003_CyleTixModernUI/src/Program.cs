@@ -526,8 +526,8 @@ internal static partial class Program
         {
             Ok("live latest non-empty", liveR.LatestVersion.Length > 0);
             Ok("current build up-to-date", !new AppVersionClient("1.0.4.1").ShouldOfferUpdate(liveR));
-            var oldR = await new AppVersionClient("0.0.0").CheckAsync();
-            Ok("old client => update offered", oldR.Reachable && new AppVersionClient("0.0.0").ShouldOfferUpdate(oldR));
+            var oldR = await new AppVersionClient("0.0.0", "0.0.0").CheckAsync();
+            Ok("old client => update offered", oldR.Reachable && new AppVersionClient("0.0.0", "0.0.0").ShouldOfferUpdate(oldR));
         }
         else Console.WriteLine("  (live app-version endpoint unreachable — live checks skipped; offline OK)");
         Console.WriteLine($"app-version selftest: {pass} passed, {fail} failed");
