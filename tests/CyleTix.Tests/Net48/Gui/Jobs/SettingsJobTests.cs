@@ -3,6 +3,7 @@ using System.IO;
 using System.Windows.Forms;
 using CyleTix.ModernUI.Engine;
 using CyleTix.Tests.Gui.Window;
+using static CyleTix.Tests.Gui.Window.ControlTree;
 
 namespace CyleTix.Tests.Gui.Jobs;
 
@@ -83,7 +84,7 @@ public sealed class SettingsJobTests : JobEnvironment
             var page = add.Parent!;
             while (!page.Controls.OfType<TextBox>().Any()) page = page.Parent!;
             page.Controls.OfType<TextBox>().Single().Text = game;
-            typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(add, [EventArgs.Empty]);
+            Click(add);
 
             var policy = Internal.Call("CyleTix.ModernUI.Engine.ParentalControlPolicy", "Load", (string?)null)!;
             var stored = Assert.Single((string[])policy.GetType().GetProperty("Applications")!.GetValue(policy)!);
@@ -97,6 +98,4 @@ public sealed class SettingsJobTests : JobEnvironment
             File.Delete(game);
         }
     }
-
-    static IEnumerable<Control> Descendants(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(Descendants(x)));
 }

@@ -4,6 +4,7 @@ using System.Windows.Forms;
 using CyleTix.ModernUI;
 using CyleTix.ModernUI.Engine;
 using CyleTix.Tests.Gui.Window;
+using static CyleTix.Tests.Gui.Window.ControlTree;
 
 namespace CyleTix.Tests.Gui.Jobs;
 
@@ -35,7 +36,7 @@ public sealed class TrayJobTests : JobEnvironment
             items[1].PerformClick();   // Quick scan
             Application.DoEvents();
             Assert.True(form.Visible);
-            Assert.Contains(form.Controls.Cast<Control>().SelectMany(Descendants), c => c.GetType().Name == "ScanScreen" && c.Visible);
+            Assert.Contains(Descendants(form), c => c.GetType().Name == "ScanScreen" && c.Visible);
 
             items[3].PerformClick();   // Exit
             Application.DoEvents();
@@ -48,6 +49,4 @@ public sealed class TrayJobTests : JobEnvironment
             Environment.SetEnvironmentVariable("CYLETIX_HEADLESS_QA", null);
         }
     }
-
-    static IEnumerable<Control> Descendants(Control c) => new[] { c }.Concat(c.Controls.Cast<Control>().SelectMany(Descendants));
 }

@@ -2,6 +2,7 @@ using System.Drawing;
 using System.Reflection;
 using System.Windows.Forms;
 using CyleTix.ModernUI;
+using static CyleTix.Tests.Gui.Window.ControlTree;
 
 namespace CyleTix.Tests.Gui.Window;
 
@@ -13,8 +14,6 @@ namespace CyleTix.Tests.Gui.Window;
 public class ControlTests
 {
     static Type Ui(string name) => typeof(MainForm).Assembly.GetType("CyleTix.ModernUI." + name, true)!;
-
-    static void Click(Control c) => typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(c, [EventArgs.Empty]);
 
     [Fact]
     public void FitFontKeepsAFittingFontAndShrinksALongTextDownToTheFloor()

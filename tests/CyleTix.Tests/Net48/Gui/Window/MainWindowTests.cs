@@ -3,6 +3,7 @@ using System.Linq;
 using System.Windows.Forms;
 using CyleTix.ModernUI;
 using CyleTix.ModernUI.Engine;
+using static CyleTix.Tests.Gui.Window.ControlTree;
 
 namespace CyleTix.Tests.Gui.Window;
 
@@ -19,8 +20,6 @@ public class MainWindowTests
         ["Logs"] = "LogsScreen", ["AI Assistant"] = "AIAssistantScreen", ["Settings"] = "SettingsScreen",
         ["Account"] = "AboutScreen", ["Help"] = "HelpScreen",
     };
-
-    static IEnumerable<Control> Descendants(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(Descendants(x)));
 
     /// <summary>The screen the content host shows: a visible screen with no screen above it.</summary>
     static UserControl Shown(Form form) => Descendants(form).OfType<UserControl>()
