@@ -65,7 +65,8 @@ public static class MailPosture
             // A duplicated or absent field yields null, so the mismatch check stays silent and the
             // duplicate finding stands alone.
             if (!fields.TryGetValue(field, out var values) || values.Count != 1) return null;
-            var match = Regex.Match(values[0], @"@([A-Za-z0-9.-]+)");
+            var match = Regex.Match(values[0], @"<[^<>]*@([A-Za-z0-9.-]+)\s*>", RegexOptions.RightToLeft);
+            if (!match.Success) match = Regex.Match(values[0], @"@([A-Za-z0-9.-]+)");
             return match.Success ? match.Groups[1].Value.TrimEnd('.').ToLowerInvariant() : null;
         }
     }

@@ -42,6 +42,13 @@ public class MailPostureTests
         Assert.Contains("missing-from", MailPosture.Analyze("Subject: x\n\n").Findings);
     }
 
+    [Fact]
+    public void Analyze_TakesTheDomainOfTheAngleAddressNotOfTheDisplayName()
+    {
+        var r = MailPosture.Analyze("From: \"ceo@b.invalid\" <ceo@a.invalid>\r\nReply-To: r@b.invalid\r\n\r\nbody");
+        Assert.Contains("reply-to-domain-mismatch", r.Findings);
+    }
+
     [Theory]
     [InlineData("not mail")]
     [InlineData("no colon here\n\nbody")]
