@@ -52,4 +52,11 @@ public class DetectionPolicyTests
         using var plain = new MemoryStream("Content-Type: text/plain\r\n\r\nCYLETIX MARKER"u8.ToArray());
         Assert.Equal("part:message.bin", EmailSecurityInspector.Inspect(plain, "mail.eml", (s, n) => new StreamReader(s).ReadToEnd().Contains("CYLETIX MARKER") ? "part:" + n : null));
     }
+
+    [Fact]
+    public void Multipart_child_without_headers_is_inspected_from_its_first_line()
+    {
+        using var mail = new MemoryStream("Content-Type: multipart/mixed; boundary=b\r\n\r\n--b\r\n\r\nCYLETIX MARKER\r\n\r\nsecond\r\n--b--\r\n"u8.ToArray());
+        Assert.NotNull(EmailSecurityInspector.Inspect(mail, "mail.eml", (s, n) => new StreamReader(s).ReadToEnd().Contains("CYLETIX MARKER") ? "part:" + n : null));
+    }
 }

@@ -63,6 +63,7 @@ public static class PavInnerContentScanner
         // CRLF header ends are tried first. LF-only messages fall back to a 2-character separator.
         int split=part.IndexOf("\r\n\r\n",StringComparison.Ordinal);int separator=4;
         if(split<0){split=part.IndexOf("\n\n",StringComparison.Ordinal);separator=2;}
+        if(part.StartsWith("\r\n",StringComparison.Ordinal)){split=0;separator=2;}else if(part.StartsWith('\n')){split=0;separator=1;}
         string headers=split>=0?part[..split]:"";string body=split>=0?part[(split+separator)..]:part;
         // Folded header lines are joined, so a boundary or filename split across lines still
         // matches.
@@ -76,7 +77,7 @@ public static class PavInnerContentScanner
             if(lines.Count<2||!lines[^1].Groups[1].Success)throw new InvalidDataException("Unterminated MIME; scan incomplete");
             // Text between each pair of delimiters is one child part. Child parts inherit the
             // parent's name unless they declare their own.
-            for(int i=0;i<lines.Count-1;i++){int s=lines[i].Index+lines[i].Length;var result=ScanMime(body[s..lines[i+1].Index].TrimStart('\r','\n').TrimEnd('\r','\n'),name,inspect,ref parts,ref total,depth+1);if(result!=null)return result;}
+            for(int i=0;i<lines.Count-1;i++){int s=lines[i].Index+lines[i].Length;var result=ScanMime(body[(s+1)..lines[i+1].Index].TrimEnd('\r','\n'),name,inspect,ref parts,ref total,depth+1);if(result!=null)return result;}
             return null;
         }
         var filename=System.Text.RegularExpressions.Regex.Match(headers,@"(?:filename|name)\s*=\s*(?:""([^""]+)""|([^;\s]+))",System.Text.RegularExpressions.RegexOptions.IgnoreCase);
