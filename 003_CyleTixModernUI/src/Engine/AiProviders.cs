@@ -126,6 +126,7 @@ public static class AiProviders
                 // not saved.
                 var model = OllamaModel.Length > 0 ? OllamaModel : status.Models[0];
                 var r = await OllamaGenerateAsync(model, "Reply with the single word: OK").ConfigureAwait(false);
+                if (r.StartsWith("[error]")) return new TestResult(false, r.Substring(7).Trim());
                 return r.Length > 0 ? new TestResult(true, "Connected to Ollama · model '" + model + "' replied.") : new TestResult(false, "Ollama reachable but the model did not reply. Try a different model.");
             }
             else
