@@ -27,9 +27,10 @@ public static class AppPaths
         {
             var full = Path.GetFullPath(path);
             var root = Path.GetFullPath(VaultDir);
-            // A plain prefix match with no separator check, so a sibling such as "vault2" under
-            // the data folder also matches.
-            return full.StartsWith(root, StringComparison.OrdinalIgnoreCase);
+            // Matches the vault folder itself or anything below it; a sibling such as "vault2"
+            // under the data folder does not match.
+            return full.Equals(root, StringComparison.OrdinalIgnoreCase)
+                || full.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
         }
         catch { return false; }
     }

@@ -59,6 +59,20 @@ public sealed class ScanJobTests : JobEnvironment
     }
 
     [Fact]
+    public void ScanWalkSkipsTheVaultButNotAFolderBesideIt()
+    {
+        var kept = Path.Combine(AppPaths.VaultDir, "kept.bin");
+        var beside = Path.Combine(AppPaths.VaultDir + "2", "sample.txt");
+        Directory.CreateDirectory(AppPaths.VaultDir);
+        Directory.CreateDirectory(Path.GetDirectoryName(beside)!);
+        File.WriteAllText(kept, TestSample);
+        File.WriteAllText(beside, TestSample);
+        var walked = RecursiveFileEnumerator.Enumerate(new[] { DataDir }).ToDictionary(e => e.Path, e => e.Kind);
+        Assert.Equal(RecursiveFileEnumerator.EntryKind.FileSkipped, walked[kept]);
+        Assert.Equal(RecursiveFileEnumerator.EntryKind.File, walked[beside]);
+    }
+
+    [Fact]
     public void LabCliScanPathExitsByVerdict()
     {
         var sample = Path.Combine(DataDir, "sample.txt");
