@@ -136,6 +136,7 @@ public sealed class AppUpdateCoordinator : IDisposable
         if (client.IsStaleOrOlderThanCurrent(info) || !client.ShouldOfferUpdate(info))
         {
             LastStatus = "up_to_date";
+            RestartRequired = false;
             LastError = null;
             Persist();
             return;
