@@ -37,13 +37,14 @@ public sealed class AppUpdateInstaller
         try
         {
             if (!File.Exists(filePath)) return new(false, "file_missing", null);
-            // The chain is validated before the publisher is looked at. The publisher is matched
-            // as a case-insensitive substring of the subject.
+            // The chain is validated before the publisher is looked at. The publisher must equal
+            // the certificate's common name, ignoring case.
             if (!global::CyleTix.Updater.AuthenticodeTrust.IsValid(filePath))
                 return new(false, "authenticode_invalid", null);
             using var cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(filePath));
             var subject = cert.Subject ?? "";
-            if (subject.IndexOf(RequiredPublisherSubstring, StringComparison.OrdinalIgnoreCase) < 0)
+            var publisherName = cert.GetNameInfo(X509NameType.SimpleName, false) ?? "";
+            if (!string.Equals(publisherName, RequiredPublisherSubstring, StringComparison.OrdinalIgnoreCase))
                 return new(false, "wrong_publisher", subject);
             return new(true, "ok", subject);
         }
