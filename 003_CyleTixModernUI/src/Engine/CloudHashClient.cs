@@ -137,9 +137,9 @@ internal static class CloudHashClient
             var ttl = root.TryGetProperty("cache_ttl_seconds", out var ttlE) && ttlE.ValueKind == JsonValueKind.Number
                 ? TimeSpan.FromSeconds(Math.Clamp(ttlE.GetInt32(), 30, 3600))
                 : verdict == "clean" ? TimeSpan.FromMinutes(10) : TimeSpan.FromSeconds(30);
-            // A missing verdict is cached as "clean", so later hits within the TTL return "clean"
-            // though this call returns null.
-            Cache[sha256] = new Cached(DateTimeOffset.UtcNow.Add(ttl), verdict ?? "clean");
+            // A missing verdict is not cached, so the next call asks again.
+            if (verdict is null) return null;
+            Cache[sha256] = new Cached(DateTimeOffset.UtcNow.Add(ttl), verdict);
             // Past 65536 entries the whole cache is dropped instead of evicting single entries.
             if (Cache.Count > 65536) Cache.Clear();
             return verdict;

@@ -1,3 +1,4 @@
+using System.Net;
 using CyleTix.ModernUI.Engine;
 
 namespace CyleTix.Tests.Gui.Jobs;
@@ -20,5 +21,27 @@ public sealed class CloudJobTests : JobEnvironment
 
         CloudReputation.Enabled = false;
         Assert.Null(Lookup(new string('8', 64)));
+    }
+
+    [Fact]
+    public void AReplyWithoutAVerdictIsAskedAgainNotKeptAsClean()
+    {
+        int port = LoopbackPort.Free();
+        using var listener = new HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        _ = Task.Run(() =>
+        {
+            while (true)
+            {
+                var context = listener.GetContext();
+                context.Response.OutputStream.Write(new byte[] { (byte)'{', (byte)'}' }, 0, 2);
+                context.Response.Close();
+            }
+        });
+        Environment.SetEnvironmentVariable("CYLETIX_CLOUD_LOOKUP_URL", $"http://127.0.0.1:{port}/");
+        var hash = new string('9', 64);
+        Assert.Null(Lookup(hash));
+        Assert.Null(Lookup(hash));
     }
 }
