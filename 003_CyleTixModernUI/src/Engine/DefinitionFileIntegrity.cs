@@ -20,9 +20,14 @@ public static class DefinitionFileIntegrity
         {
             return null;
         }
-        // Trimmed ASCII text is tried as base64 first; a decoding exception falls through to the
-        // other forms.
+        // Trimmed ASCII text made only of hex digits is decoded as hex first; other text is then
+        // tried as base64, and a decoding exception falls through to the other forms.
         string text = Encoding.ASCII.GetString(raw).Trim();
+        string hexText = text.Replace(" ", "").Replace("\n", "").Replace("\r", "");
+        if (hexText.Length > 0 && hexText.Length % 2 == 0 && hexText.All(Uri.IsHexDigit))
+        {
+            return Convert.FromHexString(hexText);
+        }
         try
         {
             return Convert.FromBase64String(text);
