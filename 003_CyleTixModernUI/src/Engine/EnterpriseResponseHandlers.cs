@@ -29,7 +29,7 @@ public static class EnterpriseResponseHandlers
         string InRoot(string value)
         {
             var full = Safe(value);
-            if (!full.StartsWith(root, StringComparison.OrdinalIgnoreCase))
+            if (!(full + Path.DirectorySeparatorChar).StartsWith(root, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("outside locally authorized response root");
             return full;
         }
