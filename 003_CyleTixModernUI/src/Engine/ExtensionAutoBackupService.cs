@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Threading.Channels;
@@ -24,6 +25,10 @@ internal sealed class ExtensionAutoBackupService : IDisposable
     /// </summary>
     private readonly Channel<string> _queue = Channel.CreateBounded<string>(
         new BoundedChannelOptions(512) { FullMode = BoundedChannelFullMode.DropWrite, SingleReader = true });
+    /// <summary>
+    /// Paths currently waiting in the queue, with the time of their first event.
+    /// </summary>
+    private readonly ConcurrentDictionary<string, DateTime> _pending = new(StringComparer.OrdinalIgnoreCase);
 
     public ExtensionAutoBackupService()
     {
@@ -68,7 +73,7 @@ internal sealed class ExtensionAutoBackupService : IDisposable
     /// Watcher callbacks must not throw; an unresolvable path or a full queue simply skips the
     /// event.
     /// </summary>
-    private void Enqueue(string path) { try { if (Eligible(path)) _queue.Writer.TryWrite(path); } catch { } }
+    private void Enqueue(string path) { try { if (Eligible(path) && _pending.TryAdd(path, DateTime.UtcNow) && !_queue.Writer.TryWrite(path)) _pending.TryRemove(path, out _); } catch { } }
 
     private async Task Work()
     {
@@ -77,8 +82,13 @@ internal sealed class ExtensionAutoBackupService : IDisposable
             await foreach (var path in _queue.Reader.ReadAllAsync(_stop.Token))
             {
                 // Editors and downloaders usually emit several events while writing a document.
-                await Task.Delay(350, _stop.Token);
-                // A duplicate path queued by several events is snapshotted again after each delay.
+                if (_pending.TryGetValue(path, out var queued))
+                {
+                    var wait = queued.AddMilliseconds(350) - DateTime.UtcNow;
+                    if (wait > TimeSpan.Zero) await Task.Delay(wait, _stop.Token);
+                }
+                // Events for a path already waiting are coalesced into a single snapshot.
+                _pending.TryRemove(path, out _);
                 _vault.SnapshotFile(path);
             }
         }
