@@ -233,6 +233,10 @@ public static class KernelFileShieldProbe
             // Quotes are stripped before expansion so that a quoted %SystemRoot%\... value still
             // resolves.
             imagePath = Environment.ExpandEnvironmentVariables(imagePath.Trim('"'));
+            // A relative ImagePath (e.g. System32\drivers\x.sys) is relative to the Windows folder.
+            if (!Path.IsPathRooted(imagePath))
+                imagePath = Path.Combine(
+                    Environment.GetFolderPath(Environment.SpecialFolder.Windows), imagePath);
             if (!File.Exists(imagePath))
                 return new ImageInfo(false, null, "Driver image missing: " + imagePath);
 
