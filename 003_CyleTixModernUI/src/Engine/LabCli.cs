@@ -32,7 +32,7 @@ internal static class LabCli{private static readonly JsonSerializerOptions Json=
    // List entries are trimmed of blank lines and de-duplicated without regard to case. Directory
    // walks skip reparse points to avoid link loops, stop at depth 64, and surface inaccessible
    // entries as errors rather than skipping them silently.
-   var paths=scan?ProcessScan.Paths(out skippedProcesses):(list?File.ReadAllLines(target).Where(p=>!string.IsNullOrWhiteSpace(p)).Distinct(StringComparer.OrdinalIgnoreCase):(File.Exists(target)?new[] {target} : Directory.EnumerateFiles(target,"*",new EnumerationOptions{RecurseSubdirectories=true,IgnoreInaccessible=false,AttributesToSkip=FileAttributes.ReparsePoint,MaxRecursionDepth=64})));
+   var paths=scan?ProcessScan.Paths(out skippedProcesses):(list?File.ReadAllLines(target).Where(p=>!string.IsNullOrWhiteSpace(p)).Distinct(StringComparer.OrdinalIgnoreCase):(File.Exists(target)?new[] {target} : Walk(target,errors,missCounts)));
    // Sorting makes the report order repeatable between runs. The stopwatch restarts for each file,
    // so latency covers only that file's scan.
    foreach(var path in paths.OrderBy(p=>p,StringComparer.OrdinalIgnoreCase)){sw.Restart();try{string? name=loader.Scan(path);scanned++;if(name!=null){detected++;threats.Add(new {path,threat=name,status="DETECTED",latencyMs=sw.Elapsed.TotalMilliseconds,scannedAt=DateTimeOffset.UtcNow});}}
@@ -61,4 +61,8 @@ internal static class LabCli{private static readonly JsonSerializerOptions Json=
  /// A following token that starts with "--" counts as a missing value, not as the value itself.
  /// </summary>
  private static string? Arg(string flag,string[] args){int i=Array.FindIndex(args,a=>a.Equals(flag,StringComparison.OrdinalIgnoreCase));if(i<0)return null;if(i+1>=args.Length||args[i+1].StartsWith("--"))throw new ArgumentException("Missing option value");return args[i+1];}
+ private static IEnumerable<string> Walk(string root,List<object> errors,ScanIncompleteCounts miss){var files=new List<string>();var opts=new EnumerationOptions{IgnoreInaccessible=false,AttributesToSkip=FileAttributes.ReparsePoint};var stack=new Stack<(string dir,int depth)>();stack.Push((root,0));
+  while(stack.Count>0){var (dir,depth)=stack.Pop();try{files.AddRange(Directory.EnumerateFiles(dir,"*",opts));if(depth<64)foreach(var d in Directory.EnumerateDirectories(dir,"*",opts))stack.Push((d,depth+1));}
+   catch(Exception ex){errors.Add(new {path=dir,status="ERROR",error=ex.GetType().Name});miss.AddError(ex.GetType().Name+" "+ex.Message);}}
+  return files;}
 }
