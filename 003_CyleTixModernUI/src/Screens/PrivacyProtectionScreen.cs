@@ -53,9 +53,9 @@ internal sealed partial class PrivacyProtectionScreen : FeatureTabsScreen
         {
             var a = LocalSecurityAudit.CameraFindings();
             // Evidence is matched exactly and is case-sensitive, so any value other than Blocked
-            // or Protected shows as unverified.
-            cm[0].Text = T(a[0].Evidence == "Blocked" ? "privacy.blocked" : a[0].Evidence == "Protected" ? "privacy.protected" : "privacy.unverified");
-            cm[1].Text = T(a[1].Evidence == "Blocked" ? "privacy.blocked" : a[1].Evidence == "Protected" ? "privacy.protected" : "privacy.unverified");
+            // or Allowed shows as unverified.
+            cm[0].Text = T(a[0].Evidence == "Blocked" ? "privacy.blocked" : a[0].Evidence == "Allowed" ? "privacy.allowed" : "privacy.unverified");
+            cm[1].Text = T(a[1].Evidence == "Blocked" ? "privacy.blocked" : a[1].Evidence == "Allowed" ? "privacy.allowed" : "privacy.unverified");
             // Apps are counted by distinct Evidence, ignoring case, so several findings for one
             // app count once. For example, "Teams", "teams" and "Zoom" give 2.
             int apps = a.Skip(2).Select(f => f.Evidence).Distinct(StringComparer.OrdinalIgnoreCase).Count();
