@@ -93,7 +93,7 @@ public sealed class NetworkProtectionStatusProvider
         // rules.
         LastPolicyApplySucceeded = false;
         PollNetwork();
-        return PolicyEnforcementActive;
+        return LastPolicyApplySucceeded && VerifiedRuleCount > 0 && PolicyEnforcementActive;
     }
 
     public static bool RequestAdministratorPolicyApply()
