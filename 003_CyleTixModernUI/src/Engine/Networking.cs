@@ -96,7 +96,21 @@ public sealed class LocalReputationLists : IWebReputationProvider, IIpReputation
     {
         if (string.IsNullOrWhiteSpace(ip)) return ReputationVerdict.Unknown;
         foreach (var b in BlockedIps)
-            if (string.Equals(b, ip.Trim(), StringComparison.OrdinalIgnoreCase)) return ReputationVerdict.Malicious;
+            if (string.Equals(b, ip.Trim(), StringComparison.OrdinalIgnoreCase) || InCidr(b.Trim(), ip.Trim())) return ReputationVerdict.Malicious;
         return ReputationVerdict.Unknown;
+    }
+    private static bool InCidr(string cidr, string ip)
+    {
+        var slash = cidr.IndexOf('/');
+        if (slash < 0 || !IPAddress.TryParse(cidr[..slash], out var net) || !int.TryParse(cidr[(slash + 1)..], out var prefix) || !IPAddress.TryParse(ip, out var addr)) return false;
+        var a = net.GetAddressBytes();
+        var b = addr.GetAddressBytes();
+        if (a.Length != b.Length || prefix < 0 || prefix > a.Length * 8) return false;
+        for (int i = 0; i < prefix; i++)
+        {
+            int m = 0x80 >> (i % 8);
+            if ((a[i / 8] & m) != (b[i / 8] & m)) return false;
+        }
+        return true;
     }
 }
