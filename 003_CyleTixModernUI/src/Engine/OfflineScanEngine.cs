@@ -77,7 +77,7 @@ public sealed class OfflineScanEngine : IScanEngine
             case"email":networkProvider.EmailScannerEnabled=enabled;break;
             case"ips":networkProvider.IpsEnabled=enabled;break;
         }
-        GuiRealtimeShield.Current?.ApplySetting();
+        try { GuiRealtimeShield.Current?.ApplySetting(); } catch { }
         NetworkProtectionStatusProvider.RefreshDefinitions();
         var idx = _modules.FindIndex(m => m.Id == moduleId);
         if (idx >= 0) _modules[idx] = _modules[idx] with { Enabled = enabled };
