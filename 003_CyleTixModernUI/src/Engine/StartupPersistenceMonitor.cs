@@ -56,14 +56,15 @@ public static class StartupPersistenceMonitor
         var blob = (n + " " + p + " " + c).ToLowerInvariant();
 
         // Checks run in a fixed order and the first match wins, so an entry that matches several
-        // groups lands in the earliest one: a CyleTix entry launched from a temp folder is still
-        // KnownCyleTix, never SuspiciousPath.
+        // groups lands in the earliest one (except that a suspicious path is never KnownMicrosoft):
+        // a CyleTix entry launched from a temp folder is still KnownCyleTix, never SuspiciousPath.
         if (blob.Contains("cyletix") || blob.Contains("cyletix"))
             return new Entry(n, p, enabled, Class.KnownCyleTix, "CyleTix product entry", c);
 
         if (blob.Contains("microsoft") || blob.Contains("windows security") || blob.Contains("onedrive")
             || blob.Contains("securityhealth"))
-            return new Entry(n, p, enabled, Class.KnownMicrosoft, "Microsoft / inbox component", c);
+            if (!Array.Exists(SuspiciousPathMarkers, blob.Contains))
+                return new Entry(n, p, enabled, Class.KnownMicrosoft, "Microsoft / inbox component", c);
 
         // The reason names the first token in array order that matched, not every match.
         foreach (var tok in AiAgentTokens)
