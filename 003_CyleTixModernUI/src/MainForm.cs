@@ -382,7 +382,13 @@ public sealed partial class MainForm : Form
         if (!IsHandleCreated)
         {
             // Defer until the handle exists.
-            HandleCreated += (_, __) => BeginInvoke(new Action(() => NavigateTo(index)));
+            EventHandler? onCreated = null;
+            onCreated = (_, __) =>
+            {
+                HandleCreated -= onCreated;
+                BeginInvoke(new Action(() => NavigateTo(index)));
+            };
+            HandleCreated += onCreated;
             return;
         }
         // Screen creation and control changes must run on the UI thread.
