@@ -41,6 +41,7 @@ internal static partial class Program
                 for (var attempt = 0; attempt < 6; attempt++)
                 {
                     if (TryBuildEngine(pipe, engineDir, connectMs: 1500, out var fromHost)) return fromHost!;
+                    Thread.Sleep(1500);
                 }
             }
 
