@@ -453,5 +453,6 @@ internal static partial class Program
         Environment.SetEnvironmentVariable("CYLETIX_DATA_DIR", null);
         try { Directory.Delete(dir, recursive: true); } catch { }
         Console.WriteLine($"SELFTEST-QUARANTINE-BULK: pass={pass} fail={fail} -> {(fail == 0 ? "PASS" : "FAIL")}");
+        Environment.ExitCode = fail == 0 ? 0 : 1;
     }
 }
