@@ -286,7 +286,8 @@ static partial class Program
             // The row's origin is converted into protection-screen coordinates so that rows nested
             // at different depths report comparable bounds.
             var rowOrigin = protection.RectangleToClient(row.RectangleToScreen(row.ClientRectangle));
-            bool inside = body is not null && body.ClientRectangle.Contains(row.Bounds);
+            bool inside = body is not null && body.ClientRectangle.Contains(
+                body.RectangleToClient(row.Parent!.RectangleToScreen(row.Bounds)));
             // A row counts as stacked only when it has exactly two labels and the title ends
             // strictly above the subtitle. Touching or overlapping labels fail.
             bool stacked = labels.Length == 2 && labels[0].Bottom < labels[1].Top;
