@@ -39,8 +39,9 @@ internal static partial class Program
                 }
                 else if (args[1] == "risky-ports")
                 {
-                    // This fixed port list ignores args[2] and always passes false, never restore.
-                    foreach (var port in new int[] { 135, 139, 445, 3389, 5985 }) VaptRemediation.Port("TCP", port, false);
+                    // This fixed port list is applied or restored according to args[2].
+                    if (args[2] is not ("apply" or "restore")) throw new ArgumentException();
+                    foreach (var port in new int[] { 135, 139, 445, 3389, 5985 }) VaptRemediation.Port("TCP", port, args[2] == "restore");
                 }
                 else
                 {
