@@ -303,7 +303,8 @@ internal sealed class AIAssistantScreen : ScreenBase
         bubble.Size = new Size(lbl.PreferredWidth + 28, lbl.PreferredHeight + 22);
         // User bubbles are right-aligned with an 18 px margin, which leaves room for the
         // scrollbar. Other bubbles sit at the left edge.
-        bubble.Location = new Point(fromUser ? _thread.Width - bubble.Width - 18 : 4, _threadY);
+        bubble.Location = new Point(fromUser ? _thread.Width - bubble.Width - 18 : 4,
+            _threadY + _thread.AutoScrollPosition.Y);
         _thread.Controls.Add(bubble);
         // _threadY is the next free vertical position in the thread. Every add advances it by the
         // height plus a 12 px gap.
@@ -323,7 +324,7 @@ internal sealed class AIAssistantScreen : ScreenBase
         };
         c.Controls.Add(l);
         c.Size = new Size(l.PreferredWidth + 28, l.PreferredHeight + 22);
-        c.Location = new Point(4, _threadY);
+        c.Location = new Point(4, _threadY + _thread.AutoScrollPosition.Y);
         _thread.Controls.Add(c);
         _threadY += c.Height + 12;
         try { _thread.ScrollControlIntoView(c); } catch { }
