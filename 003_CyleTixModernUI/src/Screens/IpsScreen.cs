@@ -129,7 +129,7 @@ internal sealed class IpsScreen : ScreenBase
         }
         else
         {
-            // Entries start 56 pixels down and are spaced 50 pixels apart inside a card of fixed
+            // Entries start 56 pixels down and are spaced 50 pixels apart inside a card of at least
             // 320-pixel height.
             var y = 56;
             foreach (var c in blocked)
@@ -139,6 +139,9 @@ internal sealed class IpsScreen : ScreenBase
                 card.Controls.Add(MakeLabel(c.Reason + " · " + L.T("ips.attempts", c.Attempts), Theme.Small(8.5f), Theme.TextMuted, 68, y + 22));
                 y += 50;
             }
+            card.Height = Math.Max(320, y + 14);
+            p.Height = Math.Max(p.Height, card.Bottom + 16);
+            _host.Height = Math.Max(_host.Height, p.Height);
         }
         p.Controls.Add(card);
         return p;
