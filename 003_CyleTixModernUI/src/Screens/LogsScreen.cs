@@ -335,8 +335,9 @@ internal sealed class LogsScreen : ScreenBase
             }
             System.IO.File.WriteAllText(dialog.FileName, sb.ToString());
         }
-        catch
+        catch (Exception ex)
         {
+            MessageBox.Show(FindForm(), ex.Message, L.T("logs.export"), MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
     }
 
