@@ -19,6 +19,7 @@ internal sealed class PerformanceScreen : ScreenBase
     private readonly Dictionary<string, CheckTick> _cleanupChecks = new();
     private readonly Dictionary<string, long> _cleanupSizes = new();
     private System.Windows.Forms.Label? _cleanupStatus;
+    private Action? _fit;
 
     public PerformanceScreen(IScanEngine engine, IPerformanceService perf) : base(engine)
     {
@@ -70,6 +71,7 @@ internal sealed class PerformanceScreen : ScreenBase
             SetContentHeight(hostY + height + 10);
         }
         _tabs.SelectedIndexChanged += (_, _) => Fit();
+        _fit = Fit;
         Fit();
     }
 
@@ -215,6 +217,7 @@ internal sealed class PerformanceScreen : ScreenBase
                 _panels[0] = replacement;
                 _host.Controls.Add(replacement);
                 replacement.Visible = _tabs.SelectedIndex == 0;
+                if (_tabs.SelectedIndex == 0) _fit?.Invoke();
             }
             previous.Click += (_, _) => Replace(page - 1);
             next.Click += (_, _) => Replace(page + 1);
