@@ -80,6 +80,18 @@ internal sealed partial class PrivacyProtectionScreen : FeatureTabsScreen
             }));
         }
 
+        // Applies the action to every file and folder below dir. Reparse points such as junctions
+        // are neither changed nor followed.
+        void EachEntry(string dir, Action<string> action)
+        {
+            foreach (string entry in Directory.EnumerateFileSystemEntries(dir))
+            {
+                if ((File.GetAttributes(entry) & FileAttributes.ReparsePoint) != 0) continue;
+                action(entry);
+                if (Directory.Exists(entry)) EachEntry(entry, action);
+            }
+        }
+
         // Only folders under the user profile are accepted. AppData and reparse points such as
         // junctions are refused by throwing before anything is encrypted.
         async Task BrowseFolderAsync()
@@ -94,7 +106,11 @@ internal sealed partial class PrivacyProtectionScreen : FeatureTabsScreen
             if (!Confirm("privacy.folder.confirm")) return;
             // Encryption runs off the UI thread, and the path is saved only after it succeeds, so
             // a failure leaves the list unchanged.
-            await Task.Run(() => File.Encrypt(selected));
+            await Task.Run(() =>
+            {
+                File.Encrypt(selected);
+                EachEntry(selected, File.Encrypt);
+            });
             // Distinct, ignoring case, keeps the list free of duplicates when a folder is
             // encrypted a second time.
             List<string> save = GuiLocalSettings.GetList("privacy.encryptedFolders").Append(selected).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
@@ -111,7 +127,11 @@ internal sealed partial class PrivacyProtectionScreen : FeatureTabsScreen
             // selection throws.
             if (!GuiLocalSettings.GetList("privacy.encryptedFolders").Contains(selected, StringComparer.OrdinalIgnoreCase)) throw new IOException();
             if (!Confirm("privacy.folder.decrypt.confirm")) return;
-            await Task.Run(() => File.Decrypt(selected));
+            await Task.Run(() =>
+            {
+                EachEntry(selected, File.Decrypt);
+                File.Decrypt(selected);
+            });
             GuiLocalSettings.SetList("privacy.encryptedFolders", GuiLocalSettings.GetList("privacy.encryptedFolders").Where(p => !p.Equals(selected, StringComparison.OrdinalIgnoreCase)));
             RenderProtected();
         }
