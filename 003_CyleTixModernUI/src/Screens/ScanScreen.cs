@@ -746,6 +746,7 @@ internal sealed class ScanScreen : ScreenBase
         UI(() => _btnQuarantine.Enabled = false);
         SetSessionResult(L.T("scan.quarantine.progress", 0, total), Theme.Amber);
         SetStatus(L.T("scan.quarantine.progress", 0, total));
+        var batchCts = _cts;
         _ = Task.Run(() =>
         {
             // Pause the GUI's own real-time shield for the whole batch so its
@@ -815,6 +816,7 @@ internal sealed class ScanScreen : ScreenBase
                 "scan " + _scanId, ok + pend);
             UI(() =>
             {
+                if (!ReferenceEquals(_cts, batchCts)) return;
                 // The detections list is rebuilt from only the files that weren't handled.
                 // Quarantined, pending and already-gone files drop out, and the threat count
                 // becomes remaining.Count.
