@@ -84,12 +84,12 @@ internal sealed class WebFirewallScreen : ScreenBase
             }
         };
         // The inspector can change its own height after a page switch; the host grows to match
-        // only while the inspector tab (index 3) is shown, and the other tabs go back to the fixed
-        // 580.
+        // only while the inspector tab (index 3) is shown, and the other tabs go back to their own
+        // panel height, never less than 580.
         _lan.PageLayoutChanged += () =>
         {
             lanPage.Height = _lan.Height;
-            _host.Height = _tabs.SelectedIndex == 3 ? _lan.Height : 580;
+            _host.Height = _tabs.SelectedIndex == 3 ? _lan.Height : Math.Max(580, _panels[_tabs.SelectedIndex].Height);
             SetContentHeight(hostY + _host.Height + 10);
         };
         // This second handler runs after the visibility handler above, so the height is worked out
@@ -97,13 +97,13 @@ internal sealed class WebFirewallScreen : ScreenBase
         _tabs.SelectedIndexChanged += (_, _) =>
         {
             lanPage.Height = _lan.Height;
-            _host.Height = _tabs.SelectedIndex == 3 ? _lan.Height : 580;
+            _host.Height = _tabs.SelectedIndex == 3 ? _lan.Height : Math.Max(580, _panels[_tabs.SelectedIndex].Height);
             SetContentHeight(hostY + _host.Height + 10);
         };
         // Same sizing once at build time, because neither handler has run yet; with tab 0 selected
         // the host starts at 580.
         lanPage.Height = _lan.Height;
-        _host.Height = _tabs.SelectedIndex == 3 ? _lan.Height : 580;
+        _host.Height = _tabs.SelectedIndex == 3 ? _lan.Height : Math.Max(580, _panels[_tabs.SelectedIndex].Height);
         SetContentHeight(hostY + _host.Height + 10);
     }
 
