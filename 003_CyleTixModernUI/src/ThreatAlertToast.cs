@@ -92,7 +92,7 @@ public sealed class ThreatAlertToast : Form
             var vault = new QuarantineVaultProvider(null);
             var result = vault.QuarantineAndRemove(
                 threat.Path, threat.Name,
-                "SIGNATURE",
+                threat.Source == DetectionSource.Ai ? "AI" : "SIGNATURE",
                 "toast");
             // Only the Failed outcome is logged; every other outcome passes silently.
             if (result.Outcome == QuarantineOutcome.Failed)
