@@ -32,9 +32,10 @@ public static class AppPaths
         {
             var full = Path.GetFullPath(path);
             var vault = Path.GetFullPath(VaultDir);
-            // This is a plain case-insensitive prefix test, so a sibling such as "vault2" also
-            // matches.
-            return full.StartsWith(vault, StringComparison.OrdinalIgnoreCase);
+            // This is a case-insensitive test for the vault itself or a path beneath it, so a sibling
+            // such as "vault2" does not match.
+            return full.Equals(vault, StringComparison.OrdinalIgnoreCase)
+                || full.StartsWith(vault + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
         }
         catch
         {
