@@ -276,9 +276,14 @@ namespace BrinoZo
 
         private static void OnElapsedQueueTime(object source, ElapsedEventArgs e)
         {
-            if (fileQueue.Count > 0)
+            string sFileToScan = null;
+            lock (fileQueue.SyncRoot)
             {
-                string sFileToScan = fileQueue.Dequeue().ToString();
+                if (fileQueue.Count > 0)
+                    sFileToScan = fileQueue.Dequeue().ToString();
+            }
+            if (sFileToScan != null)
+            {
                 // scanFile (not raw EngineScan) also honors the QA_SYNTHETIC test
                 // signature so queued guard files can exercise the sandbox flow.
                 string verdict = EngineVerdictPolicy.ScanWithRetry(
@@ -295,7 +300,8 @@ namespace BrinoZo
                 lGuardFileScanned++;
                 addAVEvent("evtGuardScanning", fileQueue.Count.ToString() + "¤" + lGuardFileScanned.ToString());
             }
-            queueChanged();
+            lock (fileQueue.SyncRoot)
+                queueChanged();
         }
 
         private static void infoIdleParameters()
@@ -755,7 +761,7 @@ namespace BrinoZo
             {
                 // Recovery never competes with an update or scan that could itself replace or hold
                 // the engine; the tick counter is left as is so the cadence resumes afterwards.
-                if (bServiceStopRequest || bUpdateInProgress || bScanInProgress) return;
+                if (mEngineRecovery == null || bServiceStopRequest || bUpdateInProgress || bScanInProgress) return;
                 if (bEngineRunning)
                 {
                     // Engine is up: only stale definitions trigger an update request.
@@ -1092,11 +1098,14 @@ namespace BrinoZo
         {
             // Only an immediate repeat of the same path is dropped; the same file queued again
             // after another path is scanned twice.
-            if (sFileName != sLastQueueElement)
+            lock (fileQueue.SyncRoot)
             {
-                sLastQueueElement = sFileName;
-                fileQueue.Enqueue(sFileName);
-                queueChanged();
+                if (sFileName != sLastQueueElement)
+                {
+                    sLastQueueElement = sFileName;
+                    fileQueue.Enqueue(sFileName);
+                    queueChanged();
+                }
             }
         }
 
@@ -1452,6 +1461,15 @@ namespace BrinoZo
 
         private static void stopCommand()
         {
+            lock (mEngineRecoveryLock)
+            {
+                if (mEngineRecovery != null) { mEngineRecovery.Dispose(); mEngineRecovery = null; }
+            }
+            lock (mR5Lock)
+            {
+                if (mR5Monitor != null) mR5Monitor.Dispose();
+                mR5Monitor = null;
+            }
             CSLog.addInfoLog("stopping Watcher...");
             stopRealTimeShield();
             stopWatcher();
@@ -1481,6 +1499,8 @@ namespace BrinoZo
             startWatcher();
             CSLog.addInfoLog("Watcher started.");
 
+            startEngineRecovery();
+            startR5Monitor();
             CSLog.addInfoLog("CyleTix started");
             CSLog.addInfoLog("... idle ...");
             infoIdleParameters(true);
