@@ -524,8 +524,11 @@ namespace BrinoZo
 
         public static void requestCancel()
         {
-            try { Send("cancel", null); }
-            catch (Exception ex) { CSLog.addErrorLog("CSEngineHost.requestCancel: " + ex.Message); }
+            lock (_gate)
+            {
+                try { Send("cancel", null); }
+                catch (Exception ex) { CSLog.addErrorLog("CSEngineHost.requestCancel: " + ex.Message); }
+            }
         }
 
         public static int getSignatureCount()
@@ -591,8 +594,14 @@ namespace BrinoZo
                 if (!Connect()) throw;
                 if (!string.IsNullOrEmpty(_engineDir))
                 {
-                    SendLocked("init", _engineDir);
-                    SendLocked("loadbases", SetFile);
+                    var init = SendLocked("init", _engineDir);
+                    var loaded = SendLocked("loadbases", SetFile);
+                    if (!Bool(init, "ok") || !Bool(loaded, "ok") ||
+                        Int(loaded, "baseCount", 0) <= 0 || Int(loaded, "totalRecords", -1) <= 0)
+                    {
+                        _ready = false;
+                        throw new IOException("engine host not initialized after reconnect");
+                    }
                 }
                 return SendLocked(cmd, arg);
             }
@@ -659,6 +668,7 @@ namespace BrinoZo
             }
             else if (!rt.Join(ioTimeout))
             {
+                Cleanup();
                 throw new TimeoutException("engine host IPC timed out after " + ioTimeout + "ms waiting for '" + cmd + "'");
             }
             if (readEx != null) throw readEx;
