@@ -287,9 +287,14 @@ namespace BrinoZo
                 if (Error != null)
                     Error(this, mError);
 
-                // A failed read ends this client without a Disconnected event. No new listener is
+                // A failed read ends this client with a Disconnected event. No new listener is
                 // needed, since one was created on connect.
                 asyncData.pipe.Dispose();
+                IpcOnDisconnectEventArgs mReadFailEvent = new IpcOnDisconnectEventArgs();
+                mReadFailEvent.pipe = asyncData.pipe;
+                mReadFailEvent.state = asyncData.state;
+                if (Disconnected != null)
+                    Disconnected(this, mReadFailEvent);
 
                 return;
             }
@@ -298,6 +303,11 @@ namespace BrinoZo
             if (iRead == 0)
             {
                 asyncData.pipe.Dispose();
+                IpcOnDisconnectEventArgs mClosedEvent = new IpcOnDisconnectEventArgs();
+                mClosedEvent.pipe = asyncData.pipe;
+                mClosedEvent.state = asyncData.state;
+                if (Disconnected != null)
+                    Disconnected(this, mClosedEvent);
                 return;
             }
 
