@@ -767,6 +767,17 @@ namespace BrinoZo
         private struct CacheEntry
         {
             public DateTime ExpiresUtc;
+            public string Stamp;
+        }
+
+        private static string FileStamp(string path)
+        {
+            try
+            {
+                var fi = new FileInfo(path);
+                return fi.Exists ? fi.LastWriteTimeUtc.Ticks + ":" + fi.Length : null;
+            }
+            catch { return null; }
         }
 
         /// <summary>Detected→Block; all else→Allow (fail-open, never deny on unknown).</summary>
@@ -796,11 +807,13 @@ namespace BrinoZo
                 return Allow;
             }
 
+            string stamp = FileStamp(path);
             lock (CacheGate)
             {
                 CacheEntry e;
                 // Only Clean results are cached, so a cache hit always means Allow.
-                if (CleanCache.TryGetValue(path, out e) && e.ExpiresUtc > DateTime.UtcNow)
+                if (CleanCache.TryGetValue(path, out e) && e.ExpiresUtc > DateTime.UtcNow &&
+                    stamp != null && e.Stamp == stamp)
                 {
                     cacheHit = true;
                     return Allow;
@@ -821,12 +834,12 @@ namespace BrinoZo
 
             uint policy = Decide(verdict, waitForReply, out countedFailOpen);
             if (policy == Allow && verdict == RealTimeShieldVerdict.Clean)
-                RememberClean(path);
+                RememberClean(path, stamp);
 
             return policy;
         }
 
-        public static void RememberClean(string path)
+        public static void RememberClean(string path, string stamp)
         {
             if (string.IsNullOrEmpty(path)) return;
             lock (CacheGate)
@@ -837,7 +850,7 @@ namespace BrinoZo
                     CleanCache.Clear();
                 // A clean result is reused for 30 seconds; an expired entry is overwritten on the
                 // next clean scan, not removed.
-                CleanCache[path] = new CacheEntry { ExpiresUtc = DateTime.UtcNow.Add(CleanTtl) };
+                CleanCache[path] = new CacheEntry { ExpiresUtc = DateTime.UtcNow.Add(CleanTtl), Stamp = stamp };
             }
         }
 

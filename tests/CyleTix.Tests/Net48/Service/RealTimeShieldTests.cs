@@ -104,6 +104,18 @@ public class RealTimeShieldTests : IDisposable
     }
 
     [Fact]
+    public void KernelShieldRescansAFileRewrittenAfterItsCleanVerdict()
+    {
+        PavR5VerdictPolicy.ClearCache();
+        string file = Path.Combine(root, "r5.exe");
+        File.WriteAllText(file, "a");
+        Assert.Equal(PavR5VerdictPolicy.Allow, PavR5VerdictPolicy.DecideWithCache(file, _ => RealTimeShieldVerdict.Clean, true, out _, out _));
+        File.WriteAllText(file, "changed");
+        Assert.Equal(PavR5VerdictPolicy.Block, PavR5VerdictPolicy.DecideWithCache(file, _ => RealTimeShieldVerdict.Detected, true, out _, out bool hit));
+        Assert.False(hit);
+    }
+
+    [Fact]
     public void ShieldRefusesWholeDriveOrMissingRoot()
     {
         var shield = new RealTimeShieldController(_ => RealTimeShieldVerdict.Clean, null);
