@@ -121,10 +121,10 @@ namespace BrinoZo
         internal static int LoadPercent(long bytesRead, long definitionBytes)
         {
             if (definitionBytes <= 0 || bytesRead <= 0) return 0;
-            // The divisor is twice the definition size, so reading every definition byte reports
-            // 50. For example, 40 MB read of 100 MB gives 40*100/200 = 20. Zero or negative inputs
+            // The divisor is the definition size, so reading every definition byte reports 99.
+            // For example, 40 MB read of 100 MB gives 40*100/100 = 40. Zero or negative inputs
             // give 0, and the cap keeps the value below 100.
-            long pct = bytesRead * 100 / (definitionBytes * 2);  // estimated_progress
+            long pct = bytesRead * 100 / definitionBytes;  // estimated_progress
             return pct > 99 ? 99 : (int)pct;
         }
 
