@@ -36,7 +36,7 @@ internal sealed class ControlPlaneStore
         _devices.Values.Where(d => d.TenantId == tenantId)
             .Select(d => new
             {
-                d.Id, d.TenantId, d.Hostname, d.Os, d.PavVersion, PolicyVersion = d.PavVersion,
+                d.Id, d.TenantId, d.Hostname, d.Os, d.PavVersion, PolicyVersion = d.PolicyVersion,
                 Health = (DateTimeOffset.UtcNow - d.LastSeenUtc).TotalMinutes < 15 ? "ONLINE" : "OFFLINE",
                 LastSeenUtc = d.LastSeenUtc.ToString("o"), d.DiskTotalGb, d.DiskFreeGb
             })
@@ -108,7 +108,7 @@ internal sealed class ControlPlaneStore
         return JsonSerializer.Serialize(new
         {
             tenantId, deviceId, inv.Hostname, inv.Os, inv.PavVersion, inv.DiskTotalGb, inv.DiskFreeGb,
-            inv.LastSeenUtc, events = SearchEvents(tenantId, "").Count
+            inv.LastSeenUtc, events = SearchEvents(tenantId, "").Count(x => x.DeviceId == deviceId)
         }, new JsonSerializerOptions { WriteIndented = true });
     }
 
