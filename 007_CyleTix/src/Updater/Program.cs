@@ -34,7 +34,7 @@ internal static class Program
     }
 
     /// <summary>
-    /// A valid Authenticode signature (Windows only) whose signer subject names the publisher.
+    /// A valid Authenticode signature (Windows only) whose signer's common name is the publisher.
     /// </summary>
     internal static VerifyResult VerifyPublisher(string path)
     {
@@ -44,7 +44,8 @@ internal static class Program
             if (!AuthenticodeTrust.IsValid(path)) return new(false, "authenticode_invalid", null);
             using var cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(path));
             string subject = cert.Subject ?? "";
-            return subject.Contains(Publisher, StringComparison.OrdinalIgnoreCase) ? new(true, "ok", subject) : new(false, "wrong_publisher", subject);
+            string publisherName = cert.GetNameInfo(X509NameType.SimpleName, false) ?? "";
+            return string.Equals(publisherName, Publisher, StringComparison.OrdinalIgnoreCase) ? new(true, "ok", subject) : new(false, "wrong_publisher", subject);
         }
         catch { return new(false, "unsigned_or_unreadable", null); }
     }
