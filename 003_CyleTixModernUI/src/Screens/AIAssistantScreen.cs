@@ -83,8 +83,7 @@ internal sealed class AIAssistantScreen : ScreenBase
             RenderText(L.T("ai.analyzing"), Theme.Purple);
             try
             {
-                string result = await AiProviders.AnalyzeImageAsync(ofd.FileName);
-                RenderText(result, Theme.Purple);
+                RenderText(await AiProviders.AnalyzeImageAsync(ofd.FileName), Theme.Purple);
             }
             catch (System.Exception ex)
             {

@@ -35,7 +35,7 @@ internal sealed class AboutScreen : ScreenBase
     public AboutScreen(IScanEngine engine) : base(engine)
     {
         var lic = engine.GetLicense();
-        var eff = LicenseStatusResolver.Resolve(lic);
+        var effective = LicenseStatusResolver.Resolve(lic);
         int y = AddHeader(L.T("about.title"), L.T("about.subtitle") + " · " + L.T("about.ownership"));
 
         // Brand hero card.
@@ -45,44 +45,44 @@ internal sealed class AboutScreen : ScreenBase
             var g = e.Graphics;
             g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
             using (var light = new System.Drawing.SolidBrush(
-                       eff.Verification == LicenseVerification.SeatLimit
+                       effective.Verification == LicenseVerification.SeatLimit
                            ? Theme.Amber
                            : Theme.Green))
                 g.FillEllipse(light, 34, 40, 78, 78);
             Icons.Draw(g, "shield-check", new System.Drawing.RectangleF(54, 58, 38, 42), System.Drawing.Color.White, 3f);
         };
-        var seatLimit = eff.Verification == LicenseVerification.SeatLimit;
-        bool licensedOrVerified = eff.State == LicenseState.Licensed ||
-            eff.Verification == LicenseVerification.ServerVerified ||
-            eff.Verification == LicenseVerification.OfflineGrace;
-        bool entitledPendingProtect = eff.Verification == LicenseVerification.EntitledPendingProtect;
+        var seatLimit = effective.Verification == LicenseVerification.SeatLimit;
+        bool licensedOrVerified = effective.State == LicenseState.Licensed ||
+            effective.Verification == LicenseVerification.ServerVerified ||
+            effective.Verification == LicenseVerification.OfflineGrace;
+        bool entitledPendingProtect = effective.Verification == LicenseVerification.EntitledPendingProtect;
         // The trial counts as ended only when no licensed, verified or pending-protect state
         // applies, the install is not activated, and no days remain.
-        bool trialEnded = !licensedOrVerified && !entitledPendingProtect && !eff.Activated &&
-            (eff.State == LicenseState.Trial || eff.Verification == LicenseVerification.NotActivated) &&
-            eff.DaysRemaining <= 0;
+        bool trialEnded = !licensedOrVerified && !entitledPendingProtect && !effective.Activated &&
+            (effective.State == LicenseState.Trial || effective.Verification == LicenseVerification.NotActivated) &&
+            effective.DaysRemaining <= 0;
         // Seat limit is checked first and wins over every other verification state.
         var stateKey = seatLimit ? "about.state.seat_limit"
-            : (eff.Verification switch
+            : (effective.Verification switch
             {
                 LicenseVerification.ServerVerified => "about.state.verified",
                 LicenseVerification.OfflineGrace => "about.state.grace",
                 LicenseVerification.RecheckRequired => "about.state.recheck",
                 LicenseVerification.CacheInvalid => "about.state.invalid",
                 LicenseVerification.EntitledPendingProtect => "about.state.subscription_ready",
-                _ => eff.State == LicenseState.Licensed ? "about.state.licensed"
-                   : eff.State == LicenseState.Expired ? "about.state.expired"
+                _ => effective.State == LicenseState.Licensed ? "about.state.licensed"
+                   : effective.State == LicenseState.Expired ? "about.state.expired"
                    : trialEnded ? "about.state.trial_ended"
-                   : eff.DaysRemaining > 0 ? "about.state.trial"
+                   : effective.DaysRemaining > 0 ? "about.state.trial"
                    : "about.state.trial_ended"
             });
         // Only server-verified or offline-grace states count as verified; they also decide the
         // pill colour.
-        bool modernVerified =
-            eff.Verification == LicenseVerification.ServerVerified ||
-            eff.Verification == LicenseVerification.OfflineGrace;
+        bool serverVerified =
+            effective.Verification == LicenseVerification.ServerVerified ||
+            effective.Verification == LicenseVerification.OfflineGrace;
         // Licensed look applies only to an activated, server-confirmed licence (or a seat-limit state).
-        bool licensedLook = (eff.Activated && modernVerified) || seatLimit;
+        bool licensedLook = (effective.Activated && serverVerified) || seatLimit;
         Card? manageCardRef = null;
         Card? activateRef = null;
         string stateText = L.T(stateKey);
@@ -99,7 +99,7 @@ internal sealed class AboutScreen : ScreenBase
         var statePill = new Pill
         {
             Text = stateText,
-            PillColor = modernVerified ? Theme.Green : Theme.Amber,
+            PillColor = serverVerified ? Theme.Green : Theme.Amber,
             Font = Draw.FitFont(
                 stateText,
                 Theme.Small(8.5f, FontStyle.Bold),
@@ -119,18 +119,18 @@ internal sealed class AboutScreen : ScreenBase
         int contentY = 56;
 
         // Masked key — only when actually activated.
-        var maskLine = (eff.Activated && !System.String.IsNullOrWhiteSpace(eff.KeyMasked))
-            ? L.T("about.active_key", eff.KeyMasked) : "";
+        var maskLine = (effective.Activated && !System.String.IsNullOrWhiteSpace(effective.KeyMasked))
+            ? L.T("about.active_key", effective.KeyMasked) : "";
         var keyMaskedLabel = MakeLabel(maskLine, Theme.Mono(9), Theme.TextOnDarkDim, 134, contentY, ContentWidth - 160);
         keyMaskedLabel.AutoEllipsis = true;
-        keyMaskedLabel.Visible = eff.Activated && !System.String.IsNullOrWhiteSpace(eff.KeyMasked);
+        keyMaskedLabel.Visible = effective.Activated && !System.String.IsNullOrWhiteSpace(effective.KeyMasked);
         hero.Controls.Add(keyMaskedLabel);
         // The expiry line needs a set date above DateTime.MinValue; a licensed or pending state
         // with no date shows no line, while other states show "no licence".
-        bool showExpiry = (licensedLook || entitledPendingProtect || (eff.State == LicenseState.Trial && eff.DaysRemaining > 0))
-            && eff.Expires > System.DateTime.MinValue;
+        bool showExpiry = (licensedLook || entitledPendingProtect || (effective.State == LicenseState.Trial && effective.DaysRemaining > 0))
+            && effective.Expires > System.DateTime.MinValue;
         string line = showExpiry
-            ? L.T("about.expires", eff.Expires.ToString("dd MMM yyyy"), eff.DaysRemaining)
+            ? L.T("about.expires", effective.Expires.ToString("dd MMM yyyy"), effective.DaysRemaining)
             : (licensedLook || entitledPendingProtect)
                 ? ""
                 : L.T("about.no_licence");
@@ -144,9 +144,9 @@ internal sealed class AboutScreen : ScreenBase
         }
         // Seat usage is shown only when a seat total is known and the install is activated or
         // waiting to be protected.
-        if (eff.SeatsTotal > 0 && (eff.Activated || entitledPendingProtect))
+        if (effective.SeatsTotal > 0 && (effective.Activated || entitledPendingProtect))
         {
-            var l = MakeLabel(L.T("about.devices", eff.SeatsUsed, eff.SeatsTotal), Theme.Body(10), Theme.TextOnDarkDim, 134, licLineY, ContentWidth - 160);
+            var l = MakeLabel(L.T("about.devices", effective.SeatsUsed, effective.SeatsTotal), Theme.Body(10), Theme.TextOnDarkDim, 134, licLineY, ContentWidth - 160);
             l.AutoEllipsis = true;
             hero.Controls.Add(l);
             licLineY += 24;
@@ -154,21 +154,21 @@ internal sealed class AboutScreen : ScreenBase
 
         // A pending subscription shows its masked key even though the install is not activated;
         // text lines below start no higher than y=108.
-        if (entitledPendingProtect && !string.IsNullOrWhiteSpace(eff.KeyMasked) && !keyMaskedLabel.Visible)
+        if (entitledPendingProtect && !string.IsNullOrWhiteSpace(effective.KeyMasked) && !keyMaskedLabel.Visible)
         {
-            keyMaskedLabel.Text = L.T("about.active_key", eff.KeyMasked);
+            keyMaskedLabel.Text = L.T("about.active_key", effective.KeyMasked);
             keyMaskedLabel.Visible = true;
             licLineY = System.Math.Max(licLineY, 108);
         }
 
         // A calm verification line beneath the activation lines.
-        if (eff.Activated)
+        if (effective.Activated)
         {
-            string verifyLine = eff.Verification switch
+            string verifyLine = effective.Verification switch
             {
                 LicenseVerification.SeatLimit => L.T("about.verify.seat_limit"),
                 LicenseVerification.ServerVerified => L.T("about.verify.server",
-                    eff.LastVerifiedUtc.ToLocalTime().ToString("dd MMM yyyy, HH:mm")),
+                    effective.LastVerifiedUtc.ToLocalTime().ToString("dd MMM yyyy, HH:mm")),
                 LicenseVerification.OfflineGrace => L.T("about.verify.grace"),
                 LicenseVerification.RecheckRequired => L.T("about.verify.recheck"),
                 LicenseVerification.CacheInvalid => L.T("about.verify.invalid"),
@@ -213,7 +213,7 @@ internal sealed class AboutScreen : ScreenBase
 
                 int renewX = IsNarrow ? 134 : 134 + btnW + 8;
                 int renewY = IsNarrow ? btnY + btnH + 8 : btnY;
-                var nu = new FlatButton
+                var renewButton = new FlatButton
                 {
                     Text = L.T("about.renew_online"),
                     Kind = ButtonKind.Soft,
@@ -221,14 +221,14 @@ internal sealed class AboutScreen : ScreenBase
                     Size = new System.Drawing.Size(btnW, btnH),
                     Location = new System.Drawing.Point(renewX, renewY)
                 };
-                nu.Click += (_, _) => LicenseLinks.Open(LicenseLinks.RenewUrl);
-                hero.Controls.Add(nu);
+                renewButton.Click += (_, _) => LicenseLinks.Open(LicenseLinks.RenewUrl);
+                hero.Controls.Add(renewButton);
                 hero.Height = Math.Max(hero.Height, renewY + btnH + 16);
             }
             else if (entitledPendingProtect)
             {
                 // Signed in with a subscription; this button binds the device (wired below).
-                var hint = new FlatButton
+                var protectButton = new FlatButton
                 {
                     Text = L.T("about.signin.protect"),
                     Kind = ButtonKind.Primary,
@@ -237,7 +237,7 @@ internal sealed class AboutScreen : ScreenBase
                     Location = new System.Drawing.Point(134, btnY),
                     Name = "heroActivateDevice"
                 };
-                hero.Controls.Add(hint);
+                hero.Controls.Add(protectButton);
                 var manage = new FlatButton
                 {
                     Text = L.T("about.manage_account"),
@@ -248,16 +248,16 @@ internal sealed class AboutScreen : ScreenBase
                 };
                 manage.Click += (_, _) => LicenseLinks.Open(LicenseLinks.ManageUrl);
                 hero.Controls.Add(manage);
-                var hintSt = MakeLabel("", Theme.Small(8.5f, FontStyle.Regular), Theme.TextOnDarkDim,
+                var protectStatus = MakeLabel("", Theme.Small(8.5f, FontStyle.Regular), Theme.TextOnDarkDim,
                     134, btnY + btnH + 6, ContentWidth - 340);
-                hero.Controls.Add(hintSt);
+                hero.Controls.Add(protectStatus);
                 // The hint sits under the manage button, which drops to a second row in narrow
                 // layout.
-                hintSt.Top = manage.Bottom + 6;
-                hero.Height = Math.Max(hero.Height, hintSt.Bottom + 12);
+                protectStatus.Top = manage.Bottom + 6;
+                hero.Height = Math.Max(hero.Height, protectStatus.Bottom + 12);
                 // The hint label travels in the button's Tag so the handler, wired later, can
                 // write status next to the hero button.
-                hint.Tag = hintSt;
+                protectButton.Tag = protectStatus;
             }
             else
             {
@@ -560,11 +560,11 @@ internal sealed class AboutScreen : ScreenBase
             }
         }
 
-        int y3 = licY + signInH + 14;
-        int activateCardY = y3;
+        int nextY = licY + signInH + 14;
+        int activateCardY = nextY;
 
         // ---- Activate card ----
-        var activate = MakeCard(0, y3, ContentWidth, 250);
+        var activate = MakeCard(0, nextY, ContentWidth, 250);
         activateRef = activate;
         activate.Controls.Add(MakeLabel(L.T("about.activate"), Theme.Heading(12, FontStyle.Bold), Theme.TextDark, 22, 18));
         var keyBox = new Card { Location = new System.Drawing.Point(22, 52), Size = new System.Drawing.Size(420, 42), CornerRadius = 10, FillColor = Theme.AppBackground };
@@ -599,18 +599,18 @@ internal sealed class AboutScreen : ScreenBase
 
         // Manage card (licensed) — licence details + Change key + Manage devices.
         int manageH = IsNarrow ? 118 : 108;
-        var manageCard = MakeCard(0, y3, ContentWidth, manageH);
+        var manageCard = MakeCard(0, nextY, ContentWidth, manageH);
         manageCardRef = manageCard;
         manageCard.Controls.Add(MakeLabel(L.T(seatLimit ? "about.state.seat_limit" : "about.licensed.title"),
             Theme.Heading(11, FontStyle.Bold), Theme.TextDark, 22, 10));
-        var dl = eff.Expires > System.DateTime.MinValue ? L.T("about.expires", eff.Expires.ToString("dd MMM yyyy"), eff.DaysRemaining) : L.T("about.licensed.title");
-        manageCard.Controls.Add(MakeLabel(dl + (eff.SeatsTotal > 0 ? "   ·   " + L.T("about.devices", eff.SeatsUsed, eff.SeatsTotal) : ""),
+        var expiryLine = effective.Expires > System.DateTime.MinValue ? L.T("about.expires", effective.Expires.ToString("dd MMM yyyy"), effective.DaysRemaining) : L.T("about.licensed.title");
+        manageCard.Controls.Add(MakeLabel(expiryLine + (effective.SeatsTotal > 0 ? "   ·   " + L.T("about.devices", effective.SeatsUsed, effective.SeatsTotal) : ""),
             Theme.Body(9), Theme.TextMuted, 22, 34, ContentWidth - 44));
-        int mcW = System.Math.Max(100, ContentWidth - 54);
+        int manageBtnMaxW = System.Math.Max(100, ContentWidth - 54);
         var changeKeyBtn = new FlatButton { Text = L.T("about.change_key"), Kind = ButtonKind.Soft, AccentColor = Theme.Primary, Size = new System.Drawing.Size(140, 32), Location = new System.Drawing.Point(22, 62) };
         var manageDevBtn = new FlatButton { Text = L.T("about.manage_devices"), Kind = ButtonKind.Primary, AccentColor = Theme.Primary, Size = new System.Drawing.Size(140, 32), Location = new System.Drawing.Point(22, 62) };
-        changeKeyBtn.SizeToContent(minWidth: 120, maxWidth: System.Math.Min(200, mcW));
-        manageDevBtn.SizeToContent(minWidth: 120, maxWidth: System.Math.Min(220, mcW));
+        changeKeyBtn.SizeToContent(minWidth: 120, maxWidth: System.Math.Min(200, manageBtnMaxW));
+        manageDevBtn.SizeToContent(minWidth: 120, maxWidth: System.Math.Min(220, manageBtnMaxW));
         // Both management buttons stay on one row when they fit inside the card's 22 px margins;
         // otherwise the second wraps and the card grows to at least 144.
         if (22 + changeKeyBtn.Width + 10 + manageDevBtn.Width > ContentWidth - 22)
@@ -684,12 +684,11 @@ internal sealed class AboutScreen : ScreenBase
             // An empty number is allowed because the phone is optional; any number given must have
             // 6 to 15 digits.
             if (digits.Length > 0 && (digits.Length < 6 || digits.Length > 15)) { ShowActStatus(L.T("about.activate.badphone"), false); return; }
-            var phone = digits;
             var client = new LicenseActivationClient(null, true);
             var req = new ActivationRequest(key, "total-security-enterprise", lic.AppVersion,
                 HardwareId.Get(), System.Environment.MachineName,
                 System.Environment.OSVersion.VersionString,
-                L.Lang, email, dial, phone);
+                L.Lang, email, dial, digits);
             activateBtn.Enabled = false; ShowActStatus(L.T("about.activate.checking"), true);
             try
             {
@@ -741,7 +740,7 @@ internal sealed class AboutScreen : ScreenBase
         if (!licensedLook && !s_otherOptionsExpanded)
         {
             int offH = 64;
-            var other = MakeCard(0, y3, ContentWidth, offH);
+            var other = MakeCard(0, nextY, ContentWidth, offH);
             other.Controls.Add(MakeLabel(L.T("about.other_options"), Theme.Heading(11, FontStyle.Bold),
                 Theme.TextDark, 22, 8));
             other.Controls.Add(MakeLabel(L.T("about.other_options.note"), Theme.Small(8.5f),
@@ -756,19 +755,19 @@ internal sealed class AboutScreen : ScreenBase
             };
             other.Controls.Add(optionsBtn);
             Body.Controls.Add(other);
-            y3 += 78;
+            nextY += 78;
         }
         else if (showActivate)
         {
-            y3 = activateCardY + 250 + 14;
+            nextY = activateCardY + 250 + 14;
         }
         else if (licensedLook)
         {
-            y3 = activateCardY + manageH + 12;
+            nextY = activateCardY + manageH + 12;
         }
         else
         {
-            y3 = y3 + 14;
+            nextY = nextY + 14;
         }
         bool isOfflineMode = string.Equals(CyleTix.ModernUI.Engine.ActivationModeStore.Get(), "OFFLINE",
             System.StringComparison.OrdinalIgnoreCase);
@@ -782,7 +781,7 @@ internal sealed class AboutScreen : ScreenBase
             if (licensedLook)
             {
                 int modeH = IsNarrow ? (isOfflineMode ? 132 : 118) : (isOfflineMode ? 108 : 96);
-                var modeRow = MakeCard(0, y3, ContentWidth, modeH);
+                var modeRow = MakeCard(0, nextY, ContentWidth, modeH);
                 modeRow.Controls.Add(MakeLabel(L.T("about.offline.mode_title"), Theme.Heading(11, FontStyle.Bold), Theme.TextDark, 22, 10));
                 modeRow.Controls.Add(MakeLabel(isOfflineMode ? L.T("about.mode.offline") : L.T("about.offline.mode_online"),
                     Theme.Body(9f), Theme.TextDark, 22, 34, ContentWidth - 44));
@@ -890,11 +889,11 @@ internal sealed class AboutScreen : ScreenBase
                 };
                 modeRow.Controls.Add(modeBtn);
                 Body.Controls.Add(modeRow);
-                y3 += modeH + 12;
+                nextY += modeH + 12;
 
                 if (!s_offlineToolsExpanded)
                 {
-                    var advRow = MakeCard(0, y3, ContentWidth, 56);
+                    var advRow = MakeCard(0, nextY, ContentWidth, 56);
                     var advBtn = new FlatButton { Text = L.T("about.offline.advanced"), Kind = ButtonKind.Outline, AccentColor = Theme.Primary,
                         Size = new System.Drawing.Size(280, 32), Location = new System.Drawing.Point(22, 12) };
                     advBtn.Click += (_, __) =>
@@ -904,37 +903,37 @@ internal sealed class AboutScreen : ScreenBase
                     };
                     advRow.Controls.Add(advBtn);
                     Body.Controls.Add(advRow);
-                    y3 += 56 + 12;
+                    nextY += 56 + 12;
                 }
                 else
                 {
-                    var offline = MakeCard(0, y3, ContentWidth, 268);
-                    BuildOfflineTools(offline, phoneId, keyInput, eff, statePill, keyMaskedLabel, manageCard, activate, signIn);
+                    var offline = MakeCard(0, nextY, ContentWidth, 268);
+                    BuildOfflineTools(offline, phoneId, keyInput, effective, statePill, keyMaskedLabel, manageCard, activate, signIn);
                     Body.Controls.Add(offline);
-                    y3 += 268 + 12;
+                    nextY += 268 + 12;
                 }
             }
             else if (entitledPendingProtect)
             {
-                var pendingRow = MakeCard(0, y3, ContentWidth, 88);
+                var pendingRow = MakeCard(0, nextY, ContentWidth, 88);
                 pendingRow.Controls.Add(MakeLabel(L.T("about.offline.mode_title"), Theme.Heading(12f, FontStyle.Bold),
                     Theme.TextDark, 22, 12));
                 pendingRow.Controls.Add(MakeLabel(L.T("about.offline.pending_sync_note"), Theme.Small(8.5f), Theme.TextMuted,
                     22, 40, ContentWidth - 44));
                 Body.Controls.Add(pendingRow);
-                y3 += 88 + 12;
+                nextY += 88 + 12;
             }
             else
             {
-                var offRow = MakeCard(0, y3, ContentWidth, 72);
+                var offRow = MakeCard(0, nextY, ContentWidth, 72);
                 offRow.Controls.Add(MakeLabel(L.T("about.offline.mode_title"), Theme.Heading(12f, FontStyle.Bold), Theme.TextDark, 22, 12));
                 offRow.Controls.Add(MakeLabel(L.T("about.offline.unlicensed_note"), Theme.Small(8.5f), Theme.TextMuted, 22, 40, ContentWidth - 44));
                 Body.Controls.Add(offRow);
-                y3 += 72 + 12;
+                nextY += 72 + 12;
 
                 if (!s_offlineToolsExpanded)
                 {
-                    var advRow = MakeCard(0, y3, ContentWidth, 56);
+                    var advRow = MakeCard(0, nextY, ContentWidth, 56);
                     var advBtn = new FlatButton { Text = L.T("about.offline.advanced"), Kind = ButtonKind.Outline, AccentColor = Theme.Primary,
                         Size = new System.Drawing.Size(280, 32), Location = new System.Drawing.Point(22, 12) };
                     advBtn.Click += (_, __) =>
@@ -944,20 +943,19 @@ internal sealed class AboutScreen : ScreenBase
                     };
                     advRow.Controls.Add(advBtn);
                     Body.Controls.Add(advRow);
-                    y3 += 56 + 12;
+                    nextY += 56 + 12;
                 }
                 else
                 {
-                    var offline = MakeCard(0, y3, ContentWidth, 268);
-                    BuildOfflineTools(offline, phoneId, keyInput, eff, statePill, keyMaskedLabel, manageCard, activate, signIn);
+                    var offline = MakeCard(0, nextY, ContentWidth, 268);
+                    BuildOfflineTools(offline, phoneId, keyInput, effective, statePill, keyMaskedLabel, manageCard, activate, signIn);
                     Body.Controls.Add(offline);
-                    y3 += 268 + 12;
+                    nextY += 268 + 12;
                 }
             }
         }
 
         // ---- Product info (troubleshooting) ----
-        int y4 = y3;
         var dbInfo = CyleTix.ModernUI.Engine.DefinitionVersion.Normalize(engine.GetDefinitions());
         bool defsLoaded = !System.String.IsNullOrEmpty(dbInfo.Version) && dbInfo.SignatureCount > 0;
         // An engine version of "—" counts as not loaded even when the engine reports itself
@@ -979,17 +977,17 @@ internal sealed class AboutScreen : ScreenBase
                 : L.T("about.protection.action"));
         // Unlicensed installs get an extra activation-mode row, so the card is 28 px taller.
         int prodH = licensedLook ? 168 : 196;
-        var prod = MakeCard(0, y4, ContentWidth, prodH);
+        var prod = MakeCard(0, nextY, ContentWidth, prodH);
         prod.Controls.Add(MakeLabel(L.T("about.product_info"), Theme.Heading(11, FontStyle.Bold), Theme.TextDark, 22, 12));
-        int pr = 40;
-        if (!licensedLook) { AddInfoRow(prod, pr, L.T("about.activation_mode"), isOfflineMode ? L.T("about.mode.offline") : L.T("about.mode.online")); pr += 24; }
-        AddInfoRow(prod, pr, L.T("about.app_version"), lic.AppVersion);
-        AddInfoRow(prod, pr + 24, L.T("about.build"), lic.Build);
-        AddInfoRow(prod, pr + 48, L.T("about.engine"), engText);
-        AddInfoRow(prod, pr + 72, L.T("about.definitions"), defText);
-        AddInfoRow(prod, pr + 96, L.T("about.protection"), protReady);
+        int rowY = 40;
+        if (!licensedLook) { AddInfoRow(prod, rowY, L.T("about.activation_mode"), isOfflineMode ? L.T("about.mode.offline") : L.T("about.mode.online")); rowY += 24; }
+        AddInfoRow(prod, rowY, L.T("about.app_version"), lic.AppVersion);
+        AddInfoRow(prod, rowY + 24, L.T("about.build"), lic.Build);
+        AddInfoRow(prod, rowY + 48, L.T("about.engine"), engText);
+        AddInfoRow(prod, rowY + 72, L.T("about.definitions"), defText);
+        AddInfoRow(prod, rowY + 96, L.T("about.protection"), protReady);
         Body.Controls.Add(prod);
-        SetContentHeight(y4 + prodH + 8);
+        SetContentHeight(nextY + prodH + 8);
 
         void SetSignInStatus(string text, System.Drawing.Color color)
         {
@@ -1151,8 +1149,8 @@ internal sealed class AboutScreen : ScreenBase
 
         offline.Controls.Add(MakeLabel("Offline Activation ID (read to support)", Theme.Small(8.5f), Theme.TextMuted, 22, 88));
         int idCopyW = IsNarrow ? System.Math.Min(140, ContentWidth - 44) : 140;
-        int oaiW = IsNarrow ? ContentWidth - 44 : System.Math.Max(200, ContentWidth - 200);
-        var oaiBox = new TextBox
+        int activationIdW = IsNarrow ? ContentWidth - 44 : System.Math.Max(200, ContentWidth - 200);
+        var activationIdBox = new TextBox
         {
             BorderStyle = BorderStyle.FixedSingle,
             ReadOnly = true,
@@ -1161,10 +1159,10 @@ internal sealed class AboutScreen : ScreenBase
             ForeColor = Theme.TextDark,
             Text = phoneId.Ok ? phoneId.DisplayId : "(unavailable)",
             Location = new System.Drawing.Point(22, 106),
-            Width = oaiW,
+            Width = activationIdW,
             Height = 26
         };
-        offline.Controls.Add(oaiBox);
+        offline.Controls.Add(activationIdBox);
         var offlineStatus = MakeLabel("", Theme.Small(8.5f), Theme.TextMuted, 22, IsNarrow ? 300 : 214, ContentWidth - 44);
         var copyId = new FlatButton
         {
@@ -1180,9 +1178,9 @@ internal sealed class AboutScreen : ScreenBase
             {
                 // Placeholder text starting with "(" is never copied to the clipboard; clipboard
                 // errors are ignored.
-                if (!string.IsNullOrWhiteSpace(oaiBox.Text) && !oaiBox.Text.StartsWith('('))
+                if (!string.IsNullOrWhiteSpace(activationIdBox.Text) && !activationIdBox.Text.StartsWith('('))
                 {
-                    System.Windows.Forms.Clipboard.SetText(oaiBox.Text.Trim());
+                    System.Windows.Forms.Clipboard.SetText(activationIdBox.Text.Trim());
                     offlineStatus.ForeColor = Theme.Green;
                     offlineStatus.Text = "Offline Activation ID copied.";
                 }
@@ -1212,10 +1210,10 @@ internal sealed class AboutScreen : ScreenBase
         codeInput.HandleCreated += (_, __) => SetCueBanner(codeInput, "PR1-XXXXX-XXXXX-… (paste or type)");
         responseBox.Controls.Add(codeInput);
         offline.Controls.Add(responseBox);
-        var apiBtn = new FlatButton { Text = "Activate code", Kind = ButtonKind.Primary, AccentColor = Theme.Green,
+        var activateCodeBtn = new FlatButton { Text = "Activate code", Kind = ButtonKind.Primary, AccentColor = Theme.Green,
             Size = new System.Drawing.Size(idCopyW, 36),
             Location = IsNarrow ? new System.Drawing.Point(22, codeTop + 60) : new System.Drawing.Point(Math.Max(22, ContentWidth - 162), 158) };
-        offline.Controls.Add(apiBtn);
+        offline.Controls.Add(activateCodeBtn);
         // The narrow layout stacks the controls, so the card needs at least 340 px.
         if (IsNarrow)
             offline.Height = System.Math.Max(offline.Height, 340);
@@ -1232,7 +1230,7 @@ internal sealed class AboutScreen : ScreenBase
         offline.Controls.Add(helpBtn);
         offline.Controls.Add(offlineStatus);
 
-        apiBtn.Click += (_, __) =>
+        activateCodeBtn.Click += (_, __) =>
         {
             var code = codeInput.Text?.Trim() ?? "";
             // Codes shorter than 10 characters are rejected before import.
@@ -1271,7 +1269,7 @@ internal sealed class AboutScreen : ScreenBase
             // The request's activation id replaces the one shown, so the box matches the saved
             // file.
             if (export.Ok && !string.IsNullOrEmpty(export.PhoneActivationId))
-                oaiBox.Text = export.PhoneActivationId;
+                activationIdBox.Text = export.PhoneActivationId;
         };
         importBtn.Click += (_, __) =>
         {

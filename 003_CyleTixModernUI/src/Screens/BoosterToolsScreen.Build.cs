@@ -5,9 +5,9 @@ namespace CyleTix.ModernUI.Screens;
 internal sealed partial class BoosterToolsScreen
 {
     private readonly Label[] metrics;
-    private readonly Label[] pm;
-    private readonly LuxuryFindingList result;
-    private readonly LuxuryFindingList results;
+    private readonly Label[] privacyMetrics;
+    private readonly LuxuryFindingList processList;
+    private readonly LuxuryFindingList largeFileList;
     private readonly System.Windows.Forms.Panel ram;
     private readonly System.Windows.Forms.Timer timer = new() { Interval = 5000 };
 
@@ -20,12 +20,12 @@ internal sealed partial class BoosterToolsScreen
         Action(ram, 262, "booster.ram.trim", RepairAsync, 300);
         Action(ram, 320, "booster.large.scan", ScanAsync);
         Action(ram, 320, "booster.gamemode", GameModeAsync, 300);
-        result = Output(ram, 378, 420);
-        results = Output(ram, 810, 420);
+        processList = Output(ram, 378, 420);
+        largeFileList = Output(ram, 810, 420);
 
         var privacy = Page();
         Hero(privacy, "booster.privacy.title", "booster.privacy.note");
-        pm = Metrics(privacy, 138, ("—", "booster.privacy.recent"), (T("booster.privacy.clipboard.unknown"), "booster.privacy.clipboard"));
+        privacyMetrics = Metrics(privacy, 138, ("—", "booster.privacy.recent"), (T("booster.privacy.clipboard.unknown"), "booster.privacy.clipboard"));
         Action(privacy, 262, "booster.privacy.clean", CleanPrivacyAsync);
         Action(privacy, 262, "booster.privacy.history", HistoryAsync, 300);
 

@@ -14,7 +14,7 @@ internal sealed partial class BoosterToolsScreen : FeatureTabsScreen
         metrics[0].Text = $"{used:0.0} GB · {percent}%"; metrics[1].Text = $"{total:0.0} GB";
         // Working set in bytes divided by 1,048,576 gives MB. For example, 157,286,400 bytes shows
         // as 150.0 MB.
-        result.SetItems(SystemBooster.TopProcesses().Select(p => new LuxuryFindingList.Item(p.Name, $"PID {p.Id} · {p.Working / 1_048_576.0:0.0} MB", T("lux.observed"), null, null, null, null, null, false)));
+        processList.SetItems(SystemBooster.TopProcesses().Select(p => new LuxuryFindingList.Item(p.Name, $"PID {p.Id} · {p.Working / 1_048_576.0:0.0} MB", T("lux.observed"), null, null, null, null, null, false)));
     }
 
     private async Task RepairAsync()
@@ -44,7 +44,7 @@ internal sealed partial class BoosterToolsScreen : FeatureTabsScreen
         {
             // The recent-files count is read again after cleaning, so it shows whatever shortcuts
             // are left.
-            SystemBooster.CleanRecent(); Clipboard.Clear(); pm[0].Text = Directory.GetFiles(Environment.GetFolderPath(Environment.SpecialFolder.Recent), "*.lnk").Length.ToString(); pm[1].Text = T("lux.privacy.clipboard.empty");
+            SystemBooster.CleanRecent(); Clipboard.Clear(); privacyMetrics[0].Text = Directory.GetFiles(Environment.GetFolderPath(Environment.SpecialFolder.Recent), "*.lnk").Length.ToString(); privacyMetrics[1].Text = T("lux.privacy.clipboard.empty");
         }
 
         return Task.CompletedTask;
@@ -55,7 +55,7 @@ internal sealed partial class BoosterToolsScreen : FeatureTabsScreen
     /// in a duplicate group are marked as not passing.
     /// </summary>
     private async Task ScanAsync()
-    { string profile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile); var files = await Task.Run(() => SystemBooster.FindLargeFiles([SystemPath.Combine(profile, "Downloads"), Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments)], 50L * 1024 * 1024)); results.SetItems(files.Files.Select(f => new LuxuryFindingList.Item(SystemPath.GetFileName(f.Path), $"{f.Bytes / 1_048_576.0:0.0} MB ? {SystemPath.GetDirectoryName(f.Path)}", T(f.DuplicateGroup == null ? "lux.large" : "booster.large.duplicate"), f.DuplicateGroup == null, null, null, null, null, false))); }
+    { string profile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile); var files = await Task.Run(() => SystemBooster.FindLargeFiles([SystemPath.Combine(profile, "Downloads"), Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments)], 50L * 1024 * 1024)); largeFileList.SetItems(files.Files.Select(f => new LuxuryFindingList.Item(SystemPath.GetFileName(f.Path), $"{f.Bytes / 1_048_576.0:0.0} MB ? {SystemPath.GetDirectoryName(f.Path)}", T(f.DuplicateGroup == null ? "lux.large" : "booster.large.duplicate"), f.DuplicateGroup == null, null, null, null, null, false))); }
 
     private Task GameModeAsync()
     {

@@ -10,7 +10,7 @@ internal sealed class DashboardScreen : ScreenBase
 
     public DashboardScreen(IScanEngine engine) : base(engine)
     {
-        var st = engine.GetStatus();
+        var status = engine.GetStatus();
         var def = CyleTix.ModernUI.Engine.DefinitionVersion.Normalize(engine.GetDefinitions());
         bool engineOk = engine.IsEngineAvailable;
         bool defsOk = !string.IsNullOrEmpty(def.Version) && def.SignatureCount > 0;
@@ -136,7 +136,7 @@ internal sealed class DashboardScreen : ScreenBase
 
         Color stateColor = good ? Theme.Green
             : starting ? Theme.Primary
-            : st.State == ProtectionState.Scanning ? Theme.Primary : Theme.Amber;
+            : status.State == ProtectionState.Scanning ? Theme.Primary : Theme.Amber;
 
         // Hierarchy: engine state is the hero; disk definitions are a subordinate persistent health row.
         string heroTitle = good
@@ -145,7 +145,7 @@ internal sealed class DashboardScreen : ScreenBase
             : service.IsStarting
             ? L.T("dash.state.starting_protection", service.LoadPercent)
             : starting ? L.T("dash.state.starting")
-            : st.State == ProtectionState.Scanning ? L.T("dash.state.scanning")
+            : status.State == ProtectionState.Scanning ? L.T("dash.state.scanning")
             : health.CanOnDemandScan && engine.GetLiveThreats().Count == 0
                                   ? L.T("dash.state.ondemand")
                                   : L.T("dash.state.atrisk");
@@ -190,30 +190,30 @@ internal sealed class DashboardScreen : ScreenBase
         hero.Controls.Add(heroT);
         // The subtitle is placed from the title's actual bottom, not a fixed y, so a taller title
         // font pushes it down instead of overlapping.
-        int tySub = heroT.Bottom + 8;           // tact between title and subtitle; no overlap with long titles
+        int subtitleY = heroT.Bottom + 8;           // tact between title and subtitle; no overlap with long titles
         var heroSubLbl = MakeLabel(heroSub, Theme.Body(10), Theme.TextOnDarkDim,
-            tx, tySub, ContentWidth - tx - 28);
+            tx, subtitleY, ContentWidth - tx - 28);
         heroSubLbl.AutoSize = false;
         // The subtitle fills whatever space remains down to a gap above the card edge, but never
         // drops below 42 px.
-        heroSubLbl.Height = Math.Max(42, heroH - tySub - SectionGap);
+        heroSubLbl.Height = Math.Max(42, heroH - subtitleY - SectionGap);
         hero.Controls.Add(heroSubLbl);
         Body.Controls.Add(hero);
         y += heroH + SectionGap;
 
         // Recommendation banner ("Fix Now") — warning tone only when non-green; no extra container = no gap.
-        Color reco = good ? Theme.Green
+        Color recoColor = good ? Theme.Green
             : (starting ? Theme.Primary : Theme.Amber);
         // The retry action appears only when nothing is green or starting and the engine is
         // unavailable. In that case the banner is 98 px instead of 108.
         bool showRecoAction = !good && !starting && !engineOk;
         int recoH = showRecoAction ? 98 : 108;
-        var reco_ = MakeCard(0, y, ContentWidth, recoH, reco);
-        reco_.Controls.Add(IconBadge(good || starting ? "check" : "warning", Color.White, Color.FromArgb(60, 255, 255, 255), SectionGap, 15, 40));
+        var recoCard = MakeCard(0, y, ContentWidth, recoH, recoColor);
+        recoCard.Controls.Add(IconBadge(good || starting ? "check" : "warning", Color.White, Color.FromArgb(60, 255, 255, 255), SectionGap, 15, 40));
         var recoT = MakeLabel(L.T(good ? "dash.definitions_loaded" : "dash.reco.title"),
             Theme.Body(9, FontStyle.Bold), Color.FromArgb(235, 240, 255), 68, 12, ContentWidth - 88);
         recoT.Height = 20;
-        reco_.Controls.Add(recoT);
+        recoCard.Controls.Add(recoT);
         var recoS = MakeLabel(good ? L.T(mayClaimProtected ? "dash.sub.monitoring_honest" : "dash.reco.monitoring") : (starting
             ? L.T("dash.sub.starting")
             : (!service.IsOff && engineOk) ? L.T("dash.reco.monitoring")
@@ -221,7 +221,7 @@ internal sealed class DashboardScreen : ScreenBase
             : L.T("dash.reco.atrisk")), Theme.Body(10), Color.White, 68, 34, ContentWidth - 88);
         recoS.AutoSize = false;
         recoS.Height = 62;
-        reco_.Controls.Add(recoS);
+        recoCard.Controls.Add(recoS);
         if (showRecoAction)
         {
             // Surface the real engine error so the user has signal, then give them a one-click path back.
@@ -244,9 +244,9 @@ internal sealed class DashboardScreen : ScreenBase
                     (FindForm() as MainForm)?.RebuildActiveScreen();
                 }
             };
-            reco_.Controls.Add(retry);
+            recoCard.Controls.Add(retry);
         }
-        Body.Controls.Add(reco_);
+        Body.Controls.Add(recoCard);
         y += recoH + SectionGap;
 
         // 4 icon tiles — fixed Tile size (no stretch when screen width grows), non-overlapping rows.
@@ -304,7 +304,7 @@ internal sealed class DashboardScreen : ScreenBase
         ticker.Controls.Add(tDetail);
         Body.Controls.Add(ticker);
 
-        var (cloudKey, cloudSubKey, cloudColor, cloudBg) = CloudCopy(st.CloudLookupEnabled);
+        var (cloudKey, cloudSubKey, cloudColor, cloudBg) = CloudCopy(status.CloudLookupEnabled);
         int cx = IsNarrow ? 0 : (colW + gap);
         int cy = IsNarrow ? y + tickerH + gap : y;
         // The cloud card spans to the right edge, so the odd pixel from halving lands on it.
@@ -358,16 +358,16 @@ internal sealed class DashboardScreen : ScreenBase
         c.Cursor = Cursors.Hand;
         c.Click += (_, __) => OnNavigate?.Invoke(route);
         c.Controls.Add(IconBadge(icon, accent, Blend(accent, Color.White, 0.86f), SectionGap, 12, 36));
-        var ctitle = MakeLabel(title, Theme.Body(10, FontStyle.Bold), Theme.TextDark, SectionGap, 52, w - 28);
-        ctitle.AutoEllipsis = true;
-        ctitle.Cursor = Cursors.Hand;
-        ctitle.Click += (_, __) => OnNavigate?.Invoke(route);
-        c.Controls.Add(ctitle);
+        var titleLabel = MakeLabel(title, Theme.Body(10, FontStyle.Bold), Theme.TextDark, SectionGap, 52, w - 28);
+        titleLabel.AutoEllipsis = true;
+        titleLabel.Cursor = Cursors.Hand;
+        titleLabel.Click += (_, __) => OnNavigate?.Invoke(route);
+        c.Controls.Add(titleLabel);
         // 8.5f → never loses the descriptive noun; 7.5f floor avoids clipping under DPI narrowing.
-        var ssub = MakeLabelFit(subtitle, Theme.Small(8.5f), Theme.TextMuted, SectionGap, ctitle.Bottom + 2, w - 28, 7.5f);
-        ssub.Cursor = Cursors.Hand;
-        ssub.Click += (_, __) => OnNavigate?.Invoke(route);
-        c.Controls.Add(ssub);
+        var subLabel = MakeLabelFit(subtitle, Theme.Small(8.5f), Theme.TextMuted, SectionGap, titleLabel.Bottom + 2, w - 28, 7.5f);
+        subLabel.Cursor = Cursors.Hand;
+        subLabel.Click += (_, __) => OnNavigate?.Invoke(route);
+        c.Controls.Add(subLabel);
         Body.Controls.Add(c);
     }
 

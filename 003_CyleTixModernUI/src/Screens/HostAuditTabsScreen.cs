@@ -55,7 +55,7 @@ internal sealed class HostAuditTabsScreen : FeatureTabsScreen
         _report = CyleTix.ModernUI.Engine.LocalSecurityAudit.Run();
         var patch = Page();
         Hero(patch, "lux.vapt.patches", "lux.vapt.patch.note");
-        var pm = Metrics(patch, 138, (Environment.OSVersion.Version.Build.ToString(), "lux.vapt.build"), ("—", "lux.vapt.kbs"), ("—", "lux.vapt.fresh"), ("—", "lux.vapt.mitigations"));
+        var patchMetrics = Metrics(patch, 138, (Environment.OSVersion.Version.Build.ToString(), "lux.vapt.build"), ("—", "lux.vapt.kbs"), ("—", "lux.vapt.fresh"), ("—", "lux.vapt.mitigations"));
         var patchList = Output(patch, 436, 650);
         async Task loadPatches()
         {
@@ -70,13 +70,13 @@ internal sealed class HostAuditTabsScreen : FeatureTabsScreen
                 // The inventory is kept even when the screen has closed, so PatchReport still
                 // reflects the last completed load.
                 if (IsDisposed) return;
-                pm[0].Text = p.Build; pm[1].Text = p.Hotfixes.Length.ToString();
+                patchMetrics[0].Text = p.Build; patchMetrics[1].Text = p.Hotfixes.Length.ToString();
                 // Clamped at zero so a latest-hotfix date after today, such as from clock skew,
                 // never shows a negative age; 9 days ago shows "9" plus the localised word for
                 // days.
-                pm[2].Text = p.Latest is DateTime latest ? Math.Max(0, (DateTime.Today - latest).Days) + " " + T("lux.days") : T("vapt.unknown");
-                pm[3].Text = p.Findings.Count(f => f.Passed == true) + " / " + p.Findings.Length;
-                static LuxuryFindingList.Item installedRow(string k) => new(k, T("lux.vapt.installed"), T("lux.observed"), true);
+                patchMetrics[2].Text = p.Latest is DateTime latest ? Math.Max(0, (DateTime.Today - latest).Days) + " " + T("lux.days") : T("vapt.unknown");
+                patchMetrics[3].Text = p.Findings.Count(f => f.Passed == true) + " / " + p.Findings.Length;
+                static LuxuryFindingList.Item installedRow(string hotfix) => new(hotfix, T("lux.vapt.installed"), T("lux.observed"), true);
                 patchList.SetItems(p.Findings.Select(Row).Concat(p.Hotfixes.Select(installedRow)));
                 UpdatePage();
             }
@@ -136,7 +136,7 @@ internal sealed class HostAuditTabsScreen : FeatureTabsScreen
         Action(tabHardening, 198, "vapt.fix.all-cis", () => Fix("all-cis"), 18, 480);
         var summary = Page();
         Hero(summary, "lux.vapt.summary", "lux.vapt.score.note");
-        var sm = Metrics(summary, 138, (_report.Score + " / 100", "vapt.score.label"), (_report.Grade, "vapt.grade"), (_report.Findings.Count(f => f.Passed == true).ToString(), "vapt.pass"));
+        var summaryMetrics = Metrics(summary, 138, (_report.Score + " / 100", "vapt.score.label"), (_report.Grade, "vapt.grade"), (_report.Findings.Count(f => f.Passed == true).ToString(), "vapt.pass"));
         var overall = Output(summary, 372, 650);
         overall.SetItems(_report.Findings.Select(Row));
         async Task runLocal()
@@ -145,9 +145,9 @@ internal sealed class HostAuditTabsScreen : FeatureTabsScreen
             // Patches reload with the local audit so the summary and patch tab reflect the same
             // run.
             await loadPatches();
-            sm[0].Text = _report.Score + " / 100";
-            sm[1].Text = _report.Grade;
-            sm[2].Text = _report.Findings.Count(f => f.Passed == true).ToString();
+            summaryMetrics[0].Text = _report.Score + " / 100";
+            summaryMetrics[1].Text = _report.Grade;
+            summaryMetrics[2].Text = _report.Findings.Count(f => f.Passed == true).ToString();
             overall.SetItems(_report.Findings.Select(Row));
             ShowPorts(_report.Listeners);
             checks.SetItems(_report.Findings.Select(Row));
@@ -167,9 +167,9 @@ internal sealed class HostAuditTabsScreen : FeatureTabsScreen
             checks.SetItems(_report.Findings.Select(Row));
             overall.SetItems(_report.Findings.Select(Row));
             ShowPorts(_report.Listeners);
-            sm[0].Text = _report.Score + " / 100";
-            sm[1].Text = _report.Grade;
-            sm[2].Text = _report.Findings.Count(f => f.Passed == true).ToString();
+            summaryMetrics[0].Text = _report.Score + " / 100";
+            summaryMetrics[1].Text = _report.Grade;
+            summaryMetrics[2].Text = _report.Findings.Count(f => f.Passed == true).ToString();
             UpdatePage();
         };
     }

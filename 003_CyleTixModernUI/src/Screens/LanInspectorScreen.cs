@@ -56,11 +56,11 @@ internal sealed class LanInspectorScreen:FeatureTabsScreen
       
       string deviceName=n.Ip+" · "+(isGateway?"Wi-Fi Router / Gateway ("+wifiName+")":(isActiveDevice?"This PC ("+Environment.MachineName+")":(isVirtual?"Windows Hyper-V Virtual Switch":(vendor=="Unknown / private MAC"?"Network Device":vendor))));
       string description=isGateway?"Primary Network Gateway · MAC: "+mac:(isActiveDevice?"Connected to "+wifiName+(signal.Length>0?" ("+signal+" Signal)":"")+" · MAC: "+mac:(isVirtual?"Local Virtual Network Interface · MAC: "+mac:"Connected on "+wifiName+" · Vendor: "+vendor+" · MAC: "+mac));
-      string accessOrVendor=isGateway?"Router / Gateway":(isActiveDevice?"This PC (Protected)":(isVirtual?"Virtual Switch":(blocked.Contains(n.Ip)?"Blocked / Isolated":"Connected on " + (activeSsid.Length>0?"Wi-Fi":"LAN"))));
+      string deviceStatus=isGateway?"Router / Gateway":(isActiveDevice?"This PC (Protected)":(isVirtual?"Virtual Switch":(blocked.Contains(n.Ip)?"Blocked / Isolated":"Connected on " + (activeSsid.Length>0?"Wi-Fi":"LAN"))));
       
       return new LuxuryFindingList.Item(deviceName,
         description,
-        accessOrVendor,
+        deviceStatus,
         (bool?)!blocked.Contains(n.Ip),
         isGateway?T("wifi.router.open"):(isLan?T(blocked.Contains(n.Ip)?"wifi.unblock":"wifi.isolate"):null),
         isGateway?(Action)(() => OpenSettings("http://"+active!.Gateway?.ToString())):(isLan?()=>{try{WifiNetworkManagerService.SetIsolated(n.Ip,!blocked.Contains(n.Ip));if(!blocked.Remove(n.Ip))blocked.Add(n.Ip);Render();}catch{MessageBox.Show(T("wifi.firewall.failed"));}}:null),
@@ -75,7 +75,7 @@ internal sealed class LanInspectorScreen:FeatureTabsScreen
   // the screen.
   try{Render();}catch{list.Text=T("lan.empty");}
 
-  // 2. Network Adapters Tab
+  // Network adapters tab
   var adaptersPage=Page();
   Hero(adaptersPage,"wifi.adapters.hero","wifi.adapters.note");
   var adapterList=Output(adaptersPage,138,720);
@@ -206,13 +206,12 @@ internal sealed class LanInspectorScreen:FeatureTabsScreen
   // Stopping the timer also clears the password and QR.
   AddAction("wifi.timer.stop",()=>{timerState.Stop();timer.Stop();ClearQr();password.Clear();status.Text=T("wifi.timer.stopped");return Task.CompletedTask;});
   AddAction("wifi.portal",()=>{var active=WifiNetworkManagerService.Active();if(active is not null)OpenSettings("http://"+active.Gateway);return Task.CompletedTask;});
-  int toolbarWidth=rightWidth;
   var toolbar=Toolbar(guest,214,actions.ToArray());
   toolbar.Left=left;
-  toolbar.Width=toolbarWidth;
+  toolbar.Width=rightWidth;
   // Capping the width makes the toolbar wrap its buttons inside the right column instead of
   // growing past it.
-  toolbar.MaximumSize=new Size(toolbarWidth, 0);
+  toolbar.MaximumSize=new Size(rightWidth, 0);
   toolbar.PerformLayout();
   _wirelessStatus=RefreshWireless();
   // Cancels pending discovery and releases the timer and QR image when the screen goes away.

@@ -122,11 +122,11 @@ internal sealed class LogsScreen : ScreenBase
         y += 58 + 14;
 
         // Column headers + list
-        var fhd = new Panel { Location = new Point(2, y), Size = new Size(ContentWidth, 18), BackColor = Theme.AppBackground };
-        fhd.Controls.Add(MakeLabel("ACTIVITY", Theme.Small(7.5f, FontStyle.Bold), Theme.TextMuted, 50, 0));
-        fhd.Controls.Add(MakeLabel("CATEGORY", Theme.Small(7.5f, FontStyle.Bold), Theme.TextMuted, ContentWidth - 250, 0));
-        fhd.Controls.Add(MakeLabel("TIME", Theme.Small(7.5f, FontStyle.Bold), Theme.TextMuted, ContentWidth - 110, 0));
-        Body.Controls.Add(fhd);
+        var columnHeaders = new Panel { Location = new Point(2, y), Size = new Size(ContentWidth, 18), BackColor = Theme.AppBackground };
+        columnHeaders.Controls.Add(MakeLabel("ACTIVITY", Theme.Small(7.5f, FontStyle.Bold), Theme.TextMuted, 50, 0));
+        columnHeaders.Controls.Add(MakeLabel("CATEGORY", Theme.Small(7.5f, FontStyle.Bold), Theme.TextMuted, ContentWidth - 250, 0));
+        columnHeaders.Controls.Add(MakeLabel("TIME", Theme.Small(7.5f, FontStyle.Bold), Theme.TextMuted, ContentWidth - 110, 0));
+        Body.Controls.Add(columnHeaders);
         y += 18 + 4;
 
         var panel = MakeCard(0, y, ContentWidth, 330);
@@ -254,7 +254,7 @@ internal sealed class LogsScreen : ScreenBase
 
     private Panel LogRow(LogEntry e, int w, bool expanded)
     {
-        int collapsedH = 44, rowH = 40;
+        int collapsedH = 44, detailH = 40;
         var (glyph, fg, bg, label) = e.Severity switch
         {
             LogSeverity.Detection => ("warning", Theme.Red, Theme.RedSoft, "Detection"),
@@ -273,7 +273,7 @@ internal sealed class LogsScreen : ScreenBase
 
         // A collapsed row is 44 high; expanded it adds 40 for the detail label, which sits at y =
         // 40.
-        Panel row = new() { Size = new Size(w, expanded ? collapsedH + rowH : collapsedH), BackColor = Theme.Card, Margin = new Padding(2, 0, 0, 2), Cursor = Cursors.Hand };
+        Panel row = new() { Size = new Size(w, expanded ? collapsedH + detailH : collapsedH), BackColor = Theme.Card, Margin = new Padding(2, 0, 0, 2), Cursor = Cursors.Hand };
         // Human-readable message (no "(capped)" markers), a severity pill,
         // then category and time.
         row.Controls.Add(IconBadge(glyph, fg, bg, 8, 8, 30));
@@ -290,7 +290,7 @@ internal sealed class LogsScreen : ScreenBase
         {
             bool show = !detail.Visible;
             detail.Visible = show;
-            row.Height = show ? collapsedH + rowH : collapsedH;
+            row.Height = show ? collapsedH + detailH : collapsedH;
             LayoutRows();
         }
 
@@ -349,8 +349,7 @@ internal sealed class LogsScreen : ScreenBase
         }
 
         // Defensive: never emit anything that looks like a raw secret.
-        s = System.Text.RegularExpressions.Regex.Replace(s, @"(?i)(password|key|token|secret|pwd)\s*[:=]\s*\S+", "$1=[REDACTED]");
-        return s;
+        return System.Text.RegularExpressions.Regex.Replace(s, @"(?i)(password|key|token|secret|pwd)\s*[:=]\s*\S+", "$1=[REDACTED]");
     }
 
     private void AddStat(int x, int y, int w, string label, string value, Color valueColor)

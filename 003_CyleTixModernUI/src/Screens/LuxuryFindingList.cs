@@ -117,12 +117,12 @@ internal sealed class LuxuryFindingList : Panel
             // Compact layout below 620 pixels stacks the status pill under the detail text instead
             // of placing it to the right.
             int innerWidth = Math.Max(80, Width - 36), compact = Width < 620 ? 1 : 0;
-            int H(string value, Font font) => LayoutText.Height(value, font, innerWidth) + 4;
+            int TextHeight(string value, Font font) => LayoutText.Height(value, font, innerWidth) + 4;
             // Wide layout reserves 50 pixels per action button, compact layout 42, matching the
             // 42-pixel buttons plus spacing laid out below.
             int RequiredHeight(Item item) => compact == 0
-                ? Math.Max(RowHeight, 12 + 28 + H(item.Title, Theme.Heading(11.5f, FontStyle.Bold)) + H(item.Detail, Theme.Body(9.5f)) + (item.Action is null ? 0 : item.SecondAction is null ? 50 : 100))
-                : 24 + H(item.Title, Theme.Heading(11.5f, FontStyle.Bold)) + H(item.Detail, Theme.Body(9.5f)) + 38 + (item.Action is null ? 0 : item.SecondAction is null ? 42 : 84);
+                ? Math.Max(RowHeight, 12 + 28 + TextHeight(item.Title, Theme.Heading(11.5f, FontStyle.Bold)) + TextHeight(item.Detail, Theme.Body(9.5f)) + (item.Action is null ? 0 : item.SecondAction is null ? 50 : 100))
+                : 24 + TextHeight(item.Title, Theme.Heading(11.5f, FontStyle.Bold)) + TextHeight(item.Detail, Theme.Body(9.5f)) + 38 + (item.Action is null ? 0 : item.SecondAction is null ? 42 : 84);
             // Every row uses the tallest card's height, so rows line up across pages. At least six
             // rows go on a page even when Height is small, because Height itself is set by the
             // last render.

@@ -19,8 +19,8 @@ internal sealed partial class OsDoctorScreen
 
         var usb = Page();
         Hero(usb, "lux.doctor.usb", "lux.doctor.usb.note");
-        Action(usb, 140, "lux.doctor.usb.check", LoadSecondaryAsync);
-        Action(usb, 140, "lux.doctor.usb.vaccinate", RepairSecondaryAsync, 300);
+        Action(usb, 140, "lux.doctor.usb.check", LoadUsbAsync);
+        Action(usb, 140, "lux.doctor.usb.vaccinate", VaccinateUsbAsync, 300);
         devices = Output(usb, 198, 520);
 
         var shred = Page();
@@ -33,7 +33,7 @@ internal sealed partial class OsDoctorScreen
         // the registry nor the drives.
         bool policyLoaded = false, usbLoaded = false;
         doctor.VisibleChanged += async (_, _) => { if (doctor.Visible && !policyLoaded) { policyLoaded = true; try { await LoadAsync(); } catch { policyLoaded = false; } } };
-        usb.VisibleChanged += async (_, _) => { if (usb.Visible && !usbLoaded) { usbLoaded = true; try { await LoadSecondaryAsync(); } catch { usbLoaded = false; } } };
+        usb.VisibleChanged += async (_, _) => { if (usb.Visible && !usbLoaded) { usbLoaded = true; try { await LoadUsbAsync(); } catch { usbLoaded = false; } } };
         CompactUtilityPages();
         UpdatePage();
     }

@@ -42,7 +42,7 @@ internal sealed partial class OsDoctorScreen : FeatureTabsScreen
         return Task.CompletedTask;
     }
 
-    private Task LoadSecondaryAsync()
+    private Task LoadUsbAsync()
     {
         object? writeProtect = LocalSecurityAudit.Read(Microsoft.Win32.RegistryHive.LocalMachine, @"SYSTEM\CurrentControlSet\Control\StorageDevicePolicies", "WriteProtect");
         object? usbStart = LocalSecurityAudit.Read(Microsoft.Win32.RegistryHive.LocalMachine, @"SYSTEM\CurrentControlSet\Services\USBSTOR", "Start");
@@ -62,11 +62,11 @@ internal sealed partial class OsDoctorScreen : FeatureTabsScreen
         return Task.CompletedTask;
     }
 
-    private Task RepairSecondaryAsync()
+    private Task VaccinateUsbAsync()
     {
         UsbVaccineHelper.VaccinateRemovableDrives();
         // The list is reloaded so it shows the drives after vaccination.
-        return LoadSecondaryAsync();
+        return LoadUsbAsync();
     }
 
     private async Task ShredAsync()

@@ -39,14 +39,14 @@ internal sealed class PerformanceScreen : ScreenBase
 
         // PendingContentWidth is saved here and restored after the panels are built. This keeps
         // the width the panel builders see from leaking past construction.
-        var pwS = PendingContentWidth;
+        var savedPendingWidth = PendingContentWidth;
         PendingContentWidth = ContentWidth;
 
         PendingContentWidth = ContentWidth;
         // The panel order must match the tab captions, because the tab index is used directly as
         // the index into _panels, and SelectTab uses the same index.
         _panels = new[] { BuildStartup(), BuildCleanup(), BuildEmbeddedTab(engine, 0), BuildEmbeddedTab(engine, 1) };
-        PendingContentWidth = pwS;
+        PendingContentWidth = savedPendingWidth;
         foreach (var panel in _panels)
         {
             panel.Visible = false;
@@ -397,8 +397,8 @@ internal sealed class PerformanceScreen : ScreenBase
             _cleanupSizes[category.Name] = category.Bytes;
             // Categories that have no row still have their size recorded, but no label is updated
             // for them. Each row's size label is found by its "cleanupSize" tag.
-            if (!_cleanupChecks.TryGetValue(category.Name, out var row)) continue;
-            foreach (var label in row.Parent!.Controls.OfType<System.Windows.Forms.Label>().Where(l => Equals(l.Tag, "cleanupSize")))
+            if (!_cleanupChecks.TryGetValue(category.Name, out var check)) continue;
+            foreach (var label in check.Parent!.Controls.OfType<System.Windows.Forms.Label>().Where(l => Equals(l.Tag, "cleanupSize")))
                 label.Text = FormatSize(category.Bytes);
         }
         UpdateTotal();

@@ -14,7 +14,7 @@ internal sealed partial class PrivacyProtectionScreen : FeatureTabsScreen
     /// </summary>
     public PrivacyProtectionScreen(IScanEngine engine) : base(engine, "nav.protection", "lux.privacy.subtitle")
     {
-        var report = new LuxuryFindingList(); var state = new LuxuryFindingList(); var protectedList = new LuxuryFindingList();
+        var bankingList = new LuxuryFindingList(); var appPermissionList = new LuxuryFindingList(); var protectedList = new LuxuryFindingList();
         // Each entry pairs the name shown in the drop-down with the address opened for it, so the
         // combo box index is also the index into this array.
         var banks = new[] { ("Vietcombank", "https://portal.vietcombank.com.vn/"), ("BIDV", "https://online.bidv.com.vn/"), ("Techcombank", "https://online.techcombank.com.vn/"), ("ACB", "https://ebank.acb.com.vn/") };
@@ -31,36 +31,36 @@ internal sealed partial class PrivacyProtectionScreen : FeatureTabsScreen
         // Selecting index 0 fires SelectedIndexChanged, which fills the overlay label before the
         // screen is first shown.
         bank.Items.AddRange(banks.Select(b => (object)b.Item1).ToArray()); bank.SelectedIndex = 0;
-        var bm = new[] { NoCueLabel(T("vapt.review"), 9.5F, cPrimaryDark, true), NoCueLabel(T("lux.privacy.clipboard.empty"), 9.5F, cText, true), NoCueLabel(T("lux.bank.private"), 9.5F, cText, true) };
-        var cm = new[] { NoCueLabel(T("privacy.blocked"), 9.5F, cPrimaryDark, true), NoCueLabel(T("privacy.blocked"), 9.5F, cPrimaryDark, true), NoCueLabel(L.T("privacy.apps.one", 0), 9.5F, cText, true) };
-        var fm = new[] { NoCueLabel("0", 9.5F, cPrimaryDark, true) };
+        var bankMetrics = new[] { NoCueLabel(T("vapt.review"), 9.5F, cPrimaryDark, true), NoCueLabel(T("lux.privacy.clipboard.empty"), 9.5F, cText, true), NoCueLabel(T("lux.bank.private"), 9.5F, cText, true) };
+        var permissionMetrics = new[] { NoCueLabel(T("privacy.blocked"), 9.5F, cPrimaryDark, true), NoCueLabel(T("privacy.blocked"), 9.5F, cPrimaryDark, true), NoCueLabel(L.T("privacy.apps.one", 0), 9.5F, cText, true) };
+        var folderMetrics = new[] { NoCueLabel("0", 9.5F, cPrimaryDark, true) };
 
         // This assumes BankingFindings returns at least two findings: the first drives the
         // clean-browser metric and the second drives the direct-connection metric.
         void RunBankingCheck()
         {
-            var a = LocalSecurityAudit.BankingFindings();
+            var findings = LocalSecurityAudit.BankingFindings();
             // Passed is a three-way flag: true means pass, false means review, and null means the
             // check did not decide, which shows as ready.
-            report.SetItems(a.Select(f => new LuxuryFindingList.Item(f.Check, f.Evidence, T(f.Passed == true ? "vapt.pass" : f.Passed == false ? "vapt.review" : "lux.ready"), f.Passed)));
-            bm[0].Text = T(a[0].Passed == true ? "lux.bank.clean" : "vapt.review");
-            bm[2].Text = T(a[1].Passed == true ? "lux.bank.direct" : "vapt.review");
+            bankingList.SetItems(findings.Select(f => new LuxuryFindingList.Item(f.Check, f.Evidence, T(f.Passed == true ? "vapt.pass" : f.Passed == false ? "vapt.review" : "lux.ready"), f.Passed)));
+            bankMetrics[0].Text = T(findings[0].Passed == true ? "lux.bank.clean" : "vapt.review");
+            bankMetrics[2].Text = T(findings[1].Passed == true ? "lux.bank.direct" : "vapt.review");
         }
 
         // The first two camera findings hold the camera and microphone state, and every finding
         // after them describes one app.
         void ReloadCamera()
         {
-            var a = LocalSecurityAudit.CameraFindings();
+            var findings = LocalSecurityAudit.CameraFindings();
             // Evidence is matched exactly and is case-sensitive, so any value other than Blocked
             // or Allowed shows as unverified.
-            cm[0].Text = T(a[0].Evidence == "Blocked" ? "privacy.blocked" : a[0].Evidence == "Allowed" ? "privacy.allowed" : "privacy.unverified");
-            cm[1].Text = T(a[1].Evidence == "Blocked" ? "privacy.blocked" : a[1].Evidence == "Allowed" ? "privacy.allowed" : "privacy.unverified");
+            permissionMetrics[0].Text = T(findings[0].Evidence == "Blocked" ? "privacy.blocked" : findings[0].Evidence == "Allowed" ? "privacy.allowed" : "privacy.unverified");
+            permissionMetrics[1].Text = T(findings[1].Evidence == "Blocked" ? "privacy.blocked" : findings[1].Evidence == "Allowed" ? "privacy.allowed" : "privacy.unverified");
             // Apps are counted by distinct Evidence, ignoring case, so several findings for one
             // app count once. For example, "Teams", "teams" and "Zoom" give 2.
-            int apps = a.Skip(2).Select(f => f.Evidence).Distinct(StringComparer.OrdinalIgnoreCase).Count();
-            cm[2].Text = L.T(apps == 1 ? "privacy.apps.one" : "privacy.apps.many", apps);
-            state.SetItems(a.Skip(2).Select(f => new LuxuryFindingList.Item(f.Check, f.Evidence, T(f.Remedy == "Allowed" ? "privacy.allowed" : f.Remedy == "Blocked" ? "privacy.blocked" : "privacy.unverified"), f.Remedy == "Allowed" ? true : f.Remedy == "Blocked" ? false : (bool?)null)));
+            int apps = findings.Skip(2).Select(f => f.Evidence).Distinct(StringComparer.OrdinalIgnoreCase).Count();
+            permissionMetrics[2].Text = L.T(apps == 1 ? "privacy.apps.one" : "privacy.apps.many", apps);
+            appPermissionList.SetItems(findings.Skip(2).Select(f => new LuxuryFindingList.Item(f.Check, f.Evidence, T(f.Remedy == "Allowed" ? "privacy.allowed" : f.Remedy == "Blocked" ? "privacy.blocked" : "privacy.unverified"), f.Remedy == "Allowed" ? true : f.Remedy == "Blocked" ? false : (bool?)null)));
         }
 
         // The displayed count is the number of stored entries, including paths that no longer
@@ -68,7 +68,7 @@ internal sealed partial class PrivacyProtectionScreen : FeatureTabsScreen
         void RenderProtected()
         {
             var folders = GuiLocalSettings.GetList("privacy.encryptedFolders");
-            fm[0].Text = folders.Count.ToString();
+            folderMetrics[0].Text = folders.Count.ToString();
             protectedList.SetItems(folders.Select(path =>
             {
                 // The Directory.Exists check comes first so that a stored path that has since been
@@ -94,7 +94,7 @@ internal sealed partial class PrivacyProtectionScreen : FeatureTabsScreen
 
         // Only folders under the user profile are accepted. AppData and reparse points such as
         // junctions are refused by throwing before anything is encrypted.
-        async Task BrowseFolderAsync()
+        async Task EncryptFolderAsync()
         {
             using var dialog = new FolderBrowserDialog { AutoUpgradeEnabled = true };
             if (dialog.ShowDialog(FindForm()) != DialogResult.OK) return;
@@ -151,26 +151,26 @@ internal sealed partial class PrivacyProtectionScreen : FeatureTabsScreen
                 return Task.CompletedTask;
             }),
             Btn(T("banking.compatibility.run"), () => { RunBankingCheck(); return Task.CompletedTask; }),
-            Btn(T("lux.clipboard.clear"), () => { Clipboard.Clear(); bm[1].Text = T("lux.privacy.clipboard.empty"); return Task.CompletedTask; }),
+            Btn(T("lux.clipboard.clear"), () => { Clipboard.Clear(); bankMetrics[1].Text = T("lux.privacy.clipboard.empty"); return Task.CompletedTask; }),
             bank, MintBadge(T("banking.reversible")));
         var privacyTools = Toolbar(
             Btn(T("action.settings"), () => { OpenSettings("ms-settings:privacy-webcam"); return Task.CompletedTask; }, true),
             Btn(T("action.settings"), () => { OpenSettings("ms-settings:privacy-microphone"); return Task.CompletedTask; }, true),
             Btn(T("vapt.test.run"), () => { ReloadCamera(); return Task.CompletedTask; }, true));
         var folderTools = Toolbar(
-            Btn(T("lux.encrypt"), BrowseFolderAsync),
+            Btn(T("lux.encrypt"), EncryptFolderAsync),
             Btn(T("lux.decrypt"), DecryptFolderAsync),
             Btn(T("vapt.test.run"), () => { RenderProtected(); return Task.CompletedTask; }, true),
-            fm[0]);
+            folderMetrics[0]);
 
         SetTabs(T("lux.privacy.subtitle"),
             (T("tab.vapt"), Render(T("tab.vapt"), "",
-                ("lux.verify", report, new LuxuryMetric("banking.bar", T("vapt.review"), cAmber, null, bm[2])),
-                ("privacy.browser.help", new LuxuryUx.IgniteCard(bankTools, "banking.btn", false, false, true) { AutoSize = true, Margin = new(0, 0, 0, 10) }, new LuxuryMetric("banking.card", T("privacy.protected"), cPrimaryDark, null, bm[0])),
+                ("lux.verify", bankingList, new LuxuryMetric("banking.bar", T("vapt.review"), cAmber, null, bankMetrics[2])),
+                ("privacy.browser.help", new LuxuryUx.IgniteCard(bankTools, "banking.btn", false, false, true) { AutoSize = true, Margin = new(0, 0, 0, 10) }, new LuxuryMetric("banking.card", T("privacy.protected"), cPrimaryDark, null, bankMetrics[0])),
                 ("vapt.internals", new LuxurySection("banking.protection", true) { Header = NoCueLabel(T("lux.exact"), 9.5F, cPrimaryDark, true, ContentAlignment.MiddleRight), AutoSize = true, MinimumSize = new Size(Cap(1120), 150), Padding = new(Scale(14)) }, null))),
             (T("lux.privacy.permissions"), Render(T("lux.privacy.verified"), "",
-                ("nav.privacy.test", state, new LuxuryMetric("privacy.apps", L.T("privacy.apps.one", 0), cText, null, cm[2])),
-                ("privacy.camera", new LuxuryMetric("privacy.camera", T("privacy.blocked"), cPrimaryDark, null, cm[0]), new LuxuryMetric("privacy.microphone", T("privacy.blocked"), cPrimaryDark, null, cm[1])),
+                ("nav.privacy.test", appPermissionList, new LuxuryMetric("privacy.apps", L.T("privacy.apps.one", 0), cText, null, permissionMetrics[2])),
+                ("privacy.camera", new LuxuryMetric("privacy.camera", T("privacy.blocked"), cPrimaryDark, null, permissionMetrics[0]), new LuxuryMetric("privacy.microphone", T("privacy.blocked"), cPrimaryDark, null, permissionMetrics[1])),
                 ("privacy.browser.help", privacyTools, null),
                 ("lux.privacy.live", new Panel { Dock = DockStyle.Fill, MinimumSize = new Size(1, 150), Padding = new(Scale(14)), BackColor = cSurface }, null))),
             (T("lux.privacy.folder"), Render(T("lux.privacy.folders"), "",

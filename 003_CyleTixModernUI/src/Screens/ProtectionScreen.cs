@@ -39,10 +39,10 @@ internal sealed class ProtectionScreen : ScreenBase
             Font = Draw.FitFont(stat, Theme.Small(9f, FontStyle.Bold), pillWidth - 28, 7.5f),
             Size = new Size(pillWidth, 30)
         };
-        var hy = AddHeader(L.T("prot.title"), L.T("prot.subtitle"), pill);
-        var pageY = hy + 54;
+        var tabsY = AddHeader(L.T("prot.title"), L.T("prot.subtitle"), pill);
+        var pageY = tabsY + 54;
 
-        _tabs.Location = new Point(0, hy); _tabs.Size = new Size(ContentWidth, 40);
+        _tabs.Location = new Point(0, tabsY); _tabs.Size = new Size(ContentWidth, 40);
         _tabs.SetTabs(L.T("privacy.tab.shields"), L.T("privacy.tab.banking"), L.T("privacy.tab.camera"), L.T("privacy.tab.folder"));
         Body.Controls.Add(_tabs);
         // Snapshot of the header controls (header and tab bar) taken before the rows are built.
@@ -59,7 +59,7 @@ internal sealed class ProtectionScreen : ScreenBase
             AddModuleRow(y, m, rowH, hasManage);
             y += rowH + 6;
         }
-        var labH = AddLabCard(y); y += labH;
+        var scopeHeight = AddScopeCard(y); y += scopeHeight;
 
         _shields = new Panel { Location = new Point(0, pageY), Size = new Size(ContentWidth, y + 16) };
         // Module rows and the scope card are built straight into Body and then reparented here.
@@ -111,7 +111,7 @@ internal sealed class ProtectionScreen : ScreenBase
     /// Adds the fixed-height card that explains what protection covers. Returns its height so the
     /// caller can advance y.
     /// </summary>
-    int AddLabCard(int y)
+    int AddScopeCard(int y)
     {
         const int height = 184;
         var card = MakeCard(0, y, ContentWidth, height, Theme.FromHex("#F0F6FC"));
@@ -135,10 +135,10 @@ internal sealed class ProtectionScreen : ScreenBase
     void AddModuleRow(int y, ProtectionModule m, int rowH, bool hasManage)
     {
         var card = MakeCard(0, y, ContentWidth, rowH);
-        var clr = m.IsAi ? Theme.Purple : Theme.Primary;
-        var bg = m.IsAi ? Theme.PurpleSoft : Theme.FromHex("#E7F0FB");
+        var iconColor = m.IsAi ? Theme.Purple : Theme.Primary;
+        var iconBack = m.IsAi ? Theme.PurpleSoft : Theme.FromHex("#E7F0FB");
         var icon = ModuleIcons.TryGetValue(m.Id, out var f) ? f : "shield";
-        card.Controls.Add(IconBadge(icon, clr, bg, 18, 15, 42));
+        card.Controls.Add(IconBadge(icon, iconColor, iconBack, 18, 15, 42));
 
         // Space on the right holds the 112 px status chip, 8 px of gap and the toggle. A Manage
         // button takes another 116 px to the left of that.
@@ -168,9 +168,9 @@ internal sealed class ProtectionScreen : ScreenBase
         // that was only "AI ".
         if (m.IsAi && moduleName.Length > 0) moduleName = char.ToUpper(moduleName[0]) + moduleName[1..];
         var nameWidth = Math.Max(60, (hasManage ? right - 116 : right) - nameX - 12);
-        var nm = MakeLabel(moduleName, Theme.Body(10.5f, FontStyle.Bold), Theme.TextDark, nameX, 12, nameWidth);
-        nm.Height = 24; nm.AutoEllipsis = true;
-        card.Controls.Add(nm);
+        var nameLabel = MakeLabel(moduleName, Theme.Body(10.5f, FontStyle.Bold), Theme.TextDark, nameX, 12, nameWidth);
+        nameLabel.Height = 24; nameLabel.AutoEllipsis = true;
+        card.Controls.Add(nameLabel);
 
         var state = StateOf(m);
         var statusKey = state switch
@@ -195,20 +195,20 @@ internal sealed class ProtectionScreen : ScreenBase
         desc.Height = 22; desc.AutoEllipsis = true;
         card.Controls.Add(desc);
 
-        var (stKey, stC, stT) = state switch
+        var (stateKey, stateFill, stateTextColor) = state switch
         {
             CommercialFeatureState.Active => ("prot.state.active", Theme.GreenSoft, Theme.Green),
             CommercialFeatureState.Monitoring => ("prot.state.observe", Color.FromArgb(255, 244, 219), Theme.Amber),
             CommercialFeatureState.RequiresDriver => ("prot.state.unverified", Color.FromArgb(255, 244, 219), Theme.Amber),
             _ => ("prot.state.off", Theme.FromHex("#EEF1F5"), Theme.TextMuted)
         };
-        var stt = L.T(stKey);
+        var stateLabel = L.T(stateKey);
         const int chipW = 112, chipH = 26;
         var chipY = 23;
         var statusChip = new Pill
         {
-            Text = stt, PillColor = stC, PillText = stT, ShowDot = true, DotColor = stT,
-            Font = Draw.FitFont(stt, Theme.Small(8.5f, FontStyle.Bold), chipW - 20, 7.5f),
+            Text = stateLabel, PillColor = stateFill, PillText = stateTextColor, ShowDot = true, DotColor = stateTextColor,
+            Font = Draw.FitFont(stateLabel, Theme.Small(8.5f, FontStyle.Bold), chipW - 20, 7.5f),
             Size = new Size(chipW, chipH), Location = new Point(right, chipY)
         };
         card.Controls.Add(statusChip);

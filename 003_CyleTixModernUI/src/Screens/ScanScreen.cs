@@ -60,7 +60,7 @@ internal sealed class ScanScreen : ScreenBase
             Font = Draw.FitFont(pillText, Theme.Small(8.5f, FontStyle.Bold), pillWidth - 16, 7f),
             Size = new Size(pillWidth, 28),
         };
-        int y = AddHeader(L.T("scan.title"), null!, pill);
+        int y = AddHeader(L.T("scan.title"), null, pill);
 
         // Engine status banner.
         var banner = MakeCard(0, y, ContentWidth, 86, ok ? Theme.GreenSoft : Theme.AmberSoft);
@@ -203,18 +203,18 @@ internal sealed class ScanScreen : ScreenBase
         _statusLabel.Height = 26;
         ringCard.Controls.Add(_statusLabel);
 
-        const int statW = 156;
-        int statCorner = (ContentWidth - statW - 16) / 3;
-        ringCard.Controls.Add(MakeLabel(L.T("scan.files_scanned"), Theme.Small(8.5f), Theme.TextMuted, statW, 80));
-        _filesValue = MakeLabel("0", Theme.Display(20f, FontStyle.Bold), Theme.TextDark, statW, 108);
+        const int statsX = 156;
+        int statColumnW = (ContentWidth - statsX - 16) / 3;
+        ringCard.Controls.Add(MakeLabel(L.T("scan.files_scanned"), Theme.Small(8.5f), Theme.TextMuted, statsX, 80));
+        _filesValue = MakeLabel("0", Theme.Display(20f, FontStyle.Bold), Theme.TextDark, statsX, 108);
         ringCard.Controls.Add(_filesValue);
 
-        ringCard.Controls.Add(MakeLabel(L.T("scan.threats_found"), Theme.Small(8.5f), Theme.TextMuted, statW + statCorner, 80));
-        _threatsValue = MakeLabel("0", Theme.Display(20f, FontStyle.Bold), Theme.Red, statW + statCorner, 108);
+        ringCard.Controls.Add(MakeLabel(L.T("scan.threats_found"), Theme.Small(8.5f), Theme.TextMuted, statsX + statColumnW, 80));
+        _threatsValue = MakeLabel("0", Theme.Display(20f, FontStyle.Bold), Theme.Red, statsX + statColumnW, 108);
         ringCard.Controls.Add(_threatsValue);
 
-        ringCard.Controls.Add(MakeLabel(L.T("scan.session_result"), Theme.Small(8.5f), Theme.TextMuted, statW + statCorner * 2, 80));
-        _verdictValue = MakeLabel("—", Theme.Body(13f, FontStyle.Bold), Theme.TextMuted, statW + statCorner * 2, 108, statCorner - 6);
+        ringCard.Controls.Add(MakeLabel(L.T("scan.session_result"), Theme.Small(8.5f), Theme.TextMuted, statsX + statColumnW * 2, 80));
+        _verdictValue = MakeLabel("—", Theme.Body(13f, FontStyle.Bold), Theme.TextMuted, statsX + statColumnW * 2, 108, statColumnW - 6);
         ringCard.Controls.Add(_verdictValue);
         Body.Controls.Add(ringCard);
 
@@ -585,15 +585,15 @@ internal sealed class ScanScreen : ScreenBase
                     {
                         // Approaching 95%, never reaching it: throughput varies wildly by
                         // machine, so the ring reports progress rather than a fake estimate.
-                        double halfCount = job.Kind is ScanScopeKind.Folder or ScanScopeKind.Custom
+                        double scaleCount = job.Kind is ScanScopeKind.Folder or ScanScopeKind.Custom
                             ? 25_000
                             : 2_500;
-                        // The curve is 1 + 94·(1 − e^(−n/halfCount)), which rises quickly at first
-                        // and then flattens. With halfCount 25,000, 25,000 files gives 1 +
+                        // The curve is 1 + 94·(1 − e^(−n/scaleCount)), which rises quickly at first
+                        // and then flattens. With scaleCount 25,000, 25,000 files gives 1 +
                         // 94·0.632 ≈ 60%, and 100,000 files gives ≈ 93%. The clamp allows 95, but
                         // the formula never quite reaches it.
                         next = Math.Clamp(1 + (int)Math.Round(
-                            94.0 * (1.0 - Math.Exp(-((double)_filesScanned) / halfCount))), 1, 95);
+                            94.0 * (1.0 - Math.Exp(-((double)_filesScanned) / scaleCount))), 1, 95);
                     }
                     // The ring only ever moves forward. pct holds the highest value shown so far,
                     // so a smaller estimate from a later branch can't pull it back.
@@ -625,8 +625,7 @@ internal sealed class ScanScreen : ScreenBase
                 // A cancelled scan keeps the percentage it had reached. Only a scan that finished
                 // shows 100.
                 UpdateRing(cancelled ? pct : 100);
-                string scanKind = job.Kind.ToString();
-                SentryHealth.ReportScanIncomplete(scanKind, _incomplete);
+                SentryHealth.ReportScanIncomplete(job.Kind.ToString(), _incomplete);
                 ActivityLogProvider.Log(
                     "Info",
                     "Scan",
@@ -754,7 +753,7 @@ internal sealed class ScanScreen : ScreenBase
             var shield = GuiRealtimeShield.Current;
             try { shield?.Pause(); } catch { }
             var vault = new QuarantineVaultProvider();
-            int ok = 0, pend = 0, already = 0, failed = 0, winAv = 0;
+            int quarantined = 0, pendingRestart = 0, already = 0, failed = 0, winAv = 0;
             var remaining = new List<ScanFileResult>();
             var sw = Stopwatch.StartNew();
             // Cumulative wall budget for this whole batch. Once it is spent, the
@@ -790,8 +789,8 @@ internal sealed class ScanScreen : ScreenBase
                     }
                     switch (r.Outcome)
                     {
-                        case QuarantineOutcome.Quarantined: ok++; break;
-                        case QuarantineOutcome.PendingRemoval: pend++; break;
+                        case QuarantineOutcome.Quarantined: quarantined++; break;
+                        case QuarantineOutcome.PendingRemoval: pendingRestart++; break;
                         case QuarantineOutcome.AlreadyRemoved:
                         case QuarantineOutcome.Skipped: already++; break;
                         case QuarantineOutcome.WindowsAntivirusOwned:
@@ -811,9 +810,9 @@ internal sealed class ScanScreen : ScreenBase
                 try { shield?.Resume(); } catch { }
             }
             ActivityLogProvider.Log("Info", "Vault",
-                $"Quarantine action — {ok} quarantined, {pend} on-restart, {already} already-gone, " +
+                $"Quarantine action — {quarantined} quarantined, {pendingRestart} on-restart, {already} already-gone, " +
                 $"{failed} failed, {winAv} Windows-AV-owned ({sw.ElapsedMilliseconds} ms)",
-                "scan " + _scanId, ok + pend);
+                "scan " + _scanId, quarantined + pendingRestart);
             UI(() =>
             {
                 if (!ReferenceEquals(_cts, batchCts)) return;
@@ -835,8 +834,8 @@ internal sealed class ScanScreen : ScreenBase
                 UpdateStats(_filesScanned, _threatsFound);
 
                 var message = winAv > 0
-                    ? L.T("scan.quarantine.summary3", ok, pend, already, failed, winAv)
-                    : L.T("scan.quarantine.summary2", ok, pend, already, failed);
+                    ? L.T("scan.quarantine.summary3", quarantined, pendingRestart, already, failed, winAv)
+                    : L.T("scan.quarantine.summary2", quarantined, pendingRestart, already, failed);
                 SetSessionResult(message, failed > 0 || winAv > 0 ? Theme.Amber : Theme.Green);
                 SetStatus(message);
                 ShowQuarantineButton(remaining.Count > 0);

@@ -107,7 +107,7 @@ internal class ScreenBase : UserControl
     {
         // Body width is the client width minus both margins and a vertical scroll bar, held within
         // 200..1240; e.g. 900 - 16 - 16 - 17 = 851 with a 17 px bar.
-        int newLayout = Math.Max(200, Math.Min(1240, availableClientWidth - MarginLeft - MarginRight - SystemInformation.VerticalScrollBarWidth));
+        int bodyWidth = Math.Max(200, Math.Min(1240, availableClientWidth - MarginLeft - MarginRight - SystemInformation.VerticalScrollBarWidth));
         // Blocks the SizeChanged/ParentChanged handlers from starting a second reflow while Body
         // is resized here; the finally clears it even if reflow throws.
         _suppressRelayout = true;
@@ -115,8 +115,8 @@ internal class ScreenBase : UserControl
         {
             _contentWidth = ClampContentWidth(availableClientWidth);
             Body.Location = new Point(MarginLeft, MarginTop);
-            Body.Width = newLayout;
-            ReflowContent(newLayout);
+            Body.Width = bodyWidth;
+            ReflowContent(bodyWidth);
         }
         finally
         {
@@ -148,10 +148,10 @@ internal class ScreenBase : UserControl
         if (ClientSize.Width <= 0 || ClientSize.Height <= 0)
             return;
 
-        int newLayout = Math.Max(200, Math.Min(1240, ClientSize.Width - MarginLeft - MarginRight
+        int bodyWidth = Math.Max(200, Math.Min(1240, ClientSize.Width - MarginLeft - MarginRight
             - SystemInformation.VerticalScrollBarWidth));
         // Skips the reflow when the width is unchanged, so height-only resizes cost nothing.
-        if (Body.Width == newLayout)
+        if (Body.Width == bodyWidth)
             return;
 
         _suppressRelayout = true;
@@ -159,8 +159,8 @@ internal class ScreenBase : UserControl
         {
             _contentWidth = ClampContentWidth(ClientSize.Width);
             Body.Location = new Point(MarginLeft, MarginTop);
-            Body.Width = newLayout;
-            ReflowContent(newLayout);
+            Body.Width = bodyWidth;
+            ReflowContent(bodyWidth);
         }
         finally
         {
@@ -227,7 +227,7 @@ internal class ScreenBase : UserControl
         ProtectButtonLabels(Body);
 
         UpdateContentExtent();
-        Body.Width = _embeddedLayout ? Math.Max(120, Width - 16 - 16) : ContentWidth;
+        Body.Width = _embeddedLayout ? Math.Max(120, Width - MarginLeft - MarginRight) : ContentWidth;
         _responsive.Remember(Body);
         // Until this point ReflowContent returns at once, because no design layout has been
         // remembered.
@@ -333,11 +333,10 @@ internal class ScreenBase : UserControl
 
         // Vertical scrolling is only needed when Body plus the top margin and 12 px of slack is
         // taller than the client area, or when no height is known yet.
-        Size scrollMin = (!_embeddedLayout &&
+        AutoScrollMinSize = (!_embeddedLayout &&
             (MarginTop + Body.Height + 12 > ClientSize.Height || ClientSize.Height <= 0))
             ? new Size(0, MarginTop + Body.Height + 12)
             : Size.Empty;
-        AutoScrollMinSize = scrollMin;
     }
 
     /// <summary>

@@ -531,11 +531,11 @@ internal sealed class SettingsScreen : ScreenBase
         // not the previously saved ones.
         void Apply()
         {
-            var prov = local.Checked ? "local" : "cloud";
-            var cProv = _provider.SelectedIndex == 1 ? "groq" : "gemini";
+            var mode = local.Checked ? "local" : "cloud";
+            var cloudProvider = _provider.SelectedIndex == 1 ? "groq" : "gemini";
             // A blank key field keeps the currently stored key.
             var key = _apiKey.Text.Trim().Length > 0 ? _apiKey.Text.Trim() : null;
-            AiProviders.Save(prov, cProv, key, ollamaUrl.Text.Trim(), (modelCombo.Text ?? "").Trim());
+            AiProviders.Save(mode, cloudProvider, key, ollamaUrl.Text.Trim(), (modelCombo.Text ?? "").Trim());
             // The typed key is cleared after each save so it does not stay in the field; the
             // masked label shows what is stored.
             _apiKey.Text = "";

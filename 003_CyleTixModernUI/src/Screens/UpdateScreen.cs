@@ -159,19 +159,19 @@ internal sealed class UpdateScreen : ScreenBase
 
         // ── Settings card ──
         var settings = engine.GetUpdateSettings();
-        var sc = MakeCard(0, y, ContentWidth, 230);   // height set by proxyGrid below
-        sc.Controls.Add(MakeLabel(L.T("update.settings"), Theme.Heading(12, FontStyle.Bold), Theme.TextDark, 22, 18));
-        sc.Controls.Add(MakeLabel(L.T("update.auto"), Theme.Body(10, FontStyle.Bold), Theme.TextDark, 22, 52, ContentWidth - 110));
-        sc.Controls.Add(MakeLabel(L.T("update.auto.sub"), Theme.Small(8.5f), Theme.TextMuted, 22, 76, ContentWidth - 110));
+        var settingsCard = MakeCard(0, y, ContentWidth, 230);   // height set by proxyGrid below
+        settingsCard.Controls.Add(MakeLabel(L.T("update.settings"), Theme.Heading(12, FontStyle.Bold), Theme.TextDark, 22, 18));
+        settingsCard.Controls.Add(MakeLabel(L.T("update.auto"), Theme.Body(10, FontStyle.Bold), Theme.TextDark, 22, 52, ContentWidth - 110));
+        settingsCard.Controls.Add(MakeLabel(L.T("update.auto.sub"), Theme.Small(8.5f), Theme.TextMuted, 22, 76, ContentWidth - 110));
         _autoToggle = new ToggleSwitch
         {
             Checked = settings.AutoUpdate, OnColor = Theme.Green,
             Location = new Point(ContentWidth - 74, 58)
         };
         _autoToggle.CheckedChanged += (_, _) => { if (!_syncingToggle) OnAutoToggle(_autoToggle.Checked); };
-        sc.Controls.Add(_autoToggle);
+        settingsCard.Controls.Add(_autoToggle);
 
-        sc.Controls.Add(MakeLabel(L.T("update.interval"), Theme.Small(9, FontStyle.Bold), Theme.TextDark, 22, 108));
+        settingsCard.Controls.Add(MakeLabel(L.T("update.interval"), Theme.Small(9, FontStyle.Bold), Theme.TextDark, 22, 108));
         _interval = new ComboBox
         {
             DropDownStyle = ComboBoxStyle.DropDownList, FlatStyle = FlatStyle.Flat,
@@ -192,7 +192,7 @@ internal sealed class UpdateScreen : ScreenBase
         // The guard keeps programmatic syncs from engine state from sending the value back to the
         // service as if the user had chosen it.
         _interval.SelectedIndexChanged += (_, _) => { if (!_syncingInterval) OnIntervalChanged(_interval.SelectedIndex); };
-        sc.Controls.Add(_interval);
+        settingsCard.Controls.Add(_interval);
 
         // ── Proxy settings — persisted via the proxy configuration
         var proxyGrid = new FlowLayoutPanel
@@ -241,9 +241,9 @@ internal sealed class UpdateScreen : ScreenBase
         var passBox = new TextBox { Font = Theme.Body(10), UseSystemPasswordChar = true };
         // User and password share one row: each gets half of the width minus one 12 px margin and
         // gap, at least 160 px.
-        int doubleWidth = Math.Max(160, (proxyGrid.Width - 24) / 2);
-        WithLabel("update.proxy.user", userBox, doubleWidth);
-        WithLabel("update.proxy.pass", passBox, doubleWidth);
+        int halfWidth = Math.Max(160, (proxyGrid.Width - 24) / 2);
+        WithLabel("update.proxy.user", userBox, halfWidth);
+        WithLabel("update.proxy.pass", passBox, halfWidth);
         var saveProxy = new FlatButton
         {
             Text = L.T("update.proxy.save"), Kind = ButtonKind.Soft,
@@ -277,17 +277,17 @@ internal sealed class UpdateScreen : ScreenBase
         };
         var httpOnly = MakeLabel(L.T("update.proxy.http_only"),
             Theme.Small(8.5f), Theme.TextMuted, 0, 0, proxyGrid.Width);
-        var hs = TextRenderer.MeasureText(httpOnly.Text, httpOnly.Font, new Size(httpOnly.Width, 0),
+        var textSize = TextRenderer.MeasureText(httpOnly.Text, httpOnly.Font, new Size(httpOnly.Width, 0),
             TextFormatFlags.WordBreak);
-        httpOnly.Height = hs.Height + 8;
+        httpOnly.Height = textSize.Height + 8;
         proxyGrid.Controls.Add(httpOnly);
-        sc.Controls.Add(proxyGrid);
+        settingsCard.Controls.Add(proxyGrid);
         // The layout is forced here so proxyGrid.Bottom holds the wrapped, auto-sized height
         // before the card height is taken from it.
         proxyGrid.PerformLayout();
-        sc.Height = proxyGrid.Bottom + 18;
-        Body.Controls.Add(sc);
-        y += sc.Height + 18;
+        settingsCard.Height = proxyGrid.Bottom + 18;
+        Body.Controls.Add(settingsCard);
+        y += settingsCard.Height + 18;
 
         // ── Application update card — newest-version check, local install
         // and rollback. The newest logic is NOT duplicated here; it uses the
@@ -382,7 +382,7 @@ internal sealed class UpdateScreen : ScreenBase
         _appInstallBtn.Click += async (_, _) => await RunAppInstallAsync();
         appUpdateCard.Controls.Add(_appInstallBtn);
 
-        var _appRechk = new FlatButton
+        var recheckButton = new FlatButton
         {
             Text = L.T("appupd.recheck"), Kind = ButtonKind.Soft,
             AccentColor = Theme.Primary, Size = new Size(200, 38),
@@ -390,8 +390,8 @@ internal sealed class UpdateScreen : ScreenBase
         };
         // The task is not awaited; RunAppVersionCheckAsync catches failures from the check itself
         // and marshals its result through BeginInvoke.
-        _appRechk.Click += (_, _) => RunAppVersionCheckAsync();
-        appUpdateCard.Controls.Add(_appRechk);
+        recheckButton.Click += (_, _) => RunAppVersionCheckAsync();
+        appUpdateCard.Controls.Add(recheckButton);
 
         // ── Single-step rollback to the previous version — shown only when
         // a rollback to it is possible.
@@ -399,7 +399,7 @@ internal sealed class UpdateScreen : ScreenBase
         {
             // Reserve room for the Rollback button before the card bottom is measured.
             appUpdateCard.Height = 370;
-            FlatButton _appRollback = new FlatButton
+            FlatButton rollbackButton = new FlatButton
             {
                 Text = L.T("appupd.rollback_previous", "1.0.2"),
                 Kind = ButtonKind.Soft,
@@ -408,7 +408,7 @@ internal sealed class UpdateScreen : ScreenBase
                 Size = new Size(ContentWidth - 44, 42),
                 Location = new Point(22, 312)
             };
-            _appRollback.Click += async (_, _) =>
+            rollbackButton.Click += async (_, _) =>
             {
                 // Rollback and install share _appInstallBusy, so neither can start while the other
                 // runs.
@@ -420,7 +420,7 @@ internal sealed class UpdateScreen : ScreenBase
                     != DialogResult.Yes)
                     return;
                 _appInstallBusy = true;
-                _appRollback.Enabled = false;
+                rollbackButton.Enabled = false;
                 _appStatus.Text = L.T("appupd.rollback_verifying");
                 try
                 {
@@ -441,10 +441,10 @@ internal sealed class UpdateScreen : ScreenBase
                 finally
                 {
                     _appInstallBusy = false;
-                    if (!IsDisposed) _appRollback.Enabled = true;
+                    if (!IsDisposed) rollbackButton.Enabled = true;
                 }
             };
-            appUpdateCard.Controls.Add(_appRollback);
+            appUpdateCard.Controls.Add(rollbackButton);
         }
 
         Body.Controls.Add(appUpdateCard);
@@ -816,8 +816,8 @@ internal sealed class UpdateScreen : ScreenBase
         }
         // Unknown or unparsable release times count as age 0, so they never raise an age warning.
         int age = freshness.State == "Unavailable"
-            || !DateTimeOffset.TryParse(freshness.ReleaseTime, out var age2) ? 0
-            : DefinitionFreshness.AgeDays(age2, DateTimeOffset.UtcNow);
+            || !DateTimeOffset.TryParse(freshness.ReleaseTime, out var releaseTime) ? 0
+            : DefinitionFreshness.AgeDays(releaseTime, DateTimeOffset.UtcNow);
         // Level 0 means no warning; level 2 is drawn in red, and any other level above 0 in amber.
         int warning = DefinitionFreshness.AgeLevel(age);
         string warningText = string.Format(L.T("update.age.warning"), age);

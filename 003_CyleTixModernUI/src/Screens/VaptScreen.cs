@@ -15,10 +15,10 @@ internal sealed partial class VaptScreen : FeatureTabsScreen
     private bool running;
     private static LuxuryFindingList.Item Row(Finding f, string module, string target)
     {
-        var detail = f.Check;
+        var title = f.Check;
         var evidence = $"{f.Evidence} · {f.Remedy} · {f.Cwe} · {f.Owasp}";
         var status = f.Passed is true ? T("vapt.pass") : f.Passed is false ? T("vapt.review") : T("vapt.unknown");
-        return new(detail, evidence, status, f.Passed, T(module.Contains("Source", StringComparison.OrdinalIgnoreCase) ? "vapt.fix.code" : module.Contains("Installer", StringComparison.OrdinalIgnoreCase) ? "vapt.fix.sandbox" : "vapt.fix.server"), () =>
+        return new(title, evidence, status, f.Passed, T(module.Contains("Source", StringComparison.OrdinalIgnoreCase) ? "vapt.fix.code" : module.Contains("Installer", StringComparison.OrdinalIgnoreCase) ? "vapt.fix.sandbox" : "vapt.fix.server"), () =>
         {
             // Only an installer that still exists on disk gets a sandbox; any other finding,
             // including an installer whose file is gone, copies check, remedy and fix to the
@@ -66,15 +66,15 @@ internal sealed partial class VaptScreen : FeatureTabsScreen
 
     internal Assessment[] Reports()
     {
-        var l = host.LocalReport;
+        var local = host.LocalReport;
         // Host and patch findings are relabelled with module "host" and one fixed CWE and OWASP
         // tag, whatever their source.
-        var findings = l.Findings
+        var findings = local.Findings
             .Concat(this.host.PatchReport?.Findings ?? [])
             .Select(f => new Finding("host", f.Check, f.Passed, f.Evidence, f.Remedy, "CWE-693", "A05:2021", ""))
             .ToArray();
         // The host assessment is always appended last, after the per-module results.
-        return [.. reports.Values, new Assessment("Host & LAN", "Local Windows host", l.At, findings,
+        return [.. reports.Values, new Assessment("Host & LAN", "Local Windows host", local.At, findings,
             ["Read-only local posture and listener inventory. Network reachability not probed."])];
     }
 
@@ -86,18 +86,18 @@ internal sealed partial class VaptScreen : FeatureTabsScreen
             FileName = "CyleTix-Security-Audit.html"
         };
         if (d.ShowDialog(FindForm()) != DialogResult.OK) return Task.CompletedTask;
-        var reports = Reports();
+        var assessments = Reports();
         // Any extension other than .json or .pdf falls through to HTML.
         switch (Path.GetExtension(d.FileName).ToLowerInvariant())
         {
             case ".json":
-                File.WriteAllText(d.FileName, Vapt.Reports.Json(reports));
+                File.WriteAllText(d.FileName, Vapt.Reports.Json(assessments));
                 break;
             case ".pdf":
-                File.WriteAllBytes(d.FileName, Vapt.Reports.Pdf(reports));
+                File.WriteAllBytes(d.FileName, Vapt.Reports.Pdf(assessments));
                 break;
             default:
-                File.WriteAllText(d.FileName, Vapt.Reports.Html(reports));
+                File.WriteAllText(d.FileName, Vapt.Reports.Html(assessments));
                 break;
         }
         return Task.CompletedTask;

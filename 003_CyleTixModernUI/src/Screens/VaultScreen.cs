@@ -176,7 +176,7 @@ internal sealed class VaultScreen : ScreenBase
                 else // no selection → hash any file on disk
                 {
                     using var dialog = new OpenFileDialog { Title = L.T("vault.submit"), Filter = "All files|*.*" };
-                    if (dialog.ShowDialog((IWin32Window?)FindForm()) != DialogResult.OK) return;
+                    if (dialog.ShowDialog(FindForm()) != DialogResult.OK) return;
                     hash = await Task.Run(() =>
                     {
                         using var fs = File.OpenRead(dialog.FileName);
@@ -185,7 +185,7 @@ internal sealed class VaultScreen : ScreenBase
                 }
                 // A null result maps to the "vault.cloud.unavailable" text key.
                 var result = await CloudHashClient.LookupAsync(hash);
-                MessageBox.Show((IWin32Window?)FindForm(),
+                MessageBox.Show(FindForm(),
                     L.T("vault.cloud.result", hash, L.T("vault.cloud." + (result ?? "unavailable"))),
                     L.T("vault.submit"));
             }
@@ -193,7 +193,7 @@ internal sealed class VaultScreen : ScreenBase
             {
                 // Hashing a locked/deleted file must not propagate out of an async void
                 // handler (it would crash the GUI).
-                MessageBox.Show((IWin32Window?)FindForm(), L.T("vault.cloud.read_error"), L.T("vault.title"));
+                MessageBox.Show(FindForm(), L.T("vault.cloud.read_error"), L.T("vault.title"));
             }
             finally { if (!submitBtn.IsDisposed) submitBtn.Enabled = true; }
         };
@@ -204,7 +204,7 @@ internal sealed class VaultScreen : ScreenBase
         };
         emptyBtn.Click += (_, _) =>
         {
-            if (MessageBox.Show((IWin32Window?)FindForm(), L.T("vault.empty.confirm"),
+            if (MessageBox.Show(FindForm(), L.T("vault.empty.confirm"),
                     L.T("vault.title"), MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes)
             {
                 _vault.Empty();
@@ -251,7 +251,7 @@ internal sealed class VaultScreen : ScreenBase
     {
         // One confirmation covers the whole batch. Each id is then restored independently, so some
         // ids can fail while others succeed, and both counts are reported.
-        if (MessageBox.Show((IWin32Window?)FindForm(), L.T("vault.restore.warning"),
+        if (MessageBox.Show(FindForm(), L.T("vault.restore.warning"),
             L.T("vault.title"), MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
             return;
         int restored = 0; int failed = 0;
@@ -259,17 +259,17 @@ internal sealed class VaultScreen : ScreenBase
         {
             if (_vault.Restore(id)) restored++; else failed++;
         }
-        MessageBox.Show((IWin32Window?)FindForm(), L.T("vault.restore.result", restored, failed), L.T("vault.title"));
+        MessageBox.Show(FindForm(), L.T("vault.restore.result", restored, failed), L.T("vault.title"));
         Build();
     }
 
     /// <summary>Rollback snapshot browser with explicit original/new-path restore paths.</summary>
     private void BuildRecovery(int y, IReadOnlyList<RansomwareRollbackManager.Snapshot> snapshots)
     {
-        var plan = MakeCard(0, y, ContentWidth, 360, Theme.HeroNavy);
+        var extensionsCard = MakeCard(0, y, ContentWidth, 360, Theme.HeroNavy);
         var title = MakeLabel(L.T("lux.recovery.heading"), Theme.Heading(16f), Color.White, 20, 16, ContentWidth - 40);
         title.Height = Math.Max(44, title.Font.Height + 8);
-        plan.Controls.Add(title);
+        extensionsCard.Controls.Add(title);
         // Each category checkbox starts checked if any of its extensions is currently protected.
         // The extensions in these lists are matched against ProtectedExtensions exactly as written
         // here.
@@ -295,7 +295,7 @@ internal sealed class VaultScreen : ScreenBase
                 ForeColor = Color.White, Font = Theme.Body(10.5f)
             };
             checks.Add((box, extensions));
-            plan.Controls.Add(box);
+            extensionsCard.Controls.Add(box);
             rowY += 36;
         }
         var custom = new TextBox
@@ -306,8 +306,8 @@ internal sealed class VaultScreen : ScreenBase
             Text = string.Join(",", RansomwareRollbackManager.ProtectedExtensions.Except(
                 categories.SelectMany(g => g.Extensions.Split(','))))
         };
-        plan.Controls.Add(custom);
-        Body.Controls.Add(plan);
+        extensionsCard.Controls.Add(custom);
+        Body.Controls.Add(extensionsCard);
         y += 376;
 
         var save = new FlatButton
@@ -341,7 +341,7 @@ internal sealed class VaultScreen : ScreenBase
             using var dialog = new FolderBrowserDialog();
             // A null rollback manager can only happen here if the index read threw, so indexing is
             // skipped in that case.
-            if (dialog.ShowDialog((IWin32Window?)FindForm()) != DialogResult.OK || _rollback == null) return;
+            if (dialog.ShowDialog(FindForm()) != DialogResult.OK || _rollback == null) return;
             index.Enabled = false;
             try
             {
@@ -395,15 +395,15 @@ internal sealed class VaultScreen : ScreenBase
             Height = 44, Kind = ButtonKind.Primary, Enabled = false
         };
         var refresh = new FlatButton { Text = L.T("vault.recovery.refresh"), Height = 44, Kind = ButtonKind.Outline };
-        int bx = 0;
+        int buttonX = 0;
         foreach (var button in new[] { restore, refresh })
         {
             button.Width = Math.Min(ContentWidth, TextRenderer.MeasureText(button.Text, button.Font).Width + 48);
             // Buttons wrap to a new row when the next one would pass the content width. The first
             // button in a row is never wrapped.
-            if (bx > 0 && bx + button.Width > ContentWidth) { bx = 0; y += 54; }
-            button.Location = new Point(bx, y);
-            bx += button.Width + 10;
+            if (buttonX > 0 && buttonX + button.Width > ContentWidth) { buttonX = 0; y += 54; }
+            button.Location = new Point(buttonX, y);
+            buttonX += button.Width + 10;
             Body.Controls.Add(button);
         }
         y += 56;
@@ -455,7 +455,7 @@ internal sealed class VaultScreen : ScreenBase
         restore.Click += (_, _) =>
         {
             if (grid.SelectedRows.Count != 1 || grid.SelectedRows[0].Tag is not RansomwareRollbackManager.Snapshot snap) return;
-            var pick = MessageBox.Show((IWin32Window?)FindForm(),
+            var pick = MessageBox.Show(FindForm(),
                 L.T("vault.recovery.confirm", snap.OriginalPath), L.T("vault.recovery.restore"),
                 MessageBoxButtons.YesNoCancel, MessageBoxIcon.Warning);
             if (pick == DialogResult.Cancel) return;
@@ -464,7 +464,7 @@ internal sealed class VaultScreen : ScreenBase
             if (pick == DialogResult.No)
             {
                 using var saveAs = new SaveFileDialog { FileName = Path.GetFileName(destination), OverwritePrompt = true };
-                if (saveAs.ShowDialog((IWin32Window?)FindForm()) != DialogResult.OK) return;
+                if (saveAs.ShowDialog(FindForm()) != DialogResult.OK) return;
                 destination = saveAs.FileName;
                 // The save dialog has already confirmed any overwrite, so the restore may replace
                 // the chosen file.
@@ -478,13 +478,13 @@ internal sealed class VaultScreen : ScreenBase
             {
                 using var saveCopy = new SaveFileDialog
                 { Title = L.T("vault.recovery.save_copy"), FileName = Path.GetFileName(destination), OverwritePrompt = true };
-                if (saveCopy.ShowDialog((IWin32Window?)FindForm()) == DialogResult.OK)
+                if (saveCopy.ShowDialog(FindForm()) == DialogResult.OK)
                 {
                     destination = saveCopy.FileName;
                     ok = _rollback?.RestoreSnapshot(snap.OriginalPath, destination, true) ?? false;
                 }
             }
-            MessageBox.Show((IWin32Window?)FindForm(),
+            MessageBox.Show(FindForm(),
                 ok ? L.T("vault.recovery.success", destination) : L.T("vault.recovery.failed"),
                 L.T("vault.recovery.restore"), MessageBoxButtons.OK,
                 ok ? MessageBoxIcon.Information : MessageBoxIcon.Warning);
@@ -500,19 +500,19 @@ internal sealed class VaultScreen : ScreenBase
         var card = MakeCard(0, y, ContentWidth, 68);
 
         // True selection checkbox (a11y).
-        var cb = new CheckBox { Location = new Point(14, 22), Size = new Size(22, 22), FlatStyle = FlatStyle.Flat, BackColor = Theme.Card };
+        var selectBox = new CheckBox { Location = new Point(14, 22), Size = new Size(22, 22), FlatStyle = FlatStyle.Flat, BackColor = Theme.Card };
         // The id is captured in a local so every handler acts on this row's record.
         string id = it.Id;
-        cb.CheckedChanged += (_, _) =>
+        selectBox.CheckedChanged += (_, _) =>
         {
-            if (cb.Checked) _selected.Add(id); else _selected.Remove(id);
+            if (selectBox.Checked) _selected.Add(id); else _selected.Remove(id);
             // The batch buttons may already be disposed when the list became empty on the last
             // build, so they are touched only while still alive.
             if (_restoreSelection is { IsDisposed: false }) _restoreSelection.Visible = _selected.Count > 0;
             if (_deleteSelection is { IsDisposed: false }) _deleteSelection.Visible = _selected.Count > 0;
             QueueReflow();
         };
-        card.Controls.Add(cb);
+        card.Controls.Add(selectBox);
 
         card.Controls.Add(IconBadge("lock", Theme.TextMuted, Theme.FromHex("#EEF2F8"), 42, 13, 42));
         card.Controls.Add(MakeLabel(it.DetectionName, Theme.Body(10.5f, FontStyle.Bold),
@@ -537,17 +537,17 @@ internal sealed class VaultScreen : ScreenBase
             string extra = L.T("vault.delete.confirm.body", it.FileName);
             var preview = new List<string> { it.FileName };
             using var confirm = new ConfirmDialog(title, extra, preview, L.T("vault.delete"), Theme.Red);
-            if (confirm.ShowDialog((IWin32Window?)FindForm()) != DialogResult.OK) return;
+            if (confirm.ShowDialog(FindForm()) != DialogResult.OK) return;
             _vault.Delete(id);
             Build();
         };
-        var rBtn = new FlatButton
+        var restoreBtn = new FlatButton
         {
             Text = L.T("vault.restore"), Kind = ButtonKind.Outline, AccentColor = Theme.Primary,
             Size = new Size(96, 38), Location = new Point(ContentWidth - 104 - 104, 15)
         };
-        rBtn.Click += (_, _) => RestoreQuarantine([id]);
-        card.Controls.Add(rBtn);
+        restoreBtn.Click += (_, _) => RestoreQuarantine([id]);
+        card.Controls.Add(restoreBtn);
         card.Controls.Add(delBtn);
         Body.Controls.Add(card);
     }
@@ -556,7 +556,7 @@ internal sealed class VaultScreen : ScreenBase
     {
         if (_selected.Count == 0)
         {
-            MessageBox.Show((IWin32Window?)FindForm(), L.T("vault.select_none"), L.T("vault.title"),
+            MessageBox.Show(FindForm(), L.T("vault.select_none"), L.T("vault.title"),
                 MessageBoxButtons.OK, MessageBoxIcon.Information);
             return;
         }
@@ -567,14 +567,14 @@ internal sealed class VaultScreen : ScreenBase
     {
         if (_selected.Count == 0)
         {
-            MessageBox.Show((IWin32Window?)FindForm(), L.T("vault.select_none"), L.T("vault.title"),
+            MessageBox.Show(FindForm(), L.T("vault.select_none"), L.T("vault.title"),
                 MessageBoxButtons.OK, MessageBoxIcon.Information);
             return;
         }
         using var confirm = new ConfirmDialog(L.T("vault.delete.confirm.title"),
             L.T("vault.delete_selected.confirm", _selected.Count),
             [.. _selected.Take(8)], L.T("vault.delete"), Theme.Red);
-        if (confirm.ShowDialog((IWin32Window?)FindForm()) != DialogResult.OK) return;
+        if (confirm.ShowDialog(FindForm()) != DialogResult.OK) return;
         // The selection is copied before deleting so the set is not enumerated while it might
         // change.
         foreach (var id in _selected.ToList()) _vault.Delete(id);

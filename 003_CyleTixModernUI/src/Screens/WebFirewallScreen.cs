@@ -148,7 +148,7 @@ internal sealed class WebFirewallScreen : ScreenBase
         // Each row pairs a title key and a subtitle key with a getter and setter. Web protection,
         // firewall and IPS also switch the engine module, while the other three change only the
         // provider flag.
-        var items = new (string T, string D, Func<bool> Get, Action<bool> Set)[]
+        var items = new (string TitleKey, string SubtitleKey, Func<bool> Get, Action<bool> Set)[]
         {
             ("web.web_protection", "web.web_protection.sub", () => _net.WebProtectionEnabled, v => { _net.WebProtectionEnabled = v; Engine.SetModuleEnabled("web", v); }),
             ("web.https", "web.https.sub", () => _net.HttpsScanningEnabled, v => _net.HttpsScanningEnabled = v),
@@ -164,9 +164,9 @@ internal sealed class WebFirewallScreen : ScreenBase
             var row = MakeCard(0, i * (h + 10), ContentWidth, h);
             row.Controls.Add(IconBadge("globe", Theme.Primary, Theme.FromHex("#E7F0FB"), 18, 15, 42));
             var textWidth = Math.Max(120, ContentWidth - 160);
-            var title = MakeLabel(L.T(item.T), Theme.Body(10, FontStyle.Bold), Theme.TextDark, 74, 14, textWidth);
+            var title = MakeLabel(L.T(item.TitleKey), Theme.Body(10, FontStyle.Bold), Theme.TextDark, 74, 14, textWidth);
             row.Controls.Add(title);
-            var desc = MakeLabel(L.T(item.D), Theme.Small(8.5f), Theme.TextMuted, 74, title.Bottom + 2, textWidth);
+            var desc = MakeLabel(L.T(item.SubtitleKey), Theme.Small(8.5f), Theme.TextMuted, 74, title.Bottom + 2, textWidth);
             row.Controls.Add(desc);
             // The toggle starts from the current getter value, so the row shows the live state
             // when the screen is built.
