@@ -202,7 +202,6 @@ public sealed partial class MainForm : Form
             }
             catch { }
             var (color, status, sub) = ResolveFooterCopy(eff, modeHint);
-            var headerLine = status;
             // The activated layout adds a third "manage" line and uses the lighter, non-bold
             // subline style.
             var activatedLine = eff.Verification == LicenseVerification.ServerVerified
@@ -212,8 +211,8 @@ public sealed partial class MainForm : Form
             var footerW = cardRect.Width - 36;
             var dot = new Rectangle(cardRect.X + 12, cardRect.Y + 15, 9, 9);
             using (var b = new SolidBrush(color)) g.FillEllipse(b, dot);
-            var statusFont = Draw.FitFont(headerLine, Theme.Small(9f, FontStyle.Bold), footerW, 7.5f);
-            TextRenderer.DrawText(g, headerLine, statusFont,
+            var statusFont = Draw.FitFont(status, Theme.Small(9f, FontStyle.Bold), footerW, 7.5f);
+            TextRenderer.DrawText(g, status, statusFont,
                 new Rectangle(cardRect.X + 26, cardRect.Y + 8, footerW, 26),
                 Color.White,
                 TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter);
@@ -331,9 +330,9 @@ public sealed partial class MainForm : Form
                 // Items inside a scrolled host are placed in scrolled coordinates, so the current
                 // AutoScrollPosition offset (zero or negative) is added to keep the scroll
                 // position stable across refits.
-                var staticNavPosition = clipped ? _navHost.AutoScrollPosition.Y : 0;
+                var scrollOffset = clipped ? _navHost.AutoScrollPosition.Y : 0;
                 for (var i = 1; i < _navItems.Count; i++)
-                    _navItems[i].SetBounds(0, (i - 1) * (height + gap) + staticNavPosition, navW, height);
+                    _navItems[i].SetBounds(0, (i - 1) * (height + gap) + scrollOffset, navW, height);
                 _navHost.HorizontalScroll.Visible = false;
                 _navHost.HorizontalScroll.Enabled = false;
             }
@@ -980,9 +979,7 @@ public sealed partial class MainForm : Form
         // The window counts as visible if any part of it overlaps any monitor's working area.
         foreach (Screen s in Screen.AllScreens)
         {
-            Rectangle sa = s.WorkingArea;
-            var proposed = new Rectangle(x, y, w, h);
-            if (proposed.IntersectsWith(sa)) { onScreen = true; break; }
+            if (new Rectangle(x, y, w, h).IntersectsWith(s.WorkingArea)) { onScreen = true; break; }
         }
         if (!onScreen)
         {

@@ -12,12 +12,12 @@ sealed partial class ParentalControlScreen
   var pinPage=Page();Hero(pinPage,"family.pin.title","family.pin.note");
   var state=Metrics(pinPage,138,(T(_policy.HasPin?"family.pin.set":"family.pin.none"),"family.pin.state"),(_policy.BlockedDomains().Count().ToString(),"family.kpi.domains"),(_policy.Applications.Length.ToString(),"family.kpi.apps"));
   _pin=Input(pinPage,262,"family.pin.current",true);
-  var next=Input(pinPage,304,"family.pin.new",true);
+  var newPin=Input(pinPage,304,"family.pin.new",true);
   var pinStatus=Copy(pinPage,_policy.HasPin?"family.pin.locked":"family.pin.open",346,40);
   void Refresh(){state[0].Text=T(_policy.HasPin?"family.pin.set":"family.pin.none");state[1].Text=_policy.BlockedDomains().Count().ToString();state[2].Text=_policy.Applications.Length.ToString();}
   Action(pinPage,396,"family.pin.save",()=>{
    // SetPin checks the current PIN itself; the new one must be four digits.
-   _policy.SetPin(next.Text,_pin.Text);_policy.Save();_unlocked=true;_pin.Clear();next.Clear();pinStatus.Text=T("family.pin.saved");Refresh();return Task.CompletedTask;});
+   _policy.SetPin(newPin.Text,_pin.Text);_policy.Save();_unlocked=true;_pin.Clear();newPin.Clear();pinStatus.Text=T("family.pin.saved");Refresh();return Task.CompletedTask;});
 
   var web=Page();Hero(web,"family.web.title","family.web.note");
   var dns=Metrics(web,138,(NetworkInterface.GetAllNetworkInterfaces().Count(n=>n.OperationalStatus==OperationalStatus.Up&&UsesFamilyDns(n)).ToString(),"family.kpi.dns"),(_policy.BlockedDomains().Count().ToString(),"family.kpi.domains"));
@@ -39,11 +39,11 @@ sealed partial class ParentalControlScreen
   Action(apps,190,"family.apps.add",()=>{Authorize();var name=Path.GetFullPath(app.Text.Trim());_policy.Applications=_policy.Applications.Append(name).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();_policy.Save();app.Clear();ShowApps();Refresh();return Task.CompletedTask;});
 
   var study=Page();Hero(study,"family.study.title","family.study.note");
-  var on=new CheckBox{Text=T("family.study.enable"),Checked=_policy.StudyMode,Location=new Point(18,140),Size=new Size(ContentWidth-36,32),Font=Theme.Body(10)};study.Controls.Add(on);
+  var studyModeBox=new CheckBox{Text=T("family.study.enable"),Checked=_policy.StudyMode,Location=new Point(18,140),Size=new Size(ContentWidth-36,32),Font=Theme.Body(10)};study.Controls.Add(studyModeBox);
   DateTimePicker Clock(int minute,int x){var p=new DateTimePicker{Format=DateTimePickerFormat.Custom,CustomFormat="HH:mm",ShowUpDown=true,Value=DateTime.Today.AddMinutes(minute),Location=new Point(x,182),Size=new Size(120,32),Font=Theme.Body(10)};study.Controls.Add(p);return p;}
   var from=Clock(_policy.StartMinute,18);var to=Clock(_policy.EndMinute,158);
   var studyState=Copy(study,_policy.IsStudyTime(DateTime.Now)?"family.study.active":"family.study.inactive",226,40);
-  Action(study,276,"family.study.save",()=>{Authorize();_policy.StudyMode=on.Checked;_policy.StartMinute=from.Value.Hour*60+from.Value.Minute;_policy.EndMinute=to.Value.Hour*60+to.Value.Minute;_policy.Save();studyState.Text=T(_policy.IsStudyTime(DateTime.Now)?"family.study.active":"family.study.inactive");return Task.CompletedTask;});
+  Action(study,276,"family.study.save",()=>{Authorize();_policy.StudyMode=studyModeBox.Checked;_policy.StartMinute=from.Value.Hour*60+from.Value.Minute;_policy.EndMinute=to.Value.Hour*60+to.Value.Minute;_policy.Save();studyState.Text=T(_policy.IsStudyTime(DateTime.Now)?"family.study.active":"family.study.inactive");return Task.CompletedTask;});
   CompactUtilityPages();UpdatePage();
  }
 }

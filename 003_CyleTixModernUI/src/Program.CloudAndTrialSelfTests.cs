@@ -7,7 +7,7 @@ namespace CyleTix.ModernUI;
 
 internal static partial class Program
 {
-    // ---- --selftest-cloud : Phase 4 cloud-reputation integration self-test ----
+    // ---- --selftest-cloud : cloud-reputation integration self-test ----
     // Exercises the engine's CURRENT cloud capability flag, the user pref, and the
     // invariant that a lookup while offline/unreachable yields no verdict (null),
     // never a clean or a live verdict.
@@ -93,7 +93,7 @@ internal static partial class Program
             // endpoint, so a value left over from an earlier run cannot redirect these checks.
             Environment.SetEnvironmentVariable("CYLETIX_CLOUD_LOOKUP_URL", null);
             const string eicar = "275a021bbfb6489e54d471899f7db9d1663fc695ec2fe2a2c4538aabf651fd0f";
-            string random = new string('b', 64);
+            string unseenHash = new string('b', 64);
             string eicarVerdict = CloudReputation.LookupAsync(eicar, default).GetAwaiter().GetResult();
             Console.WriteLine("EICAR hash  -> " + eicarVerdict);
             // A null verdict means the backend gave no answer, so the live checks are skipped
@@ -110,11 +110,11 @@ internal static partial class Program
             {
                 Check("EICAR SHA-256 returns 'malicious'", eicarVerdict == "malicious");
 
-                string randomVerdict = CloudReputation.LookupAsync(random, default).GetAwaiter().GetResult();
-                Console.WriteLine("unknown hash-> " + randomVerdict);
+                string unseenVerdict = CloudReputation.LookupAsync(unseenHash, default).GetAwaiter().GetResult();
+                Console.WriteLine("unknown hash-> " + unseenVerdict);
                 // An unseen hash must come back as "unknown", never "clean", so that missing data
                 // is never shown as a clean verdict.
-                Check("unseen SHA-256 returns 'unknown' (never 'clean')", randomVerdict == "unknown");
+                Check("unseen SHA-256 returns 'unknown' (never 'clean')", unseenVerdict == "unknown");
             }
 
             // ---------- fail-safe: unreachable host → null, no verdict ----------
@@ -225,7 +225,7 @@ internal static partial class Program
     // No UI, no network. Writes the notification knobs through GuiLocalSettings.
     private static void SelfTestNotify()
     {
-        static NotifyDecision D(NotifyCategory t, bool crit) =>
+        static NotifyDecision Decide(NotifyCategory t, bool crit) =>
             NotificationPolicy.Decide(t, crit);
 
         int pass = 0, fail = 0;
@@ -239,52 +239,52 @@ internal static partial class Program
         GuiLocalSettings.SetBool("gen.soundOnDetection", false);
 
         // 1) Normal non-critical notification shown by default.
-        NotifyDecision d = D(NotifyCategory.Protection, false);
+        NotifyDecision d = Decide(NotifyCategory.Protection, false);
         Check("non-critical shown by default", d.ShowToast);
 
         // 2) Update shown when update-notifications=on.
-        d = D(NotifyCategory.Update, false);
+        d = Decide(NotifyCategory.Update, false);
         Check("update shown when update-notifications on", d.ShowToast);
 
         // 3) Critical/malware/detection always shown.
-        d = D(NotifyCategory.Detection, true);
+        d = Decide(NotifyCategory.Detection, true);
         Check("critical detection always shown", d.ShowToast);
 
         // 4) Sound plays only for qualifying events (default off -> mute).
-        d = D(NotifyCategory.Detection, true);
+        d = Decide(NotifyCategory.Detection, true);
         Check("no sound by default", d.PlaySound == false);
         GuiLocalSettings.SetBool("gen.soundOnDetection", true);
-        d = D(NotifyCategory.Detection, true);
+        d = Decide(NotifyCategory.Detection, true);
         Check("sound plays for detection when enabled", d.PlaySound);
 
         // DND / silent
         GuiLocalSettings.SetBool("not.doNotDisturb", true);
-        d = D(NotifyCategory.Protection, false);
+        d = Decide(NotifyCategory.Protection, false);
         Check("DND suppresses non-critical", !d.ShowToast);
-        d = D(NotifyCategory.Detection, true);
+        d = Decide(NotifyCategory.Detection, true);
         Check("DND still allows critical detection", d.ShowToast);
         // Each suppression toggle is turned off again straight after its checks so that only one
         // suppressor is active at a time.
         GuiLocalSettings.SetBool("not.doNotDisturb", false);
 
         GuiLocalSettings.SetBool("not.silentFullscreen", true);
-        d = D(NotifyCategory.Protection, false); // gaming silent suppresses non-critical
+        d = Decide(NotifyCategory.Protection, false); // gaming silent suppresses non-critical
         Check("silent/gaming suppresses non-critical", !d.ShowToast);
         GuiLocalSettings.SetBool("not.silentFullscreen", false);
 
         // Maintenance: update alerts suppressed only by the update toggle.
         GuiLocalSettings.SetBool("not.updateNotifications", false);
-        d = D(NotifyCategory.Update, false);
+        d = Decide(NotifyCategory.Update, false);
         Check("update alerts suppressed when update-notifications off", !d.ShowToast);
-        d = D(NotifyCategory.Protection, false);
+        d = Decide(NotifyCategory.Protection, false);
         Check("other non-critical unaffected by update toggle", d.ShowToast);
 
         // Master off suppresses all toasts.
         GuiLocalSettings.SetBool("not.updateNotifications", true);
         GuiLocalSettings.SetBool("gen.desktopNotifications", false);
-        d = D(NotifyCategory.Protection, false);
+        d = Decide(NotifyCategory.Protection, false);
         Check("master off suppresses non-critical", !d.ShowToast);
-        d = D(NotifyCategory.Detection, true);
+        d = Decide(NotifyCategory.Detection, true);
         // Critical detections get past the master switch as well, so a malware alert is never
         // hidden by notification settings.
         Check("master off still allows critical detection", d.ShowToast); // detection is forced-critical

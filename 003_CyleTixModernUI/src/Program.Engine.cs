@@ -249,10 +249,10 @@ internal static partial class Program
         // Write to BOTH stdout AND a log file
         // (survives when started elevated and detached from our console).
         var log = new List<string>();
-        void W(string m) { Console.WriteLine(m); log.Add(m); }
+        void Log(string m) { Console.WriteLine(m); log.Add(m); }
 
-        W("=== CyleTix Engine Diagnostic (" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + ") ===");
-        W("1. app base dir        : " + AppContext.BaseDirectory);
+        Log("=== CyleTix Engine Diagnostic (" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + ") ===");
+        Log("1. app base dir        : " + AppContext.BaseDirectory);
 
         // EngineHost exe.
         var host = EngineHostLauncher.ResolveEngineHostExe();
@@ -264,33 +264,33 @@ internal static partial class Program
                 @"C:\Program Files (x86)\CyleTix\engine-host\CyleTixEngineHost.exe" })
                 if (File.Exists(c)) { host = c; break; }
         }
-        W("2. engine-host exe     : " + (host ?? "NOT FOUND"));
+        Log("2. engine-host exe     : " + (host ?? "NOT FOUND"));
 
         // A non-blank argument overrides the resolved engine directory.
         var engineDir = !string.IsNullOrWhiteSpace(engineDirArg) ? engineDirArg! : EngineHostLauncher.ResolveEngineDir();
-        W("3. engine dir          : " + (engineDir ?? "NOT FOUND"));
+        Log("3. engine dir          : " + (engineDir ?? "NOT FOUND"));
 
         if (host is null)
         {
-            W("RESULT: FAIL — EngineHost missing from installation.");
+            Log("RESULT: FAIL — EngineHost missing from installation.");
             WriteDiagLog(log); return;
         }
         if (engineDir is null || !Directory.Exists(engineDir))
         {
-            W("RESULT: FAIL — engine runtime folder not found.");
+            Log("RESULT: FAIL — engine runtime folder not found.");
             WriteDiagLog(log); return;
         }
 
         var must = new[] { "core.pav", "malware.pav", "yara.pav", "pav.set" };
         var present = 0;
-        foreach (var m in must) { var has = File.Exists(Path.Combine(engineDir, m)); if (has) present++; W($"   file {m,-13}: {(has ? "present" : "MISSING")}"); }
+        foreach (var m in must) { var has = File.Exists(Path.Combine(engineDir, m)); if (has) present++; Log($"   file {m,-13}: {(has ? "present" : "MISSING")}"); }
         var pavCount = 0; try { pavCount = Directory.GetFiles(engineDir, "*.pav").Length; } catch { }
-        W($"4. .pav bases          : {pavCount}");
+        Log($"4. .pav bases          : {pavCount}");
         // All four named files must be present, plus at least one .pav base anywhere in the
         // folder.
         if (present < 4 || pavCount == 0)
         {
-            W("RESULT: FAIL — Definitions/engine files missing in " + engineDir);
+            Log("RESULT: FAIL — Definitions/engine files missing in " + engineDir);
             WriteDiagLog(log); return;
         }
 
@@ -300,14 +300,14 @@ internal static partial class Program
         // after.
         try { var t = Path.Combine(engineDir, "._diag_" + Guid.NewGuid().ToString("N") + ".tmp"); File.WriteAllText(t, "x"); File.Delete(t); writable = true; }
         catch (Exception ex) { wErr = ex.GetType().Name + ": " + ex.Message; }
-        W($"5. engine dir writable : {(writable ? "YES" : "NO  (" + wErr + ")")}");
+        Log($"5. engine dir writable : {(writable ? "YES" : "NO  (" + wErr + ")")}");
 
-        System.Diagnostics.Process? script = null;
+        System.Diagnostics.Process? hostProcess = null;
         try
         {
             // Start EngineHost directly on a private pipe.
             var pipe = "CyleTix.Diag" + Guid.NewGuid().ToString("N")[..8];
-            script = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+            hostProcess = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
             {
                 FileName = host,
                 WorkingDirectory = engineDir,
@@ -315,46 +315,45 @@ internal static partial class Program
                 CreateNoWindow = true,
                 ArgumentList = { "--pipe", pipe },
             });
-            W($"6. start EngineHost    : pid={script?.Id.ToString() ?? "null"} pipe={pipe}");
-            if (script is null) { W("RESULT: FAIL — EngineHost did not start."); WriteDiagLog(log); return; }
+            Log($"6. start EngineHost    : pid={hostProcess?.Id.ToString() ?? "null"} pipe={pipe}");
+            if (hostProcess is null) { Log("RESULT: FAIL — EngineHost did not start."); WriteDiagLog(log); return; }
 
             var sw = System.Diagnostics.Stopwatch.StartNew();
-            var c = new PavServiceClient(pipe);
+            var client = new PavServiceClient(pipe);
             bool ok = false;
             // Retry the connect with no pauses between attempts.
-            for (int i = 0; i < 20 && !ok; i++) ok = c.Connect(1500);
-            W("7. pipe connect        : " + (ok ? "OK (" + sw.ElapsedMilliseconds + " ms)" : "FAIL — Engine service did not respond."));
-            if (!ok) { c.Dispose(); W("RESULT: FAIL — connect"); WriteDiagLog(log); return; }
+            for (int i = 0; i < 20 && !ok; i++) ok = client.Connect(1500);
+            Log("7. pipe connect        : " + (ok ? "OK (" + sw.ElapsedMilliseconds + " ms)" : "FAIL — Engine service did not respond."));
+            if (!ok) { client.Dispose(); Log("RESULT: FAIL — connect"); WriteDiagLog(log); return; }
 
             var init = false; var initErr = "";
-            try { init = c.Init(engineDir); } catch (Exception ex) { initErr = ex.Message; }
-            W("8. engine Init         : " + (init ? "OK  ver=" + c.EngineVersion : "FAIL " + initErr));
-            if (!init) { c.Dispose(); W("RESULT: FAIL — engine could not initialize (Init) from " + engineDir); WriteDiagLog(log); return; }
+            try { init = client.Init(engineDir); } catch (Exception ex) { initErr = ex.Message; }
+            Log("8. engine Init         : " + (init ? "OK  ver=" + client.EngineVersion : "FAIL " + initErr));
+            if (!init) { client.Dispose(); Log("RESULT: FAIL — engine could not initialize (Init) from " + engineDir); WriteDiagLog(log); return; }
 
             // loaded starts at -1, so an exception in LoadBases reads as a failure below.
-            var loaded = -1L; long loadSw = -1;
+            var loaded = -1L; long totalRecords = -1;
             var loadErr = "";
-            try { loaded = c.LoadBases("pav.set"); loadSw = c.TotalRecords; } catch (Exception ex) { loadErr = ex.Message; }
+            try { loaded = client.LoadBases("pav.set"); totalRecords = client.TotalRecords; } catch (Exception ex) { loadErr = ex.Message; }
             sw.Stop();
-            // Success is judged on the base count alone; loadSw holds the record total, not a
-            // time.
-            W("9. LoadBases(pav.set) : " + (loaded > 0 ? "OK  bases=" + loaded + " records=" + loadSw : "FAIL (returned " + loaded + ") " + loadErr));
+            // Success is judged on the base count alone; totalRecords is only reported.
+            Log("9. LoadBases(pav.set) : " + (loaded > 0 ? "OK  bases=" + loaded + " records=" + totalRecords : "FAIL (returned " + loaded + ") " + loadErr));
 
-            W("10. total elapsed      : " + sw.ElapsedMilliseconds + " ms");
-            W(loaded > 0
+            Log("10. total elapsed      : " + sw.ElapsedMilliseconds + " ms");
+            Log(loaded > 0
                 ? "RESULT: READY — definitions loaded (" + loaded + " bases)"
                 : "RESULT: FAIL — Definitions failed to load (LoadBases).");
-            c.Dispose();
+            client.Dispose();
         }
         catch (Exception ex)
         {
-            W("RESULT: FAIL — " + ex.Message);
+            Log("RESULT: FAIL — " + ex.Message);
         }
         finally
         {
             // The diagnostic host is always killed and the log written, whichever branch ended the
             // run.
-            try { script?.Kill(); script?.WaitForExit(2000); } catch { }
+            try { hostProcess?.Kill(); hostProcess?.WaitForExit(2000); } catch { }
             WriteDiagLog(log);
         }
     }

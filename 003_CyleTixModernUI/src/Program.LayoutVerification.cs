@@ -56,8 +56,8 @@ internal static partial class Program
 
         for (var i = 0; i < settingsTabCount; i++)
         {
-            var tt = i;
-            screens.Add(($"Settings-Tab-{tt}", () => form.ShowSettingsTab(tt)));
+            var tab = i;
+            screens.Add(($"Settings-Tab-{tab}", () => form.ShowSettingsTab(tab)));
         }
 
         // Verify every reachable panel

@@ -258,7 +258,7 @@ namespace CyleTix.ModernUI
             Check("Active: update allowed", Engine.SubscriptionPolicy.UpdateAllowed(active, now));
             Check("Active: no gate reason", Engine.SubscriptionPolicy.GateReasonKey(active, now) == null);
 
-            // RC13: Expired → protection OFF.
+            // Expired → protection OFF.
             var expired = Ent(Engine.LicenseStatus.Expired, now.AddDays(-2), scan: false, upd: false, now);
             Check("Expired: scan blocked", !Engine.SubscriptionPolicy.ScanAllowed(expired, now));
             Check("Expired: update blocked", !Engine.SubscriptionPolicy.UpdateAllowed(expired, now));
@@ -278,7 +278,7 @@ namespace CyleTix.ModernUI
             Check("DeviceLimit: scan blocked", !Engine.SubscriptionPolicy.ScanAllowed(full, now));
             Check("DeviceLimit: gate reason = devicelimit", Engine.SubscriptionPolicy.GateReasonKey(full, now) == "lic.gate.devicelimit");
 
-            // RC14: offline grace — keeps protection briefly if last server success was recent.
+            // Offline grace — keeps protection briefly if last server success was recent.
             var offlineGrace = Ent(Engine.LicenseStatus.ServerError, now.AddDays(100), scan: true, upd: true, now.AddDays(-3));
             var offlineOver = Ent(Engine.LicenseStatus.ServerError, now.AddDays(100), scan: true, upd: true, now.AddDays(-10));
             Check("ServerError within grace (3d): scan allowed", Engine.SubscriptionPolicy.ScanAllowed(offlineGrace, now));
@@ -310,7 +310,7 @@ namespace CyleTix.ModernUI
             var unconfigured = new Engine.LicenseActivationClient(null, useResolver: false);
             Check("Unconfigured client: not configured", !unconfigured.IsConfigured);
 
-            // RC1: NO endpoint + resolver enabled = LIVE mode (never silent offline grace).
+            // NO endpoint + resolver enabled = LIVE mode (never silent offline grace).
             var resolverOnly = new Engine.LicenseActivationClient(null, useResolver: true);
             Check("Resolver client: configured (live/baked endpoint)",
                 resolverOnly.IsConfigured);
@@ -323,7 +323,7 @@ namespace CyleTix.ModernUI
             var masked = Engine.LicenseActivationClient.MaskKey("23456-789AB-CDEFG-HJKMN-PQRST");
             Check("Key masking hides middle groups", masked.Contains("•"));
 
-            // ===== RC13: persisted secure cache + integrity-aware resolver =====
+            // ===== Persisted secure cache + integrity-aware resolver =====
             // Isolate persistence to a temp dir so the harness never touches real data.
             string saveDir = Path.Combine(Path.GetTempPath(), "pav-lic-selftest-" + Guid.NewGuid().ToString("N"));
             // The previous value is kept so the finally block can restore it, including null when
@@ -386,13 +386,13 @@ namespace CyleTix.ModernUI
                     Engine.SecureLicenseStore.Clear();
                 }
 
-                // RC6: a pre-existing PLAIN cache record is legacy → must NEVER authorize silently.
+                // A pre-existing PLAIN cache record is legacy → must NEVER authorize silently.
                 File.WriteAllText(plainPath,
                     "{\"Status\":0,\"KeyMasked\":\"ABCDE-x-x-x-VWXYZ\",\"ExpiryUtc\":\"2099-01-01T00:00:00Z\",\"SeatsTotal\":1,\"SeatsUsed\":1}");
                 Check("Secure: legacy plain cache → Legacy (untrusted)", Engine.SecureLicenseStore.LoadSecure().State == Engine.CacheLoadState.Legacy);
                 Check("Secure: legacy plain cache → resolver NOT Licensed", Engine.LicenseStatusResolver.Resolve(no).State != Engine.LicenseState.Licensed);
 
-                // RC13: fresh protected entitlement ⇒ ServerVerified (own LastServerCheck).
+                // Fresh protected entitlement ⇒ ServerVerified (own LastServerCheck).
                 DateTime cached = DateTime.UtcNow;
                 Engine.SecureLicenseStore.SaveSecure(RealEnt(cached, DateTime.UtcNow.AddDays(200)), "23456-789AB-CDEFG-HJKMN-PQRST", DateTime.UtcNow);
                 var sec = Engine.SecureLicenseStore.LoadSecure();
@@ -403,7 +403,7 @@ namespace CyleTix.ModernUI
                 var effFresh = Engine.LicenseStatusResolver.Resolve(no);
                 Check("Secure: fresh server-check → ServerVerified", effFresh.Verification == Engine.LicenseVerification.ServerVerified);
 
-                // RC13: tampering (mutate the DPAPI blob) → CacheInvalid, NEVER ServerVerified.
+                // Tampering (mutate the DPAPI blob) → CacheInvalid, NEVER ServerVerified.
                 string blob = File.ReadAllText(plainPath);
                 // The search result plus 8, the length of "data":" in the JSON, gives the first
                 // character of the protected blob value. If the key were missing, IndexOf would
@@ -419,7 +419,7 @@ namespace CyleTix.ModernUI
                 var effTampered = Engine.LicenseStatusResolver.Resolve(no);
                 Check("Secure: tampered cache → resolver CacheInvalid", effTampered.Verification == Engine.LicenseVerification.CacheInvalid);
 
-                // RC13: stale cache (30d since check) ⇒ RecheckRequired (NOT green Licensed).
+                // Stale cache (30d since check) ⇒ RecheckRequired (NOT green Licensed).
                 DateTime cached2 = DateTime.UtcNow;
                 // The last server check is set 30 days back while expiry is still 200 days ahead,
                 // which must move verification to RecheckRequired and stop the Licensed state.
@@ -428,14 +428,14 @@ namespace CyleTix.ModernUI
                 Check("Secure: 30d since check → RecheckRequired", effOld.Verification == Engine.LicenseVerification.RecheckRequired);
                 Check("Secure: RecheckRequired is NOT Licensed-green", effOld.State != Engine.LicenseState.Licensed);
 
-                // RC13: cache 5d since check ⇒ OfflineGrace.
+                // Cache 5d since check ⇒ OfflineGrace.
                 DateTime cached3 = DateTime.UtcNow;
                 // Five days since the last server check falls inside the offline window, so
                 // verification must be OfflineGrace rather than ServerVerified or RecheckRequired.
                 Engine.SecureLicenseStore.SaveSecure(RealEnt(cached3, DateTime.UtcNow.AddDays(200)), "23456-789AB-CDEFG-HJKMN-PQRST", DateTime.UtcNow.AddDays(-5));
                 Check("Secure: 5d since check → OfflineGrace", Engine.LicenseStatusResolver.Resolve(no).Verification == Engine.LicenseVerification.OfflineGrace);
 
-                // RC13 rollback-proof expiry: the ticking clock can never be earlier than
+                // Rollback-proof expiry: the ticking clock can never be earlier than
                 // the HIGHEST-SEEN time, so setting the PC clock back cannot extend a licence.
                 DateTime future = DateTime.UtcNow.AddDays(365);
                 // Passing a time a year ahead records it as the highest seen. Any later clock

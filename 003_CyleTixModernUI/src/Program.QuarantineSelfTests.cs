@@ -133,9 +133,8 @@ internal static partial class Program
         // Returns ok so a result can be used inline. Counts feed the exit code.
         bool Check(string what, bool ok) { Console.WriteLine((ok ? "PASS " : "FAIL ") + what); if (ok) pass++; else fail++; return ok; }
 
-        var tmp = Path.GetTempPath();
         // An 8-character GUID prefix keeps parallel or repeated runs in separate folders.
-        var dir = Path.Combine(tmp, "cyletix-quartest-" + Guid.NewGuid().ToString("N")[..8]);
+        var dir = Path.Combine(Path.GetTempPath(), "cyletix-quartest-" + Guid.NewGuid().ToString("N")[..8]);
         Directory.CreateDirectory(dir);
         var vault = new QuarantineVaultProvider();
 
@@ -220,12 +219,11 @@ internal static partial class Program
         int pass = 0, fail = 0;
         bool Check(string what, bool ok) { Console.WriteLine((ok ? "PASS " : "FAIL ") + what); if (ok) pass++; else fail++; return ok; }
 
-        var tmp = Path.GetTempPath();
-        var dir = Path.Combine(tmp, "pav-defupd-" + Guid.NewGuid().ToString("N")[..8]);
+        var dir = Path.Combine(Path.GetTempPath(), "pav-defupd-" + Guid.NewGuid().ToString("N")[..8]);
         var staging = Path.Combine(dir, "staging");
-        var engine = Path.Combine(dir, "engine");
+        var engineDir = Path.Combine(dir, "engine");
         var backup1 = Path.Combine(dir, "backup");
-        Directory.CreateDirectory(staging); Directory.CreateDirectory(engine);
+        Directory.CreateDirectory(staging); Directory.CreateDirectory(engineDir);
 
         // Fake STAGING contents (this mimics a channel download); advware.pav first so it is
         // the file that gets replaced first when the missing backdoor.pav fails the apply below.
@@ -239,7 +237,7 @@ internal static partial class Program
 
         // Fake ENGINE dir with OLD content (the rollback target)
         foreach (var (name, _) in payloads)
-            File.WriteAllBytes(Path.Combine(engine, name), System.Text.Encoding.UTF8.GetBytes("OLD " + name));
+            File.WriteAllBytes(Path.Combine(engineDir, name), System.Text.Encoding.UTF8.GetBytes("OLD " + name));
 
         // Manifest (the server-shaped v1 signing input), signed with a throwaway test key.
         var manifestJson =
@@ -302,21 +300,20 @@ internal static partial class Program
         Check("nCore5.ini with '[' accepted by format gate", !DefinitionFileIntegrity.IsObviouslyInvalid("nCore5.ini", System.Text.Encoding.ASCII.GetBytes("[Engine]\r\n"), 10));
 
         // 4) atomic apply succeeds (all-or-nothing, with backup)
-        var ok = DefinitionUpdater.ApplyAtomic(staging, engine, backup1, parsed).ok;
-        Check("atomic apply succeeds", ok);
-        Check("engine base updated to new content", File.ReadAllText(Path.Combine(engine, "advware.pav")).StartsWith("NEW base advware"));
+        Check("atomic apply succeeds", DefinitionUpdater.ApplyAtomic(staging, engineDir, backup1, parsed).ok);
+        Check("engine base updated to new content", File.ReadAllText(Path.Combine(engineDir, "advware.pav")).StartsWith("NEW base advware"));
 
         // 5) mid-apply failure -> rollback restores the FIRST base to old content
         //    (ordered copy replaces advware.pav first, THEN fails on missing backdoor.pav).
         foreach (var (name, _) in payloads)
-            File.WriteAllBytes(Path.Combine(engine, name), System.Text.Encoding.UTF8.GetBytes("OLD " + name));
+            File.WriteAllBytes(Path.Combine(engineDir, name), System.Text.Encoding.UTF8.GetBytes("OLD " + name));
         File.Delete(Path.Combine(staging, "backdoor.pav")); // force mid-apply failure
         // A separate backup dir, so backups from the first apply cannot be mistaken for this run's
         // rollback source.
         var backup2 = Path.Combine(dir, "backup2");
-        var fail2 = DefinitionUpdater.ApplyAtomic(staging, engine, backup2, parsed!);
+        var fail2 = DefinitionUpdater.ApplyAtomic(staging, engineDir, backup2, parsed!);
         Check("mid-apply failure returns not-applied", !fail2.ok && fail2.message.Contains("rolled back"));
-        Check("rollback restored the first base to OLD content", File.ReadAllText(Path.Combine(engine, "advware.pav")).StartsWith("OLD"));
+        Check("rollback restored the first base to OLD content", File.ReadAllText(Path.Combine(engineDir, "advware.pav")).StartsWith("OLD"));
 
         // 6) live production manifest verifies against the shipped production PUBLIC key.
         //    The detached signature is a Base64 ASCII TEXT document on the wire; it must be

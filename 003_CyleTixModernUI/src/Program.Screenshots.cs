@@ -17,8 +17,7 @@ static partial class Program
 {
     internal static string Sha256Hex(byte[] bytes)
     {
-        var hash = SHA256.HashData(bytes);
-        return Convert.ToHexString(hash).ToLowerInvariant();
+        return Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
     }
     /// <summary>Repositions the portable runner for physically coordinated Windows screenshots.</summary>
     [DllImport("user32.dll", SetLastError = true)]

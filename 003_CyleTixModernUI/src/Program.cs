@@ -508,14 +508,14 @@ internal static partial class Program
         // The old foundation build must not count as newer than a qa build.
         Ok("stale foundation not newer than qa22", !AppVersionClient.IsNewer("0.0.1-foundation", "1.0.0-qa-rc22"));
         // SHA-256 of a temporary file — must be 64 hex.
-        var self = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "pav-appver-" + Guid.NewGuid().ToString("N")[..8] + ".bin");
-        System.IO.File.WriteAllText(self, "cyletix-appversion-selftest");
-        var sha = AppVersionClient.Sha256File(self);
+        var tempFile = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "pav-appver-" + Guid.NewGuid().ToString("N")[..8] + ".bin");
+        System.IO.File.WriteAllText(tempFile, "cyletix-appversion-selftest");
+        var sha = AppVersionClient.Sha256File(tempFile);
         Ok("sha256 is 64 hex", sha.Length == 64);
-        Ok("sha match accepts", string.Equals(sha, AppVersionClient.Sha256File(self), StringComparison.OrdinalIgnoreCase));
+        Ok("sha match accepts", string.Equals(sha, AppVersionClient.Sha256File(tempFile), StringComparison.OrdinalIgnoreCase));
         // An all-zero digest stands in for a hash that does not match.
         Ok("sha mismatch blocked", !string.Equals(sha, new string('0', 64), StringComparison.OrdinalIgnoreCase));
-        try { System.IO.File.Delete(self); } catch { }
+        try { System.IO.File.Delete(tempFile); } catch { }
         Ok("short sha = 12", AppVersionClient.ShortSha("abcdef0123456789").Length == 12);
         Ok("size MB formats", AppVersionClient.SizeMb(149_873_701).Contains("MB"));
         // Network tolerance: a 1 ms timeout yields Reachable=false and never throws.

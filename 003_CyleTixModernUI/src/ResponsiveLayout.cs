@@ -23,8 +23,8 @@ internal sealed class ResponsiveLayout
         // GetState takes a flags value whose parameter type may be an enum or an integer, so 2 is
         // converted to whichever type is declared. The result is the control's own visible flag,
         // independent of whether its parents are showing.
-        var visible = type.IsEnum ? Enum.ToObject(type, 2) : Convert.ChangeType(2, type);
-        return (bool)GetState.Invoke(c, [visible])!;
+        var visibleStateFlag = type.IsEnum ? Enum.ToObject(type, 2) : Convert.ChangeType(2, type);
+        return (bool)GetState.Invoke(c, [visibleStateFlag])!;
     }
     internal static void FitToolbar(FlowLayoutPanel flow, int width)
     {
@@ -119,7 +119,7 @@ internal sealed class ResponsiveLayout
         try
         {
         if (parent is Screens.ScreenBase s) return s.ExpandEmbedded(width);
-        if (parent is Label labelWidth) labelWidth.AutoSize = false;
+        if (parent is Label parentLabel) parentLabel.AutoSize = false;
         // Widths below 40 px are raised to 40 so that measuring and placement never get a zero or
         // negative width.
         width = Math.Max(40, width);
@@ -167,9 +167,8 @@ internal sealed class ResponsiveLayout
             flow.PerformLayout();
             // The returned height covers the lowest visible child plus its margin, in case the
             // flow itself has not yet grown to fit.
-            var flowHeight = Math.Max(flow.Height, flow.Controls.Cast<Control>().Where(IsSelfVisible)
+            return Math.Max(flow.Height, flow.Controls.Cast<Control>().Where(IsSelfVisible)
                 .Select(c => c.Bottom + c.Margin.Bottom).DefaultIfEmpty(0).Max());
-            return flowHeight;
         }
 
         if (parent is TableLayoutPanel table)
@@ -216,10 +215,10 @@ internal sealed class ResponsiveLayout
                     && c.Left > label.Left && _design[c].Top < b.Bottom && _design[c].Bottom > b.Top))
                     neighborRight = Math.Min(neighborRight, other.Left - 12);
                 label.Width = Math.Max(40, neighborRight - label.Left);
-                var source = (Label)label; source.AutoSize = false; source.AutoEllipsis = false;
-                source.UseCompatibleTextRendering = true;
-                source.Height = Math.Max(_design[source].Height,
-                    LayoutText.Height(source.Text, source.Font, source.Width - source.Padding.Horizontal) + source.Padding.Vertical);
+                var textLabel = (Label)label; textLabel.AutoSize = false; textLabel.AutoEllipsis = false;
+                textLabel.UseCompatibleTextRendering = true;
+                textLabel.Height = Math.Max(_design[textLabel].Height,
+                    LayoutText.Height(textLabel.Text, textLabel.Font, textLabel.Width - textLabel.Padding.Horizontal) + textLabel.Padding.Vertical);
             }
             var composed = new List<Control>();
             foreach (var child in children.OrderBy(c => _design[c].Top).ThenBy(c => _design[c].Left))
@@ -254,42 +253,42 @@ internal sealed class ResponsiveLayout
             var source = _design[row[0]];
             // The row keeps its authored left inset, but never more than width - 120, so at least
             // 120 px stay usable. Below 400 px an inset over 28 drops to 16.
-            var emulatorHeadingInset = Math.Min(Math.Max(0, source.Left), Math.Max(0, width - 120));
-            if (width < 400 && emulatorHeadingInset > 28) emulatorHeadingInset = 16;
-            var leftMargin = Math.Min(emulatorHeadingInset, 22);
-            var cursor = emulatorHeadingInset;
+            var rowInset = Math.Min(Math.Max(0, source.Left), Math.Max(0, width - 120));
+            if (width < 400 && rowInset > 28) rowInset = 16;
+            var leftMargin = Math.Min(rowInset, 22);
+            var cursor = rowInset;
             var lineBottom = height;
             for (var j = 0; j < row.Count; j++)
             {
-                var c = row[j]; var b = _design[c]; var available = Math.Max(40, width - emulatorHeadingInset - leftMargin);
-                var wGrow = Math.Min(b.Width, available);
+                var c = row[j]; var b = _design[c]; var available = Math.Max(40, width - rowInset - leftMargin);
+                var childWidth = Math.Min(b.Width, available);
                 // Narrow screens follow an align-left policy: a designed
                 // fill control adopts the live content width while preserving its lane.
                 if (row.Count == 1 && (b.Left <= 28 || width < 400) && b.Width >= sourceWidth - b.Left - 40)
-                    wGrow = available;
+                    childWidth = available;
                 var groupedRow = row.Count > 1 && available >= 420;
                 if (groupedRow)
                 {
                     var sourceTotal = row.Sum(v => _design[v].Width);
-                    var airy = _design[row[^1]].Right >= sourceWidth - 36 ? available : Math.Min(available, sourceTotal + (row.Count - 1) * 12);
+                    var rowWidth = _design[row[^1]].Right >= sourceWidth - 36 ? available : Math.Min(available, sourceTotal + (row.Count - 1) * 12);
                     // In a grouped row, each control gets a share of the width proportional to its
                     // authored width, after the 12 px gaps are taken out. The long cast keeps the
-                    // multiplication from overflowing. Example: airy 600, two controls authored
+                    // multiplication from overflowing. Example: rowWidth 600, two controls authored
                     // 200 and 100 give 392 and 196.
-                    wGrow = Math.Max(1, (int)((long)(airy - ((row.Count - 1) * 12)) * b.Width / sourceTotal));
+                    childWidth = Math.Max(1, (int)((long)(rowWidth - ((row.Count - 1) * 12)) * b.Width / sourceTotal));
                     // The last control in a grouped row takes whatever width remains up to the row
                     // end, so integer rounding never leaves a ragged edge.
-                    if (j == row.Count - 1) wGrow = Math.Max(1, emulatorHeadingInset + airy - cursor);
+                    if (j == row.Count - 1) childWidth = Math.Max(1, rowInset + rowWidth - cursor);
                 }
                 if (!groupedRow && c is Label && j + 1 < row.Count)
                 {
                     var neighborWidth = row.Skip(j + 1).Sum(v => Math.Min(_design[v].Width, available) + 12);
-                    if (available - neighborWidth >= 120) wGrow = Math.Min(wGrow, available - neighborWidth);
+                    if (available - neighborWidth >= 120) childWidth = Math.Min(childWidth, available - neighborWidth);
                 }
                 if (c is Screens.LuxuryFindingList)
                 {
-                    wGrow = available;
-                    if (cursor > emulatorHeadingInset) { height = lineBottom + 10; cursor = emulatorHeadingInset; }
+                    childWidth = available;
+                    if (cursor > rowInset) { height = lineBottom + 10; cursor = rowInset; }
                 }
                 // Preserve authored x where the content still fits so the layout
                 // keeps genuine left/centre/right columns. Clamp only the
@@ -302,11 +301,11 @@ internal sealed class ResponsiveLayout
                 // A control that would overflow the right margin wraps to a new line 10 px below
                 // the lowest control placed so far. The first control on a line never wraps, so a
                 // too-wide control cannot loop.
-                if (!groupedRow && cursor > emulatorHeadingInset && cursor + wGrow > width - leftMargin)
-                { height = lineBottom + 10; cursor = emulatorHeadingInset; }
-                else if (!groupedRow && sourceX >= cursor && sourceX + wGrow <= width - leftMargin) cursor = sourceX;
+                if (!groupedRow && cursor > rowInset && cursor + childWidth > width - leftMargin)
+                { height = lineBottom + 10; cursor = rowInset; }
+                else if (!groupedRow && sourceX >= cursor && sourceX + childWidth <= width - leftMargin) cursor = sourceX;
                 c.Anchor = AnchorStyles.Left | AnchorStyles.Top; if (c is Label l) l.AutoSize = false;
-                c.SetBounds(cursor, height, wGrow, c is Screens.ScreenBase ? c.Height : b.Height);
+                c.SetBounds(cursor, height, childWidth, c is Screens.ScreenBase ? c.Height : b.Height);
                 if (c is Controls.FlatButton resizedButton)
                     resizedButton.Height = Math.Max(b.Height, resizedButton.RequiredCaptionHeight + 8);
                 if (c is Label rowLabel && !string.IsNullOrWhiteSpace(rowLabel.Text))
@@ -315,12 +314,12 @@ internal sealed class ResponsiveLayout
                     rowLabel.AutoEllipsis = false;
                     rowLabel.UseCompatibleTextRendering = true;
                     rowLabel.Height = Math.Max(b.Height,
-                        LayoutText.Height(rowLabel.Text, rowLabel.Font, wGrow - rowLabel.Padding.Horizontal)
+                        LayoutText.Height(rowLabel.Text, rowLabel.Font, childWidth - rowLabel.Padding.Horizontal)
                         + rowLabel.Padding.Vertical + 4);
                 }
                 if (c.HasChildren)
                 {
-                    var childHeight = Reflow(c, wGrow);
+                    var childHeight = Reflow(c, childWidth);
                     if (c is Panel adopted) {
                         // Clear WinForms' stale scroll extent so an inner card
                         // does not advertise a horizontal viewport.
@@ -335,9 +334,8 @@ internal sealed class ResponsiveLayout
             lastSourceBottom = row.Max(c => _design[c].Bottom);
             height = lineBottom;
         }
-        var source2 = _sizes.GetValueOrDefault(parent, parent.ClientSize);
         // The bottom padding repeats the authored space below the last row, clamped to 8..22 px.
-        return height + Math.Min(22, Math.Max(8, source2.Height - lastSourceBottom));
+        return height + Math.Min(22, Math.Max(8, _sizes.GetValueOrDefault(parent, parent.ClientSize).Height - lastSourceBottom));
         }
         finally
         {

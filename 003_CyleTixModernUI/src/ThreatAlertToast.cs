@@ -59,12 +59,12 @@ public sealed class ThreatAlertToast : Form
             });
         }
 
-        var isolate = new FlatButton
+        var quarantine = new FlatButton
         {
             Text = L.T("toast.quarantine"), Kind = ButtonKind.Primary, AccentColor = Theme.Primary,
             Size = new Size(130, 40), Location = new Point(20, 116),
         };
-        var restore = new FlatButton
+        var allow = new FlatButton
         {
             Text = L.T("toast.allow"), Kind = ButtonKind.Outline, AccentColor = Theme.TextMuted,
             Size = new Size(96, 40), Location = new Point(158, 116),
@@ -77,11 +77,11 @@ public sealed class ThreatAlertToast : Form
 
         // Quarantine runs before Close. Failures never escape QuarantineThreat, so the toast
         // always closes.
-        isolate.Click += (_, _) => { QuarantineThreat(threat); Close(); };
-        restore.Click += (_, _) => Close();
+        quarantine.Click += (_, _) => { QuarantineThreat(threat); Close(); };
+        allow.Click += (_, _) => Close();
 
-        Controls.Add(isolate);
-        Controls.Add(restore);
+        Controls.Add(quarantine);
+        Controls.Add(allow);
         Controls.Add(details);
     }
 

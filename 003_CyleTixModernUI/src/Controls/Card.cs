@@ -5,7 +5,7 @@ internal class Card : Panel
 {
     private Color _fill = Theme.Card;
     private bool _showBorder = true;
-    private int _cornerRadius = 12;
+    private int _cornerRadius = Theme.CardRadius;
 
     /// <summary>
     /// Also becomes BackColor, so children that clear to their parent's colour (FlatButton, Pill,

@@ -90,10 +90,10 @@ internal static class Icons
                 {
                     var ang = i * Math.PI / 4;
                     var c = P(0.5f, 0.5f);
-                    var a2 = w * 0.20f; var a3 = w * 0.30f;
+                    var innerRadius = w * 0.20f; var outerRadius = w * 0.30f;
                     g.DrawLine(pen,
-                        new PointF(c.X + (float)Math.Cos(ang) * a2, c.Y + (float)Math.Sin(ang) * a2),
-                        new PointF(c.X + (float)Math.Cos(ang) * a3, c.Y + (float)Math.Sin(ang) * a3));
+                        new PointF(c.X + (float)Math.Cos(ang) * innerRadius, c.Y + (float)Math.Sin(ang) * innerRadius),
+                        new PointF(c.X + (float)Math.Cos(ang) * outerRadius, c.Y + (float)Math.Sin(ang) * outerRadius));
                 }
                 break;
 

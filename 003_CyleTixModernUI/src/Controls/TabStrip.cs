@@ -74,10 +74,8 @@ internal class TabStrip : Control
         {
             bool sel = i == _selected;
             if (sel) Draw.FillRoundedRect(g, _rects[i], _rects[i].Height / 2, Accent);
-            var font = Font;
-            TextRenderer.DrawText(g, _tabs[i], font, _rects[i], sel ? Color.White : Theme.TextMuted,
+            TextRenderer.DrawText(g, _tabs[i], Font, _rects[i], sel ? Color.White : Theme.TextMuted,
                 TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.WordBreak | TextFormatFlags.NoPadding);
-            if (!ReferenceEquals(font, Font)) font.Dispose();
         }
     }
 }

@@ -33,7 +33,7 @@ internal sealed class PavDatabaseLoader : IDisposable
     public byte[]? CoreEnvelope{get;private set;}
     public static PavDatabaseLoader Load(string directory)
     {
-        var x=new PavDatabaseLoader();
+        var loader=new PavDatabaseLoader();
         try
         {
             // Ordinal ordering makes the load sequence and the duplicate-category error the same
@@ -42,58 +42,58 @@ internal sealed class PavDatabaseLoader : IDisposable
             var seen=new HashSet<string>(); DefinitionPackage? core=null;
             foreach(var path in files.OrderBy(p=>p,StringComparer.Ordinal))
             {
-                var (h,body)=PavFile.Read(path,PackageVerifier.TrustedPublicKey,DateTimeOffset.UtcNow); if(!seen.Add(h.Category))throw new InvalidDataException("Duplicate PAV category");
+                var (header,body)=PavFile.Read(path,PackageVerifier.TrustedPublicKey,DateTimeOffset.UtcNow); if(!seen.Add(header.Category))throw new InvalidDataException("Duplicate PAV category");
                 // Every file must carry the same version string. The first file sets it, and any
                 // later mismatch rejects the whole folder.
-                if(x.Version.Length!=0&&x.Version!=h.Version)throw new InvalidDataException("Mixed PAV generations"); x.Version=h.Version;
+                if(loader.Version.Length!=0&&loader.Version!=header.Version)throw new InvalidDataException("Mixed PAV generations"); loader.Version=header.Version;
                 // The earliest expiry among all files becomes the expiry of the loaded generation.
-                x.Expires=new[]{x.Expires,DateTimeOffset.Parse(h.ExpiresUtc)}.Min();
+                loader.Expires=new[]{loader.Expires,DateTimeOffset.Parse(header.ExpiresUtc)}.Min();
                 int records;
-                switch(h.Category)
+                switch(header.Category)
                 {
                     case "core":
                     // The core envelope is verified a second time, and its own lifetimes must
                     // equal the file header's. A header cannot then extend or shift the signed
                     // core's validity.
-                    case "installed": { core=PackageVerifier.Verify(body,PackageVerifier.TrustedPublicKey,0L,new System.Version(1,0,2),DateTimeOffset.UtcNow); if(core.Created!=DateTimeOffset.Parse(h.CreatedUtc)||core.Expires!=DateTimeOffset.Parse(h.ExpiresUtc)) throw new InvalidDataException("PAV core lifetime mismatch"); x.Created=core.Created; foreach(var hash in core.RevokedHashes) x._revokedHashes.Add(hash); foreach(var i in core.Hashes) x._hashes.Add(i.Sha256); x.CoreEnvelope=body; records=core.Hashes.Count+core.Rules.Count; break;}
-                    case "malware": if(h.Format=="cyletix-pav-multi1"){ x._malware=new PavMalwareDatabase(h,body); records=x._malware.RecordCount; break;}
+                    case "installed": { core=PackageVerifier.Verify(body,PackageVerifier.TrustedPublicKey,0L,new System.Version(1,0,2),DateTimeOffset.UtcNow); if(core.Created!=DateTimeOffset.Parse(header.CreatedUtc)||core.Expires!=DateTimeOffset.Parse(header.ExpiresUtc)) throw new InvalidDataException("PAV core lifetime mismatch"); loader.Created=core.Created; foreach(var hash in core.RevokedHashes) loader._revokedHashes.Add(hash); foreach(var i in core.Hashes) loader._hashes.Add(i.Sha256); loader.CoreEnvelope=body; records=core.Hashes.Count+core.Rules.Count; break;}
+                    case "malware": if(header.Format=="cyletix-pav-multi1"){ loader._malware=new PavMalwareDatabase(header,body); records=loader._malware.RecordCount; break;}
                         // Text fallback runs only for non-bin32 formats whose size does not fit
                         // RecordCount*32. Blank and '#' lines are dropped, and every other line
                         // must be 64 hex digits. Duplicates count once.
-                        if(h.Format!="cyletix-pav-bin32"&&body.Length!=h.RecordCount*32L){var lines=System.Text.Encoding.UTF8.GetString(body).Split('\n',System.StringSplitOptions.RemoveEmptyEntries).Select(l=>l.Trim()).Where(l=>!l.StartsWith('#')).ToArray(); if(lines.Any(l=>!System.Text.RegularExpressions.Regex.IsMatch(l,@"\A[0-9a-fA-F]{64}\z"))) throw new InvalidDataException("Invalid PAV hash"); foreach(var hash in lines) x._hashes.Add(hash); records=lines.Distinct(StringComparer.OrdinalIgnoreCase).Count(); break;}
-                        if(body.Length!=h.RecordCount*32L) throw new InvalidDataException("Invalid binary PAV length");
+                        if(header.Format!="cyletix-pav-bin32"&&body.Length!=header.RecordCount*32L){var lines=System.Text.Encoding.UTF8.GetString(body).Split('\n',System.StringSplitOptions.RemoveEmptyEntries).Select(l=>l.Trim()).Where(l=>!l.StartsWith('#')).ToArray(); if(lines.Any(l=>!System.Text.RegularExpressions.Regex.IsMatch(l,@"\A[0-9a-fA-F]{64}\z"))) throw new InvalidDataException("Invalid PAV hash"); foreach(var hash in lines) loader._hashes.Add(hash); records=lines.Distinct(StringComparer.OrdinalIgnoreCase).Count(); break;}
+                        if(body.Length!=header.RecordCount*32L) throw new InvalidDataException("Invalid binary PAV length");
                         // Each digest must compare strictly greater than the one before it. This
                         // rejects both duplicates and unsorted input, which the binary search
                         // depends on.
                         for(int offset=32;offset<body.Length;offset+=32)
                             if(body.AsSpan(offset-32,32).SequenceCompareTo(body.AsSpan(offset,32))>=0)
                                 throw new InvalidDataException("Binary PAV hashes must be unique and sorted");
-                        x._sortedSha256Bytes=body; records=h.RecordCount; break;
+                        loader._sortedSha256Bytes=body; records=header.RecordCount; break;
                     // A rule is accepted only if it is marked approved and its text declares a
                     // rule whose name is exactly its Id. A repeated Id throws from Dictionary.Add.
-                    case "yara": {var rules=DefinitionJson.Read<List<SourceRule>>(body); foreach(var rule in rules){if(rule.Review!="approved" || !System.Text.RegularExpressions.Regex.IsMatch(rule.Text,@"\brule\s+"+System.Text.RegularExpressions.Regex.Escape(rule.Id)+@"\s*(\{|:)")) throw new InvalidDataException("Invalid PAV YARA rule"); x._rules.Add(rule.Id,rule);} records=rules.Count; break;}
-                    case "network": {var values=JsonSerializer.Deserialize<string[]>(body)??throw new InvalidDataException("Invalid network PAV"); foreach(var v in values)x._network.Add(v); records=values.Distinct(StringComparer.OrdinalIgnoreCase).Count(); break;}
+                    case "yara": {var rules=DefinitionJson.Read<List<SourceRule>>(body); foreach(var rule in rules){if(rule.Review!="approved" || !System.Text.RegularExpressions.Regex.IsMatch(rule.Text,@"\brule\s+"+System.Text.RegularExpressions.Regex.Escape(rule.Id)+@"\s*(\{|:)")) throw new InvalidDataException("Invalid PAV YARA rule"); loader._rules.Add(rule.Id,rule);} records=rules.Count; break;}
+                    case "network": {var values=JsonSerializer.Deserialize<string[]>(body)??throw new InvalidDataException("Invalid network PAV"); foreach(var v in values)loader._network.Add(v); records=values.Distinct(StringComparer.OrdinalIgnoreCase).Count(); break;}
                     // Only these three heuristic names are accepted, because ScanContent checks
                     // for exactly these strings.
-                    case "heuristics": {var values=JsonSerializer.Deserialize<string[]>(body)??throw new InvalidDataException("Invalid heuristics PAV"); if(values.Any(s=>s is not("double-extension"or"script-obfuscation"or"pe-packed-injection")))throw new InvalidDataException("Unknown heuristic"); foreach(var v in values)x._heuristics.Add(v); records=values.Distinct().Count(); break;}
+                    case "heuristics": {var values=JsonSerializer.Deserialize<string[]>(body)??throw new InvalidDataException("Invalid heuristics PAV"); if(values.Any(s=>s is not("double-extension"or"script-obfuscation"or"pe-packed-injection")))throw new InvalidDataException("Unknown heuristic"); foreach(var v in values)loader._heuristics.Add(v); records=values.Distinct().Count(); break;}
                     default: throw new InvalidDataException("Unsupported PAV category");
                 }
                 // The declared count must match what was parsed. Distinct counting means a
                 // duplicated entry also fails here.
-                if(h.RecordCount!=records)throw new InvalidDataException("PAV record count mismatch"); x.BaseCount++;
+                if(header.RecordCount!=records)throw new InvalidDataException("PAV record count mismatch"); loader.BaseCount++;
             }
             if(!new[]{"core","malware","yara","heuristics","network"}.All(seen.Contains))throw new InvalidDataException("Incomplete PAV generation");
             // The rules from the yara file must match the signed core's rule list exactly, in both
             // count and content. The yara file cannot add, drop or alter rules.
-            if(core is null||core.Rules.Count!=x._rules.Count||core.Rules.Any(r=>!x._rules.TryGetValue(r.Id,out var p)||p!=r))throw new InvalidDataException("PAV YARA provenance differs from verified core");
+            if(core is null||core.Rules.Count!=loader._rules.Count||core.Rules.Any(r=>!loader._rules.TryGetValue(r.Id,out var p)||p!=r))throw new InvalidDataException("PAV YARA provenance differs from verified core");
             // Hex hashes already present in the binary set are removed, so the fallback lookup
             // only holds extra entries.
-            x._hashes.RemoveWhere(hash=>x.ContainsBinaryHash(Convert.FromHexString(hash)));
-            x._yara=new(x._rules.Values,Path.Combine(AppContext.BaseDirectory,"yara-tools"),
+            loader._hashes.RemoveWhere(hash=>loader.ContainsBinaryHash(Convert.FromHexString(hash)));
+            loader._yara=new(loader._rules.Values,Path.Combine(AppContext.BaseDirectory,"yara-tools"),
                 Environment.GetEnvironmentVariable("CYLETIX_PAV_CACHE")
                 ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"CyleTix","PavCache"), 2000);
-            return x;
-        }catch{x.Dispose();throw;}
+            return loader;
+        }catch{loader.Dispose();throw;}
     }
     public string? Scan(string path)
     {

@@ -183,10 +183,10 @@ public static class L
         // An empty translation is skipped, so a blank entry in a language file falls through to
         // English instead of showing nothing.
         if (_override.TryGetValue(key, out var v) && v.Length > 0) return v;
-        if (_en.TryGetValue(key, out var eg) && eg.Length > 0) return eg;
+        if (_en.TryGetValue(key, out var english) && english.Length > 0) return english;
         // The built-in map is the last resort and, unlike the JSON maps, may return an empty
         // value.
-        if (En.TryGetValue(key, out var fb)) return fb;
+        if (En.TryGetValue(key, out var fallback)) return fallback;
         return key;
     }
 

@@ -41,7 +41,7 @@ public static class FileShieldHealthResolver
     /// <summary>"Protected" may be displayed only at EnforcementActive — never on observe-only.</summary>
     public static bool MayShowProtected(FileShieldHealth h) => h == FileShieldHealth.EnforcementActive;
 
-    /// <summary>T587U-AA: resolve from a verified same-machine enforcement probe.</summary>
+    /// <summary>Resolve from a verified same-machine enforcement probe.</summary>
     public static FileShieldHealth ResolveFromLiveProbe(IScanEngine engine, bool userModeRunning)
     {
         var probe = KernelFileShieldProbe.Probe(engine);

@@ -106,31 +106,31 @@ public static class PavUpdateStatusClient
     {
         // Missing trailing fields keep their defaults, so a payload such as "Idle¤3.1" yields only
         // the key and base version.
-        var f = payload.Split(Delim); // field N = zero-based delimiter slot N
+        var fields = payload.Split(Delim); // field N = zero-based delimiter slot N
         // Split always returns at least one element, so the blank-key check is what rejects empty
         // payloads.
-        if (f.Length < 1 || string.IsNullOrWhiteSpace(f[0])) return null;
-        var key = f[0].Trim();
-        var baseVer = f.Length > 1 ? f[1].Trim() : "";
+        if (fields.Length < 1 || string.IsNullOrWhiteSpace(fields[0])) return null;
+        var key = fields[0].Trim();
+        var baseVer = fields.Length > 1 ? fields[1].Trim() : "";
         DateTime? last = null;
         // field 2: last definition update
-        if (f.Length > 2 && !string.IsNullOrWhiteSpace(f[2]) && DateTime.TryParse(f[2].Trim(), out var dt)) last = dt;
-        bool? ok = null;
-        if (f.Length > 3) { var s = f[3].Trim(); if (s == "1") ok = true; else if (s == "0") ok = false; } // unparseable ⇒ null
+        if (fields.Length > 2 && !string.IsNullOrWhiteSpace(fields[2]) && DateTime.TryParse(fields[2].Trim(), out var dt)) last = dt;
+        bool? lastSucceeded = null;
+        if (fields.Length > 3) { var s = fields[3].Trim(); if (s == "1") lastSucceeded = true; else if (s == "0") lastSucceeded = false; } // unparseable ⇒ null
         bool? enabled = null;
-        if (f.Length > 4) { var s = f[4].Trim(); if (s == "1") enabled = true; else if (s == "0") enabled = false; } // unparseable ⇒ null
+        if (fields.Length > 4) { var s = fields[4].Trim(); if (s == "1") enabled = true; else if (s == "0") enabled = false; } // unparseable ⇒ null
         // field 5: next scheduled check; unparseable or absent ⇒ null
         DateTime? next = null;
-        if (f.Length > 5 && !string.IsNullOrWhiteSpace(f[5]) && DateTime.TryParse(f[5].Trim(), out var ndt)) next = ndt;
-        var skey = f.Length > 6 ? f[6].Trim() : "";
-        int? itv = null;
+        if (fields.Length > 5 && !string.IsNullOrWhiteSpace(fields[5]) && DateTime.TryParse(fields[5].Trim(), out var ndt)) next = ndt;
+        var skey = fields.Length > 6 ? fields[6].Trim() : "";
+        int? intervalMinutes = null;
         // No range check: zero or negative minutes pass through as sent.
-        if (f.Length > 7 && int.TryParse(f[7].Trim(), out var iv)) itv = iv;
+        if (fields.Length > 7 && int.TryParse(fields[7].Trim(), out var minutes)) intervalMinutes = minutes;
         // field 8: definition source ("" when absent)
-        var src = f.Length > 8 ? f[8].Trim() : "";
+        var src = fields.Length > 8 ? fields[8].Trim() : "";
         // field 9: freshness group ("" when absent)
-        return new UpdateStatusSnapshot(key, baseVer, last, ok, enabled, next, skey, itv, src,
-            CyleTix.Detection.DefinitionFreshness.FromWire(f.Length > 9 ? f[9].Trim() : ""));
+        return new UpdateStatusSnapshot(key, baseVer, last, lastSucceeded, enabled, next, skey, intervalMinutes, src,
+            CyleTix.Detection.DefinitionFreshness.FromWire(fields.Length > 9 ? fields[9].Trim() : ""));
     }
 }
 
@@ -304,12 +304,11 @@ public sealed class PavUpdateStatusListener : IDisposable
                     var text = payload.Trim();
                     if (text.Length == 0) break; // empty text carries no signal
                     // keep the other fields from the last snapshot
-                    var src = _last?.DefinitionSource ?? "";
                     // The freshness group is dropped here, so a status-text event resets it to the
                     // record's default.
                     var snap = new UpdateStatusSnapshot(text, _last?.BaseVersion ?? "", _last?.LastUpdate,
                         _last?.LastSucceeded, _last?.ScheduledEnabled, _last?.NextCheck,
-                        _last?.ScheduleKey ?? "", _last?.IntervalMinutes, src);
+                        _last?.ScheduleKey ?? "", _last?.IntervalMinutes, _last?.DefinitionSource ?? "");
                     _last = snap;
                     Raise(snap);
                     break;

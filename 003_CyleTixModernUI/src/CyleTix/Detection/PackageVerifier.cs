@@ -143,15 +143,15 @@ public sealed class YaraProvider:IDisposable
   {
    // The PE header offset is read at 0x3C; adding 0x18 gives the optional header, and 0x10b is the
    // PE32 magic.
-   int pe=BitConverter.ToInt32(bytes,0x3C)+0x18;
-   if(pe<64||pe>bytes.Length-0x88||BitConverter.ToUInt16(bytes,pe)!=0x10b)return false;
+   int optionalHeader=BitConverter.ToInt32(bytes,0x3C)+0x18;
+   if(optionalHeader<64||optionalHeader>bytes.Length-0x88||BitConverter.ToUInt16(bytes,optionalHeader)!=0x10b)return false;
    // In PE32, optional header offset 128 is the certificate table entry.
-   int directory=pe+128;uint offset=BitConverter.ToUInt32(bytes,directory),size=BitConverter.ToUInt32(bytes,directory+4);
+   int directory=optionalHeader+128;uint offset=BitConverter.ToUInt32(bytes,directory),size=BitConverter.ToUInt32(bytes,directory+4);
    // The appended bytes must be exactly the certificate table and nothing more.
    if(offset!=(uint)originalLength||size<8||(ulong)offset+size!=(ulong)binary.Length)return false;
    // Zeroes the checksum and the certificate entry, which signing changes, so the hash matches the
    // unsigned pinned image.
-   Array.Clear(bytes,pe+64,4);Array.Clear(bytes,directory,8);
+   Array.Clear(bytes,optionalHeader+64,4);Array.Clear(bytes,directory,8);
   }
   return Convert.ToHexString(SHA256.HashData(bytes))==expected;
  }

@@ -70,8 +70,8 @@ public static class PavInnerContentScanner
         headers=System.Text.RegularExpressions.Regex.Replace(headers,@"\r?\n[ \t]+"," ");
         var boundary=System.Text.RegularExpressions.Regex.Match(headers,@"boundary\s*=\s*(?:""([^""]+)""|([^;\s]+))",System.Text.RegularExpressions.RegexOptions.IgnoreCase);
         if(boundary.Success){
-            var de=System.Text.RegularExpressions.Regex.Escape(boundary.Groups[1].Success?boundary.Groups[1].Value:boundary.Groups[2].Value);
-            var lines=System.Text.RegularExpressions.Regex.Matches(body,@"(?m)^--"+de+@"(--)?[ \t]*\r?$");
+            var delimiter=System.Text.RegularExpressions.Regex.Escape(boundary.Groups[1].Success?boundary.Groups[1].Value:boundary.Groups[2].Value);
+            var lines=System.Text.RegularExpressions.Regex.Matches(body,@"(?m)^--"+delimiter+@"(--)?[ \t]*\r?$");
             // The last delimiter must be the closing "--" form. A truncated multipart throws
             // instead of scanning only some parts.
             if(lines.Count<2||!lines[^1].Groups[1].Success)throw new InvalidDataException("Unterminated MIME; scan incomplete");
