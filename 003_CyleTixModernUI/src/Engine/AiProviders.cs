@@ -105,9 +105,8 @@ public static class AiProviders
     {
         // Redirects are not followed, so a 3xx is reported as an HTTP error and the request never
         // goes to another host.
-        var h = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false })
+        return new HttpClient(new HttpClientHandler { AllowAutoRedirect = false })
         { Timeout = TimeSpan.FromSeconds(30) };
-        return h;
     }
 
     public sealed record TestResult(bool Ok, string Message);

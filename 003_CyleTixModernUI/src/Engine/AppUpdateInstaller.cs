@@ -17,7 +17,7 @@ namespace CyleTix.ModernUI.Engine;
 /// </summary>
 public sealed class AppUpdateInstaller
 {
-    public const string RequiredPublisherSubstring = AppUpdateManifestVerifier.RequiredPublisher;
+    public const string RequiredPublisher = AppUpdateManifestVerifier.RequiredPublisher;
 
     public sealed record VerifyResult(bool Ok, string Reason, string? Publisher);
 
@@ -44,7 +44,7 @@ public sealed class AppUpdateInstaller
             using var cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(filePath));
             var subject = cert.Subject ?? "";
             var publisherName = cert.GetNameInfo(X509NameType.SimpleName, false) ?? "";
-            if (!string.Equals(publisherName, RequiredPublisherSubstring, StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(publisherName, RequiredPublisher, StringComparison.OrdinalIgnoreCase))
                 return new(false, "wrong_publisher", subject);
             return new(true, "ok", subject);
         }
@@ -293,9 +293,8 @@ public sealed class AppUpdateInstaller
             var psi = AppUpdateHandoff.CreateForwardUpdateStartInfo(
                 updater, setupPath, AppBuildInfo.VersionNumeric, intended, manifestUrl);
             if (psi is null) return false;
-            var proc = Process.Start(psi);
             // True only means the process started, not that the install succeeded.
-            return proc is not null;
+            return Process.Start(psi) is not null;
         }
         catch
         {

@@ -5,7 +5,7 @@ using System.Text.Json;
 namespace CyleTix.ModernUI.Engine;
 
 /// <summary>
-/// FND-012 — a separately carried, detached-signed update manifest with
+/// A separately carried, detached-signed update manifest with
 /// cross-field and downgrade checks, applied before executing any installer.
 /// </summary>
 public sealed record AppUpdateManifest(
@@ -159,27 +159,27 @@ public static class AppUpdateManifestVerifier
         return null;
     }
 
-    private static string Str(JsonElement r, string a, string? b = null)
+    private static string Str(JsonElement r, string key, string? aliasKey = null)
     {
         // The alias key is consulted only when the primary key is absent or not a string. An
         // explicit JSON null yields an empty string.
-        if (r.TryGetProperty(a, out var v) && v.ValueKind == JsonValueKind.String) return v.GetString() ?? "";
-        if (b != null && r.TryGetProperty(b, out var v2) && v2.ValueKind == JsonValueKind.String) return v2.GetString() ?? "";
+        if (r.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.String) return v.GetString() ?? "";
+        if (aliasKey != null && r.TryGetProperty(aliasKey, out var v2) && v2.ValueKind == JsonValueKind.String) return v2.GetString() ?? "";
         return "";
     }
     private static int IntOf(JsonElement r, string k, int d = 0)
         => r.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out var n) ? n : d;
-    private static long LongOf(JsonElement r, string a, string? b = null)
+    private static long LongOf(JsonElement r, string key, string? aliasKey = null)
     {
-        if (r.TryGetProperty(a, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt64(out var n)) return n;
-        if (b != null && r.TryGetProperty(b, out var v2) && v2.ValueKind == JsonValueKind.Number && v2.TryGetInt64(out var n2)) return n2;
+        if (r.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt64(out var n)) return n;
+        if (aliasKey != null && r.TryGetProperty(aliasKey, out var v2) && v2.ValueKind == JsonValueKind.Number && v2.TryGetInt64(out var n2)) return n2;
         return 0;
     }
-    private static bool BoolOf(JsonElement r, string a, string? b = null)
+    private static bool BoolOf(JsonElement r, string key, string? aliasKey = null)
     {
-        if (r.TryGetProperty(a, out var v) && (v.ValueKind == JsonValueKind.True || v.ValueKind == JsonValueKind.False)) return v.ValueKind == JsonValueKind.True;
+        if (r.TryGetProperty(key, out var v) && (v.ValueKind == JsonValueKind.True || v.ValueKind == JsonValueKind.False)) return v.ValueKind == JsonValueKind.True;
         // For the alias key only an explicit true counts. A missing or non-boolean value gives
         // false.
-        return b != null && r.TryGetProperty(b, out var v2) && v2.ValueKind == JsonValueKind.True;
+        return aliasKey != null && r.TryGetProperty(aliasKey, out var v2) && v2.ValueKind == JsonValueKind.True;
     }
 }

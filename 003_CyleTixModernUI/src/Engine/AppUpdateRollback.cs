@@ -7,7 +7,7 @@ namespace CyleTix.ModernUI.Engine;
 /// <summary>Pure rollback predicates and conservative post-install health snapshots.</summary>
 public static class AppUpdateRollback
 {
-    /// <summary>The immediate baseline used by transaction 001 rollback.</summary>
+    /// <summary>The immediate baseline used by the baseline rollback.</summary>
     public const string PreviousBaselineVersion = "1.0.2";
     /// <summary>SHA-256 of CyleTix-Setup-1.0.2-x64.exe.</summary>
     public const string PreviousBaselineSha256 = "9ECF5E3E7BA1685DB5121442E6D775399FC51CD2D99AA03698827D4B334A7EBC";

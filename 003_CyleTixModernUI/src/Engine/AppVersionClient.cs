@@ -25,13 +25,13 @@ public sealed class AppVersionClient
         http ??= new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
         try
         {
-            var cacheBypassUrl = ServiceEndpoints.AppVersionUrl();
+            var versionUrl = ServiceEndpoints.AppVersionUrl();
             // Reports the version used for comparison, so the server sees the same value that
             // CanonicalCurrent checks against.
             var current = string.IsNullOrWhiteSpace(CurrentUpdateVersion) ? CurrentVersion : CurrentUpdateVersion;
             // Appends with '&' if the endpoint URL already carries a query string.
-            var separator = cacheBypassUrl.Contains('?') ? '&' : '?';
-            var url = cacheBypassUrl + separator + "current=" + Uri.EscapeDataString(current);
+            var separator = versionUrl.Contains('?') ? '&' : '?';
+            var url = versionUrl + separator + "current=" + Uri.EscapeDataString(current);
             using var request = new HttpRequestMessage(HttpMethod.Get, url);
             // Prevent stale CDN/browser copies after server updates.
             request.Headers.CacheControl = new CacheControlHeaderValue { NoCache = true, NoStore = true };

@@ -46,8 +46,7 @@ public static class CloudReputation
     public static State Current()
     {
         // Passes false, which always resolves to NotInBuild, so this currently always yields Off.
-        var d = ResolveDisplay(false);
-        return d switch
+        return ResolveDisplay(false) switch
         {
             ProtectionDisplay.ActiveVerified => State.On,
             ProtectionDisplay.Unavailable => State.Unavailable,

@@ -77,9 +77,7 @@ public static class EngineHostLauncher
         if (HasEngine(pd)) return pd;
 
         // Walk up from the app directory looking for an engine directory.
-        var found = WalkParentsForEngine(start);
-        if (found != null) return found;
-        return null;
+        return WalkParentsForEngine(start);
     }
 
     public static string? ResolveEngineHostExe()
@@ -100,9 +98,7 @@ public static class EngineHostLauncher
             var p = Path.GetFullPath(Path.Combine(start, c));
             if (File.Exists(p)) return p;
         }
-        var found = WalkParentsForEngineHost(start);
-        if (found != null) return found;
-        return null;
+        return WalkParentsForEngineHost(start);
     }
 
     static string? WalkParentsForEngine(string startDir)

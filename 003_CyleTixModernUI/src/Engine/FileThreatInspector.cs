@@ -24,7 +24,7 @@ internal sealed class FileThreatInspector : IDisposable
     private DateTimeOffset _hashesExpire;
     private readonly object _feedGate = new();
 
-    /// <summary>PAV-CLD-1: the container verdict and per-member identity of the most recent inspection.</summary>
+    /// <summary>The container verdict and per-member identity of the most recent inspection.</summary>
     internal Detection.PavContainerInspection? LastContainerInspection { get; private set; }
 
     // Double-extension lures (Benign.pdf.exe).

@@ -126,12 +126,12 @@ namespace CyleTix.ModernUI.Engine
                 PrepareCaptureFixture("vault-populated");
                 // 744 puts the vault layout in its tablet width before the screen is built.
                 ScreenBase.PendingContentWidth = 744;
-                using (var tabletAdd = new Form { Size = new Size(800, 768) })
+                using (var tabletHost = new Form { Size = new Size(800, 768) })
                 {
                     using var vault = new VaultScreen(new DemoScanEngine()) { Dock = DockStyle.Fill };
                     FlatButton[] SelectionButtons() => Descendants(vault).OfType<FlatButton>().Where(c => c.Text == L.T("vault.restore_selected") || c.Text == L.T("vault.delete_selected")).ToArray();
-                    tabletAdd.Controls.Add(vault);
-                    tabletAdd.Show();
+                    tabletHost.Controls.Add(vault);
+                    tabletHost.Show();
                     // Pumps messages so layout and the visibility changes from the checkbox apply
                     // before the checks.
                     Application.DoEvents();
@@ -149,10 +149,10 @@ namespace CyleTix.ModernUI.Engine
                 foreach (var width in new[] { 288, 400, 744, 1086 })
                 {
                     ScreenBase.PendingContentWidth = width;
-                    using var phoneAdd = new Form { Size = new Size(width + 50, 768) };
+                    using var widthHost = new Form { Size = new Size(width + 50, 768) };
                     using var scan = new ScanScreen(new DemoScanEngine()) { Dock = DockStyle.Fill };
-                    phoneAdd.Controls.Add(scan);
-                    phoneAdd.Show();
+                    widthHost.Controls.Add(scan);
+                    widthHost.Show();
                     scan.Refresh();
                     Application.DoEvents();
                     check($"All six scan actions keyboard reachable at width {width}", !AuditActions(scan, "Scan").Any());

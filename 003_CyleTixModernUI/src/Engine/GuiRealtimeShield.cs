@@ -34,7 +34,7 @@ public sealed class GuiRealtimeShield : IDisposable
 
     // Drop counter: logged on the first drop and every 50th after that, so a flood of saves
     // can't grow an event log and can't balloon memory (each drop just bumps an integer).
-    private const int MaxQueueDepthLogEvery = 50;
+    private const int DroppedEventLogInterval = 50;
     /// <summary>
     /// This is incremented with Interlocked because FileSystemWatcher events can arrive on several
     /// thread-pool threads at once.
@@ -324,7 +324,7 @@ public sealed class GuiRealtimeShield : IDisposable
                 _inflight.TryRemove(path, out _);
                 long dropped = Interlocked.Increment(ref _droppedForFullQueue);
                 // Logs the 1st, 50th, 100th drop and so on.
-                if (dropped == 1 || dropped % MaxQueueDepthLogEvery == 0)
+                if (dropped == 1 || dropped % DroppedEventLogInterval == 0)
                 {
                     try
                     {
@@ -418,11 +418,11 @@ public sealed class GuiRealtimeShield : IDisposable
                 if (emailContainer && EmailScannerEnabled)
                     ActivityLogProvider.Log("Info", "Email", "Scanning saved email container", path, 0);
 
-                var netP = new NetworkProtectionStatusProvider();
+                var networkProtection = new NetworkProtectionStatusProvider();
                 // Sources are tried in order: script rules, encrypted hash rules, download origin
                 // or threat feeds, behaviour guard, then the engine, then the cloud. The first
                 // non-null verdict wins.
-                string? verdict = netP.AiGuardEnabled ? RansomwareRollbackManager.InspectScript(path) : null;
+                string? verdict = networkProtection.AiGuardEnabled ? RansomwareRollbackManager.InspectScript(path) : null;
                 // Always match encrypted hash rules, even if the consumer engine is absent/stale.
                 // WannaCry must not disappear just because user-mode ModernUI came up while the
                 // background service is down or the bundled DB is an older signed generation.
@@ -432,10 +432,10 @@ public sealed class GuiRealtimeShield : IDisposable
                     // When the bundled database is in use and the engine is ready or loading, the
                     // local threat-feed lookup is skipped and left to the engine.
                     bool serviceFirstRoute = _inspector.UsesBundledDatabase && (EngineStillLoading || _engine.IsEngineAvailable);
-                    if (verdict is null && netP.DownloadIntelEnabled)
+                    if (verdict is null && networkProtection.DownloadIntelEnabled)
                         verdict = FileThreatInspector.InspectDownloadOrigin(path) ??
                             (serviceFirstRoute ? null : _inspector.InspectThreatFeeds(path));
-                    if (verdict is null && netP.AiGuardEnabled)
+                    if (verdict is null && networkProtection.AiGuardEnabled)
                         verdict = FileThreatInspector.InspectWithAiBehaviourGuard(path);
                 }
                 catch (Exception optionalEx) { ActivityLogProvider.Log("Info", "Shield", "Additional file analysis incomplete", optionalEx.GetType().Name, 0); }
@@ -463,44 +463,44 @@ public sealed class GuiRealtimeShield : IDisposable
 
                 // Without an engine, the result is an undetected "UNAVAILABLE" result. Earlier
                 // verdicts can still turn it into a detection below.
-                var r = _engine.IsEngineAvailable && (FileShieldEnabled || EmailScannerEnabled || netP.DownloadIntelEnabled) ? _engine.ScanItem(path) : new ScanFileResult(path, false, "", "UNAVAILABLE", "Engine unavailable");
-                if (!r.Detected && verdict is null)
+                var result = _engine.IsEngineAvailable && (FileShieldEnabled || EmailScannerEnabled || networkProtection.DownloadIntelEnabled) ? _engine.ScanItem(path) : new ScanFileResult(path, false, "", "UNAVAILABLE", "Engine unavailable");
+                if (!result.Detected && verdict is null)
                 {
                     // The cloud lookup runs synchronously, and only when every local check came
                     // back clean.
                     try { verdict = FileThreatInspector.InspectCloudReputationAsync(path).GetAwaiter().GetResult(); }
                     catch (Exception cloudEx) { ActivityLogProvider.Log("Info", "Shield", "Cloud lookup unavailable", cloudEx.GetType().Name, 0); }
                 }
-                if (!r.Detected && verdict is not null)
-                    r = new ScanFileResult(path, true, verdict, "HEURISTIC", "");
+                if (!result.Detected && verdict is not null)
+                    result = new ScanFileResult(path, true, verdict, "HEURISTIC", "");
 
                 // Only files judged clean are snapshotted, so a later rollback restores clean
                 // content.
-                if (!r.Detected && netP.AiGuardEnabled)
+                if (!result.Detected && networkProtection.AiGuardEnabled)
                     _rollback.SnapshotFile(path);
 
                 // Only the worker thread writes these counters, so no interlocking is used.
                 FilesScanned++;
                 LastActivityUtc = DateTime.UtcNow;
 
-                if (r.Detected)
+                if (result.Detected)
                 {
                     Detections++;
                     try
                     {
                         ActivityLogProvider.Log("Detection", "Shield",
-                            "Real-time detection: " + r.ThreatName, r.Path, 0);
+                            "Real-time detection: " + result.ThreatName, result.Path, 0);
                     }
                     catch { }
                     var quarantine = new QuarantineVaultProvider().QuarantineAndRemove(
-                        r.Path, r.ThreatName, r.Verdict, source: "realtime");
+                        result.Path, result.ThreatName, result.Verdict, source: "realtime");
                     bool removed = quarantine.Outcome == QuarantineOutcome.Quarantined;
                     ActivityLogProvider.Log(removed ? "Blocked" : "Detection", "Shield",
                         removed ? "Threat quarantined and removed" : "Threat requires attention",
-                        r.ThreatName + " - " + quarantine.Outcome, 0);
+                        result.ThreatName + " - " + quarantine.Outcome, 0);
                     try
                     {
-                        _onDetection?.Invoke(new ThreatHit(r.ThreatName, r.Path,
+                        _onDetection?.Invoke(new ThreatHit(result.ThreatName, result.Path,
                             removed ? ThreatAction.Quarantined : ThreatAction.Review,
                             verdict is null ? DetectionSource.Signature : DetectionSource.Heuristic, 0));
                     }

@@ -65,7 +65,7 @@ public sealed class NetworkProtectionStatusProvider
                 dynamic? rule = null;
                 // A rule counts only if it is enabled, has Action 0, applies to all three profiles
                 // (mask 7), and is in the CyleTix group. A missing rule throws and is skipped.
-                try { rule = rules.Item(name); if ((bool)rule.Enabled && (int)rule.Action == 0 && ((int)rule.Profiles & 7) == 7 && (string)rule.Grouping == "CyleTix") verified++; }
+                try { rule = rules.Item(name); if ((bool)rule.Enabled && (int)rule.Action == FirewallRuleSync.ActionBlock && ((int)rule.Profiles & FirewallRuleSync.AllProfiles) == FirewallRuleSync.AllProfiles && (string)rule.Grouping == "CyleTix") verified++; }
                 catch { }
                 finally { Release(rule); }
             }
@@ -494,16 +494,16 @@ public sealed class NetworkProtectionStatusProvider
             policy = Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FwPolicy2", true)!)!;
             rules = policy.Rules;
             // Sorting makes the rule text stable between polls when the set has not changed.
-            var address = string.Join(",", addresses.OrderBy(a => a.ToString()).Select(a => a.ToString()));
+            var blockedAddresses = string.Join(",", addresses.OrderBy(a => a.ToString()).Select(a => a.ToString()));
             var portList = string.Join(",", ports.Order());
             var exceptTrusted = string.Join(",", ExceptTrusted(trusted));
-            FirewallRuleSync.ApplyAll(new ComFirewallRuleStore(rules), FirewallRuleSync.DesiredRules(address, portList, exceptTrusted));
+            FirewallRuleSync.ApplyAll(new ComFirewallRuleStore(rules), FirewallRuleSync.DesiredRules(blockedAddresses, portList, exceptTrusted));
             LastPolicyApplySucceeded = true;
             int profiles = (int)policy.CurrentProfileTypes;
             // Only the profiles in the current profile type mask are checked.
             bool profilesOn = new[] { 1, 2, 4 }.Where(p => (profiles & p) != 0).All(p => (bool)policy.FirewallEnabled[p]);
             // Active requires at least one rule input and every current firewall profile to be on.
-            bool active = (address.Length > 0 || ports.Count > 0) && profilesOn;
+            bool active = (blockedAddresses.Length > 0 || ports.Count > 0) && profilesOn;
             RefreshReadOnlyStatus();
             EnforcementStatus = profilesOn ? "Windows Firewall rules synchronized" : "Windows Firewall profile is off";
             _lastPolicyError = "";

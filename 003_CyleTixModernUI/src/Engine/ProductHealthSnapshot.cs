@@ -27,8 +27,8 @@ public sealed record ProductHealthSnapshot(
         var def = engine.GetDefinitions();
         // Needs a version string, a positive signature count and an available engine; the adapter
         // can report "bundled" as that version.
-        var engineReady = !string.IsNullOrWhiteSpace(def.Version) && def.SignatureCount > 0 && engine.IsEngineAvailable;
-        var scanReady = engine.IsEngineAvailable && engineReady;
+        var definitionsValid = !string.IsNullOrWhiteSpace(def.Version) && def.SignatureCount > 0 && engine.IsEngineAvailable;
+        var engineReady = engine.IsEngineAvailable && definitionsValid;
         var deferred = engine as DeferredEngine;
         string? engineDetail = null;
         if (deferred != null)
@@ -40,17 +40,17 @@ public sealed record ProductHealthSnapshot(
 
         var shield = GuiRealtimeShield.Current?.Running ?? false;
         var kernel = KernelFileShieldProbe.Probe(engine);
-        // Positional order matters: scanReady fills EngineReady and engineReady fills
+        // Positional order matters: engineReady fills EngineReady and definitionsValid fills
         // DefinitionsValid.
         return new ProductHealthSnapshot(
             licensed,
-            scanReady,
             engineReady,
+            definitionsValid,
             shield,
             kernel.Enforcing,
             NetworkEnforcementActive: false,
             engineDetail,
-            engineReady ? $"{def.Version} / {def.SignatureCount:N0} sigs" : "Definitions missing or not loaded",
+            definitionsValid ? $"{def.Version} / {def.SignatureCount:N0} sigs" : "Definitions missing or not loaded",
             KernelFileShieldProbe.ServiceEngineReady());
     }
 }

@@ -21,14 +21,14 @@ public sealed class RansomwareRollbackManager
     private const long MaxFile = 10 * 1024 * 1024;
     private const long MaxVault = 256L * 1024 * 1024;
     private static readonly object Gate = new();
-    private static volatile HashSet<string> Documents = new(StringComparer.OrdinalIgnoreCase)
+    private static volatile HashSet<string> ProtectedExtensionSet = new(StringComparer.OrdinalIgnoreCase)
     {
         ".doc", ".docx", ".rtf", ".xls", ".xlsx", ".ppt", ".pptx",
         ".pdf", ".txt", ".csv", ".jpg", ".png", ".json",
         ".xml", ".zip", ".jpeg", ".900", ".tsf", ".tly", ".tbk", ".bkp", ".dbf", ".mdb", ".accdb", ".sqlite"
     };
     public static IReadOnlyCollection<string> ProtectedExtensions
-        => Documents.OrderBy(e => e, StringComparer.Ordinal).ToArray();
+        => ProtectedExtensionSet.OrderBy(e => e, StringComparer.Ordinal).ToArray();
     public static void SetProtectedExtensions(IEnumerable<string> extensions)
     {
         // Entries are trimmed and lower-cased; anything other than a dot followed by 1 to 12 ASCII
@@ -39,7 +39,7 @@ public sealed class RansomwareRollbackManager
         if (next.Count > 80) throw new ArgumentException();
         // The set is swapped whole through the volatile field, so readers see either the old set
         // or the new one.
-        Documents = next;
+        ProtectedExtensionSet = next;
     }
     private static readonly HashSet<string> Encrypted = new(StringComparer.OrdinalIgnoreCase)
         { ".locked", ".encrypted", ".ryuk", ".akira", ".lockbit" };
@@ -62,8 +62,8 @@ public sealed class RansomwareRollbackManager
                     // Rejects catalogs whose recorded path, length or 64-hex-digit hash is out of
                     // range, including files whose extension has since been dropped from the
                     // protected list.
-                    if (b is null || b.Length is < 0 or > MaxFile || string.IsNullOrWhiteSpace(b.Path) || !Path.IsPathFullyQualified(b.Path) || !Documents.Contains(Path.GetExtension(b.Path)) || string.IsNullOrWhiteSpace(b.Hash) || b.Hash.Length != 64 || !b.Hash.All(Uri.IsHexDigit)) continue;
-                    string expected = Key(b.Path);
+                    if (b is null || b.Length is < 0 or > MaxFile || string.IsNullOrWhiteSpace(b.Path) || !Path.IsPathFullyQualified(b.Path) || !ProtectedExtensionSet.Contains(Path.GetExtension(b.Path)) || string.IsNullOrWhiteSpace(b.Hash) || b.Hash.Length != 64 || !b.Hash.All(Uri.IsHexDigit)) continue;
+                    string expected = EntryBasePath(b.Path);
                     // The catalog must sit under the name derived from its own recorded path and
                     // have a matching .gz beside it, so a valid catalog copied to another name is
                     // not listed.
@@ -138,7 +138,7 @@ public sealed class RansomwareRollbackManager
     /// casings of one path share a single backup and the catalog file name can be checked against
     /// the path it records.
     /// </summary>
-    private string Key(string path) => Path.Combine(_vault,
+    private string EntryBasePath(string path) => Path.Combine(_vault,
         Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(Path.GetFullPath(path).ToUpperInvariant()))));
 
     /// <summary>
@@ -163,12 +163,12 @@ public sealed class RansomwareRollbackManager
             try
             {
                 path = Path.GetFullPath(path);
-                if (!Documents.Contains(Path.GetExtension(path)) || Path.GetFileName(path) == CanaryName || !SafePath(path)) return false;
-                string metadataPath = Key(path) + ".json";
+                if (!ProtectedExtensionSet.Contains(Path.GetExtension(path)) || Path.GetFileName(path) == CanaryName || !SafePath(path)) return false;
+                string metadataPath = EntryBasePath(path) + ".json";
                 // An existing catalog is never refreshed: the first snapshot of a path stays the
                 // restore point, so later encrypted contents cannot replace it.
                 if (File.Exists(metadataPath)) return ReadCatalog(metadataPath) is not null;
-                string objectPath = Key(path) + ".gz"; string catalogPath = metadataPath;
+                string objectPath = EntryBasePath(path) + ".gz";
                 FileInfo fi = new(path);
                 // Quota counts every file in the vault plus 4096 bytes of slack for the catalog
                 // and tag.
@@ -183,7 +183,7 @@ public sealed class RansomwareRollbackManager
                     // is skipped rather than storing a partial copy.
                     if (source.ReadByte() != -1) return false;
                 }
-                if (!SafePath(objectPath + ".next") || !SafePath(objectPath) || !SafePath(catalogPath) || !SafePath(catalogPath + ".auth")) return false;
+                if (!SafePath(objectPath + ".next") || !SafePath(objectPath) || !SafePath(metadataPath) || !SafePath(metadataPath + ".auth")) return false;
                 // The compressed object goes to a .next file and is moved into place, so a failed
                 // write never leaves a truncated .gz under the final name.
                 using (FileStream sink = File.Create(objectPath + ".next"))
@@ -197,10 +197,10 @@ public sealed class RansomwareRollbackManager
                 {
                     // The tag is written before the catalog; if the catalog write then fails, no
                     // catalog exists and the path can be snapshotted again.
-                    File.WriteAllBytes(catalogPath + ".auth", HMACSHA256.HashData(key, plaintext));
+                    File.WriteAllBytes(metadataPath + ".auth", HMACSHA256.HashData(key, plaintext));
                 }
                 finally { CryptographicOperations.ZeroMemory(key); }
-                File.WriteAllBytes(catalogPath, plaintext);
+                File.WriteAllBytes(metadataPath, plaintext);
                 return true;
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or CryptographicException) { return false; }
@@ -239,7 +239,7 @@ public sealed class RansomwareRollbackManager
                 // Restores into the vault itself are refused so a restore cannot overwrite backups
                 // or catalogs.
                 if (!SafePath(_vault) || !SafePath(destination) || destination.StartsWith(_vault + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return false;
-                string key = Key(original);
+                string key = EntryBasePath(original);
                 if (!SafePath(key + ".json") || !SafePath(key + ".gz") || new FileInfo(key + ".json").Length > 64 * 1024) return false;
                 Backup? entry = ReadCatalog(key + ".json");
                 // The catalog must name the same original path, which guards against a catalog
@@ -299,7 +299,7 @@ public sealed class RansomwareRollbackManager
             // so "report.docx.locked" maps back to "report.docx".
             string? attributedPath = oldPath
                 ?? (Encrypted.Contains(Path.GetExtension(path)) ? Path.ChangeExtension(path, null) : path);
-            if (!Documents.Contains(Path.GetExtension(attributedPath))) return;
+            if (!ProtectedExtensionSet.Contains(Path.GetExtension(attributedPath))) return;
             _changed[attributedPath] = DateTime.UtcNow;
             // Change records older than 30 seconds are pruned on each event, keeping the canary
             // window's input small.

@@ -10,8 +10,8 @@ using CyleTix.Adapter;
 namespace CyleTix.ModernUI.Engine;
 
 /// <summary>
-/// In-process robustness self-test (SCAN-ROBUST). Proves a pipe WEDGE cannot
-/// be reported as a clean file (P0): spins up a FAKE named-pipe "host" that
+/// In-process robustness self-test. Proves a pipe WEDGE cannot
+/// be reported as a clean file: spins up a FAKE named-pipe "host" that
 /// answers init/loadbases fast but never replies to a particular scan, drives
 /// the real PavServiceClient/PavScanEngineAdapter against it, and asserts:
 ///   - PavServiceClient.Scan raises PavEngineTimeoutException (never blocks).
@@ -76,11 +76,11 @@ internal static class ScanRobustnessSelfTest
             try { client.Dispose(); } catch { }
 
             // fresh client for the adapter leg (the timed-out one is faulted on purpose)
-            var client2 = new PavServiceClient(pipe);
-            if (!client2.Connect(5000)) { Check("adapter client connects", false); }
+            var adapterClient = new PavServiceClient(pipe);
+            if (!adapterClient.Connect(5000)) { Check("adapter client connects", false); }
             else
             {
-                var adapter = new PavScanEngineAdapter(client2, root, new OfflineScanEngine());
+                var adapter = new PavScanEngineAdapter(adapterClient, root, new OfflineScanEngine());
                 // --- Part 2: adapter surfaces honest results, never a fake clean ---
                 Check("adapter reports engine ready (init+loadbases ok)", adapter.EngineReady);
 

@@ -110,13 +110,13 @@ internal static partial class UsbVaccineHelper
                     if (!Documents.Contains(Path.GetExtension(name)) || !SafePath(name)) continue;
                     FileAttributes before = File.GetAttributes(name);
                     // The one malicious signature: original hidden+system while a same-named shortcut is shown.
-                    bool vaccinated = (before & (FileAttributes.Hidden | FileAttributes.System)) == (FileAttributes.Hidden | FileAttributes.System);
+                    bool hiddenAsSystem = (before & (FileAttributes.Hidden | FileAttributes.System)) == (FileAttributes.Hidden | FileAttributes.System);
                     // Both naming styles count as a pair: "report.lnk" from ChangeExtension and
                     // "report.pdf.lnk" from appending.
                     bool shortcutPair = File.Exists(Path.ChangeExtension(name, ".lnk")) || File.Exists(name + ".lnk");
                     // A shortcut that is a reparse point disqualifies the pair, so only files with
                     // the exact signature are changed.
-                    if (!vaccinated || !shortcutPair
+                    if (!hiddenAsSystem || !shortcutPair
                         || File.Exists(Path.ChangeExtension(name, ".lnk")) && !SafePath(Path.ChangeExtension(name, ".lnk"))
                         || File.Exists(name + ".lnk") && !SafePath(name + ".lnk")) continue;
                     // Only Hidden and System are cleared; ReadOnly, Archive and other flags stay

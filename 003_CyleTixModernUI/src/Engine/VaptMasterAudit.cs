@@ -15,10 +15,10 @@ internal static class VaptMasterAudit
         // Never invent a verdict: an unavailable engine or demo surrogate is a reviewable gap, not a pass.
         if (!engine.IsEngineAvailable || engine is DemoScanEngine)
             return [new Finding("detection", "CyleTix detection scan", null, "Real engine unavailable", "Load trusted definitions and retry.", "CWE-693", "A05:2021")];
-        var verdict = engine.ScanItem(path);
+        var result = engine.ScanItem(path);
         // A scan error yields null instead of a pass or fail; otherwise Passed is true only when
         // nothing was detected.
-        return [new Finding("detection", "CyleTix detection scan", verdict.Error.Length == 0 ? !verdict.Detected : null, "Verdict: " + verdict.Verdict + "; backend: " + engine.EngineBackendName + "; this verdict does not establish every provider ran.", "Review detections and provider coverage; a clean verdict does not prove safety.", "CWE-693", "A05:2021")];
+        return [new Finding("detection", "CyleTix detection scan", result.Error.Length == 0 ? !result.Detected : null, "Verdict: " + result.Verdict + "; backend: " + engine.EngineBackendName + "; this verdict does not establish every provider ran.", "Review detections and provider coverage; a clean verdict does not prove safety.", "CWE-693", "A05:2021")];
     }
 
     internal static async Task<int> Run(IScanEngine engine, string root, string output)
@@ -26,7 +26,7 @@ internal static class VaptMasterAudit
         Directory.CreateDirectory(output);
         var results = new List<Assessment>();
         var errors = new List<string>();
-        async Task Run(string name, Func<Task<Assessment>> action)
+        async Task RunTarget(string name, Func<Task<Assessment>> action)
         {
             try
             {
@@ -40,7 +40,7 @@ internal static class VaptMasterAudit
             catch (Exception ex) { errors.Add(name + ": " + ex.GetType().Name); }
         }
 
-        await Run("website", () => WebsiteScanner.Scan("https://product-website.example", new WebsiteOptions(Consent: true)));
+        await RunTarget("website", () => WebsiteScanner.Scan("https://product-website.example", new WebsiteOptions(Consent: true)));
         // Staged installers and the installed GUI are scanned as payloads.
         var installers = new[]{
             ("home-installer", @"D:\CyleTix-Build\releases\current\CyleTix-Setup-1.0.3-x64.exe"),
@@ -48,11 +48,11 @@ internal static class VaptMasterAudit
             ("installed-gui", @"C:\Program Files\CyleTix\RalleRio.exe")
         };
         foreach (var pair in installers)
-            await Run(pair.Item1, () => Task.Run(() => InstallerScanner.Scan(pair.Item2, p => Detect(engine, p))));
+            await RunTarget(pair.Item1, () => Task.Run(() => InstallerScanner.Scan(pair.Item2, p => Detect(engine, p))));
 
         foreach (var enterprise in new[] { false, true })
         {
-            // Source presets run outside the local Run wrapper, so an exception here aborts the
+            // Source presets run outside the local RunTarget wrapper, so an exception here aborts the
             // audit before any combined report is written.
             var source = SourcePresets.Repository(root, enterprise);
             results.Add(source);
