@@ -23,6 +23,7 @@ public static class DefinitionFileIntegrity
         // Trimmed ASCII text made only of hex digits is decoded as hex first; other text is then
         // tried as base64, and a decoding exception falls through to the other forms.
         string text = Encoding.ASCII.GetString(raw).Trim();
+        // Whitespace is removed so hex split across lines or spaced bytes still decodes.
         string hexText = text.Replace(" ", "").Replace("\n", "").Replace("\r", "");
         if (hexText.Length > 0 && hexText.Length % 2 == 0 && hexText.All(Uri.IsHexDigit))
         {
@@ -40,19 +41,6 @@ public static class DefinitionFileIntegrity
         if (raw.Length >= 64 && raw.Length <= 1024 && !LooksLikeAsciiBase64(raw))
         {
             return raw;
-        }
-        try
-        {
-            // Whitespace is removed so hex split across lines or spaced bytes still decodes; odd
-            // length or any non-hex character gives null.
-            text = text.Replace(" ", "").Replace("\n", "").Replace("\r", "");
-            if (text.Length % 2 == 0 && text.All(Uri.IsHexDigit))
-            {
-                return Convert.FromHexString(text);
-            }
-        }
-        catch
-        {
         }
         return null;
     }
