@@ -46,7 +46,7 @@ public sealed class GuiRealtimeShield : IDisposable
     /// </summary>
     private int _driveCheckRunning;
     private readonly object _watcherGate = new();
-    private readonly DriveArrivalTracker _driveTracker = new();
+    private DriveArrivalTracker _driveTracker = new();
     private Thread? _worker;
     private System.Threading.Timer? _driveTimer;
     private System.Threading.Timer? _serviceTimer;
@@ -174,6 +174,8 @@ public sealed class GuiRealtimeShield : IDisposable
             catch { }
         }
         _watchers.Clear();
+        // The drives that the stopped watchers covered count as new again on the next Start.
+        _driveTracker = new();
 
         // Discard queued, not-yet-scanned files so they are not left pending
         // after the shield has been stopped.
