@@ -115,7 +115,7 @@ namespace BrinoZo
                     XmlDocument doc = LoadDocument(xmlFilePath);
                     XmlNode node = FindPair(doc, sName);
                     if (node != null && node.Attributes["value"] != null)
-                        return node.Attributes["value"].Value.Replace("\\n", "\n");
+                        return node.Attributes["value"].Value;
                 }
                 catch (Exception) { }
                 // Any load or parse failure, including ACL or repair-gate rejection, reads as "".
