@@ -46,6 +46,10 @@ internal static partial class Program
         screens.Add(("Settings-schedule", () => form.ShowSettingsFeature("schedule")));
         screens.Add(("Settings-exclusions", () => form.ShowSettingsFeature("exclusions")));
         screens.Add(("Settings-engine", () => form.ShowSettingsFeature("engine")));
+        screens.Add(("Web-Guest-WiFi-QR", () => form.ShowDisclosureSection("guest-wifi-qr")));
+        screens.Add(("Protection-Safe-Banking", () => form.ShowProtectionCard("safe_banking")));
+        screens.Add(("Protection-Webcam-Mic", () => form.ShowProtectionCard("webcam_mic")));
+        screens.Add(("Protection-Folder-Lock", () => form.ShowProtectionCard("folder_locker")));
 
         for (var i = 0; i < featureTabCount; i++)
         {
